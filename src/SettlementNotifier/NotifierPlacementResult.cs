@@ -1,0 +1,12 @@
+/*
+ * Result of INotifierBackend.RegisterPlacementAsync; Registered is the zero value.
+ */
+namespace belvarex.SettlementNotifier;
+
+public enum NotifierPlacementResult
+{
+    Registered,
+    AlreadyPlaced,
+    UnknownSettlement,
+    Failed,
+}

@@ -1,0 +1,13 @@
+/*
+ * Same members and values as TradeOrderStatus, so integer casts line up.
+ */
+namespace belvarex.ShipWidgets.Atlas;
+
+public enum AtlasOrderStatus
+{
+    Loading,
+    ReadyToSend,
+    InTransit,
+    Arrived,
+    Failed
+}

@@ -1,0 +1,12 @@
+/*
+ * Badge tones from Info to Danger; Info is the zero default.
+ */
+namespace belvarex.ShipWidgets.Atlas.Widgets;
+
+public enum BadgeTone
+{
+    Info,
+    Good,
+    Warning,
+    Danger
+}
