@@ -1,0 +1,34 @@
+// Game stand-in: the game's own content classes the mods use (entity behaviours, blocks).
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+
+namespace Vintagestory.GameContent
+{
+    public class EntityBehaviorHunger(Entity entity) : EntityBehavior(entity)
+    {
+        private ITreeAttribute Tree => entity.WatchedAttributes.GetOrAddTreeAttribute("hunger");
+        public float Saturation { get => Tree.GetFloat("currentsaturation", 1500); set { Tree.SetFloat("currentsaturation", value); entity.WatchedAttributes.MarkPathDirty("hunger"); } }
+        public float MaxSaturation { get => Tree.GetFloat("maxsaturation", 1500); set { Tree.SetFloat("maxsaturation", value); entity.WatchedAttributes.MarkPathDirty("hunger"); } }
+        public override string PropertyName() => "hunger";
+    }
+
+    public class EntityBehaviorHealth(Entity entity) : EntityBehavior(entity)
+    {
+        private ITreeAttribute Tree => entity.WatchedAttributes.GetOrAddTreeAttribute("health");
+        public float Health { get => Tree.GetFloat("currenthealth", 15); set { Tree.SetFloat("currenthealth", value); entity.WatchedAttributes.MarkPathDirty("health"); } }
+        public float BaseMaxHealth { get => Tree.GetFloat("basemaxhealth", 15); set { Tree.SetFloat("basemaxhealth", value); MarkDirty(); } }
+        public float MaxHealth { get => Tree.GetFloat("maxhealth", 15); set { Tree.SetFloat("maxhealth", value); entity.WatchedAttributes.MarkPathDirty("health"); } }
+        public void MarkDirty() => entity.WatchedAttributes.MarkPathDirty("health");
+        public override string PropertyName() => "health";
+
+        public override void OnEntityReceiveDamage(DamageSource damageSource, ref float damage)
+        {
+            if (damageSource.Type == EnumDamageType.Heal) { Health = Math.Min(MaxHealth, Health + damage); return; }
+            Health -= damage;
+            if (Health <= 0) { Health = 0; entity.Die(EnumDespawnReason.Death, damageSource); }
+        }
+    }
+
+    public class BlockBloomery : Block { }
+}

@@ -1,0 +1,17 @@
+// Game stand-in: the game's own classes, registered before any mod starts.
+using Vintagestory.API.Common.Entities;
+using Vintagestory.Common;
+
+namespace Vintagestory.GameContent
+{
+    public static class GameContentRegistry
+    {
+        public static void Register(ClassRegistryImpl reg)
+        {
+            reg.EntityBehaviors["health"] = typeof(EntityBehaviorHealth);
+            reg.EntityBehaviors["hunger"] = typeof(EntityBehaviorHunger);
+            reg.Entities["EntityPlayer"] = typeof(EntityPlayer);
+            reg.BlockClassToTypeMapping["BlockBloomery"] = typeof(BlockBloomery);
+        }
+    }
+}

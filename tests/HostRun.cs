@@ -1,0 +1,42 @@
+using Host;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace belvarex.Tests;
+
+/// <summary>A host started in-process on a fresh data folder; each Run returns what its lines printed.</summary>
+public sealed class HostRun : IDisposable
+{
+    private readonly List<string> lines = [];
+    public GameHost Host { get; private set; }
+    public string Data { get; }
+    public List<string> StartOutput { get; }
+
+    public HostRun(string? data = null, IEnumerable<string>? extraClientMods = null)
+    {
+        Data = data ?? Path.Combine(Path.GetTempPath(), "belvarex-test-" + Guid.NewGuid().ToString("N"));
+        Host = new GameHost(Data, l => { lock (lines) lines.Add(l); }, extraClientMods: extraClientMods);
+        StartOutput = Take();
+    }
+
+    private List<string> Take() { lock (lines) { var r = lines.ToList(); lines.Clear(); return r; } }
+
+    public List<string> Run(params string[] input)
+    {
+        foreach (var l in input) Host.Run(l);
+        return Take();
+    }
+
+    /// <summary>Stops the host and starts it again on the same data folder.</summary>
+    public List<string> Restart()
+    {
+        Host.Dispose();
+        Host = new GameHost(Data, l => { lock (lines) lines.Add(l); });
+        return Take();
+    }
+
+    public string File(string relative) => Path.Combine(Data, relative);
+
+    public void Dispose() => Host.Dispose();
+}
