@@ -1,10 +1,13 @@
 // Game stand-in: positions, vectors and math helpers.
 namespace Vintagestory.API.MathTools
 {
+    [ProtoBuf.ProtoContract]
     public class BlockPos : IEquatable<BlockPos>
     {
-        public int X, Y, Z;
-        public int dimension;
+        [ProtoBuf.ProtoMember(1)] public int X;
+        [ProtoBuf.ProtoMember(2)] public int Y;
+        [ProtoBuf.ProtoMember(3)] public int Z;
+        [ProtoBuf.ProtoMember(4)] public int dimension;
         public BlockPos() { }
         public BlockPos(int x, int y, int z) { X = x; Y = y; Z = z; }
         public BlockPos(int x, int y, int z, int dim) { X = x; Y = y; Z = z; dimension = dim; }
