@@ -16,7 +16,7 @@ public static class DailyCardStates
     /// <summary>
     /// Resolves one day's state.
     /// </summary>
-    /// <param name="dayIndex">Zero-based day within the event.</param>
+    /// <param name="dayIndex">One-based day within the event, as the page numbers it.</param>
     /// <param name="attendedDays">How many days the player has attended so far.</param>
     /// <param name="claimed">Whether the player has claimed this day.</param>
     /// <param name="eventActive">Whether an event is live right now.</param>
@@ -24,8 +24,8 @@ public static class DailyCardStates
     {
         if (claimed) return DailyCardState.Claimed;
         if (!eventActive) return DailyCardState.Locked;
-        // A day stays locked only while its zero-based index exceeds the attended count; every
-        // index up to and including attendedDays is available.
+        // A day stays locked only while its number exceeds the attended count; every day up to
+        // and including attendedDays is available.
         if (dayIndex > attendedDays) return DailyCardState.Locked;
         return DailyCardState.Available;
     }

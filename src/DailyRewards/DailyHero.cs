@@ -182,7 +182,7 @@ internal class DailyHero : StatelessWidget
         var attended = Model.AttendedDays;
         if (attended <= 0) return null;
         var card = Cards.FirstOrDefault(c => c.DayIndex == attended);
-        return card is { State: DailyCardState.Taken } ? card : null;
+        return card is { State: (int)DailyCardState.Claimed } ? card : null;
     }
 
     /// <summary>

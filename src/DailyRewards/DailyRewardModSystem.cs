@@ -2,7 +2,7 @@
  * Carries the daily reward exchange between client and server over one network channel. On the
  * server, three events hand work to the storage backend on a pooled thread: a player joining, a
  * state request and a claim. Every reply is queued back onto the main thread before it is sent,
- * and a claim replies with its verdict and then the refreshed state. On the client, state packets
+ * and a claim replies with the refreshed state and then its verdict. On the client, state packets
  * fill the shared display model, and a claim verdict either plays a sound or is recorded as a
  * refusal for the page. The backend must be set with SetBackend first; until then the server
  * handlers return without replying.
@@ -107,10 +107,10 @@ public class DailyRewardModSystem : ModSystem
             // The backend decides the verdict; the day index from the client is passed through
             // here without any check.
             DailyClaimStatus status = await backend.ClaimAsync(player, packet.DayIndex);
-            // The verdict is enqueued before the fresh state is even fetched, so the result is
-            // queued for sending ahead of the state packet that repaints the board.
-            Send(player, new ClaimResultPacket { DayIndex = packet.DayIndex, Status = (int)status });
+            // The fresh state goes first and the verdict after it, so a refusal is not cleared by
+            // the state that repaints the board.
             await PushStateAsync(backend, player);
+            Send(player, new ClaimResultPacket { DayIndex = packet.DayIndex, Status = (int)status });
         }, "claim", player);
     }
 
@@ -172,10 +172,10 @@ public class DailyRewardModSystem : ModSystem
     /// <summary>Plays the coin sound when the server accepts a claim; otherwise records the refusal.</summary>
     private void OnClaimResult(ClaimResultPacket packet)
     {
-        // The int is cast back without a range check, so any value other than Claimed, known or
+        // The int is cast back without a range check, so any value other than Granted, known or
         // not, goes to ApplyRefusal.
         DailyClaimStatus status = (DailyClaimStatus)packet.Status;
-        if (status == DailyClaimStatus.Claimed)
+        if (status == DailyClaimStatus.Granted)
         {
             belvarex.ShipWidgets.Atlas.AtlasSounds.Play("ui_collect_coins", 0.4f);
             return;
@@ -241,7 +241,7 @@ public class ClaimDayPacket
     public int DayIndex { get; set; }
 }
 
-/// <summary>The server's verdict on one claim; the board updates from the <see cref="DailyStatePacket"/> that follows.</summary>
+/// <summary>The server's verdict on one claim; the board updates from the <see cref="DailyStatePacket"/> sent just before it.</summary>
 [ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
 public class ClaimResultPacket
 {

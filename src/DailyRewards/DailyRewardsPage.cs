@@ -223,7 +223,7 @@ public class DailyRewardsPageState : State<DailyRewardsPage>
                 FontSize = 18, Color = AtlasPalette.VellumMuted,
             }),
             new Expanded(new Padding(EdgeInsets.Only(left: 8), new AtlasGauge(
-                total > 0 ? (float)attended / total : 0, rim: false))),
+                total > 0 ? (float)attended / total : 0))),
         };
         // The countdown joins the row only while an event runs, matching the running badge.
         if (Model.EventActive)

@@ -91,7 +91,7 @@ internal class DailyTallyRow : StatefulWidget
         /// <summary>
         /// Read through Widget, so each build uses the card the current widget carries.
         /// </summary>
-        private DailyCardState State => Widget.Card.State;
+        private DailyCardState State => (DailyCardState)Widget.Card.State;
 
         /// <inheritdoc/>
         public override Widget Build(BuildContext context)
@@ -160,12 +160,12 @@ internal class DailyTallyRow : StatefulWidget
             // and a reason is shown instead.
             if (state == DailyCardState.Locked)
             {
-                // While the event runs, a locked day is one not yet reached (Future). Outside the
-                // event, every locked day gets the Festival refusal. The key comes from
+                // While the event runs, a locked day is one not yet reached (NotUnlocked). Outside the
+                // event, every locked day gets the EventClosed refusal. The key comes from
                 // DailyRewardsPageState.RefusalKey and is translated with Lang.Get.
                 DailyClaimStatus refusal = Widget.EventActive
-                    ? DailyClaimStatus.Future
-                    : DailyClaimStatus.Festival;
+                    ? DailyClaimStatus.NotUnlocked
+                    : DailyClaimStatus.EventClosed;
                 return new MouseRegion(
                     AtlasUi.DisabledAction(contents, Lang.Get(DailyRewardsPageState.RefusalKey(refusal))),
                     onHoverEnter: _ => SetState(() => _hovered = true),
@@ -261,7 +261,7 @@ internal class DailyTallyRow : StatefulWidget
         {
             // A day that is not open asks for settled chips.
             List<Widget> chips = DailyHero.ItemChips(Widget.Card, Widget.IconSize,
-                Widget.Capi, settled: !open);
+                Widget.Capi, dimmed: !open);
             // With no chips, an empty box still fills the Expanded slot, so the coin column stays
             // right-aligned. Otherwise chips wrap onto extra runs when they exceed the width.
             return chips.Count == 0

@@ -143,6 +143,8 @@ namespace Vintagestory.API.Client
     public class LinkTextComponent
     {
         public string Href;
+        public LinkTextComponent() { }
+        public LinkTextComponent(string href) { Href = href; }
     }
 
     public interface ICoreClientAPI : ICoreAPI
