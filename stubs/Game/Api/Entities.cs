@@ -207,6 +207,21 @@ namespace Vintagestory.API.Common.Entities
 
     public enum EnumHandInteract { None, HeldItemAttack, HeldItemInteract, BlockBuild, BlockInteract }
 
+    public class EntityAgent : Entity
+    {
+        public EntityControls Controls = new();
+        public EntityControls ServerControls = new();
+        public virtual ItemSlot ActiveHandItemSlot => RightHandItemSlot;
+        public virtual ItemSlot RightHandItemSlot { get; set; }
+        public virtual ItemSlot LeftHandItemSlot { get; set; }
+        public virtual IInventory GearInventory { get; set; }
+        public virtual bool TryGiveItemStack(ItemStack itemstack) => false;
+        public virtual void DidAttack(DamageSource source, EntityAgent targetEntity) { }
+        public virtual bool ShouldReceiveSaturation(float saturation, EnumFoodCategory foodCat = EnumFoodCategory.Unknown, float saturationLossDelay = 10, float nutritionGainMultiplier = 1) => true;
+        public virtual void ReceiveSaturation(float saturation, EnumFoodCategory foodCat = EnumFoodCategory.Unknown, float saturationLossDelay = 10, float nutritionGainMultiplier = 1) { }
+        public double LastSelectedSlotChange;
+    }
+
     public enum EnumFoodCategory { Unknown = -1, Fruit, Vegetable, Protein, Grain, Dairy, NoNutrition }
 
     public class EntityPlayer : EntityAgent
@@ -224,25 +239,5 @@ namespace Vintagestory.API.Common.Entities
     {
         public ItemSlot Slot = new DummySlot();
         public ItemStack Itemstack { get => Slot.Itemstack; set => Slot.Itemstack = value; }
-    }
-}
-
-namespace Vintagestory.API.Common
-{
-    using Vintagestory.API.Common.Entities;
-
-    public class EntityAgent : Entity
-    {
-        public EntityControls Controls = new();
-        public EntityControls ServerControls = new();
-        public virtual ItemSlot ActiveHandItemSlot => RightHandItemSlot;
-        public virtual ItemSlot RightHandItemSlot { get; set; }
-        public virtual ItemSlot LeftHandItemSlot { get; set; }
-        public virtual IInventory GearInventory { get; set; }
-        public virtual bool TryGiveItemStack(ItemStack itemstack) => false;
-        public virtual void DidAttack(DamageSource source, EntityAgent targetEntity) { }
-        public virtual bool ShouldReceiveSaturation(float saturation, EnumFoodCategory foodCat = EnumFoodCategory.Unknown, float saturationLossDelay = 10, float nutritionGainMultiplier = 1) => true;
-        public virtual void ReceiveSaturation(float saturation, EnumFoodCategory foodCat = EnumFoodCategory.Unknown, float saturationLossDelay = 10, float nutritionGainMultiplier = 1) { }
-        public double LastSelectedSlotChange;
     }
 }
