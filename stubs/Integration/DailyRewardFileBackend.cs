@@ -142,6 +142,7 @@ public class DailyRewardFileBackend : IDailyRewardBackend
             if (item.Attributes != null) stack.Attributes.MergeTree(new Vintagestory.API.Datastructures.JsonObject(item.Attributes).ToAttribute());
             if (!player.InventoryManager.TryGiveItemstack(stack) && stack.StackSize > 0)
                 sapi.World.SpawnItemEntity(stack, player.Entity.Pos.XYZ);
+            sapi.Logger.Notification("DailyRewards: gave {0} {1}x {2}", player.PlayerName, item.Quantity, item.Code);
         }
     }
 }
