@@ -225,6 +225,17 @@ namespace Vintagestory.Client.NoObf
                     slot.Itemstack.Collectible.OnHeldInteractStart(slot, LocalPlayer.Entity, sel, null, true, ref handling);
                     break;
                 }
+                case "look" when a.Length == 0:
+                {
+                    // The held item's tooltip, as the hotbar shows it on hover.
+                    var slot = LocalPlayer.InventoryManager.ActiveHotbarSlot;
+                    if (slot.Itemstack == null) { Print("client hud: (nothing in hand)"); break; }
+                    var dsc = new System.Text.StringBuilder();
+                    slot.Itemstack.Collectible.GetHeldItemInfo(slot, dsc, Main, false);
+                    Print($"client hud: {slot.Itemstack.GetName()}");
+                    foreach (var line in dsc.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries)) Print($"client hud: {line.TrimEnd()}");
+                    break;
+                }
                 case "look":
                 {
                     var pos = Pos(a, 0);

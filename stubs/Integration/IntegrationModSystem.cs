@@ -1,0 +1,29 @@
+// Stand-in of the server's integration mod: gives each mod its backend through SetBackend before GameReady.
+using belvarex.Mail;
+using Vintagestory.API.Common;
+using Vintagestory.API.Server;
+
+[assembly: ModInfo("Server integration", "serverintegration")]
+
+namespace Integration
+{
+    public class IntegrationModSystem : ModSystem
+    {
+        public override bool ShouldLoad(EnumAppSide forSide) => forSide == EnumAppSide.Server;
+
+        public override void StartServerSide(ICoreServerAPI api)
+        {
+            // Every mod has started by now; the backends go in before GameReady, where the mods load.
+            api.Event.ServerRunPhase(EnumServerRunPhase.ModsAndConfigReady, () =>
+            {
+                SetMailBackend(api);
+            });
+        }
+
+        private static void SetMailBackend(ICoreServerAPI api) =>
+            api.ModLoader.GetModSystem<MailModSystem>()?.SetBackend(new MailBackend(api, BackendFile(api, "mail.json")));
+
+        /// <summary>Where a backend keeps its state: Backends/NAME in the data folder.</summary>
+        public static string BackendFile(ICoreServerAPI api, string name) => Path.Combine(api.GetOrCreateDataPath("Backends"), name);
+    }
+}
