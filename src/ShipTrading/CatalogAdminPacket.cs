@@ -28,6 +28,7 @@ public class CatalogAdminCommandPacket
 {
     public CatalogAdminAction Action;
     public string Code = "";
+    [System.ComponentModel.DefaultValue(true)]
     public bool Available = true;
     public int BasePrice;
     public bool HasSaturation;
@@ -39,6 +40,7 @@ public class CatalogEntryDto
 {
     public string Code = "";
     public bool Resolved;
+    [System.ComponentModel.DefaultValue(true)]
     public bool Available = true;
     public int BasePrice;
     public bool HasSaturation;

@@ -157,8 +157,9 @@ public partial class ShipTradingManager
             body = prev.Body + ", " + nodeName;
             if (parts.Length > 1) {
                 foreach (var kv in parts[1].Split(';', StringSplitOptions.RemoveEmptyEntries)) {
-                    var t = kv.Split(':');
-                    if (t.Length == 2 && int.TryParse(t[1], out var q)) accounting[t[0]] = q;
+                    // Codes carry their own colon (game:gear-rusty), so the quantity follows the last one.
+                    var i = kv.LastIndexOf(':');
+                    if (i > 0 && int.TryParse(kv[(i + 1)..], out var q)) accounting[kv[..i]] = q;
                 }
             }
             // The old entry is replaced, not edited, so the merged entry carries a fresh timestamp

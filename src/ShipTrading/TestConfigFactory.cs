@@ -38,6 +38,7 @@ public class NodeDefDto
     /// Multipliers default to 1 and deltas to 0, so a node that sets nothing leaves voyage numbers
     /// unchanged. The modifier names match the ShipModifiers fields that VoyageResolver reads.
     /// </summary>
+    [System.ComponentModel.DefaultValue(1)]
     public int TierPoints = 1;
     public float DurationMultiplier = 1f;
     public float PayoutMultiplier = 1f;
