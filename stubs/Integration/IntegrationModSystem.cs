@@ -1,4 +1,5 @@
 // Stand-in of the server's integration mod: gives each mod its backend through SetBackend before GameReady.
+using belvarex.DailyRewards;
 using belvarex.Mail;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
@@ -17,11 +18,15 @@ namespace Integration
             api.Event.ServerRunPhase(EnumServerRunPhase.ModsAndConfigReady, () =>
             {
                 SetMailBackend(api);
+                SetDailyRewardBackend(api);
             });
         }
 
         private static void SetMailBackend(ICoreServerAPI api) =>
             api.ModLoader.GetModSystem<MailModSystem>()?.SetBackend(new MailBackend(api, BackendFile(api, "mail.json")));
+
+        private static void SetDailyRewardBackend(ICoreServerAPI api) =>
+            api.ModLoader.GetModSystem<DailyRewardModSystem>()?.SetBackend(new DailyRewardFileBackend(api, BackendFile(api, "dailyrewards.json")));
 
         /// <summary>Where a backend keeps its state: Backends/NAME in the data folder.</summary>
         public static string BackendFile(ICoreServerAPI api, string name) => Path.Combine(api.GetOrCreateDataPath("Backends"), name);
