@@ -1,0 +1,85 @@
+// Gui framework stand-in: reads a built widget tree as text lines and presses its controls.
+using Gui.Widgets.Animations;
+using Gui.Widgets.Basic;
+using Gui.Widgets.Framework;
+using Gui.Widgets.Input;
+
+namespace Gui
+{
+    internal static class HostView
+    {
+        private static IEnumerable<Element> All(BuildOwner owner) =>
+            owner == null ? [] : owner.Roots().SelectMany(r => r.Walk());
+
+        /// <summary>The visible text of an element's subtree, joined by spaces.</summary>
+        private static string TextOf(Element e) =>
+            string.Join(" ", e.Walk().Select(x => OwnText(x.Widget)).Where(t => !string.IsNullOrWhiteSpace(t)));
+
+        private static string OwnText(Widget w) => w switch
+        {
+            Text t => t.Value,
+            AnimatedText a => a.Text,
+            _ => null,
+        };
+
+        public static void Describe(BuildOwner owner, List<string> lines)
+        {
+            if (owner?.Root == null) return;
+            foreach (var root in owner.Roots()) Walk(root, lines);
+        }
+
+        private static void Walk(Element e, List<string> lines)
+        {
+            switch (e.Widget)
+            {
+                case GestureDetector g when g.Clickable:
+                    lines.Add("button: " + TextOf(e));
+                    return;
+                case TextField f:
+                    lines.Add("field: " + f.Controller?.Text);
+                    return;
+                case Checkbox c:
+                    lines.Add($"check [{(c.Value ? "x" : " ")}] {c.Label}");
+                    return;
+            }
+            var own = OwnText(e.Widget);
+            if (!string.IsNullOrWhiteSpace(own)) lines.Add("label: " + own);
+            foreach (var c in e.Children) Walk(c, lines);
+        }
+
+        public static bool Click(BuildOwner owner, string text)
+        {
+            var target = All(owner).FirstOrDefault(e => Matches(e, text, exact: true)) ?? All(owner).FirstOrDefault(e => Matches(e, text, exact: false));
+            if (target == null) return false;
+            switch (target.Widget)
+            {
+                case GestureDetector g: g.Click(); break;
+                case Checkbox c: c.OnChanged?.Invoke(!c.Value); break;
+            }
+            return true;
+        }
+
+        private static bool Matches(Element e, string text, bool exact)
+        {
+            string shown = e.Widget switch
+            {
+                GestureDetector g when g.Clickable => TextOf(e),
+                Checkbox c => c.Label,
+                _ => null,
+            };
+            if (shown == null) return false;
+            return exact ? string.Equals(shown.Trim(), text.Trim(), StringComparison.OrdinalIgnoreCase)
+                         : shown.Contains(text.Trim(), StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static bool Type(BuildOwner owner, string text)
+        {
+            var fields = All(owner).Select(e => e.Widget).OfType<TextField>().ToList();
+            var field = fields.FirstOrDefault(f => f.FocusNode?.HasFocus == true) ?? fields.FirstOrDefault();
+            if (field?.Controller == null) return false;
+            field.Controller.Text = text;
+            field.OnChanged?.Invoke(text);
+            return true;
+        }
+    }
+}

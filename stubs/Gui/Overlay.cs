@@ -1,0 +1,58 @@
+// Gui framework stand-in: the overlay a window keeps on top of its tree.
+using Gui.Widgets.Framework;
+
+namespace Gui.Widgets.Overlay
+{
+    public class OverlayEntry
+    {
+        public Widget Widget { get; set; }
+        internal OverlayState Overlay;
+        internal Element Element;
+        public OverlayEntry(Widget widget) { Widget = widget; }
+        public void MarkNeedsBuild() => Overlay?.Rebuild(this);
+        public void Remove() => Overlay?.Remove(this);
+    }
+
+    public class OverlayState
+    {
+        private readonly BuildOwner _owner;
+        private readonly List<OverlayEntry> _entries = [];
+        internal OverlayState(BuildOwner owner) { _owner = owner; }
+
+        internal IEnumerable<Element> EntryElements => _entries.Select(e => e.Element);
+
+        public void Insert(OverlayEntry entry)
+        {
+            entry.Overlay = this;
+            _entries.Add(entry);
+            Rebuild(entry);
+        }
+
+        internal void Rebuild(OverlayEntry entry)
+        {
+            entry.Element?.Unmount();
+            entry.Element = new Element(new OverlayHost(entry.Widget));
+            entry.Element.MountAsRoot(_owner);
+        }
+
+        internal void Remove(OverlayEntry entry)
+        {
+            entry.Element?.Unmount();
+            entry.Element = null;
+            entry.Overlay = null;
+            _entries.Remove(entry);
+        }
+
+        internal void Clear() { foreach (var e in _entries.ToList()) Remove(e); }
+    }
+
+    internal sealed class OverlayHost(Widget child) : Widget(null)
+    {
+        protected internal override IEnumerable<Widget> HostChildren() => [child];
+    }
+
+    public static class Overlay
+    {
+        public static OverlayState Of(BuildContext context) => context?.Element?.Owner?.Overlay;
+    }
+}

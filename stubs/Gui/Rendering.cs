@@ -1,0 +1,96 @@
+// Gui framework stand-in: text styles, gradients, themes, colour helpers, fonts and sounds.
+using Gui.Widgets.Painting;
+using OpenTK.Mathematics;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+
+namespace Gui.Rendering.Text
+{
+    public enum FontWeight { Regular, Medium, SemiBold, Bold, Italic }
+    public enum TextOverflow { Clip, Ellipsis, Visible }
+
+    public record TextStyle
+    {
+        public float FontSize { get; init; } = 14;
+        public string FontFamily { get; init; }
+        public FontWeight Weight { get; init; }
+        public Vector4 Color { get; init; } = Vector4.One;
+        public bool SoftWrap { get; init; }
+        public int MaxLines { get; init; }
+        public TextOverflow Overflow { get; init; }
+        public TextAlignment Align { get; init; }
+        public float Boldness { get; init; }
+        public float OutlineWidth { get; init; }
+        public Vector4 OutlineColor { get; init; }
+        public float GlowWidth { get; init; }
+        public Vector4 GlowColor { get; init; }
+    }
+
+    public static class TextLayoutHelper
+    {
+        /// <summary>No fonts are measured: an even advance of half the font size per character.</summary>
+        public static Vector2 MeasureText(string text, TextStyle style)
+        {
+            float size = style?.FontSize ?? 14;
+            return new Vector2((text?.Length ?? 0) * size * 0.5f, size * 1.2f);
+        }
+    }
+}
+
+namespace Gui.Rendering
+{
+    public enum TextAlignment { Start, Center, Right, End }
+
+    public abstract class Gradient
+    {
+        public IReadOnlyList<GradientStop> Stops { get; }
+        protected Gradient(IEnumerable<GradientStop> stops) { Stops = stops?.ToList() ?? []; }
+    }
+
+    public class ColorScheme
+    {
+        public Vector4 Primary { get; init; } = new(0.85f, 0.65f, 0.3f, 1);
+        public Vector4 OnPrimary { get; init; } = new(0.1f, 0.08f, 0.05f, 1);
+        public Vector4 SurfaceHigh { get; init; } = new(0.2f, 0.18f, 0.16f, 1);
+        public Vector4 SurfaceLow { get; init; } = new(0.1f, 0.09f, 0.08f, 1);
+        public Vector4 OnSurface { get; init; } = new(0.92f, 0.9f, 0.85f, 1);
+    }
+
+    public class Theme
+    {
+        public ColorScheme ColorScheme { get; init; } = new();
+        private static readonly Theme Default = new();
+        public static Theme Of(Gui.Widgets.Framework.BuildContext context) => Default;
+    }
+
+    public static class SkiaExtensions
+    {
+        public static Vector4 WithAlpha(this Vector4 color, float alpha) => new(color.X, color.Y, color.Z, alpha);
+        public static Vector4 Lighten(this Vector4 color, float amount) =>
+            new(Math.Min(1, color.X + amount), Math.Min(1, color.Y + amount), Math.Min(1, color.Z + amount), color.W);
+        public static Vector4 Darken(this Vector4 color, float amount) =>
+            new(Math.Max(0, color.X - amount), Math.Max(0, color.Y - amount), Math.Max(0, color.Z - amount), color.W);
+        public static SkiaSharp.SKColor ToSkColor(this Vector4 c) =>
+            new((byte)(Math.Clamp(c.X, 0, 1) * 255), (byte)(Math.Clamp(c.Y, 0, 1) * 255), (byte)(Math.Clamp(c.Z, 0, 1) * 255), (byte)(Math.Clamp(c.W, 0, 1) * 255));
+    }
+}
+
+namespace Gui.Sound
+{
+    public readonly struct Pitch
+    {
+        public float Base { get; }
+        public float Variation { get; }
+        private Pitch(float pitch, float variation) { Base = pitch; Variation = variation; }
+        public static Pitch Varied(float pitch, float variation) => new(pitch, variation);
+    }
+
+    /// <summary>Plays the framework's interface sounds through the client.</summary>
+    public class SoundPlayer
+    {
+        private readonly ICoreClientAPI _capi;
+        internal SoundPlayer(ICoreClientAPI capi) { _capi = capi; }
+        public void Play(string name, Pitch pitch = default, float volume = 1f) =>
+            _capi?.Gui?.PlaySound(new AssetLocation("sounds/" + name), pitch.Variation > 0, volume);
+    }
+}
