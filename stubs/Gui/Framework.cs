@@ -82,6 +82,7 @@ namespace Gui.Widgets.Framework
         public Element Parent { get; private set; }
         public BuildOwner Owner { get; private set; }
         public State State { get; private set; }
+        public RenderObject RenderObject { get; private set; }
         internal List<Element> Children { get; } = [];
         internal bool Defunct;
         internal bool Dirty;
@@ -93,6 +94,7 @@ namespace Gui.Widgets.Framework
         {
             Parent = parent;
             Owner = owner;
+            if (Widget is RenderObjectWidget rw) RenderObject = rw.CreateRenderObject();
             if (Widget is StatefulWidget sw)
             {
                 State = sw.CreateState();
@@ -109,6 +111,7 @@ namespace Gui.Widgets.Framework
         {
             var old = Widget;
             Widget = newWidget;
+            if (RenderObject != null) ((RenderObjectWidget)newWidget).UpdateRenderObject(RenderObject);
             if (State != null)
             {
                 State.WidgetBase = newWidget;

@@ -1,5 +1,12 @@
 // Gui framework stand-in: the overlay a window keeps on top of its tree.
+using Gui.Core.Painting;
 using Gui.Widgets.Framework;
+
+namespace Gui.Core.Painting
+{
+    /// <summary>Ties an overlay to the widget it follows.</summary>
+    public class LayerLink { }
+}
 
 namespace Gui.Widgets.Overlay
 {
@@ -54,5 +61,35 @@ namespace Gui.Widgets.Overlay
     public static class Overlay
     {
         public static OverlayState Of(BuildContext context) => context?.Element?.Owner?.Overlay;
+    }
+}
+
+namespace Gui.Widgets.Overlay
+{
+    public enum OverlaySide { Top, Bottom, Left, Right }
+    public enum HorizontalAnchor { Start, Center, End }
+
+
+    public class CompositedTransformTarget : Widget
+    {
+        public LayerLink Link { get; }
+        public Widget Child { get; }
+        public CompositedTransformTarget(LayerLink link, Widget child) : base(null) { Link = link; Child = child; }
+        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+    }
+
+    public class AnchoredOverlay : Widget
+    {
+        public float OffsetX { get; }
+        public float OffsetY { get; }
+        public float MarginX { get; }
+        public float Gap { get; }
+        public OverlaySide Side { get; }
+        public HorizontalAnchor Anchor { get; }
+        public LayerLink Link { get; }
+        public Widget Child { get; }
+        public AnchoredOverlay(float offsetX, float offsetY, float marginX, float gap, OverlaySide side, HorizontalAnchor anchor, LayerLink link, Widget child) : base(null)
+        { OffsetX = offsetX; OffsetY = offsetY; MarginX = marginX; Gap = gap; Side = side; Anchor = anchor; Link = link; Child = child; }
+        protected internal override IEnumerable<Widget> HostChildren() => [Child];
     }
 }

@@ -1,0 +1,48 @@
+// Gui framework stand-in: scrolling; the offset is kept, nothing scrolls on screen.
+using Gui.Widgets.Framework;
+using OpenTK.Mathematics;
+
+namespace Gui.Widgets.Gestures
+{
+    public class ScrollController : ChangeNotifier
+    {
+        public float Offset { get; private set; }
+        public void JumpTo(float offset) { Offset = offset; NotifyListeners(); }
+    }
+}
+
+namespace Gui.Widgets.Scroll
+{
+    using Gui.Widgets.Gestures;
+
+    public class SingleChildScrollView : Widget
+    {
+        public Widget Child { get; }
+        public ScrollController Controller { get; }
+        public SingleChildScrollView(Widget child, ScrollController controller = null) : base(null) { Child = child; Controller = controller; }
+        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+    }
+
+    public class Scrollbar : Widget
+    {
+        public Widget Child { get; }
+        public ScrollController Controller { get; }
+        public float Thickness { get; }
+        public Vector4 TrackColor { get; }
+        public Vector4 ThumbColor { get; }
+        public bool AutoHide { get; set; }
+        public Scrollbar(Widget child, ScrollController controller, float thickness = 6, Vector4 trackColor = default, Vector4 thumbColor = default) : base(null)
+        { Child = child; Controller = controller; Thickness = thickness; TrackColor = trackColor; ThumbColor = thumbColor; }
+        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+    }
+}
+
+namespace Gui.Core.Windowing
+{
+    public interface IWindowHost
+    {
+        void SetHostCollapsed(object window, bool collapsed, float headerHeight);
+    }
+}
+
+
