@@ -12,7 +12,7 @@ using OpenTK.Mathematics;
 
 namespace Gui.Core.Framework
 {
-    public enum ClipBehavior { None, Hard, HardEdge, AntiAlias, Visible }
+    public enum ClipBehavior { HardEdge, AntiAlias, Visible }
 }
 
 namespace Gui.Core.Layout
@@ -329,7 +329,7 @@ namespace Gui.Widgets.Basic
     {
         public BoxStyle Style { get; }
         public Widget Child { get; }
-        public Container(BoxStyle style = null, Widget child = null) : base(null) { Style = style; Child = child; }
+        public Container(BoxStyle decoration = null, Widget child = null) : base(null) { Style = decoration; Child = child; }
         protected internal override IEnumerable<Widget> HostChildren() => [Child];
     }
 }
