@@ -48,8 +48,8 @@ internal class MailLink : StatefulWidget
             sound.Play("click", Pitch.Varied(0.95f, 0.05f), 0.2f);
             Widget.OnTap();
           },
-          onEnter: _ => SetState(() => _hovered = true),
-          onLeave: _ => SetState(() => _hovered = false)),
+          onMouseEnter: _ => SetState(() => _hovered = true),
+          onMouseLeave: _ => SetState(() => _hovered = false)),
         cursor: MouseCursor.LinkSelect);
     }
   }

@@ -24,7 +24,7 @@ public class MailModel : ChangeNotifier
     /// <summary>
     /// Zero before the first snapshot arrives.
     /// </summary>
-    public int Unread => this._snapshot?.Entries.Count(e => e.State == (int)MailState.Unread) ?? 0;
+    public int Unread => this._snapshot?.Entries.Count(e => e.State == (int)MailEntryState.Unread) ?? 0;
 
     /// <summary>
     /// Gives an empty list rather than null before any snapshot.

@@ -167,7 +167,7 @@ public class MailPageState : State<MailPage> {
         // Only unread mail keeps the Title weight; read, claimed, expired and revoked titles drop
         // to normal.
         if (!unread) {
-            titleStyle.Weight = FontWeight.Normal;
+            titleStyle.Weight = FontWeight.Regular;
         }
 
         var texts = new List<Widget>();
@@ -212,7 +212,7 @@ public class MailPageState : State<MailPage> {
             _ => AtlasPalette.VellumMuted,
         };
         // Only Expired and Revoked rows are muted; Read and Claimed rows render at full strength.
-        return new AtlasCard(row, open, accent, muted: muted, padding: EdgeInsets.All(8f));
+        return new AtlasCard(row, open, accent, dimmed: muted, padding: EdgeInsets.All(8f));
     }
 
     private Widget BuildMeta(MailEntryPacket entry) {
@@ -357,7 +357,7 @@ public class MailPageState : State<MailPage> {
         if (state is MailEntryState.Unread or MailEntryState.Read && !entry.Attachment.IsEmpty) {
             return new AtlasActionButton(Lang.Get("belvarex:mail-claim"),
                 () => Widget.System.Claim(entry.Id), enabled: true,
-                emphasis: ActionEmphasis.Primary, expand: false);
+                emphasis: ActionEmphasis.Primary);
         }
 
         // A claimed or gone mail carries a state badge instead — there is nothing

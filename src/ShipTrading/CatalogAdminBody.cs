@@ -171,7 +171,7 @@ internal class CatalogAdminBody : StatefulWidget
                     new AtlasBadge(Lang.Get(state.Dirty
                         ? "belvarex:shiptrading-catalog-dirty"
                         : "belvarex:shiptrading-catalog-saved"),
-                        state.Dirty ? BadgeTone.Warning : BadgeTone.OkGreen),
+                        state.Dirty ? BadgeTone.Warning : BadgeTone.Good),
                 ]),
                 new Text(Lang.Get("belvarex:shiptrading-catalog-global-saturation",
                     state.GlobalSaturationVolume.ToString("0.##",
@@ -211,7 +211,7 @@ internal class CatalogAdminBody : StatefulWidget
                         emphasis: ActionEmphasis.Primary,
                         disabledReason: Lang.Get("belvarex:shiptrading-catalog-save-nothing")),
                 ]),
-                borderColor: state.Dirty
+                accent: state.Dirty
                     ? AtlasPalette.BurnishedGold
                     : AtlasPalette.SignalGreen,
                 padding: EdgeInsets.Symmetric(12, 16));
@@ -246,7 +246,7 @@ internal class CatalogAdminBody : StatefulWidget
                 markers.Add(new AtlasBadge(Lang.Get(entry.Available
                         ? "belvarex:shiptrading-catalog-available"
                         : "belvarex:shiptrading-catalog-unavailable"),
-                    entry.Available ? BadgeTone.OkGreen : BadgeTone.Neutral));
+                    entry.Available ? BadgeTone.Good : BadgeTone.Info));
 
                 // The selected row gets no tap handler, so clicking it again does nothing. Tapping
                 // another row sets _selected and rebuilds. The editor then receives a new key, and

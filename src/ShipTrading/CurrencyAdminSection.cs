@@ -196,7 +196,7 @@ public class CurrencyAdminSection : StatefulWidget
                     new Text(currency.Code, AtlasUi.Caption)
                 })),
                 new Row(8.0f, MainAxisAlignment.Start, CrossAxisAlignment.Center, MainAxisSize.Min, warnings),
-                new AtlasActionButton(Lang.Get("belvarex:shiptrading-currency-pick"), () => SetState(() => _pickingFor = currency.Denomination), emphasis: ActionEmphasis.Ghost, fullWidth: true)
+                new AtlasActionButton(Lang.Get("belvarex:shiptrading-currency-pick"), () => SetState(() => _pickingFor = currency.Denomination), emphasis: ActionEmphasis.Ghost)
             });
             return new AtlasCard(card, padding: EdgeInsets.Symmetric(8.0f, 12.0f));
         }
@@ -206,7 +206,7 @@ public class CurrencyAdminSection : StatefulWidget
             Row header = new Row(8.0f, MainAxisAlignment.Start, CrossAxisAlignment.Center, MainAxisSize.Max, new Widget[]
             {
                 new Expanded(new Text(Lang.Get("belvarex:shiptrading-currency-picker-title", DenominationName(denomination)), AtlasUi.Label with { SoftWrap = true, MaxLines = 0 })),
-                new AtlasActionButton(Lang.Get("belvarex:shiptrading-currency-picker-close"), () => SetState(() => _pickingFor = null), emphasis: ActionEmphasis.Ghost, fullWidth: true)
+                new AtlasActionButton(Lang.Get("belvarex:shiptrading-currency-picker-close"), () => SetState(() => _pickingFor = null), emphasis: ActionEmphasis.Ghost)
             });
             // Read again on every build, so the list reflects the inventory as of the latest
             // rebuild, not as of when the picker opened.
@@ -228,7 +228,7 @@ public class CurrencyAdminSection : StatefulWidget
                 return (Widget)new AtlasCard(
                     new Row(12.0f, MainAxisAlignment.Start, CrossAxisAlignment.Center, MainAxisSize.Max, new Widget[]
                     {
-                        new ItemStackDisplay(row.Stack, iconWidth: 30, iconHeight: 30),
+                        new ItemStackDisplay(row.Stack, width: 30, height: 30),
                         new Expanded(new Column(0.0f, MainAxisAlignment.Start, CrossAxisAlignment.Start, MainAxisSize.Min, new Widget[]
                         {
                             new Text(row.Stack.GetName(), AtlasUi.Label),

@@ -158,7 +158,7 @@ public class TradeOrder
     [ProtoMember(6)]
     public VoyagePolicy Policy { get; set; } = VoyagePolicy.Balanced;
     [ProtoMember(7)]
-    public TradeOrderStatus Status { get; set; } = TradeOrderStatus.Outbound;
+    public TradeOrderStatus Status { get; set; } = TradeOrderStatus.Loading;
     [ProtoMember(8)]
     public long BookedUnixTs { get; set; }
     [ProtoMember(9)]
@@ -188,7 +188,7 @@ public class TradeOrder
     [ProtoMember(22)]
     public List<int> DepartNodes { get; set; }
 
-    public bool IsActive => Status is TradeOrderStatus.Outbound or TradeOrderStatus.Loading or TradeOrderStatus.Returning;
+    public bool IsActive => Status is TradeOrderStatus.InTransit or TradeOrderStatus.Loading or TradeOrderStatus.ReadyToSend;
 
     public int DepositedOf(string code)
     {
@@ -199,6 +199,7 @@ public class TradeOrder
 }
 
 // Aggregate, server-only: supply/demand by port and resource.
+[ProtoContract]
 public class MarketEntry
 {
     [ProtoMember(1)]

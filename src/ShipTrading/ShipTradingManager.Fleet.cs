@@ -17,7 +17,7 @@ public partial class ShipTradingManager
     // ---- order collection -----------------------------------------------------------------------
 
     /// <summary>
-    /// Collects a finished order: arrived → the returned item stacks (caller grants them); returned
+    /// Collects a finished order: arrived → the returned item stacks (caller grants them); failed
     /// → empty list. Removes the order.
     /// </summary>
     /// <returns>null on success; otherwise a translation key.</returns>
@@ -26,10 +26,10 @@ public partial class ShipTradingManager
         payout = new List<StackDef>();
         var order = GetOrder(orderId);
         if (order == null || order.PlayerUID != playerUid) return "belvarex:shiptrading-err-order-not-found";
-        if (order.Status is not (TradeOrderStatus.Arrived or TradeOrderStatus.Returned)) {
+        if (order.Status is not (TradeOrderStatus.Arrived or TradeOrderStatus.Failed)) {
             return "belvarex:shiptrading-err-order-not-done";
         }
-        // Returned orders pay nothing. Only Arrived orders hand out items, including bumped or
+        // Failed orders pay nothing. Only Arrived orders hand out items, including bumped or
         // stranded lots, whose ArrivingItems are their own deposits.
         if (order.Status == TradeOrderStatus.Arrived) payout = StackDef.CloneList(order.ArrivingItems);
         _orders.Remove(order);

@@ -111,7 +111,7 @@ public partial class ShipTradingManager
         RefreshDamageStatus(ship); // repairing a wrecked hull brings it back to life
         Persist(() => _backend.SaveShipAsync(ship));
         // A healthy ship with lots waiting aboard gets a departure window now.
-        if (ship.Status == TradeShipStatus.Healthy && ship.DepartUnixTs == 0) {
+        if (ship.Status == TradeShipStatus.Available && ship.DepartUnixTs == 0) {
             var holding = LoadingGroup(ship.Id);
             if (holding.Count > 0) ArmLoadWindow(ship, holding[0]);
         }

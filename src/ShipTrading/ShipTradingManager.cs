@@ -245,8 +245,8 @@ public partial class ShipTradingManager
         // The at-sea check comes first, so a worn hull reads InTransit until its voyages resolve.
         // HullMinSailable is the same floor that CanTakeLot and DepartDueVoyages check.
         var derived = VoyagesAtSea(ship.Id) > 0 ? TradeShipStatus.InTransit
-            : ship.Hull < _config.HullMinSailable ? TradeShipStatus.Wrecked
-            : TradeShipStatus.Healthy;
+            : ship.Hull < _config.HullMinSailable ? TradeShipStatus.Damaged
+            : TradeShipStatus.Available;
         if (ship.Status == derived) return false;
         ship.Status = derived;
         return true;
@@ -831,7 +831,7 @@ public partial class ShipTradingManager
                 RefreshDamageStatus(ship);
                 Persist(() => _backend.SaveShipAsync(ship));
                 // A healthy ship back in port with lots waiting aboard gets a departure window.
-                if (ship.Status == TradeShipStatus.Healthy && ship.DepartUnixTs == 0) {
+                if (ship.Status == TradeShipStatus.Available && ship.DepartUnixTs == 0) {
                     var holding = LoadingGroup(ship.Id);
                     if (holding.Count > 0) ArmLoadWindow(ship, holding[0]);
                 }

@@ -94,7 +94,7 @@ public class ShipTradingModSystem : ModSystem
     /// </summary>
     public override void Start(ICoreAPI api)
     {
-        api.RegisterBlockClass("AtlasBlock", typeof(AtlasBlock));
+        api.RegisterBlockClass("AtlasBlock", typeof(ShipWidgets.Atlas.AtlasBlock));
         api.RegisterBlockEntityClass("AtlasBlockEntity", typeof(AtlasBlockEntity));
         api.RegisterItemClass("ItemTradeDoc", typeof(ItemTradeDoc));
         // the ownership deed.
@@ -251,8 +251,8 @@ public class ShipTradingModSystem : ModSystem
             // hook; from the next tick and packet on, _manager points at it, and any atlas reload
             // still reading for the old manager discards its rows.
             _manager = new ShipTradingManager(_config, _backend,
-                message: s => _sapi.Logger.Notification(s),
-                itemNameOf: code => ItemNameOf(_sapi, code));
+                log: s => _sapi.Logger.Notification(s),
+                itemName: code => ItemNameOf(_sapi, code));
             _manager.LotBumped += OnLotBumped;
             _manager.Initialize(
                 old.AllShips.Where(s => !s.IsImperial).ToList(),
@@ -312,8 +312,8 @@ public class ShipTradingModSystem : ModSystem
         // exactly one manager and one tick listener come out of it.
         var sapi = _sapi!;
         _manager = new ShipTradingManager(_config, backend,
-            message: s => sapi.Logger.Notification(s),
-            itemNameOf: code => ItemNameOf(sapi, code));
+            log: s => sapi.Logger.Notification(s),
+            itemName: code => ItemNameOf(sapi, code));
         _manager.LotBumped += OnLotBumped;
         _manager.Initialize(ships, orders, logs, market);
         sapi.Logger.Notification($"ShipTrading: loaded {ships.Count} ships, {orders.Count} orders, {logs.Count} log entries");
@@ -1185,7 +1185,7 @@ public class ShipTradingModSystem : ModSystem
 
     /// <summary>
     /// turns the packet into view models: null lists become empty, malformed ids become Guid.Empty,
-    /// and undefined log category and policy values fall back to ShipService and Standard. Ship and
+    /// and undefined log category and policy values fall back to Fleet and Balanced. Ship and
     /// order status numbers are cast as they come.
     /// </summary>
     private ShipWidgets.Atlas.AtlasViewData BuildViewData(AtlasStatePacket p)
@@ -1234,7 +1234,7 @@ public class ShipTradingModSystem : ModSystem
                 }).ToList(),
             Log = (p.Log ?? new List<LogDto>()).Select(l => new ShipWidgets.Atlas.AtlasLogEntryVm
                 {
-                    UnixTs = l.UnixTs, Category = Enum.IsDefined(typeof(ShipLogCategory), l.Category) ? (ShipLogCategory)l.Category : ShipLogCategory.ShipService,
+                    UnixTs = l.UnixTs, Category = Enum.IsDefined(typeof(ShipLogCategory), l.Category) ? (ShipLogCategory)l.Category : ShipLogCategory.Fleet,
                     RouteName = l.RouteName, ShipName = l.ShipName, Title = l.Title, Body = l.Body,
                     IsLoss = l.IsLoss, IsWreck = l.IsWreck, LossRatio = l.LossRatio,
                     Insured = l.Insured
@@ -1282,7 +1282,7 @@ public class ShipTradingModSystem : ModSystem
             Policies = (p.Policies ?? new List<PolicyDefDto>())
                 .Select(d => new ShipWidgets.Atlas.AtlasPolicyVm
                 {
-                    Policy = Enum.IsDefined(typeof(VoyagePolicy), d.Policy) ? (VoyagePolicy)d.Policy : VoyagePolicy.Standard,
+                    Policy = Enum.IsDefined(typeof(VoyagePolicy), d.Policy) ? (VoyagePolicy)d.Policy : VoyagePolicy.Balanced,
                     FailChanceMult = d.FailChanceMult,
                     PayoutMult = d.PayoutMult,
                     BreakdownChanceMult = d.BreakdownChanceMult,

@@ -100,6 +100,7 @@ namespace Gui.Widgets.Animations
 
         public TimeSpan Duration { get; set; }
         public event Action<AnimationStatus> OnStatusChanged;
+        public event Action<double> OnValueChanged;
 
         public AnimationController(TimeSpan duration, ITickerProvider vsync)
         {
@@ -160,6 +161,7 @@ namespace Gui.Widgets.Animations
             if (v == _value) return;
             _value = v;
             NotifyListeners();
+            OnValueChanged?.Invoke(v);
         }
 
         private void SetStatus(AnimationStatus s)

@@ -69,7 +69,7 @@ namespace Gui.Widgets.Framework
         public Widget Widget { get; }
         public Element Element { get; }
         public BuildContext(Widget widget, Element element) { Widget = widget; Element = element; }
-        public SoundPlayer GetSoundPlayer() => new(Element?.Owner?.Capi);
+        public ISoundPlayer GetSoundPlayer() => new SoundPlayer(Element?.Owner?.Capi);
     }
 
     /// <summary>
@@ -222,6 +222,8 @@ namespace Gui.Widgets.Framework
         }
 
         public ITickerProvider GetTickerProvider() => _tickers;
+        internal Gui.Core.Windowing.IWindowHost Host { get; set; }
+        public Gui.Core.Windowing.IWindowHost GetWindowHost() => Host;
 
         internal Element Root { get; private set; }
 

@@ -21,7 +21,7 @@ namespace Gui
     /// A dialog whose contents are a widget tree. Opening builds the tree; closing disposes it.
     /// Nothing is laid out or drawn: the host reads the tree as text and presses its controls.
     /// </summary>
-    public abstract class GuiBase : GuiDialog
+    public abstract class GuiBase : GuiDialog, Gui.Core.Windowing.IWindowHost
     {
         private BuildOwner _owner;
         private WindowConfig _config;
@@ -35,6 +35,7 @@ namespace Gui
         public Vector2 WindowPos { get; set; }
         public Vector2 WindowSize { get; set; }
         public bool IsHostCollapsed { get; internal set; }
+        public void SetHostCollapsed(object window, bool collapsed, float headerHeight) => IsHostCollapsed = collapsed;
 
         /// <summary>Takes WindowSize as the size the tree is built for.</summary>
         public void SyncLayoutSize()
@@ -49,7 +50,7 @@ namespace Gui
             if (!base.TryOpen()) return false;
             _config = CreateWindowConfig() ?? new WindowConfig();
             if (_config.Size is { } size) WindowSize = size;
-            _owner = new BuildOwner(capi) { LayoutSize = _config.Size };
+            _owner = new BuildOwner(capi) { LayoutSize = _config.Size, Host = this };
             _owner.MountRoot(Build());
             OnShrinkWrapLayoutCompleted();
             return true;

@@ -28,6 +28,12 @@ namespace Gui.Widgets.Input
         public Vector4 CursorColor { get; set; }
         public Vector4 SelectionColor { get; set; }
         public Gui.Widgets.Painting.BoxStyle BoxStyle { get; set; }
+        public float Height { get; set; }
+        public Vector4 FillColor { get; set; }
+        public Vector4 CornerRadius { get; set; }
+        public Vector4 BorderColor { get; set; }
+        public Vector4 HoverBorderColor { get; set; }
+        public Vector4 FocusBorderColor { get; set; }
     }
 
     public class TextField : Widget

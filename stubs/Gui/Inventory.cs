@@ -9,7 +9,10 @@ namespace Gui.Widgets.Inventory
         public ItemStack Stack { get; }
         public float Width { get; }
         public float Height { get; }
-        public ItemStackDisplay(ItemStack stack, float width = 32, float height = 32) : base(null) { Stack = stack; Width = width; Height = height; }
+        public int RenderCount { get; }
+        public bool ShowStackSize { get; }
+        public ItemStackDisplay(ItemStack stack, float width = 32, float height = 32, int renderCount = 0, bool showStackSize = true) : base(null)
+        { Stack = stack; Width = width; Height = height; RenderCount = renderCount; ShowStackSize = showStackSize; }
     }
 
     public class ItemStackSlideshow : Widget

@@ -13,6 +13,7 @@ namespace Gui.Widgets.Framework
         public Vector2 Size { get; protected set; }
         public LayoutConstraints Constraints { get; private set; }
         public List<RenderObject> Children { get; } = [];
+        public RenderObject Parent { get; set; }
         public virtual bool IsHitTestTarget => true;
 
         public void Layout(LayoutConstraints constraints) { Constraints = constraints; PerformLayout(); }
@@ -21,11 +22,12 @@ namespace Gui.Widgets.Framework
         protected virtual void PaintInternal(PaintingContext context) { }
         public void MarkNeedsPaint() { }
         public void MarkNeedsLayout() { }
+        public virtual void Dispose() { }
         public virtual Vector2 GlobalToChild(RenderObject child, Vector2 position) => position - new Vector2(child.X, child.Y);
         public virtual Vector2 LocalToGlobal(Vector2 localPoint) => localPoint;
         public virtual Vector2 GlobalToLocal(Vector2 globalPoint) => globalPoint;
 
-        protected bool SetProperty<T>(ref T field, T value, bool affectsLayout = false, bool affectsPaint = false)
+        protected bool SetProperty<T>(ref T field, T value, bool needsLayout = false, bool needsPaint = false)
         {
             if (EqualityComparer<T>.Default.Equals(field, value)) return false;
             field = value;

@@ -11,28 +11,31 @@ namespace Gui.Rendering.Text
 
     public record TextStyle
     {
-        public float FontSize { get; init; } = 14;
-        public string FontFamily { get; init; }
-        public FontWeight Weight { get; init; }
-        public Vector4 Color { get; init; } = Vector4.One;
-        public bool SoftWrap { get; init; }
-        public int MaxLines { get; init; }
-        public TextOverflow Overflow { get; init; }
-        public TextAlignment Align { get; init; }
-        public float Boldness { get; init; }
-        public float OutlineWidth { get; init; }
-        public Vector4 OutlineColor { get; init; }
-        public float GlowWidth { get; init; }
-        public Vector4 GlowColor { get; init; }
+        public float FontSize { get; set; } = 14;
+        public string FontFamily { get; set; }
+        public FontWeight Weight { get; set; }
+        public Vector4 Color { get; set; } = Vector4.One;
+        public bool SoftWrap { get; set; }
+        public int MaxLines { get; set; }
+        public TextOverflow Overflow { get; set; }
+        public TextAlignment Align { get; set; }
+        public float Boldness { get; set; }
+        public float OutlineWidth { get; set; }
+        public Vector4 OutlineColor { get; set; }
+        public float GlowWidth { get; set; }
+        public Vector4 GlowColor { get; set; }
+
+        /// <summary>A copy with the changes made by <paramref name="change"/>.</summary>
+        public TextStyle With(Action<TextStyle> change) { var copy = this with { }; change(copy); return copy; }
     }
 
     public static class TextLayoutHelper
     {
-        /// <summary>No fonts are measured: an even advance of half the font size per character.</summary>
-        public static Vector2 MeasureText(string text, TextStyle style)
+        /// <summary>No fonts are measured: an even advance of half the font size per character, plus the letter spacing.</summary>
+        public static Vector2 MeasureText(string text, string fontFamily, float fontSize, FontWeight weight, float letterSpacing = 0)
         {
-            float size = style?.FontSize ?? 14;
-            return new Vector2((text?.Length ?? 0) * size * 0.5f, size * 1.2f);
+            int n = text?.Length ?? 0;
+            return new Vector2(n * (fontSize * 0.5f + letterSpacing), fontSize * 1.2f);
         }
     }
 }
@@ -45,6 +48,24 @@ namespace Gui.Rendering
     {
         public IReadOnlyList<GradientStop> Stops { get; }
         protected Gradient(IEnumerable<GradientStop> stops) { Stops = stops?.ToList() ?? []; }
+        public SkiaSharp.SKShader CreateShader(Vector2 size) =>
+            SkiaSharp.SKShader.CreateLinearGradient(new(0, 0), new(0, size.Y),
+                Stops.Select(s => s.Color.ToSkColor()).ToArray(), Stops.Select(s => s.Position).ToArray(), SkiaSharp.SKShaderTileMode.Clamp);
+    }
+
+    /// <summary>Fonts registered by family and weight; text is never shaped with them here.</summary>
+    public static class FontRegistry
+    {
+        private static readonly Dictionary<(string, Gui.Rendering.Text.FontWeight), SkiaSharp.SKTypeface> Fonts = new();
+        public static void RegisterCustomFont(string family, Gui.Rendering.Text.FontWeight weight, SkiaSharp.SKTypeface typeface) { lock (Fonts) Fonts[(family, weight)] = typeface; }
+    }
+
+    /// <summary>Reads fonts and bitmaps from the client's assets.</summary>
+    public class SkiaAssetLoader(ICoreClientAPI capi)
+    {
+        private byte[] Read(string domain, string path) => capi?.Assets?.TryGet(new AssetLocation(domain, path))?.Data;
+        public SkiaSharp.SKTypeface LoadFont(string domain, string path) { var d = Read(domain, path); return d == null ? null : SkiaSharp.SKTypeface.FromData(SkiaSharp.SKData.CreateCopy(d)); }
+        public SkiaSharp.SKBitmap LoadBitmap(string domain, string path) { var d = Read(domain, path); return d == null ? null : SkiaSharp.SKBitmap.Decode(d); }
     }
 
     public class ColorScheme
@@ -82,11 +103,16 @@ namespace Gui.Sound
         public float Base { get; }
         public float Variation { get; }
         private Pitch(float pitch, float variation) { Base = pitch; Variation = variation; }
-        public static Pitch Varied(float pitch, float variation) => new(pitch, variation);
+        public static Pitch Varied(float pitch, float variation = 0) => new(pitch, variation);
+    }
+
+    public interface ISoundPlayer
+    {
+        void Play(string name, Pitch pitch = default, float volume = 1f);
     }
 
     /// <summary>Plays the framework's interface sounds through the client.</summary>
-    public class SoundPlayer
+    public class SoundPlayer : ISoundPlayer
     {
         private readonly ICoreClientAPI _capi;
         internal SoundPlayer(ICoreClientAPI capi) { _capi = capi; }

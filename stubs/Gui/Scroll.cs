@@ -31,7 +31,7 @@ namespace Gui.Widgets.Scroll
         public Vector4 TrackColor { get; }
         public Vector4 ThumbColor { get; }
         public bool AutoHide { get; set; }
-        public Scrollbar(Widget child, ScrollController controller, float thickness = 6, Vector4 trackColor = default, Vector4 thumbColor = default) : base(null)
+        public Scrollbar(ScrollController controller, Widget child, float thickness = 6, Vector4 trackColor = default, Vector4 thumbColor = default) : base(null)
         { Child = child; Controller = controller; Thickness = thickness; TrackColor = trackColor; ThumbColor = thumbColor; }
         protected internal override IEnumerable<Widget> HostChildren() => [Child];
     }

@@ -60,6 +60,7 @@ namespace Gui.Widgets.Layout
         public LayoutConstraints(float minWidth, float maxWidth, float minHeight, float maxHeight)
         { MinWidth = minWidth; MaxWidth = maxWidth; MinHeight = minHeight; MaxHeight = maxHeight; }
         public static LayoutConstraints Loose(Vector2 size) => new(0, size.X, 0, size.Y);
+        public static LayoutConstraints Loose(float maxWidth, float maxHeight) => new(0, maxWidth, 0, maxHeight);
         public static LayoutConstraints Tight(Vector2 size) => new(size.X, size.X, size.Y, size.Y);
         public Vector2 Biggest => new(MaxWidth, MaxHeight);
         public Vector2 Constrain(Vector2 size) => new(Math.Clamp(size.X, MinWidth, MaxWidth), Math.Clamp(size.Y, MinHeight, MaxHeight));
@@ -116,7 +117,9 @@ namespace Gui.Widgets.Layout
     public class Stack : Widget
     {
         public IReadOnlyList<Widget> Children { get; }
+        public Alignment? Alignment { get; }
         public Stack(params IEnumerable<Widget> children) : base(null) { Children = children?.ToList() ?? []; }
+        public Stack(IEnumerable<Widget> children, Alignment? alignment) : this(children) { Alignment = alignment; }
         protected internal override IEnumerable<Widget> HostChildren() => Children;
     }
 
@@ -221,6 +224,8 @@ namespace Gui.Widgets.Painting
         public Vector4 Color { get; }
         public float Position { get; }
         public GradientStop(Vector4 color, float position) { Color = color; Position = position; }
+        public GradientStop Lighten(float amount) => new(Color.Lighten(amount), Position);
+        public GradientStop Darken(float amount) => new(Color.Darken(amount), Position);
     }
 
     public class LinearGradient : Gradient
@@ -236,16 +241,7 @@ namespace Gui.Widgets.Painting
         public RadialGradient(Vector2 center, float radius, params GradientStop[] stops) : base(stops) { Center = center; Radius = radius; }
     }
 
-    public class BoxShadow
-    {
-        public Vector4 Color { get; }
-        public Vector2 Offset { get; }
-        public float Blur { get; }
-        public float Spread { get; }
-        public bool Inset { get; }
-        public BoxShadow(Vector4 color, Vector2 offset, float blur, float spread = 0, bool inset = false)
-        { Color = color; Offset = offset; Blur = blur; Spread = spread; Inset = inset; }
-    }
+    public record BoxShadow(Vector4 Color, Vector2 Offset, float Blur, float Spread = 0, bool Inset = false);
 
     public class BorderSide
     {
@@ -300,11 +296,12 @@ namespace Gui.Widgets.Painting
     public class Transform : Widget
     {
         public SkiaSharp.SKMatrix Matrix { get; }
+        public Alignment? Alignment { get; }
         public Widget Child { get; }
-        public Transform(SkiaSharp.SKMatrix matrix, Widget child) : base(null) { Matrix = matrix; Child = child; }
-        public static Transform Rotate(float angle, Widget child) => new(SkiaSharp.SKMatrix.CreateRotation(angle), child);
-        public static Transform Scale(float scale, Widget child) => new(SkiaSharp.SKMatrix.CreateScale(scale, scale), child);
-        public static Transform Translate(Vector2 offset, Widget child) => new(SkiaSharp.SKMatrix.CreateTranslation(offset.X, offset.Y), child);
+        public Transform(Widget child, SkiaSharp.SKMatrix matrix, Alignment? alignment = null) : base(null) { Child = child; Matrix = matrix; Alignment = alignment; }
+        public static Transform Rotate(Widget child, float angle, Alignment? alignment = null) => new(child, SkiaSharp.SKMatrix.CreateRotation(angle), alignment);
+        public static Transform Scale(Widget child, float scale, Alignment? alignment = null) => new(child, SkiaSharp.SKMatrix.CreateScale(scale, scale), alignment);
+        public static Transform Translate(Widget child, Vector2 offset) => new(child, SkiaSharp.SKMatrix.CreateTranslation(offset.X, offset.Y));
         protected internal override IEnumerable<Widget> HostChildren() => [Child];
     }
 
@@ -356,8 +353,42 @@ namespace Gui.Widgets.Animations
         public Alignment? Alignment { get; }
         public Action OnEnd { get; }
         public Widget Child { get; }
-        public AnimatedScale(float scale, TimeSpan duration, Curve curve = null, Alignment? alignment = null, Action onEnd = null, Widget child = null) : base(null)
+        public AnimatedScale(float scale, TimeSpan duration, Curve curve = null, Action onEnd = null, Alignment? alignment = null, Widget child = null) : base(null)
         { Scale = scale; Duration = duration; Curve = curve; Alignment = alignment; OnEnd = onEnd; Child = child; }
+        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+    }
+
+    public class AnimatedRotation : Widget
+    {
+        public float Turns { get; }
+        public TimeSpan Duration { get; }
+        public Curve Curve { get; }
+        public Action OnEnd { get; }
+        public Alignment? Alignment { get; }
+        public Widget Child { get; }
+        public AnimatedRotation(float turns, TimeSpan duration, Curve curve = null, Action onEnd = null, Alignment? alignment = null, Widget child = null) : base(null)
+        { Turns = turns; Duration = duration; Curve = curve; OnEnd = onEnd; Alignment = alignment; Child = child; }
+        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+    }
+
+    public class AnimatedPadding : Widget
+    {
+        public EdgeInsets Padding { get; }
+        public TimeSpan Duration { get; }
+        public Curve Curve { get; }
+        public Action OnEnd { get; }
+        public Widget Child { get; }
+        public AnimatedPadding(EdgeInsets padding, TimeSpan duration, Curve curve = null, Action onEnd = null, Widget child = null) : base(null)
+        { Padding = padding; Duration = duration; Curve = curve; OnEnd = onEnd; Child = child; }
+        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+    }
+
+    public class AnimatedSize : Widget
+    {
+        public TimeSpan Duration { get; }
+        public Curve Curve { get; }
+        public Widget Child { get; }
+        public AnimatedSize(TimeSpan duration, Curve curve = null, Widget child = null) : base(null) { Duration = duration; Curve = curve; Child = child; }
         protected internal override IEnumerable<Widget> HostChildren() => [Child];
     }
 
@@ -390,7 +421,7 @@ namespace Gui.Widgets.Events
     {
         public float X { get; set; }
         public float Y { get; set; }
-        public Vector2 Delta { get; set; }
+        public float Delta { get; set; }
         public bool Handled { get; set; }
     }
 }
@@ -446,8 +477,8 @@ namespace Gui.Widgets.Input
         public Action<PointerEvent> OnEnter { get; }
         public Action<PointerEvent> OnExit { get; }
         public Action<PointerEvent> OnHover { get; }
-        public MouseCursor Cursor { get; }
-        public MouseRegion(Widget child, Action<PointerEvent> onEnter = null, Action<PointerEvent> onExit = null, Action<PointerEvent> onHover = null, MouseCursor cursor = MouseCursor.Default) : base(null)
+        public MouseCursor? Cursor { get; }
+        public MouseRegion(Widget child, Action<PointerEvent> onEnter = null, Action<PointerEvent> onExit = null, Action<PointerEvent> onHover = null, MouseCursor? cursor = null) : base(null)
         { Child = child; OnEnter = onEnter; OnExit = onExit; OnHover = onHover; Cursor = cursor; }
         protected internal override IEnumerable<Widget> HostChildren() => [Child];
     }

@@ -25,7 +25,7 @@ public class AtlasBlock : Block
         if (world.Side == EnumAppSide.Client)
         {
             api.Logger.Notification("[AtlasDebug] Atlas block interaction requested the screen");
-            api.ModLoader.GetModSystem<ShipTradingModSystem>(true)?.RequestOpen(blockSel.Position);
+            api.ModLoader.GetModSystem<ShipTrading.ShipTradingModSystem>(true)?.RequestOpen(blockSel.Position);
         }
         return true;
     }
@@ -47,6 +47,6 @@ public class AtlasBlock : Block
     {
         base.OnLoaded(api);
         if (api.Side == EnumAppSide.Client && api is ICoreClientAPI capi)
-            AtlasBlockEntity.AttachAmbientTicker(capi);
+            ShipTrading.AtlasBlockEntity.AttachAmbientTicker(capi);
     }
 }

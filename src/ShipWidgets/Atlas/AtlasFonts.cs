@@ -21,10 +21,10 @@ public static class AtlasFonts
     /// and Crimson Pro in regular and semibold.</summary>
     public static readonly (string Filename, string Family, FontWeight Weight)[] Faces =
     {
-        ("ebgaramond-regular.ttf",  "EB Garamond", FontWeight.Normal),
+        ("ebgaramond-regular.ttf",  "EB Garamond", FontWeight.Regular),
         ("ebgaramond-semibold.ttf", "EB Garamond", FontWeight.SemiBold),
         ("ebgaramond-bold.ttf",     "EB Garamond", FontWeight.Bold),
-        ("crimsonpro-regular.ttf",  "Crimson Pro", FontWeight.Normal),
+        ("crimsonpro-regular.ttf",  "Crimson Pro", FontWeight.Regular),
         ("crimsonpro-semibold.ttf", "Crimson Pro", FontWeight.SemiBold),
     };
 

@@ -52,7 +52,7 @@ public class AtlasGuiModSystem : ModSystem
         // pick them up; with no screen open only the values are stored.
         PendingShipId = shipId;
         PendingReadOnly = readOnly;
-        _screen?.RootState?.SelectTab(AtlasTab.Documents);
+        _screen?.RootState?.SelectTab(AtlasSidebar.TabShipyard);
     }
 
     // The ship whose log entries to show, set before selecting the log tab.
@@ -61,7 +61,7 @@ public class AtlasGuiModSystem : ModSystem
     {
         // Set before SelectTab for the same reason as in NavigateToShipyard.
         PendingLogShipName = shipName;
-        _screen?.RootState?.SelectTab(AtlasTab.Ledger);
+        _screen?.RootState?.SelectTab(AtlasSidebar.TabLog);
     }
 
     /// <summary>Remembers the atlas block for which a close packet is sent
@@ -284,7 +284,7 @@ public class AtlasItemRow : Gui.Widgets.Framework.StatelessWidget
                     {
                         Color = color,
                         Weight = ShowDeposited
-                            ? Gui.Rendering.Text.FontWeight.Normal
+                            ? Gui.Rendering.Text.FontWeight.Regular
                             : Gui.Rendering.Text.FontWeight.SemiBold,
                     }),
             ]);

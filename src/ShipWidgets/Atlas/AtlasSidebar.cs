@@ -288,7 +288,7 @@ internal class AtlasSidebarItem : StatefulWidget
         /// </summary>
         static readonly BoxStyle HoverStyle = new()
         {
-            Gradient = AtlasUi.PanelFace(),
+            Gradient = AtlasUi.PanelFace(false),
             CornerRadius = Corner,
             BorderThickness = 1,
             BorderColor = AtlasPalette.BurnishedGold.WithAlpha(0.6f),

@@ -126,7 +126,7 @@ public class ShipRegistrationScreen : GuiBase
                             MainAxisSize.Min,
                             new Widget[]
                             {
-                                new AtlasInkLine(Lang.Get("belvarex:shiptrading-gui-register-roll"), Roll, intrinsic: true),
+                                new AtlasInkLine(Lang.Get("belvarex:shiptrading-gui-register-roll"), Roll),
                             }),
                         new AtlasHoldAction(
                             Lang.Get("belvarex:shiptrading-gui-fleet-register"),

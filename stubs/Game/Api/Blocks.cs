@@ -42,6 +42,7 @@ namespace Vintagestory.API.Common
         public EnumBlockMaterial BlockMaterial = EnumBlockMaterial.Stone;
         public BlockDropItemStack[] Drops;
         public float Resistance = 1;
+        public CompositeShape Shape;
         public bool IsLiquid() => BlockMaterial == EnumBlockMaterial.Liquid;
 
         public override void OnLoaded(ICoreAPI api) { base.OnLoaded(api); foreach (var b in BlockBehaviors) b.OnLoaded(api); }
@@ -161,10 +162,14 @@ namespace Vintagestory.API.Common
         public AssetLocation CodeWithParts(params string[] components) => new(Code.Domain, string.Join("-", new[] { FirstCodePart() }.Concat(components)));
     }
 
+    public enum EnumMouseButton { Left, Middle, Right, Button4, Button5, None = 255 }
+
+    public class CompositeShape { public AssetLocation Base; public float rotateX, rotateY, rotateZ; }
+
     public class WorldInteraction
     {
         public string ActionLangCode;
-        public string MouseButton;
+        public EnumMouseButton MouseButton;
         public string HotKeyCode;
         public ItemStack[] Itemstacks;
     }

@@ -233,6 +233,7 @@ namespace Vintagestory.API.Datastructures
         public T AsObject<T>(T defaultValue = default) => Exists ? token.ToObject<T>() : defaultValue;
         public T AsObject<T>(T defaultValue, string domain) => AsObject(defaultValue);
         public JsonObject[] AsArray() => token is JArray a ? a.Select(t => new JsonObject(t)).ToArray() : null;
+        public T[] AsArray<T>(T[] defaultValue = null) => token is JArray a ? a.Select(t => t.ToObject<T>()).ToArray() : defaultValue;
         public string[] AsStringArray(string[] defaultValue = null) => token is JArray a ? a.Select(t => t.ToString()).ToArray() : defaultValue;
         public bool IsArray() => token is JArray;
         public ITreeAttribute ToAttribute() => ToTree(token as JObject);

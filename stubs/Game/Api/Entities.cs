@@ -207,6 +207,14 @@ namespace Vintagestory.API.Common.Entities
 
     public enum EnumHandInteract { None, HeldItemAttack, HeldItemInteract, BlockBuild, BlockInteract }
 
+    public enum EnumFoodCategory { Unknown = -1, Fruit, Vegetable, Protein, Grain, Dairy, NoNutrition }
+
+}
+
+namespace Vintagestory.API.Common
+{
+    using Vintagestory.API.Common.Entities;
+
     public class EntityAgent : Entity
     {
         public EntityControls Controls = new();
@@ -222,8 +230,6 @@ namespace Vintagestory.API.Common.Entities
         public double LastSelectedSlotChange;
     }
 
-    public enum EnumFoodCategory { Unknown = -1, Fruit, Vegetable, Protein, Grain, Dairy, NoNutrition }
-
     public class EntityPlayer : EntityAgent
     {
         public string PlayerUID;
@@ -235,6 +241,10 @@ namespace Vintagestory.API.Common.Entities
         public override IInventory GearInventory { get => Player?.InventoryManager.GetOwnInventory(GlobalConstants.characterInvClassName); set { } }
     }
 
+}
+
+namespace Vintagestory.API.Common.Entities
+{
     public class EntityItem : Entity
     {
         public ItemSlot Slot = new DummySlot();

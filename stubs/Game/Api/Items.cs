@@ -21,6 +21,7 @@ namespace Vintagestory.API.Common
         public JsonObject Attributes;
         public Dictionary<string, string> Variant = new();
         public CollectibleBehavior[] CollectibleBehaviors = [];
+        public FoodNutritionProperties NutritionProps;
         public ICoreAPI api;
         public abstract EnumItemClass ItemClass { get; }
         public string FirstCodePart(int partIndex = 0) => Code?.Path.Split('-').ElementAtOrDefault(partIndex);
@@ -35,6 +36,7 @@ namespace Vintagestory.API.Common
         {
             foreach (var b in CollectibleBehaviors) b.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
         }
+        public virtual FoodNutritionProperties GetNutritionProperties(IWorldAccessor world, ItemStack itemstack, Entity forEntity) => NutritionProps;
         public virtual int GetMaxDurability(ItemStack itemstack) => Durability;
         public virtual int GetRemainingDurability(ItemStack itemstack) => itemstack.Attributes.GetInt("durability", GetMaxDurability(itemstack));
         public virtual void DamageItem(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, int amount = 1)
@@ -58,6 +60,7 @@ namespace Vintagestory.API.Common
                 if (handling == EnumHandling.PreventSubsequent) return;
             }
         }
+        public virtual WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot) => [];
         public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) => false;
         public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
         public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling) { }
@@ -66,6 +69,12 @@ namespace Vintagestory.API.Common
         public T GetCollectibleBehavior<T>(bool withInheritance = false) where T : CollectibleBehavior => CollectibleBehaviors.OfType<T>().FirstOrDefault();
         public bool HasBehavior<T>() where T : CollectibleBehavior => GetCollectibleBehavior<T>() != null;
         public override string ToString() => Code?.ToString();
+    }
+
+    public class FoodNutritionProperties
+    {
+        public EnumFoodCategory FoodCategory;
+        public float Satiety;
     }
 
     public enum EnumItemRenderTarget { Gui, HandTp, HandTpOff, Ground }

@@ -19,6 +19,7 @@ namespace Vintagestory.API.MathTools
         public BlockPos Up(int l = 1) { Y += l; return this; }
         public BlockPos Down(int l = 1) { Y -= l; return this; }
         public Vec3d ToVec3d() => new(X, Y, Z);
+        public Vec3f ToVec3f() => new(X, Y, Z);
         public Vec3i ToVec3i() => new(X, Y, Z);
         public int ManhattenDistance(BlockPos p) => Math.Abs(X - p.X) + Math.Abs(Y - p.Y) + Math.Abs(Z - p.Z);
         public float DistanceTo(BlockPos p) => (float)Math.Sqrt((double)(X - p.X) * (X - p.X) + (double)(Y - p.Y) * (Y - p.Y) + (double)(Z - p.Z) * (Z - p.Z));

@@ -1,4 +1,5 @@
 // Game stand-in: the game's own classes, registered before any mod starts.
+using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.Common;
 
@@ -12,6 +13,7 @@ namespace Vintagestory.GameContent
             reg.EntityBehaviors["hunger"] = typeof(EntityBehaviorHunger);
             reg.Entities["EntityPlayer"] = typeof(EntityPlayer);
             reg.BlockClassToTypeMapping["BlockBloomery"] = typeof(BlockBloomery);
+            reg.BlockEntityBehaviorTypes["Animatable"] = typeof(BEBehaviorAnimatable);
         }
     }
 }

@@ -180,6 +180,7 @@ namespace Vintagestory.Common
             c.Attributes = new JsonObject(json["attributes"]);
             c.MaxStackSize = json["maxstacksize"]?.Value<int>() ?? (isBlock ? 64 : 64);
             c.Durability = json["durability"]?.Value<int>() ?? 0;
+            c.NutritionProps = json["nutritionProps"]?.ToObject<FoodNutritionProperties>();
             c.Variant = json["__variant"]!.ToObject<Dictionary<string, string>>()!;
             var behaviors = new List<CollectibleBehavior>();
             foreach (var bj in (json["behaviors"] as JArray) ?? [])

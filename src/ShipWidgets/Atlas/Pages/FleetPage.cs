@@ -126,7 +126,7 @@ public class FleetPage : StatefulWidget
                 {
                     AtlasSounds.Play("ui_collect_coins", 0.3f);
                     actions?.CollectEarnings(ship.Id);
-                }, actions != null, icon: CoinIcon(data), footer: RouteFacts.Money(data, pending)));
+                }, actions != null, icon: CoinIcon(data), trailing: RouteFacts.Money(data, pending)));
             // The shipyard plate is always built and always passes true; its press does nothing
             // when the mod system instance is null.
             actionChildren.Add(new AtlasBrassPlate(Lang.Get("belvarex:shiptrading-gui-ship-goto-shipyard"),

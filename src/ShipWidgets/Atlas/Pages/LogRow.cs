@@ -76,7 +76,7 @@ internal class LogRow : StatefulWidget
             }
             // Only ShipLost entries add the route name after the ship name, joined by a middle
             // dot.
-            column.Add(new Text(entry.Category == AtlasLogCategory.ShipLost
+            column.Add(new Text(entry.Category == ShipTrading.ShipLogCategory.Voyage
                     ? $"{entry.ShipName} · {entry.RouteName}"
                     : entry.ShipName,
                 AtlasUi.Caption with { FontFamily = "EB Garamond" }));
@@ -108,8 +108,8 @@ internal class LogRow : StatefulWidget
                         AtlasSounds.Play("ui_row_expand", 0.2f);
                     });
                 },
-                onEnter: _ => SetState(() => _hovered = true),
-                onExit: _ => SetState(() => _hovered = false));
+                onMouseEnter: _ => SetState(() => _hovered = true),
+                onMouseLeave: _ => SetState(() => _hovered = false));
         }
 
         /// <summary>

@@ -190,7 +190,7 @@ public class RoutesPage : StatefulWidget
                 },
                 child: new AspectRatio(
                     new LayoutBuilder((_, constraints) => BuildMap(constraints)),
-                    aspectRatio: 1600f / 900f));
+                    ratio: 1600f / 900f));
         }
 
         /// <summary>
@@ -209,10 +209,10 @@ public class RoutesPage : StatefulWidget
             foreach (var (portId, pos) in PortPositions)
             {
                 var routes = Widget.Data.Routes.Where(r => r.PortId == portId).ToList();
-                // Judged over all routes at the port, regardless of filter. No routes gives Soon,
+                // Judged over all routes at the port, regardless of filter. No routes gives Empty,
                 // any unlocked route gives Open, otherwise Locked.
                 var kind = routes.Count == 0
-                    ? MapPinKind.Soon
+                    ? MapPinKind.Empty
                     : routes.Any(r => r.Unlocked) ? MapPinKind.Open : MapPinKind.Locked;
                 var left = MathHelper.Clamp(pos.X * size.X - 55f, 0f, System.Math.Max(0f, size.X - 110f));
                 var top = MathHelper.Clamp(pos.Y * size.Y - 39f, 0f, System.Math.Max(0f, size.Y - 56f));
@@ -265,9 +265,8 @@ public class RoutesPage : StatefulWidget
                             mainAxisSize: Gui.Core.Layout.MainAxisSize.Max,
                             children: items,
                             spacing: 12f))),
-                key: _filterPortId ?? "",
-                altitude: 14f,
-                glow: true);
+                token: _filterPortId ?? "",
+                rise: 14f);
         }
 
         /// <summary>
@@ -326,7 +325,7 @@ public class RoutesPage : StatefulWidget
                 : Lang.Get("belvarex:shiptrading-gui-port-" + _filterPortId);
             var pips = new List<Widget>
             {
-                new AtlasBadge(Lang.Get("belvarex:shiptrading-gui-orders-title", Widget.Data.ActiveOrderCount, Widget.Data.MaxActiveOrders), Widget.Data.ActiveOrderCount >= Widget.Data.MaxActiveOrders ? BadgeTone.Danger : BadgeTone.Gold)
+                new AtlasBadge(Lang.Get("belvarex:shiptrading-gui-orders-title", Widget.Data.ActiveOrderCount, Widget.Data.MaxActiveOrders), Widget.Data.ActiveOrderCount >= Widget.Data.MaxActiveOrders ? BadgeTone.Danger : BadgeTone.Good)
             };
             if (!Widget.Data.HasTradeDoc)
             {
@@ -339,7 +338,7 @@ public class RoutesPage : StatefulWidget
                 mainAxisSize: Gui.Core.Layout.MainAxisSize.Min,
                 children: new Widget[]
                 {
-                    new AtlasEnter(new Text(title.ToUpperInvariant(), AtlasUi.Stamped(AtlasUi.Headline, AtlasPalette.BurnishedGold)), key: _filterPortId ?? "", altitude: 8f, glow: true),
+                    new AtlasEnter(new Text(title.ToUpperInvariant(), AtlasUi.Stamped(AtlasUi.Headline, AtlasPalette.BurnishedGold)), token: _filterPortId ?? "", rise: 8f),
                     new Wrap(spacing: 8f, runSpacing: 4f, children: pips)
                 },
                 spacing: 8f);

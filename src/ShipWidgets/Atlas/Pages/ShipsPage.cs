@@ -86,7 +86,7 @@ public class ShipsPage : StatefulWidget
                     // arithmetic in Section always works with a usable positive width.
                     var width = float.IsFinite(constraints.MaxWidth) && constraints.MaxWidth > 1 ? constraints.MaxWidth : 1220f;
                     return new Column(
-                        gap: 12,
+                        spacing: 12,
                         crossAxisAlignment: CrossAxisAlignment.Stretch,
                         children: BuildHeader(sections, width)
                             .Concat(sections.SelectMany(s => Section(s, width)))
@@ -112,8 +112,8 @@ public class ShipsPage : StatefulWidget
                 new AtlasEnter(new Text(Lang.Get("belvarex:shiptrading-gui-tab-ships").ToUpperInvariant(),
                     AtlasUi.Stamped(AtlasUi.Headline, AtlasPalette.BurnishedGold)), rise: 14),
                 new Wrap(
-                    gap: 12,
-                    runGap: 4,
+                    spacing: 12,
+                    runSpacing: 4,
                     children: figures),
                 new Container(new BoxStyle
                 {
@@ -183,7 +183,7 @@ public class ShipsPage : StatefulWidget
                     () => AtlasGuiModSystem.Instance?.NavigateToShipyard(ship.Id, !ship.IsMine)));
             tags.Add(new AtlasHangingTag(Lang.Get("belvarex:shiptrading-gui-ships-journal"),
                 () => AtlasGuiModSystem.Instance?.NavigateToLog(ship.Name)));
-            return new AtlasManifestSheet(ship.Name, Meta(ship), statusText.ToUpperInvariant(), stampColor, ship.Hull, ship.Tier, manifestTags: tags);
+            return new AtlasManifestSheet(ship.Name, Meta(ship), statusText.ToUpperInvariant(), stampColor, ship.Hull, ship.Tier, actions: tags);
         }
 
         /// <summary>

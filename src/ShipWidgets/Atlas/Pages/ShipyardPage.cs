@@ -90,7 +90,7 @@ public class ShipyardPage : StatefulWidget
             // node layout to fit the node list.
             items.Add(new Expanded(new ShipyardStage(nodeLayer,
                 ShipyardLayout.FitSize(Widget.Data.UpgradeNodes))));
-            return new Column(gap: 4, crossAxisAlignment: CrossAxisAlignment.Stretch, children: items);
+            return new Column(spacing: 4, crossAxisAlignment: CrossAxisAlignment.Stretch, children: items);
         }
 
         private static Widget BuildEmptyState()

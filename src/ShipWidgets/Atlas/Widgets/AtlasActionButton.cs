@@ -245,8 +245,8 @@ public class AtlasActionButton : StatefulWidget
                 var disabledWidget = new GestureDetector(
                     child: content,
                     onTap: _ => AtlasSounds.Play("ui_error", 0.25f),
-                    onHoverEntered: _ => SetState(() => _hovered = true),
-                    onHoverExited: _ => SetState(() => _hovered = false));
+                    onMouseEnter: _ => SetState(() => _hovered = true),
+                    onMouseLeave: _ => SetState(() => _hovered = false));
                 // Without a reason there is nothing to show, so the bare detector is returned with
                 // no tooltip.
                 if (Widget.DisabledReason == null)
@@ -276,16 +276,16 @@ public class AtlasActionButton : StatefulWidget
                         AtlasSounds.Play("ui_button_click", 0.25f);
                         Widget.OnTap();
                     },
-                    onHoverEntered: _ => SetState(() => _hovered = true),
-                    onHoverExited: _ => SetState(() =>
+                    onMouseEnter: _ => SetState(() => _hovered = true),
+                    onMouseLeave: _ => SetState(() =>
                     {
                         // Leaving the button also clears the press, so dragging off mid-press
                         // drops the pressed look instead of waiting for a press end.
                         _hovered = false;
                         _pressed = false;
                     }),
-                    onPressStart: _ => SetState(() => _pressed = true),
-                    onPressEnd: _ => SetState(() => _pressed = false)),
+                    onPointerDown: _ => SetState(() => _pressed = true),
+                    onPointerUp: _ => SetState(() => _pressed = false)),
                 cursor: MouseCursor.LinkSelect);
         }
     }

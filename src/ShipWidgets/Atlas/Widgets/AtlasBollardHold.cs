@@ -98,7 +98,7 @@ public class AtlasBollardHold : StatelessWidget
                 {
                     Gradient = AtlasMaterialsPalette.RopeFace,
                     CornerRadius = new Vector4(2f),
-                }), 0.55f, Align.TopLeft)));
+                }), 0.55f, Alignment.TopLeft)));
 
         // The coil layers are listed after the shadow, barrel and cap.
         return new SizedBox(46f, 46f, new Stack(

@@ -72,7 +72,7 @@ public class AtlasBrassPlate : StatefulWidget
             return new MouseRegion(
                 new GestureDetector(
                     new AnimatedScale(_pressed ? 0.97f : (lit ? 1.02f : 1f), AtlasUi.Fast, Curves.EaseOut,
-                        null, Align.Center, Plate(lit, _pressed)),
+                        null, Alignment.Center, Plate(lit, _pressed)),
                     _ => { AtlasSounds.Play("ui_button_click", 0.25f); Widget.OnTap(); },
                     _ => SetState(() => _hovered = true),
                     _ => SetState(() => { _hovered = false; _pressed = false; }),

@@ -114,7 +114,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                                 : AtlasUi.NoShadow)
                             : _pressed ? AtlasUi.PressedShadow : lit ? AtlasUi.HoverShadow : AtlasUi.RestShadow,
                         // Manifest: children may bleed past the box. Default path keeps Hard.
-                        ClipBehavior = Widget.Manifest ? ClipBehavior.Visible : ClipBehavior.Hard
+                        ClipBehavior = Widget.Manifest ? ClipBehavior.Visible : ClipBehavior.HardEdge
                     },
                     AtlasUi.Medium, Curves.EaseOutCubic,
                     child: content);
@@ -135,9 +135,9 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                                 child: face),
                             onTap: _ => { sound.Play("click", Gui.Sound.Pitch.Varied(0.95f, 0.05f), 0.2f); Widget.OnTap(); },
                             onMouseEnter: _ => SetState(() => _hovered = true),
-                            onMouseExit: _ => SetState(() => { _hovered = false; _pressed = false; }),
-                            onMouseDown: _ => SetState(() => _pressed = true),
-                            onMouseUp: _ => SetState(() => _pressed = false)),
+                            onMouseLeave: _ => SetState(() => { _hovered = false; _pressed = false; }),
+                            onPointerDown: _ => SetState(() => _pressed = true),
+                            onPointerUp: _ => SetState(() => _pressed = false)),
                         cursor: MouseCursor.LinkSelect)));
             }
         }

@@ -157,7 +157,7 @@ public class AtlasHangingTag : StatefulWidget
             // passes 1 partway through, the factor briefly goes negative and the tag swings
             // slightly past rest. Only the body turns, with the hover tilt composed inside it,
             // while the nail and rope stay upright.
-            var tag = new AnimatedBuilder(_settle, _ => new Column(axisSize: MainAxisSize.Min,
+            var tag = new AnimatedBuilder(_settle, _ => new Column(mainAxisSize: MainAxisSize.Min,
                 crossAxisAlignment: CrossAxisAlignment.Center,
                 children:
                 [

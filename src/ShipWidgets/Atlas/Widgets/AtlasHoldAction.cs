@@ -94,9 +94,7 @@ public class AtlasHoldAction : StatelessWidget
                     child: new Padding(
                         EdgeInsets.Symmetric(vertical: 8f, horizontal: 16f),
                         new Text(Label, label)));
-            },
-            tooltip: null,
-            width: null);
+            });
     }
 
     /// <summary>

@@ -88,7 +88,7 @@ public class AtlasIconButton : StatefulWidget
                 AtlasUi.Fast, Curves.EaseOut,
                 child: new Center(child: new Icon(Widget.Domain, Widget.IconPath,
                     size: Widget.Size * 0.5f,
-                    tint: enabled ? AtlasPalette.IronGallInk : AtlasPalette.FreshVellum)));
+                    color: enabled ? AtlasPalette.IronGallInk : AtlasPalette.FreshVellum)));
 
             // Returns before any detector or cursor is attached, so a disabled button takes no
             // taps and its flags never change.

@@ -168,7 +168,7 @@ public class AtlasManifestSheet : StatefulWidget
                             {
                                 FontFamily = "EB Garamond",
                                 FontSize = 22,
-                                Weight = FontWeight.Semibold,
+                                Weight = FontWeight.SemiBold,
                                 Color = ink
                             })
                         })
@@ -239,7 +239,7 @@ public class AtlasManifestSheet : StatefulWidget
             {
                 FontFamily = "EB Garamond",
                 FontSize = 19,
-                Weight = FontWeight.Semibold,
+                Weight = FontWeight.SemiBold,
                 Color = AtlasPalette.IronGallInk
             })))));
 
@@ -253,7 +253,7 @@ public class AtlasManifestSheet : StatefulWidget
                     new Padding(EdgeInsets.All(3),
                         new Container(new BoxStyle { Border = Border.All(1, tone.WithAlpha(0.55f)), CornerRadius = new Vector4(1) },
                             new Padding(EdgeInsets.Symmetric(4, 12),
-                                new Text(status, AtlasUi.Label with { FontSize = 19, Weight = FontWeight.Semibold, Color = tone.WithAlpha(0.9f)})))))),
+                                new Text(status, AtlasUi.Label with { FontSize = 19, Weight = FontWeight.SemiBold, Color = tone.WithAlpha(0.9f)})))))),
                 -0.09f,
                 Alignment.Center);
         }

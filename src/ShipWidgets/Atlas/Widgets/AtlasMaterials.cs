@@ -143,7 +143,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
             {
                 // Fill stretches each axis on its own, so a 1000x500 source in a 200x200 box is
                 // squashed to half its width.
-                scaled = bitmap.Resize(new SKImageInfo(width, height, bitmap.ColorType, SKAlphaType.Premul), SKFilterQuality.Medium);
+                scaled = bitmap.Resize(new SKImageInfo(width, height, bitmap.ColorType, SKAlphaType.Premul), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Nearest));
             }
             else
             {
@@ -155,7 +155,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                 // box the scale is max(0.2, 0.4) = 0.4, which gives 400x200.
                 int fullW = Math.Max(width, (int) Math.Ceiling(bitmap.Width * scale));
                 int fullH = Math.Max(height, (int) Math.Ceiling(bitmap.Height * scale));
-                var resized = bitmap.Resize(new SKImageInfo(fullW, fullH, bitmap.ColorType, SKAlphaType.Premul), SKFilterQuality.Medium);
+                var resized = bitmap.Resize(new SKImageInfo(fullW, fullH, bitmap.ColorType, SKAlphaType.Premul), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Nearest));
                 if (resized == null) return null;
                 scaled = new SKBitmap(width, height, bitmap.ColorType, SKAlphaType.Premul);
                 using (var canvas = new SKCanvas(scaled))

@@ -79,7 +79,7 @@ public class AtlasSegmented<T> : StatelessWidget
                 TimeSpan.FromMilliseconds(220), Curves.EaseOutBack,
                 child: new Container(new BoxStyle
                 {
-                    Gradient = AtlasUi.BrassFace(),
+                    Gradient = AtlasUi.BrassFace(false),
                     CornerRadius = new Vector4(3),
                     Width = SegmentWidth, Height = Height,
                     BoxShadows = [new BoxShadow(
@@ -142,8 +142,8 @@ public class AtlasSegmented<T> : StatelessWidget
                             sound.Play("click", Pitch.Varied(0.95f, 0.05f), 0.15f);
                             Widget.OnTap();
                         },
-                        onEnter: _ => SetState(() => _hovered = true),
-                        onExit: _ => SetState(() => _hovered = false)),
+                        onMouseEnter: _ => SetState(() => _hovered = true),
+                        onMouseLeave: _ => SetState(() => _hovered = false)),
                     cursor: MouseCursor.LinkSelect);
             }
         }

@@ -142,7 +142,7 @@ public class AtlasTelegraph<T> : StatefulWidget
                     })),
                     new Positioned(left: 22, top: 0, width: 28, height: 12, child: new Container(new BoxStyle
                     {
-                        Gradient = disabled ? AtlasUi.PanelFace() : AtlasUi.BrassFace(_hovered),
+                        Gradient = disabled ? AtlasUi.PanelFace(false) : AtlasUi.BrassFace(_hovered),
                         Border = Border.All(1f, AtlasPalette.GoldDeep),
                         CornerRadius = new Vector4(3),
                         BoxShadows = AtlasUi.RestShadow

@@ -269,7 +269,7 @@ internal static class AtlasWindowChrome
                 children: new Widget[]
                 {
                     new Icon("belvarex", "textures/icons/compass.svg",
-                        size: compact ? 12f : 13f, colour: AtlasPalette.IronGallInk.WithAlpha(0.85f)),
+                        size: compact ? 12f : 13f, color: AtlasPalette.IronGallInk.WithAlpha(0.85f)),
                     new Text(title.ToUpperInvariant(), style: PlateTitle(compact)),
                 })),
         }));
@@ -390,7 +390,7 @@ internal class AtlasChromeCoin : StatefulWidget
                 BorderColor = active && Widget.Danger ? BloodRim : RimColor,
                 BoxShadows = _pressed ? AtlasUi.PressedShadow : _hovered ? AtlasUi.HoverShadow : AtlasUi.RestShadow,
             }, new Center(new Icon(Widget.Domain, Widget.IconPath, size: sz * 0.5f,
-                colour: AtlasPalette.IronGallInk)));
+                color: AtlasPalette.IronGallInk)));
 
             // Pressed takes precedence over hovered, so the scale is 0.94 while held, 1.06 while
             // hovered and 1 otherwise, and it animates over AtlasUi.Fast; the tap handler plays
@@ -403,8 +403,8 @@ internal class AtlasChromeCoin : StatefulWidget
                         alignment: Alignment.Center,
                         child: coin),
                     onTap: p => { AtlasSounds.Play("ui_button_click", 0.22f); Widget.OnTap(p); },
-                    onPointerEnter: _ => SetState(() => _hovered = true),
-                    onPointerExit: _ => SetState(() => { _hovered = false; _pressed = false; }),
+                    onMouseEnter: _ => SetState(() => _hovered = true),
+                    onMouseLeave: _ => SetState(() => { _hovered = false; _pressed = false; }),
                     onPointerDown: _ => SetState(() => _pressed = true),
                     onPointerUp: _ => SetState(() => _pressed = false)),
                 cursor: MouseCursor.LinkSelect);

@@ -786,7 +786,7 @@ half4 main(float2 p) {
                     if (scale >= 0.999f) return SKImage.FromBitmap(src);
                     var w = Math.Max(1, (int)Math.Round(src.Width * scale));
                     var h = Math.Max(1, (int)Math.Round(src.Height * scale));
-                    using var scaled = src.Resize(new SKImageInfo(w, h), SKFilterQuality.Medium);
+                    using var scaled = src.Resize(new SKImageInfo(w, h), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Nearest));
                     return scaled != null ? SKImage.FromBitmap(scaled) : null;
                 }
             }

@@ -160,9 +160,9 @@ internal static class HarbourBand
         // The middle spacer is the width minus both segments, which equals the gap when it fits.
         // All three pieces together always add up to the full width.
         return new SizedBox(width, 1.5f, new Row(0, MainAxisAlignment.Start, CrossAxisAlignment.Start, MainAxisSize.Max, children: [
-            new SizedBox(drawn, widget: new Container(new BoxStyle { Height = 1.5f, Gradient = SurfaceNear })),
+            new SizedBox(drawn, child: new Container(new BoxStyle { Height = 1.5f, Gradient = SurfaceNear })),
             new SizedBox(System.Math.Max(0, width - drawn - trailing)),
-            new SizedBox(trailing, widget: new Container(new BoxStyle { Height = 1.5f, Gradient = SurfaceFar }))]));
+            new SizedBox(trailing, child: new Container(new BoxStyle { Height = 1.5f, Gradient = SurfaceFar }))]));
     }
 
     //The same depth of water over the whole band, night rising to the waterline.

@@ -99,7 +99,7 @@ public class ImperialShipRow(AtlasShipVm ship) : StatelessWidget
         return image is null
             ? new ShipImage(ship.Tier, ship.Status, PortraitWidth, PortraitHeight)
             : new SizedBox(PortraitWidth, PortraitHeight, new NineSliceBox(image,
-                EdgeInsets.All(0), widthOverride: PortraitWidth, heightOverride: PortraitHeight));
+                EdgeInsets.All(0), width: PortraitWidth, height: PortraitHeight));
     }
 
     //A freight line: the quantity in gold, then the item's name.

@@ -111,8 +111,8 @@ public class MapPin(string portId, string portName, MapPinKind kind, bool select
                     // The handler receives PortId, not the displayed name.
                     Widget.OnClick(Widget.PortId);
                 },
-                onEnter: _ => SetState(() => _hovered = true),
-                onExit: _ => SetState(() => { _hovered = false; _pressed = false; }),
+                onMouseEnter: _ => SetState(() => _hovered = true),
+                onMouseLeave: _ => SetState(() => { _hovered = false; _pressed = false; }),
                 onTapDown: _ => SetState(() => _pressed = true),
                 onTapUp: _ => SetState(() => _pressed = false)),
                 cursor: MouseCursor.LinkSelect));
@@ -150,7 +150,7 @@ public class MapPin(string portId, string portName, MapPinKind kind, bool select
             // timing.
             var opacity = _hovered || Widget.Selected ? 1f : 0.75f;
             return new AnimatedOpacity(opacity, AtlasUi.Fast, Curves.EaseOut,
-                new Gui.Widgets.Basic.Text(label, AtlasUi.Label with
+                null, new Gui.Widgets.Basic.Text(label, AtlasUi.Label with
                 {
                     Weight = FontWeight.SemiBold,
                     FontSize = LabelFontSize,

@@ -185,8 +185,8 @@ public class OrderCard : StatefulWidget
                             mainAxisAlignment: MainAxisAlignment.Start,
                             crossAxisAlignment: CrossAxisAlignment.Stretch,
                             mainAxisSize: MainAxisSize.Max),
-                        targetKey: order.Status,
-                        step: 14)),
+                        token: order.Status,
+                        rise: 14)),
                 ]),
             accent: AtlasUi.OrderStatusColor(order.Status));
         }
@@ -268,7 +268,7 @@ public class OrderCard : StatefulWidget
             // Target cargo is charted against its target. Deposited: false marks these as lines
             // still being loaded.
             foreach (var cargo in order.Cargo)
-                yield return new AtlasItemRow(cargo, deposited: false, chart: true);
+                yield return new AtlasItemRow(cargo, showDeposited: false);
             // extra cargo is listed without a chart
             foreach (var w in ExtraCargo(order)) yield return w;
             // the contract bonus, named while it is above zero
@@ -362,7 +362,7 @@ public class OrderCard : StatefulWidget
                     children:
                     [
                         new ItemStackDisplay(
-                            new ItemStack(collectible), maxWidth: 20, maxHeight: 20,
+                            new ItemStack(collectible), width: 20, height: 20,
                             renderCount: 48),
                         new Expanded(new Text($"{new ItemStack(collectible).GetName() ?? code}", AtlasUi.Body with { FontSize = 18 }), flex: 1),
                         new Text(
@@ -398,7 +398,7 @@ public class OrderCard : StatefulWidget
         private IEnumerable<Widget> BuildReadyToSend(AtlasOrderVm order)
         {
             foreach (var cargo in order.Cargo)
-                yield return new AtlasItemRow(cargo, deposited: false, chart: true);
+                yield return new AtlasItemRow(cargo, showDeposited: false);
             // extra cargo is listed without a chart
             foreach (var w in ExtraCargo(order)) yield return w;
             var window = WindowCaption(order);
@@ -419,7 +419,7 @@ public class OrderCard : StatefulWidget
             var faded = AtlasUi.Caption; faded.Color = AtlasPalette.VellumMuted;
             yield return new Text(header, faded);
             foreach (var cargo in order.ExtraCargo)
-                yield return new AtlasItemRow(cargo, deposited: false, chart: false);
+                yield return new AtlasItemRow(cargo, showDeposited: false);
         }
 
         /// <summary>The contract-bonus percent in faded type; null when it is not above
@@ -483,7 +483,7 @@ public class OrderCard : StatefulWidget
         /// </summary>
         private Widget CancelButton(AtlasOrderVm order) =>
             new AtlasInkLine(Lang.Get("belvarex:shiptrading-gui-order-cancel"), () => Widget.Actions?.CancelOrder(order.Id),
-                enabled: Widget.Actions is not null, caution: true);
+                enabled: Widget.Actions is not null, danger: true);
 
         /// <summary>The closing action of an ended order: a brass plate when primary, an
         /// ink line otherwise; either plays the coin sound and collects the order.</summary>
@@ -586,7 +586,7 @@ public class OrderCard : StatefulWidget
             // Arriving lines are marked deposited and drawn without charts, because there are no
             // targets left to fill.
             foreach (var cargo in order.Arriving)
-                yield return new AtlasItemRow(cargo, deposited: true, chart: false);
+                yield return new AtlasItemRow(cargo, showDeposited: true);
             yield return new Align(Alignment.CenterRight, CollectAction(order, "belvarex:shiptrading-gui-order-collect", primary: true));
         }
 

@@ -86,7 +86,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                 new AtlasBadge(route.Tier == 0
                     ? Lang.Get("belvarex:shiptrading-gui-tier-imperial")
                     : Lang.Get("belvarex:shiptrading-gui-tier-n", AtlasUi.Roman(route.Tier)),
-                    route.Tier == 0 ? BadgeTone.Brass : BadgeTone.Iron),
+                    route.Tier == 0 ? BadgeTone.Good : BadgeTone.Info),
                 AtlasUi.Figures(Lang.Get("belvarex:shiptrading-gui-route-intransit", route.DurationMinutes), AtlasUi.Caption)
             ]);
             var econ = new Row(12f, MainAxisAlignment.Start, CrossAxisAlignment.Center, MainAxisSize.Max, [

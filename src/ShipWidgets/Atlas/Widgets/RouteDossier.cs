@@ -107,7 +107,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                     {
                         new Expanded(new Text(route.Destination, AtlasUi.Caption), 1),
                         new AtlasBadge(route.Tier == 0 ? Lang.Get("belvarex:shiptrading-gui-tier-imperial") : Lang.Get("belvarex:shiptrading-gui-tier-n", AtlasUi.Roman(route.Tier)),
-                            route.Tier == 0 ? BadgeTone.Imperial : BadgeTone.Neutral),
+                            route.Tier == 0 ? BadgeTone.Good : BadgeTone.Info),
                         AtlasUi.Figures(Lang.Get("belvarex:shiptrading-gui-route-intransit", route.DurationMinutes), AtlasUi.Caption),
                     }),
                 });
@@ -132,7 +132,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                 if (route.Inputs.Count > 0)
                 {
                     children.Add(SectionLabel("belvarex:shiptrading-gui-route-cargo"));
-                    children.AddRange(route.Inputs.Select(i => (Widget)new AtlasItemRow(i, showNeed: false, showStock: false, rowHeight: 30)));
+                    children.AddRange(route.Inputs.Select(i => (Widget)new AtlasItemRow(i, showDeposited: false)));
                 }
                 // If any output is the market coin, the payment rows are replaced by market price
                 // rows. Exactly one of the two payment blocks below can appear.
@@ -142,7 +142,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                     children.Add(SectionLabel("belvarex:shiptrading-gui-route-payment"));
                     // Payment rows show the needed amount, while the cargo rows above hide both
                     // need and stock.
-                    children.AddRange(route.Outputs.Select(o => (Widget)new AtlasItemRow(o, showNeed: true, showStock: false, rowHeight: 30)));
+                    children.AddRange(route.Outputs.Select(o => (Widget)new AtlasItemRow(o, showDeposited: true)));
                 }
                 if (opaquePayment)
                 {
@@ -180,8 +180,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                     new AtlasTelegraph<VoyagePolicy>(
                         new[] { (VoyagePolicy.Cautious, Lang.Get("belvarex:shiptrading-gui-order-slow")), (VoyagePolicy.Balanced, Lang.Get("belvarex:shiptrading-gui-order-half")), (VoyagePolicy.Risky, Lang.Get("belvarex:shiptrading-gui-order-full")) },
                         _policy,
-                        policy => SetState(() => _policy = policy),
-                        showLabels: true),
+                        policy => SetState(() => _policy = policy)),
                     PolicyLine(route),
                 };
 

@@ -69,7 +69,7 @@ internal static class RouteFacts
             _ => ("belvarex:shiptrading-gui-price-trend-flat", AtlasPalette.VellumMuted),
         };
         return new Row(
-            gap: 8f,
+            spacing: 8f,
             mainAxisAlignment: MainAxisAlignment.Start,
             crossAxisAlignment: CrossAxisAlignment.Center,
             mainAxisSize: Gui.Core.Layout.MainAxisSize.Max,

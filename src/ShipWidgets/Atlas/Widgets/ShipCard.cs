@@ -209,7 +209,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
             // the values 1 and 0 give the same pose, so the restart does not jump.
             _swell.OnStatusChanged += status =>
             {
-                if (status == AnimationStatus.Done) _swell.Forward(0);
+                if (status == AnimationStatus.Completed) _swell.Forward(0);
             };
         }
 
@@ -704,7 +704,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                             BorderColor = ink.WithAlpha(0.5f + 0.3f * progress),
                             CornerRadius = new Vector4(3f),
                             Padding = EdgeInsets.Symmetric(4, 12),
-                            ClipBehavior = ClipBehavior.Antialias,
+                            ClipBehavior = ClipBehavior.AntiAlias,
                             Gradient = InkSweep(ink, progress),
                         };
                         string currentLabel = label;
@@ -713,7 +713,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                             Color = progress > 0.55f ? AtlasPalette.FreshVellum : ink,
                         };
                         return (Widget)new Container(style, new Text(currentLabel, currentFace));
-                    }, initial: 0);
+                    });
             }
 
             /// <summary>The hold's progress as ink laid across the chip from the left, with

@@ -105,9 +105,9 @@ public class ShipyardLegend : StatelessWidget
             : new ShipyardMedallion(
                 shape,
                 diameter: SampleDiameter,
-                gradient: ShipyardNodeWidget.FaceBought,
-                border: AtlasPalette.GoldBright,
-                borderThickness: 1.4f,
-                shadow: AtlasPalette.NightDeep.WithAlpha(0.35f),
-                teal: shape == MedallionShape.Hexagon));
+                face: ShipyardNodeWidget.FaceBought,
+                rimColor: AtlasPalette.GoldBright,
+                rimThickness: 1.4f,
+                bevelColor: AtlasPalette.NightDeep.WithAlpha(0.35f),
+                doubleRim: shape == MedallionShape.Hexagon));
 }

@@ -105,7 +105,7 @@ public class ShipyardNodeInfoCard : StatefulWidget
             // "Available for purchase".
             var status = bought
                 ? Vintagestory.API.Config.Lang.Get("belvarex:shiptrading-gui-sy-acquired")
-                : preCheck != ShipyardNodeGate.Ready
+                : preCheck != ShipyardNodeGate.None
                     ? ShipyardNodeReason.Text(preCheck, ship, node)
                     : Vintagestory.API.Config.Lang.Get("belvarex:shiptrading-gui-sy-hold");
 
@@ -184,7 +184,7 @@ public class ShipyardNodeInfoCard : StatefulWidget
                     mainAxisSize: MainAxisSize.Max, children:
                     [
                         new Gui.Widgets.Inventory.ItemStackDisplay(material.Stack,
-                            renderWidth: 20, renderHeight: 20),
+                            width: 20, height: 20),
                         new Expanded(new Gui.Widgets.Basic.Text(material.Name,
                             AtlasUi.Body)),
                         new Gui.Widgets.Basic.Text($"{owned}/{material.Quantity}",

@@ -10,7 +10,7 @@ using System;
 using Gui.Core.Framework;
 using Gui.Rendering;
 using Gui.Widgets;
-using Gui.Widgets.Animation;
+using Gui.Widgets.Animations;
 using Gui.Widgets.Framework;
 using Gui.Widgets.Painting;
 using OpenTK.Mathematics;

@@ -282,8 +282,8 @@ public class ShipyardShipSelector : StatelessWidget
         // The badge row acts as the hover trigger, and the tooltip body lists the progress,
         // next-tier and lore lines.
         return new Tooltip(
-            trigger: new Row(spacing: 4f, crossAxisAlignment: CrossAxisAlignment.Center, children: code),
-            child: new Column(
+            child: new Row(spacing: 4f, crossAxisAlignment: CrossAxisAlignment.Center, children: code),
+            tooltip: new Column(
                 spacing: 4f,
                 crossAxisAlignment: CrossAxisAlignment.Stretch,
                 mainAxisSize: MainAxisSize.Max,

@@ -207,7 +207,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                 // over the legend or the controls.
                 return new GestureDetector(
                     child: new Container(
-                        style: backdrop,
+                        decoration: backdrop,
                         child: content),
                     onTapDown: e =>
                     {
@@ -248,7 +248,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                     children: new Widget[]
                     {
                         new AtlasIconButton(
-                            assetPath: "textures/icons/circle-dot.svg",
+                            iconPath: "textures/icons/circle-dot.svg",
                             size: ControlsButtonSize,
                             onTap: _ => SetState(() =>
                             {
@@ -258,27 +258,27 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                                 _userAdjusted = false;
                                 _pan = CenteredPan(size, EffectiveScale(size));
                             }),
-                            modId: "belvarex",
+                            domain: "belvarex",
                             enabled: true),
                         new AtlasIconButton(
-                            assetPath: "textures/icons/minus.svg",
+                            iconPath: "textures/icons/minus.svg",
                             size: ControlsButtonSize,
                             onTap: _ => SetState(() => ZoomToCenter(size, 0.8f)),
-                            modId: "belvarex",
+                            domain: "belvarex",
                             enabled: _zoom > 1.001f),
                         new AtlasIconButton(
-                            assetPath: "textures/icons/plus.svg",
+                            iconPath: "textures/icons/plus.svg",
                             size: ControlsButtonSize,
                             onTap: _ => SetState(() => ZoomToCenter(size, ButtonZoomStep)),
-                            modId: "belvarex",
+                            domain: "belvarex",
                             enabled: _zoom < (MaxZoom - 0.001f)),
                         new AtlasIconButton(
-                            assetPath: (AtlasGuiModSystem.Instance?.IsMaximized ?? false)
+                            iconPath: (AtlasGuiModSystem.Instance?.IsMaximized ?? false)
                                 ? "textures/icons/minimize.svg"
                                 : "textures/icons/maximize.svg",
                             size: ControlsButtonSize,
                             onTap: _ => AtlasGuiModSystem.Instance?.ToggleMaximized(),
-                            modId: "belvarex",
+                            domain: "belvarex",
                             enabled: true),
                     });
             }
@@ -426,19 +426,19 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
             {
                 get => _contentSize;
                 // Only the content size changes the child's layout; scale and offset just repaint.
-                set => SetProperty(ref _contentSize, value, affectsLayout: true);
+                set => SetProperty(ref _contentSize, value, needsLayout: true);
             }
 
             public float Scale
             {
                 get => _scale;
-                set => SetProperty(ref _scale, value, affectsPaint: true);
+                set => SetProperty(ref _scale, value, needsPaint: true);
             }
 
             public Vector2 Offset
             {
                 get => _offset;
-                set => SetProperty(ref _offset, value, affectsPaint: true);
+                set => SetProperty(ref _offset, value, needsPaint: true);
             }
 
             /// <summary>

@@ -217,7 +217,7 @@ internal sealed class ShipBillEntry : StatelessWidget
         // The hover card is built from the same stacks as the icon, so it names exactly what the
         // icon cycles through.
         return new Tooltip(new Row(
-            gap: 4f,
+            spacing: 4f,
             mainAxisAlignment: MainAxisAlignment.Start,
             crossAxisAlignment: CrossAxisAlignment.Center,
             mainAxisSize: Gui.Core.Layout.MainAxisSize.Min,
@@ -249,7 +249,7 @@ internal sealed class ShipBillEntry : StatelessWidget
         if (hidden > 0)
             children.Add(new Text(ShipBill.More(hidden), AtlasUi.Caption with { Color = AtlasPalette.VellumMuted }));
         return new Column(
-            gap: 2f,
+            spacing: 2f,
             mainAxisAlignment: MainAxisAlignment.Start,
             crossAxisAlignment: CrossAxisAlignment.Start,
             mainAxisSize: Gui.Core.Layout.MainAxisSize.Min,

@@ -1,0 +1,101 @@
+// Gui framework stand-in: icons, images, nine-slice boxes and tooltips; they keep their sources and sizes, nothing is drawn.
+using Gui.Widgets.Framework;
+using Gui.Widgets.Layout;
+using OpenTK.Mathematics;
+using SkiaSharp;
+
+namespace Gui.Widgets.Basic
+{
+    public class Icon : Widget
+    {
+        public string Domain { get; }
+        public string Path { get; }
+        public float Size { get; }
+        public Vector4 Color { get; }
+        public Icon(string domain, string path, float size = 16, Vector4? color = null) : base(null)
+        { Domain = domain; Path = path; Size = size; Color = color ?? Vector4.One; }
+    }
+
+    public class Image : Widget
+    {
+        public string Domain { get; }
+        public string Name { get; }
+        public BoxFit Fit { get; }
+        public Alignment? Alignment { get; }
+        public float? Width { get; }
+        public float? Height { get; }
+        public Vector4? Color { get; }
+        public SKBlendMode BlendMode { get; }
+        public Image(string domain, string name, BoxFit fit = BoxFit.Contain, Alignment? alignment = null, float? width = null, float? height = null, Vector4? color = null, SKBlendMode blendMode = SKBlendMode.SrcOver) : base(null)
+        { Domain = domain; Name = name; Fit = fit; Alignment = alignment; Width = width; Height = height; Color = color; BlendMode = blendMode; }
+    }
+}
+
+namespace Gui.Widgets.Painting
+{
+    public enum ImageDrawMode { Stretch, Tile }
+
+    public class NineSliceBox : Widget
+    {
+        public SKBitmap Bitmap { get; }
+        public EdgeInsets Slices { get; }
+        public float Scale { get; }
+        public ImageDrawMode Mode { get; }
+        public float? Width { get; }
+        public float? Height { get; }
+        public Vector4? Tint { get; }
+        public Widget Child { get; }
+        public NineSliceBox(SKBitmap bitmap, EdgeInsets slices, float scale = 1, ImageDrawMode mode = ImageDrawMode.Stretch, Vector4? tint = null, float? width = null, float? height = null, Widget child = null) : base(null)
+        { Bitmap = bitmap; Slices = slices; Scale = scale; Mode = mode; Width = width; Height = height; Tint = tint; Child = child; }
+        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+    }
+}
+
+namespace Gui.Widgets.Overlay
+{
+    /// <summary>Shows its tooltip while the child is hovered; the host never hovers, so only the child is read.</summary>
+    public class Tooltip : Widget
+    {
+        public Widget Child { get; }
+        public Widget TooltipContent { get; }
+        public Tooltip(Widget child, Widget tooltip) : base(null) { Child = child; TooltipContent = tooltip; }
+        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+    }
+}
+
+namespace Gui
+{
+    /// <summary>The framework's own client mod system: holds the renderer; no renderer runs here.</summary>
+    public class GuiModSystem
+    {
+        public static GuiModSystem Instance { get; private set; }
+        public SkiaRenderer SkiaRenderer { get; }
+    }
+
+    public class SkiaRenderer
+    {
+        public GRContext GrContext { get; }
+    }
+}
+
+namespace Gui.Widgets.Basic
+{
+    /// <summary>A window's frame: a title bar over the content; the close button calls onClose.</summary>
+    public class WindowFrame : Widget
+    {
+        public string Title { get; }
+        public Widget Child { get; }
+        public Action OnClose { get; }
+        public float TitleBarHeight { get; }
+        public Vector4? TitleBarColor { get; }
+        public Vector4? TitleBarTextColor { get; }
+        public float TitleFontSize { get; }
+        public float CornerRadius { get; }
+        public WindowFrame(string title, Widget child, Action onClose = null, float titleBarHeight = 30, Vector4? titleBarColor = null, Vector4? titleBarTextColor = null, float titleFontSize = 14, float cornerRadius = 0) : base(null)
+        {
+            Title = title; Child = child; OnClose = onClose; TitleBarHeight = titleBarHeight; TitleBarColor = titleBarColor;
+            TitleBarTextColor = titleBarTextColor; TitleFontSize = titleFontSize; CornerRadius = cornerRadius;
+        }
+        protected internal override IEnumerable<Widget> HostChildren() => [new Text(Title), Child];
+    }
+}
