@@ -4,8 +4,8 @@
  * distance, size and opacity, with each frame rebuilt by AnimatedBuilder. The controller is
  * disposed with the state, so the burst never repeats on the same state.
  */
-using Gui.Core.Geometry;
 using Gui.Rendering;
+using Gui.Widgets.Painting;
 using Gui.Widgets.Animations;
 using Gui.Widgets.Basic;
 using Gui.Widgets.Framework;

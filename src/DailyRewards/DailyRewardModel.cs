@@ -13,7 +13,7 @@ using Newtonsoft.Json.Linq;
 
 namespace belvarex.DailyRewards;
 
-[ProtoContract(ImplicitFields = ImplicitFields.AllFields)]
+[ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
 public class DailyRewardItem
 {
         public const string ItemType = "item";

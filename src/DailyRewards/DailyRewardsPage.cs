@@ -336,7 +336,7 @@ internal static class DailySurface
     internal static readonly BoxShadow[] Gleam =
     {
         AtlasUi.RestShadow[0],
-        new(AtlasPalette.Vellum.WithAlpha(0.12f), new Vector2(0, 1), 2, 0, inset: true),
+        new(AtlasPalette.Vellum.WithAlpha(0.12f), new Vector2(0, 1), 2, 0, Inset: true),
     };
 
     /// <summary>
@@ -345,7 +345,7 @@ internal static class DailySurface
     internal static readonly BoxShadow[] GleamHover =
     {
         AtlasUi.HoverShadow[0],
-        new(AtlasPalette.Vellum.WithAlpha(0.12f), new Vector2(0, 1), 2, 0, inset: true),
+        new(AtlasPalette.Vellum.WithAlpha(0.12f), new Vector2(0, 1), 2, 0, Inset: true),
     };
 
     /// <summary>

@@ -151,8 +151,8 @@ internal class DailyTallyRow : StatefulWidget
                             // claim rebuilds or replaces this row.
                             Widget.OnClaim();
                         },
-                        onHoverEnter: _ => SetState(() => _hovered = true),
-                        onHoverExit: _ => SetState(() => _hovered = false)),
+                        onMouseEnter: _ => SetState(() => _hovered = true),
+                        onMouseLeave: _ => SetState(() => _hovered = false)),
                     cursor: MouseCursor.LinkSelect);
             }
 
@@ -168,8 +168,8 @@ internal class DailyTallyRow : StatefulWidget
                     : DailyClaimStatus.EventClosed;
                 return new MouseRegion(
                     AtlasUi.DisabledAction(contents, Lang.Get(DailyRewardsPageState.RefusalKey(refusal))),
-                    onHoverEnter: _ => SetState(() => _hovered = true),
-                    onHoverExit: _ => SetState(() => _hovered = false));
+                    onEnter: _ => SetState(() => _hovered = true),
+                    onExit: _ => SetState(() => _hovered = false));
             }
 
             // The held gate is never hover-marked at all, so its resting face reads as a placed seal,
@@ -270,7 +270,7 @@ internal class DailyTallyRow : StatefulWidget
                     FlexDirection.Row,
                     spacing: 12f,
                     runSpacing: 2f,
-                    mainAxisAlignment: MainAxisAlignment.Start,
+                    alignment: MainAxisAlignment.Start,
                     crossAxisAlignment: CrossAxisAlignment.Start,
                     children: chips);
         }

@@ -6,7 +6,6 @@
  */
 using System;
 using Gui;
-using Gui.Sections.Overview;
 using Gui.Widgets.Framework;
 using OpenTK.Mathematics;
 using Vintagestory.API.Client;
@@ -99,7 +98,7 @@ public class GuideScreen : GuiBase
 
         // The frame's close callback closes this screen, which lets Open reopen it later.
         return new WindowFrame(title, new GuideRoot(_capi), () => TryClose(),
-            titleHeight: 34f,
+            titleBarHeight: 34f,
             bodyColor: AtlasPalette.MidnightLeather,
             borderColor: AtlasPalette.BurnishedGold,
             cornerRadius: 16f);

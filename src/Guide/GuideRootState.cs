@@ -15,7 +15,6 @@ using Gui.Core.Framework;
 using Gui.Core.Layout;
 using Gui.Rendering;
 using Gui.Rendering.Text;
-using Gui.Vtml;
 using Gui.Widgets.Animations;
 using Gui.Widgets.Basic;
 using Gui.Widgets.Framework;

@@ -79,8 +79,8 @@ internal class MenuNavItemState : State<MenuNavItem>
                     sound.Play("click", Pitch.Varied(0.95f, 0.05f), 0.2f);
                     w.OnTap();
                 },
-                OnHover = _ => SetState(() => _hovered = true),
-                OnHoverExit = _ => SetState(() =>
+                OnMouseEnter = _ => SetState(() => _hovered = true),
+                OnMouseLeave = _ => SetState(() =>
                 {
                     _hovered = false;
                     _pressed = false;
@@ -123,7 +123,7 @@ internal class MenuNavItemState : State<MenuNavItem>
                 : _hovered
                     ? AtlasPalette.Vellum
                     : AtlasPalette.VellumMuted,
-            Weight = w.Active ? FontWeight.Semibold : FontWeight.Regular
+            Weight = w.Active ? FontWeight.SemiBold : FontWeight.Regular
         };
 
         return new AnimatedText(w.Title, style, AtlasUi.Fast, Curves.EaseOut);

@@ -162,8 +162,8 @@ internal class ServerMenuButtonState : State<ServerMenuButton>
                     sound.Play("click", Pitch.Varied(0.95f, 0.05f), 0.2f);
                     Widget.OnOpen();
                 },
-                OnHover = _ => SetState(() => _hovered = true),
-                OnHoverExit = _ => SetState(() =>
+                OnMouseEnter = _ => SetState(() => _hovered = true),
+                OnMouseLeave = _ => SetState(() =>
                 {
                     _hovered = false;
                     _pressed = false;

@@ -70,6 +70,7 @@ namespace Gui
     {
         public static GuiModSystem Instance { get; private set; }
         public SkiaRenderer SkiaRenderer { get; }
+        public Gui.Rendering.SkiaAssetLoader SkiaAssetLoader { get; }
     }
 
     public class SkiaRenderer
@@ -91,10 +92,13 @@ namespace Gui.Widgets.Basic
         public Vector4? TitleBarTextColor { get; }
         public float TitleFontSize { get; }
         public float CornerRadius { get; }
-        public WindowFrame(string title, Widget child, Action onClose = null, float titleBarHeight = 30, Vector4? titleBarColor = null, Vector4? titleBarTextColor = null, float titleFontSize = 14, float cornerRadius = 0) : base(null)
+        public Vector4? BodyColor { get; }
+        public Vector4? BorderColor { get; }
+        public WindowFrame(string title, Widget child, Action onClose = null, float titleBarHeight = 30, Vector4? titleBarColor = null, Vector4? titleBarTextColor = null, float titleFontSize = 14, float cornerRadius = 0, Vector4? bodyColor = null, Vector4? borderColor = null) : base(null)
         {
             Title = title; Child = child; OnClose = onClose; TitleBarHeight = titleBarHeight; TitleBarColor = titleBarColor;
             TitleBarTextColor = titleBarTextColor; TitleFontSize = titleFontSize; CornerRadius = cornerRadius;
+            BodyColor = bodyColor; BorderColor = borderColor;
         }
         protected internal override IEnumerable<Widget> HostChildren() => [new Text(Title), Child];
     }

@@ -45,7 +45,7 @@ namespace Gui.Widgets.Layout
         public float Bottom { get; }
         private EdgeInsets(float l, float t, float r, float b) { Left = l; Top = t; Right = r; Bottom = b; }
         public static EdgeInsets All(float v) => new(v, v, v, v);
-        public static EdgeInsets Symmetric(float vertical, float horizontal) => new(horizontal, vertical, horizontal, vertical);
+        public static EdgeInsets Symmetric(float vertical = 0, float horizontal = 0) => new(horizontal, vertical, horizontal, vertical);
         public static EdgeInsets Only(float left = 0, float top = 0, float right = 0, float bottom = 0) => new(left, top, right, bottom);
         public static EdgeInsets Ltrb(float left, float top, float right, float bottom) => new(left, top, right, bottom);
         public static readonly EdgeInsets Zero = new(0, 0, 0, 0);
@@ -73,7 +73,7 @@ namespace Gui.Widgets.Layout
         public MainAxisAlignment MainAxisAlignment { get; }
         public CrossAxisAlignment CrossAxisAlignment { get; }
         public MainAxisSize MainAxisSize { get; }
-        public IReadOnlyList<Widget> Children { get; }
+        public IReadOnlyList<Widget> Children { get; init; }
         protected Flex(float spacing, MainAxisAlignment mainAxisAlignment, CrossAxisAlignment crossAxisAlignment, MainAxisSize mainAxisSize, IEnumerable<Widget> children, Key key) : base(key)
         {
             Spacing = spacing;
