@@ -47,6 +47,8 @@ namespace Vintagestory.Server
             player.Entity = Game.CreatePlayerEntity(player);
             if (data.Inventory != null) player.Inventory.FromTree(TreeAttribute.CreateFromBytes(Convert.FromBase64String(data.Inventory)));
             if (data.Position != null) player.Entity.SetPos(data.Position[0], data.Position[1], data.Position[2]);
+            player.Entity.OnEntitySpawn();
+            Game.Events.TriggerEntitySpawn(player.Entity);
             Clients[client.Id] = client;
             if (isNew) Game.Events.OnPlayerCreate(player);
             Game.Print($"server: {player.PlayerName} joins");
