@@ -114,7 +114,7 @@ public sealed class GmPassClient : IDisposable
     private void OnResult(GmPassResultPacket packet)
     {
         _model!.ApplyResult(packet);
-        if (packet.Outcome == GmPassOutcome.Granted)
+        if (packet.Outcome == GmPassOutcome.Accepted)
         {
             CloseScreen();
             return;

@@ -62,9 +62,9 @@ public class GmPassModel : ChangeNotifier
         AttemptsLeft = packet.AttemptsLeft;
         LockedMinutesLeft = packet.LockedMinutesLeft;
         ErrorKey = packet.MessageKey;
-        // Outcomes other than Granted and LockedOut leave Mode as the last challenge set it, so
+        // Outcomes other than Accepted and LockedOut leave Mode as the last challenge set it, so
         // only ErrorKey and the counters change.
-        if (packet.Outcome == GmPassOutcome.Granted)
+        if (packet.Outcome == GmPassOutcome.Accepted)
         {
             Mode = GmPassMode.Off;
         }

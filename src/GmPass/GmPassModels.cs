@@ -7,6 +7,8 @@ using Newtonsoft.Json;
 
 namespace belvarex.GmPass;
 
+// Superseded by the GmPassAccount in GmPassModSystem.cs, the record the store and rules use.
+#if false
 public sealed class GmPassAccount
 {
     public string PlayerUid = "";
@@ -19,6 +21,7 @@ public sealed class GmPassAccount
 
     public long ChangedUtc;
 }
+#endif
 
 public sealed class GmPassFile
 {

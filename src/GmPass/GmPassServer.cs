@@ -559,7 +559,7 @@ namespace belvarex.GmPass
 
             // An attempt without a pending mode, for example after Unlock removed it, is ignored
             // without an answer.
-            if (!_modes.TryGetValue(uid, out var currentMode) || currentMode == GmPassMode.None) return; // a stray retry
+            if (!_modes.TryGetValue(uid, out var currentMode) || currentMode == GmPassMode.Off) return; // a stray retry
             if (!_nonces.TryGetValue(uid, out var nonce)) return;
 
             // An empty envelope in any mode returns without an answer. Only in Rotate mode is the

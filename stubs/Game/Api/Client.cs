@@ -4,6 +4,8 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Client
 {
+    public delegate void PlayerDelegate(IPlayer byPlayer);
+
     public interface IClientPlayer : IPlayer
     {
         EnumCameraMode CameraMode { get; }

@@ -9,18 +9,21 @@ namespace Vintagestory.API.Common
         bool IsMandatoryArg { get; }
         /// <summary>Takes its value from the words; returns an error text or null.</summary>
         string TryParse(Queue<string> words, Caller caller, out object value);
+        object GetValue();
     }
 
     public partial class ArgParser(string name, bool mandatory, Func<Queue<string>, Caller, (object, string)> parse) : ICommandArgumentParser
     {
         public string ArgName => name;
         public bool IsMandatoryArg => mandatory;
+        private object last;
+        public object GetValue() => last ?? Default;
         public string TryParse(Queue<string> words, Caller caller, out object value)
         {
-            value = null;
+            value = last = null;
             if (words.Count == 0) return mandatory ? "Missing argument " + name : null;
             var (v, err) = parse(words, caller);
-            value = v;
+            value = last = v;
             return err;
         }
     }

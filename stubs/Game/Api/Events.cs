@@ -7,8 +7,6 @@ using Vintagestory.API.Server;
 
 namespace Vintagestory.API.Common
 {
-    public delegate void PlayerDelegate(IPlayer byPlayer);
-
     public interface IEventAPI
     {
         long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
@@ -104,7 +102,7 @@ namespace Vintagestory.API.Common
         public string Command;
         public string SubCmdCode;
         public CmdArgs RawArgs;
-        public object[] Parsers;
+        public ICommandArgumentParser[] Parsers;
         public object[] ParserResults = [];
         public int ArgCount => ParserResults.Length;
         public object this[int index] => index < ParserResults.Length ? ParserResults[index] : null;

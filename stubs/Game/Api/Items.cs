@@ -310,6 +310,7 @@ namespace Vintagestory.API.Common
         object OpenInventory(IInventory inventory);
         object CloseInventory(IInventory inventory);
         void CloseInventoryAndSync(IInventory inventory);
+        List<IInventory> OpenedInventories { get; }
         bool HasInventory(IInventory inventory);
         void DropAllInventoryItems(IInventory inventory);
         void BroadcastHotbarSlot();

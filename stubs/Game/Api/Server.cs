@@ -9,11 +9,12 @@ namespace Vintagestory.API.Server
 
     public enum EnumClientState { Offline, Connecting, Connected, Playing, Queued }
 
+    public delegate void PlayerDelegate(IServerPlayer byPlayer);
+
     public interface IServerPlayer : IPlayer
     {
         EnumClientState ConnectionState { get; }
         IServerPlayerData ServerData { get; }
-        string Role { get; }
         string IpAddress { get; }
         int ClientId { get; }
         void SendMessage(int groupId, string message, EnumChatType chatType, string data = null);
@@ -75,7 +76,11 @@ namespace Vintagestory.API.Server
     public delegate void BlockBreakDelegate(IServerPlayer byPlayer, BlockSelection blockSel, ref float dropQuantityMultiplier, ref EnumHandling handling);
     public delegate bool CanUseDelegate(IServerPlayer byPlayer, BlockSelection blockSel);
     public delegate bool CanPlaceOrBreakDelegate(IServerPlayer byPlayer, BlockSelection blockSel, out string claimant);
-    public delegate void OnInteractDelegate(IServerPlayer byPlayer, Entity targetEntity);
+    public delegate void OnInteractDelegate(Entity entity, IPlayer byPlayer, ItemSlot slot, Vec3d hitPosition, int mode, ref EnumHandling handling);
+    public delegate void HandInteractDelegate(IServerPlayer byPlayer, EnumHandInteractNw handInteract, float secondsPassed, ref EnumHandling handling);
+    public delegate EnumHandling ActiveSlotChangeDelegate(IServerPlayer byPlayer, ActiveSlotChangeEventArgs args);
+    public enum EnumHandInteractNw { StartHeldItemUse, CancelHeldItemUse, StopHeldItemUse, StartBlockUse, CancelBlockUse, StopBlockUse }
+    public class ActiveSlotChangeEventArgs(int fromSlot, int toSlot) { public int FromSlot { get; } = fromSlot; public int ToSlot { get; } = toSlot; }
     public delegate void TestBlockAccessClaimDelegate(IPlayer player, BlockSelection blockSel, EnumBlockAccessFlags accessType, ref string claimant, EnumWorldAccessResponse response);
     public delegate EnumWorldAccessResponse TestBlockAccessClaimDelegate2(IPlayer player, BlockSelection blockSel, EnumBlockAccessFlags accessType, ref string claimant, LandClaim claim, EnumWorldAccessResponse response);
 
@@ -98,6 +103,8 @@ namespace Vintagestory.API.Server
         event CanUseDelegate CanUseBlock;
         event CanPlaceOrBreakDelegate CanPlaceOrBreakBlock;
         event OnInteractDelegate OnPlayerInteractEntity;
+        event HandInteractDelegate HandInteract;
+        event ActiveSlotChangeDelegate BeforeActiveSlotChanged;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
         void Timer(Action handler, double interval);
     }

@@ -1,4 +1,5 @@
 // Game stand-in: the game's own classes, registered before any mod starts.
+using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.Common;
 

@@ -92,7 +92,7 @@ namespace Vintagestory.Common
         public object CloseInventory(IInventory inventory) { OpenedInventories.Remove(inventory); return null; }
         public void CloseInventoryAndSync(IInventory inventory) => CloseInventory(inventory);
         public bool HasInventory(IInventory inventory) => Inventories.ContainsValue(inventory) || OpenedInventories.Contains(inventory);
-        public readonly List<IInventory> OpenedInventories = [];
+        public List<IInventory> OpenedInventories { get; } = [];
         public void DropAllInventoryItems(IInventory inventory) { foreach (var s in inventory) if (s.Itemstack != null) { player.Entity?.World.SpawnItemEntity(s.Itemstack, player.Entity.Pos.XYZ); s.Itemstack = null; } }
         public void BroadcastHotbarSlot() { }
 

@@ -67,7 +67,6 @@ namespace Vintagestory.Server
 
         public EnumClientState ConnectionState { get; set; } = EnumClientState.Playing;
         public IServerPlayerData ServerData => serverdata;
-        string IServerPlayer.Role => Role.Code;
         public string IpAddress => "127.0.0.1";
         public int ClientId => client?.Id ?? 0;
 
@@ -109,6 +108,8 @@ namespace Vintagestory.Server
         public event CanUseDelegate CanUseBlock;
         public event CanPlaceOrBreakDelegate CanPlaceOrBreakBlock;
         public event OnInteractDelegate OnPlayerInteractEntity;
+        public event HandInteractDelegate HandInteract;
+        public event ActiveSlotChangeDelegate BeforeActiveSlotChanged;
         private readonly Dictionary<EnumServerRunPhase, List<Action>> phases = new();
         public void ServerRunPhase(EnumServerRunPhase runPhase, Action handler) { if (!phases.TryGetValue(runPhase, out var l)) phases[runPhase] = l = []; l.Add(handler); }
         public void Timer(Action handler, double interval) => RegisterGameTickListener(_ => handler(), (int)(interval * 1000));
@@ -138,7 +139,12 @@ namespace Vintagestory.Server
         public void OnBreakBlock(IServerPlayer p, BlockSelection sel, ref float mul, ref EnumHandling handling) => BreakBlock?.Invoke(p, sel, ref mul, ref handling);
         public void OnDidBreak(IServerPlayer p, int oldId, BlockSelection sel) => DidBreakBlock?.Invoke(p, oldId, sel);
         public void OnDidPlace(IServerPlayer p, int oldId, BlockSelection sel, ItemStack stack) => DidPlaceBlock?.Invoke(p, oldId, sel, stack);
-        public void OnInteractEntity(IServerPlayer p, Entity e) => OnPlayerInteractEntity?.Invoke(p, e);
+        public EnumHandling OnHandInteract(IServerPlayer p, EnumHandInteractNw kind)
+        {
+            var handling = EnumHandling.PassThrough;
+            HandInteract?.Invoke(p, kind, 0, ref handling);
+            return handling;
+        }
     }
 
     public class ServerNetworkChannel(ServerSide side, string name) : ChannelBase(side, name), IServerNetworkChannel

@@ -66,7 +66,13 @@ namespace Vintagestory.Server
 
         public void DisconnectPlayer(ConnectedClient client, string othersKickmessage, string hisKickMessage)
         {
-            if (client?.Player == null) return;
+            if (client == null) return;
+            if (client.Player == null)
+            {
+                Game.Print($"server: {client.SentPlayerName} was refused" + (string.IsNullOrEmpty(hisKickMessage) ? "" : ": " + hisKickMessage));
+                if (client.IsLocal) Game.Print("client: disconnected" + (string.IsNullOrEmpty(hisKickMessage) ? "" : ": " + hisKickMessage));
+                return;
+            }
             var player = client.Player;
             Clients.Remove(client.Id);
             Game.StorePlayer(player);
@@ -221,6 +227,7 @@ namespace Vintagestory.Server
                     break;
                 case "say":
                     var msg = raw.Length > 4 ? raw[4..] : "";
+                    if (!me.HasPrivilege(Privilege.chat)) { me.SendIngameError("noprivilege", "No privilege to chat"); break; }
                     if (!Events.OnPlayerChat(me, ref msg)) Print($"chat to all: {me.PlayerName}: {msg}");
                     break;
                 case "join":
@@ -256,6 +263,7 @@ namespace Vintagestory.Server
                     var p = Named(a[0]);
                     var killer = a.Length > 1 ? Named(a[1]) : null;
                     var ds = new DamageSource { Source = killer != null ? EnumDamageSource.Player : EnumDamageSource.Unknown, Type = EnumDamageType.BluntAttack, SourceEntity = killer?.Entity, CauseEntity = killer?.Entity };
+                    if (!p.Entity.ShouldReceiveDamage(ds, float.MaxValue)) { Print($"server: {p.PlayerName} takes no damage"); break; }
                     p.Entity.Die(EnumDespawnReason.Death, ds);
                     Events.OnPlayerDeath(p, ds);
                     Print($"server: {p.PlayerName} died" + (killer != null ? " by " + killer.PlayerName : ""));
@@ -280,6 +288,7 @@ namespace Vintagestory.Server
                     var block = World.GetBlock(new AssetLocation(a[0]));
                     if (block == null) { Print($"server: no block {a[0]}"); break; }
                     var sel = Sel(Pos(a, 1));
+                    if (!me.HasPrivilege(Privilege.build)) { me.SendIngameError("noprivilege", "No privilege to build"); break; }
                     if (!Events.OnCanPlaceOrBreak(me, sel, out var claimant)) { me.SendIngameError("claimed", "Claimed by " + claimant); break; }
                     string failure = null;
                     var stack = new ItemStack(block);
@@ -296,6 +305,7 @@ namespace Vintagestory.Server
                     var sel = Sel(Pos(a, 0));
                     var block = sel.Block;
                     if (block == null || block.Id == 0) { Print("server: nothing to break there"); break; }
+                    if (!me.HasPrivilege(Privilege.build)) { me.SendIngameError("noprivilege", "No privilege to build"); break; }
                     if (!Events.OnCanPlaceOrBreak(me, sel, out var claimant)) { me.SendIngameError("claimed", "Claimed by " + claimant); break; }
                     float mul = 1; var handling = EnumHandling.PassThrough;
                     Events.OnBreakBlock(me, sel, ref mul, ref handling);
@@ -309,6 +319,7 @@ namespace Vintagestory.Server
                 {
                     var sel = Sel(Pos(a, 0));
                     if (sel.Block == null || sel.Block.Id == 0) break;
+                    if (!me.HasPrivilege(Privilege.useblock)) { me.SendIngameError("noprivilege", "No privilege to use blocks"); break; }
                     if (!Events.OnCanUse(me, sel)) { me.SendIngameError("useblockdenied", "You may not use this block"); break; }
                     sel.Block.OnBlockInteractStart(Main, me, sel);
                     break;
@@ -317,6 +328,7 @@ namespace Vintagestory.Server
                 {
                     var slot = me.InventoryManager.ActiveHotbarSlot;
                     if (slot.Itemstack == null) break;
+                    if (Events.OnHandInteract(me, EnumHandInteractNw.StartHeldItemUse) == EnumHandling.PreventDefault) break;
                     var sel = a.Length >= 3 ? Sel(Pos(a, 0)) : null;
                     var handling = EnumHandHandling.NotHandled;
                     slot.Itemstack.Collectible.OnHeldInteractStart(slot, me.Entity, sel, null, true, ref handling);
@@ -362,6 +374,7 @@ namespace Vintagestory.Server
         public override void Receive(string channel, byte[] data)
         {
             if (channel == WorldSync.ChatChannel) { var text = System.Text.Encoding.UTF8.GetString(data); Clock.Enqueue(() => Handle(text.StartsWith('/') ? "/" : "say", [], text.StartsWith('/') ? text : "say " + text)); return; }
+            if (LocalPlayer?.client == null) return;
             if (Channels.TryGetValue(channel, out var ch)) Clock.Enqueue(() => ch.Dispatch(data, LocalPlayer));
         }
 
