@@ -209,6 +209,11 @@ namespace Vintagestory.API.Common.Entities
 
     public enum EnumFoodCategory { Unknown = -1, Fruit, Vegetable, Protein, Grain, Dairy, NoNutrition }
 
+    public class EntityItem : Entity
+    {
+        public ItemSlot Slot = new DummySlot();
+        public ItemStack Itemstack { get => Slot.Itemstack; set => Slot.Itemstack = value; }
+    }
 }
 
 namespace Vintagestory.API.Common
@@ -249,5 +254,6 @@ namespace Vintagestory.API.Common.Entities
     {
         public ItemSlot Slot = new DummySlot();
         public ItemStack Itemstack { get => Slot.Itemstack; set => Slot.Itemstack = value; }
+        public override bool ShouldReceiveDamage(DamageSource damageSource, float damage) => base.ShouldReceiveDamage(damageSource, damage);
     }
 }
