@@ -7,8 +7,6 @@ namespace Vintagestory.API.Server
 {
     public enum EnumServerRunPhase { Start, Initialization, Configuration, LoadGamePre, ModsAndConfigReady, GameReady, WorldReady, RunGame, Shutdown, Exit, Standby }
 
-    public delegate void PlayerDelegate(IServerPlayer byPlayer);
-
     public enum EnumClientState { Offline, Connecting, Connected, Playing, Queued }
 
     public delegate void PlayerDelegate(IServerPlayer byPlayer);
