@@ -233,7 +233,7 @@ public class AdminMessageGui : GuiBase
                                     duration: TimeSpan.Zero,
                                     alignment: Alignment.Center,
                                     child: new Container(
-                                        style: new BoxStyle
+                                        decoration: new BoxStyle
                                         {
                                             Gradient = new LinearGradient(100, new[]
                                             {
@@ -314,7 +314,7 @@ public class AdminMessageGui : GuiBase
         private static Widget AccentBar(ColorScheme colors, float glow)
         {
             return new Container(
-                style: new BoxStyle
+                decoration: new BoxStyle
                 {
                     Height = 4,
                     Gradient = new LinearGradient(0, new[]
@@ -508,8 +508,8 @@ public class AdminMessageGui : GuiBase
                             _hovered = false;
                             _pressed = false;
                         }),
-                        onMouseDown: _ => SetState(() => _pressed = true),
-                        onMouseUp: _ => SetState(() => _pressed = false)
+                        onPointerDown: _ => SetState(() => _pressed = true),
+                        onPointerUp: _ => SetState(() => _pressed = false)
                     )
                 );
             });

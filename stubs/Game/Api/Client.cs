@@ -152,6 +152,7 @@ namespace Vintagestory.API.Client
         new IClientNetworkAPI Network { get; }
         IInputAPI Input { get; }
         IGuiAPI Gui { get; }
+        List<GuiDialog> OpenedGuis { get; }
         IRenderAPI Render { get; }
         IShaderAPI Shader { get; }
         ITesselatorAPI Tesselator { get; }
@@ -181,6 +182,9 @@ namespace Vintagestory.API.Client
         public virtual bool PrefersUngrabbedMouse => true;
         public virtual bool Focused => opened;
         public virtual EnumDialogType DialogType => EnumDialogType.Dialog;
+        public virtual bool Focusable => true;
+        public virtual bool ShouldReceiveMouseEvents() => IsOpened();
+        public virtual bool ShouldReceiveKeyboardEvents() => IsOpened() && Focusable;
 
         public virtual bool TryOpen()
         {

@@ -9,6 +9,8 @@ namespace Vintagestory.API.Common
         bool IsMandatoryArg { get; }
         /// <summary>Takes its value from the words; returns an error text or null.</summary>
         string TryParse(Queue<string> words, Caller caller, out object value);
+        /// <summary>The value the last parse gave.</summary>
+        object GetValue();
     }
 
     public partial class ArgParser(string name, bool mandatory, Func<Queue<string>, Caller, (object, string)> parse) : ICommandArgumentParser
@@ -17,12 +19,14 @@ namespace Vintagestory.API.Common
         public bool IsMandatoryArg => mandatory;
         public string TryParse(Queue<string> words, Caller caller, out object value)
         {
-            value = null;
+            value = lastValue = null;
             if (words.Count == 0) return mandatory ? "Missing argument " + name : null;
             var (v, err) = parse(words, caller);
-            value = v;
+            value = lastValue = v;
             return err;
         }
+        private object lastValue;
+        public object GetValue() => lastValue ?? Default;
     }
 
     public class CommandArgumentParsers

@@ -128,6 +128,7 @@ namespace Vintagestory.Client.NoObf
         public override IChatCommandApi ChatCommands => client.Commands;
         public IInputAPI Input => client.Input;
         public IGuiAPI Gui => client.Gui;
+        public List<GuiDialog> OpenedGuis => client.Gui.OpenedGuis;
         public IRenderAPI Render { get; } = new RenderAPI();
         public IShaderAPI Shader => null;
         public ITesselatorAPI Tesselator => null;
