@@ -103,7 +103,6 @@ namespace Vintagestory.API.Common
         public string SubCmdCode;
         public CmdArgs RawArgs;
         public ICommandArgumentParser[] Parsers = [];
-        public ICommandArgumentParser[] Parsers;
         public object[] ParserResults = [];
         public int ArgCount => ParserResults.Length;
         public object this[int index] => index < ParserResults.Length ? ParserResults[index] : null;
