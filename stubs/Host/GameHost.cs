@@ -40,6 +40,7 @@ public sealed class GameHost : IDisposable
 
     private readonly Queue<(string, byte[])> toClient = new(), toServer = new();
     private readonly ISide server, client;
+    private bool clientStarted;
     private readonly Action<string> output;
     private readonly object outputLock = new();
     public string DataPath { get; }
@@ -69,6 +70,7 @@ public sealed class GameHost : IDisposable
         server.Start(Setup(mods, "server"), new Link(this, true));
         Settle();
         client.Start(Setup([.. mods, .. extraClientMods ?? []], "client"), new Link(this, false));
+        clientStarted = true;
         Settle();
         client.Handle("connected", [], "connected");
         Settle();
@@ -138,7 +140,8 @@ public sealed class GameHost : IDisposable
         while (DateTime.UtcNow < deadline)
         {
             bool any = server.Pump();
-            while (toClient.TryDequeue(out var p)) { client.Receive(p.Item1, p.Item2); any = true; }
+            // What the server sends before the client has started waits for it.
+            while (clientStarted && toClient.TryDequeue(out var p)) { client.Receive(p.Item1, p.Item2); any = true; }
             any |= client.Pump();
             while (toServer.TryDequeue(out var p)) { server.Receive(p.Item1, p.Item2); any = true; }
             if (any) continue;
