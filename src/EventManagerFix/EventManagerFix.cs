@@ -12,6 +12,8 @@ using Vintagestory.API.Common;
 
 namespace belvarex.EventManagerFix;
 
+public class EventManagerFixModSystem : ModSystem { public override void Start(ICoreAPI api) => new Harmony(Mod.Info.ModID).CreateClassProcessor(typeof(EventManagerFix)).Patch(); }
+
 [HarmonyPatch(typeof(EventManager), nameof(EventManager.TriggerGameTick))]
 public static class EventManagerFix
 {

@@ -4,7 +4,6 @@
  */
 using Cairo;
 using HarmonyLib;
-using belvarex.HungerGamesBlock;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.CommandAbbr;

@@ -14,6 +14,10 @@ public sealed class SideLoadContext(string name, string mainAssemblyPath) : Asse
     protected override Assembly? Load(AssemblyName assemblyName)
     {
         if (assemblyName.Name == typeof(ISide).Assembly.GetName().Name) return typeof(ISide).Assembly;
+        // Harmony (with the MonoMod it carries) cannot be loaded twice in one process: the helper code it
+        // generates is found by name, so the second copy would pick up the first one's. Both sides share the
+        // default context's copy; each still patches only its own copies of the game and the mods.
+        if (assemblyName.Name == "0Harmony") return null;
         var path = resolver.ResolveAssemblyToPath(assemblyName);
         if (path == null)
         {
@@ -67,7 +71,6 @@ public sealed class GameHost : IDisposable
         server = CreateSide("server", "Vintagestory.Server.ServerSide");
         client = CreateSide("client", "Vintagestory.Client.NoObf.ClientSide");
         server.Start(Setup(mods, "server"), new Link(this, true));
-        Settle();
         client.Start(Setup([.. mods, .. extraClientMods ?? []], "client"), new Link(this, false));
         Settle();
         client.Handle("connected", [], "connected");

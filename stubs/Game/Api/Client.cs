@@ -19,7 +19,7 @@ namespace Vintagestory.API.Client
 
     public delegate void KeyEventDelegate(KeyEvent e);
     public delegate bool ActionConsumable();
-    public delegate void IsPlayerReadyDelegate(ref EnumHandling handling);
+    public delegate bool IsPlayerReadyDelegate(ref EnumHandling handling);
 
     public class KeyEvent
     {
@@ -222,6 +222,8 @@ namespace Vintagestory.API.Client
     }
 
     public enum EnumDialogType { Dialog, HUD }
+
+    public delegate bool CanClickSlotDelegate(int slotid);
 
     public abstract class HudElement : GuiDialog
     {

@@ -207,6 +207,19 @@ namespace Vintagestory.API.Common.Entities
 
     public enum EnumHandInteract { None, HeldItemAttack, HeldItemInteract, BlockBuild, BlockInteract }
 
+    public enum EnumFoodCategory { Unknown = -1, Fruit, Vegetable, Protein, Grain, Dairy, NoNutrition }
+
+    public class EntityItem : Entity
+    {
+        public ItemSlot Slot = new DummySlot();
+        public ItemStack Itemstack { get => Slot.Itemstack; set => Slot.Itemstack = value; }
+    }
+}
+
+namespace Vintagestory.API.Common
+{
+    using Vintagestory.API.Common.Entities;
+
     public class EntityAgent : Entity
     {
         public EntityControls Controls = new();
@@ -222,8 +235,6 @@ namespace Vintagestory.API.Common.Entities
         public double LastSelectedSlotChange;
     }
 
-    public enum EnumFoodCategory { Unknown = -1, Fruit, Vegetable, Protein, Grain, Dairy, NoNutrition }
-
     public class EntityPlayer : EntityAgent
     {
         public string PlayerUID;
@@ -232,12 +243,13 @@ namespace Vintagestory.API.Common.Entities
         public override ItemSlot RightHandItemSlot { get => Player?.InventoryManager.ActiveHotbarSlot; set { } }
         public override bool TryGiveItemStack(ItemStack itemstack) => Player?.InventoryManager.TryGiveItemstack(itemstack) ?? false;
         public override string GetName() => Player?.PlayerName ?? base.GetName();
+        public override string GetInfoText()
+        {
+            var sb = new System.Text.StringBuilder(base.GetInfoText());
+            var cls = WatchedAttributes.GetString("characterClass");
+            if (cls != null && Lang.HasTranslation("characterclass-" + cls)) sb.AppendLine(Lang.Get("Class: {0}", Lang.Get("characterclass-" + cls)));
+            return sb.ToString();
+        }
         public override IInventory GearInventory { get => Player?.InventoryManager.GetOwnInventory(GlobalConstants.characterInvClassName); set { } }
-    }
-
-    public class EntityItem : Entity
-    {
-        public ItemSlot Slot = new DummySlot();
-        public ItemStack Itemstack { get => Slot.Itemstack; set => Slot.Itemstack = value; }
     }
 }

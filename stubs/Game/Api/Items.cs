@@ -64,6 +64,7 @@ namespace Vintagestory.API.Common
         public virtual void OnHeldIdle(ItemSlot slot, EntityAgent byEntity) { }
         public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo) { }
         public T GetCollectibleBehavior<T>(bool withInheritance = false) where T : CollectibleBehavior => CollectibleBehaviors.OfType<T>().FirstOrDefault();
+        public T GetCollectibleInterface<T>() where T : class => this as T ?? CollectibleBehaviors.OfType<T>().FirstOrDefault();
         public bool HasBehavior<T>() where T : CollectibleBehavior => GetCollectibleBehavior<T>() != null;
         public override string ToString() => Code?.ToString();
     }

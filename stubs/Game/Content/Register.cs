@@ -1,6 +1,9 @@
 // Game stand-in: the game's own classes, registered before any mod starts.
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Common;
 using Vintagestory.Common;
+
+[assembly: ModInfo("Game", "game")]
 
 namespace Vintagestory.GameContent
 {
@@ -12,6 +15,14 @@ namespace Vintagestory.GameContent
             reg.EntityBehaviors["hunger"] = typeof(EntityBehaviorHunger);
             reg.Entities["EntityPlayer"] = typeof(EntityPlayer);
             reg.BlockClassToTypeMapping["BlockBloomery"] = typeof(BlockBloomery);
+            reg.ItemClassToTypeMapping["ItemTemporalGear"] = typeof(ItemTemporalGear);
+            reg.ItemClassToTypeMapping["ItemCoolingLiquid"] = typeof(ItemCoolingLiquid);
+            reg.ItemClassToTypeMapping["ItemChisel"] = typeof(ItemChisel);
+            reg.BlockClassToTypeMapping["BlockForge"] = typeof(BlockForge);
+            reg.BlockClassToTypeMapping["BlockBarrel"] = typeof(BlockBarrel);
+            reg.BlockClassToTypeMapping["BlockMicroBlock"] = typeof(BlockMicroBlock);
+            reg.BlockEntityClasses["Barrel"] = typeof(BlockEntityBarrel);
+            reg.BlockEntityClasses["MicroBlock"] = typeof(BlockEntityMicroBlock);
         }
     }
 }

@@ -38,7 +38,7 @@ namespace Vintagestory.Client.NoObf
         public void OnKeyDown(KeyEvent e) { foreach (var h in KeyDown?.GetInvocationList().Cast<KeyEventDelegate>() ?? []) { h(e); if (e.Handled) break; } }
         public void OnLevelFinalize() => LevelFinalize?.Invoke();
         public void OnLeftWorld() => LeftWorld?.Invoke();
-        public bool OnIsPlayerReady() { var h = EnumHandling.PassThrough; IsPlayerReady?.Invoke(ref h); return h == EnumHandling.PassThrough; }
+        public bool OnIsPlayerReady() { var h = EnumHandling.PassThrough; return (IsPlayerReady?.GetInvocationList().Cast<IsPlayerReadyDelegate>().All(d => d(ref h)) ?? true) && h == EnumHandling.PassThrough; }
         public void OnPlayerJoin(IPlayer p) => PlayerJoin?.Invoke(p);
         public bool OnReloadShader() => ReloadShader?.GetInvocationList().Cast<ActionBoolReturn>().All(d => d()) ?? true;
     }
@@ -85,17 +85,44 @@ namespace Vintagestory.Client.NoObf
         public void RegisterDialog(params GuiDialog[] dialogs) => LoadedGuis.AddRange(dialogs);
     }
 
+    /// <summary>The client's own commands: `.setting NAME [VALUE]` shows or changes a client setting.</summary>
+    public class SystemClientCommands
+    {
+        private readonly ClientMain game;
+
+        public SystemClientCommands(ClientMain game, ClientSide side)
+        {
+            this.game = game;
+            side.Commands.Create("setting").WithDescription("Show or set a client setting")
+                .WithArgs(side.Commands.Parsers.Word("name"), side.Commands.Parsers.OptionalWord("value")).HandleWith(OnCmdSetting);
+        }
+
+        private TextCommandResult OnCmdSetting(TextCommandCallingArgs targs)
+        {
+            var name = (string)targs[0];
+            var settings = ClientSettings.Inst;
+            if (targs[1] is not string value) return TextCommandResult.Success(name + " is " + (settings.Values.GetValueOrDefault(name) ?? "not set"));
+            settings.Values[name] = int.TryParse(value, out var n) ? n : value;
+            settings.Save();
+            return TextCommandResult.Success(name + " set to " + value);
+        }
+    }
+
     /// <summary>The client settings, kept in clientsettings.json in the data folder.</summary>
     public class ClientSettings : ISettings
     {
+        public static ClientSettings Inst;
         private readonly string path;
-        private readonly Dictionary<string, object> values;
+        public readonly Dictionary<string, object> Values;
+        private Dictionary<string, object> values => Values;
+        public static int Minbrightness { get => Inst.Int["minbrightness"]; set => Inst.Int["minbrightness"] = value; }
         public ClientSettings(string path)
         {
+            Inst = this;
             this.path = path;
-            values = File.Exists(path) ? JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(path)) ?? new() : new();
+            Values = File.Exists(path) ? JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(path)) ?? new() : new();
         }
-        private void Save() { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllText(path, JsonConvert.SerializeObject(values, Formatting.Indented)); }
+        public void Save() { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllText(path, JsonConvert.SerializeObject(values, Formatting.Indented)); }
         public ISettingsClass<string> String => new Of<string>(this);
         public ISettingsClass<int> Int => new Of<int>(this);
         public ISettingsClass<float> Float => new Of<float>(this);
@@ -176,6 +203,7 @@ namespace Vintagestory.Client.NoObf
             LocalPlayer.Inventory.CreateInventories(Api);
             Players.Add(LocalPlayer);
             LocalPlayer.Entity = CreatePlayerEntity(LocalPlayer);
+            new SystemClientCommands(Main, this);
             foreach (var s in systems) s.StartClientSide(Api);
         }
 
@@ -183,6 +211,7 @@ namespace Vintagestory.Client.NoObf
         public void Connected()
         {
             Events.OnLevelFinalize();
+            Events.OnIsPlayerReady();
             Events.OnPlayerJoin(LocalPlayer);
             Clock.RunQueued();
         }

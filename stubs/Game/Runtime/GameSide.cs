@@ -28,16 +28,18 @@ namespace Vintagestory.Common
 
         public virtual void Start(SideSetup setup, IHostLink link)
         {
+            using var scope = System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(GameSide).Assembly)!.EnterContextualReflection();
             Setup = setup;
             Link = link;
             Logger = new LoggerBase((type, text) => Link.Print($"{Prefix} log [{type}] {text}"));
             Clock.Logger = Logger;
             GamePaths.DataPath = setup.DataPath;
+            HarmonyScope.Confine();
             ItemStack.Resolver = World.GetCollectible;
             Vintagestory.GameContent.GameContentRegistry.Register(Registry);
             foreach (var folder in setup.AssetFolders) Assets.AddOrigin(folder);
             TypeLoader.LoadLang(Assets);
-            ModLoader.Load(setup.ModAssemblies, CoreApi, ModInfoOf, Logger);
+            ModLoader.Load([typeof(GameSide).Assembly.Location, .. setup.ModAssemblies], CoreApi, ModInfoOf, Logger);
             var systems = ModLoader.Systems.ToList();
             foreach (var s in systems) s.StartPre(CoreApi);
             foreach (var s in systems) s.Start(CoreApi);

@@ -14,17 +14,17 @@ namespace Vintagestory.Common
     /// <summary>Tick listeners, delayed callbacks and the main-thread queue; game time passes only through Advance.</summary>
     public class GameClock
     {
-        private class Listener { public long Id; public Action<float> Handler; public int Interval; public long Next; public long Last; public bool Once; }
-        private readonly List<Listener> listeners = [];
+        private List<GameTickListener> listeners => Events.GameTickListeners;
+        public readonly EventManager Events = new();
         private readonly Queue<Action> mainThread = new();
         private readonly object queueLock = new();
         private long nextId = 1;
         public long ElapsedMilliseconds;
-        public ILogger Logger;
+        public ILogger Logger { get => Events.Logger; set => Events.Logger = value; }
 
         public long Register(Action<float> handler, int interval, int delay, bool once)
         {
-            var l = new Listener { Id = nextId++, Handler = handler, Interval = Math.Max(1, interval), Next = ElapsedMilliseconds + (once ? interval : interval + delay), Last = ElapsedMilliseconds, Once = once };
+            var l = new GameTickListener { Id = nextId++, Handler = handler, Interval = Math.Max(1, interval), Next = ElapsedMilliseconds + (once ? interval : interval + delay), Last = ElapsedMilliseconds, Once = once };
             listeners.Add(l);
             return l.Id;
         }
@@ -44,19 +44,16 @@ namespace Vintagestory.Common
             return any;
         }
 
-        /// <summary>Moves game time forward by ms, firing whatever falls due, in order.</summary>
+        /// <summary>Moves game time forward by ms: the game tick runs at each moment something falls due.</summary>
         public void Advance(long ms)
         {
             long end = ElapsedMilliseconds + ms;
             while (true)
             {
-                var due = listeners.Where(l => l.Next <= end).OrderBy(l => l.Next).ThenBy(l => l.Id).FirstOrDefault();
-                if (due == null) break;
-                ElapsedMilliseconds = Math.Max(ElapsedMilliseconds, due.Next);
-                float dt = (ElapsedMilliseconds - due.Last) / 1000f;
-                due.Last = ElapsedMilliseconds;
-                if (due.Once) listeners.Remove(due); else due.Next += due.Interval;
-                Run(() => due.Handler(dt));
+                var next = listeners.Where(l => l.Next <= end).OrderBy(l => l.Next).FirstOrDefault();
+                if (next == null) break;
+                ElapsedMilliseconds = Math.Max(ElapsedMilliseconds, next.Next);
+                Run(() => Events.TriggerGameTick(ElapsedMilliseconds, null));
                 RunQueued();
             }
             ElapsedMilliseconds = end;
@@ -69,6 +66,34 @@ namespace Vintagestory.Common
         }
     }
 
+    public class GameTickListener
+    {
+        public long Id; public Action<float> Handler; public int Interval; public long Next; public long Last; public bool Once;
+        /// <summary>The object whose method listens; null for a static method.</summary>
+        public object Origin() => Handler.Target;
+    }
+
+    /// <summary>The game tick: runs every tick listener and callback that is due.</summary>
+    public class EventManager
+    {
+        public readonly List<GameTickListener> GameTickListeners = [];
+        public ILogger Logger;
+
+        public void TriggerGameTick(long ellapsedMilliseconds, IWorldAccessor world)
+        {
+            var due = GameTickListeners.Where(l => l.Next <= ellapsedMilliseconds).OrderBy(l => l.Next).ThenBy(l => l.Id).ToList();
+            foreach (var l in due) { if (l.Once) GameTickListeners.Remove(l); else l.Next += l.Interval; }
+            foreach (var listener in due)
+            {
+                float dt = (ellapsedMilliseconds - listener.Last) / 1000f;
+                listener.Last = ellapsedMilliseconds;
+                var originType = listener.Origin().GetType();
+                try { listener.Handler(dt); }
+                catch (Exception e) { Logger?.Error("Exception in a tick listener of {0}: {1}", originType.Name, e); }
+            }
+        }
+    }
+
     public class GameWorld
     {
         public readonly List<Block> BlocksById = [];
@@ -78,7 +103,8 @@ namespace Vintagestory.Common
         public readonly Dictionary<BlockPos, int> BlockIds = new();
         public readonly Dictionary<BlockPos, BlockEntity> BlockEntities = new();
         public readonly Dictionary<long, Entity> Entities = new();
-        public readonly Dictionary<string, ChunkData> Chunks = new();
+        public readonly Dictionary<string, WorldChunk> Chunks = new();
+        public Func<string, WorldChunk> NewChunk;
         public readonly HashSet<BlockPos> DirtyBlockEntities = [];
         public readonly Random Rand = new(1);
 
@@ -89,24 +115,24 @@ namespace Vintagestory.Common
         public CollectibleObject GetCollectible(EnumItemClass cls, string code) => cls == EnumItemClass.Block ? GetBlock(new AssetLocation(code)) : GetItem(new AssetLocation(code));
         public List<CollectibleObject> Collectibles => BlocksById.Cast<CollectibleObject>().Concat(ItemsById).ToList();
 
-        public ChunkData ChunkAt(BlockPos pos)
+        public WorldChunk ChunkAt(BlockPos pos)
         {
             string key = (pos.X >> 5) + "," + (pos.Y >> 5) + "," + (pos.Z >> 5);
-            if (!Chunks.TryGetValue(key, out var c)) Chunks[key] = c = new ChunkData(this, key);
+            if (!Chunks.TryGetValue(key, out var c)) Chunks[key] = c = NewChunk?.Invoke(key) ?? new WorldChunk(this, key);
             return c;
         }
     }
 
     /// <summary>A 32-block chunk: its mod data and whether it must be saved.</summary>
-    public class ChunkData : IWorldChunk
+    public class WorldChunk : IWorldChunk
     {
         private readonly GameWorld world;
         public readonly string Key;
         public Dictionary<string, byte[]> ModData = new();
         public bool Dirty;
-        public ChunkData(GameWorld world, string key) { this.world = world; Key = key; }
+        public WorldChunk(GameWorld world, string key) { this.world = world; Key = key; }
         public bool Empty => false;
-        public void MarkModified() => Dirty = true;
+        public virtual void MarkModified() => Dirty = true;
         public void SetModdata(string key, byte[] data) { ModData[key] = data; MarkModified(); }
         public byte[] GetModdata(string key) => ModData.GetValueOrDefault(key);
         public void RemoveModdata(string key) { if (ModData.Remove(key)) MarkModified(); }

@@ -24,7 +24,8 @@ namespace Vintagestory.Common
         {
             foreach (var path in assemblyPaths)
             {
-                var asm = System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(ModLoaderImpl).Assembly)!.LoadFromAssemblyPath(path);
+                var asm = path == typeof(ModLoaderImpl).Assembly.Location ? typeof(ModLoaderImpl).Assembly
+                    : System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(ModLoaderImpl).Assembly)!.LoadFromAssemblyPath(path);
                 var info = infoOf(asm);
                 var mod = new Mod { Info = info, Logger = logger, SourcePath = path };
                 var list = new List<ModSystem>();

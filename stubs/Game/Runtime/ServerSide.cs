@@ -17,11 +17,14 @@ namespace Vintagestory.Server
         public Dictionary<int, ConnectedClient> Clients { get; } = new();
         private int nextClientId = 1;
         public Dictionary<long, Entity> LoadedEntities => Game.World.Entities;
+        private readonly Dictionary<string, WorldChunk> loadedChunks = side.World.Chunks;
+        public readonly ServerWorldMap WorldMap = new(side);
 
         public void DespawnEntity(Entity entity, EntityDespawnData reason)
         {
             entity.OnEntityDespawn(reason);
             Game.World.Entities.Remove(entity.EntityId);
+            ((ServerChunk)Game.World.ChunkAt(entity.Pos.AsBlockPos)).RemoveEntity(entity.EntityId);
             Game.Print($"server: entity {entity.Code} despawned");
         }
 
@@ -45,6 +48,7 @@ namespace Vintagestory.Server
             client.Player = player;
             player.ConnectionState = EnumClientState.Connected;
             player.Entity = Game.CreatePlayerEntity(player);
+            player.Entity.WatchedAttributes.SetString("characterClass", "commoner");
             if (data.Inventory != null) player.Inventory.FromTree(TreeAttribute.CreateFromBytes(Convert.FromBase64String(data.Inventory)));
             if (data.Position != null) player.Entity.SetPos(data.Position[0], data.Position[1], data.Position[2]);
             Clients[client.Id] = client;
@@ -80,6 +84,23 @@ namespace Vintagestory.Server
         public void SendOwnPlayerData(IServerPlayer player, bool sendInventory, bool sendPrivileges) { }
     }
 
+    /// <summary>A chunk on the server; what marks it for saving.</summary>
+    public class ServerChunk(GameWorld world, string key) : WorldChunk(world, key)
+    {
+        public readonly HashSet<long> EntityIds = [];
+        public override void MarkModified() => base.MarkModified();
+        /// <summary>Brings a chunk read from the save up to this version; nothing to change here.</summary>
+        public void UpdateForVersion() { }
+        public void AddEntity(Entity entity) { if (EntityIds.Add(entity.EntityId)) MarkModified(); }
+        public void RemoveEntity(long entityId) { if (EntityIds.Remove(entityId)) MarkModified(); }
+    }
+
+    public class ServerWorldMap(ServerSide side)
+    {
+        public void MarkBlockModified(BlockPos pos) => side.World.ChunkAt(pos).MarkModified();
+        public void MarkChunksDirty(BlockPos pos) => side.World.ChunkAt(pos).MarkModified();
+    }
+
     public class ServerSide : GameSide
     {
         public ServerMain Main;
@@ -103,6 +124,7 @@ namespace Vintagestory.Server
             Events = new ServerEventAPI(this);
             Net = new ServerNetworkAPI(this);
             Commands = new ChatCommandApi(name => Players.FirstOrDefault(p => p.Online && p.PlayerName.Equals(name, StringComparison.OrdinalIgnoreCase)));
+            World.NewChunk = key => new ServerChunk(World, key);
         }
 
         protected override void StartSide(List<ModSystem> systems)
@@ -141,7 +163,7 @@ namespace Vintagestory.Server
             Save = f.Game; Save.IsNew = false;
             Clock.ElapsedMilliseconds = f.ElapsedMilliseconds;
             foreach (var d in f.Players) PlayerData[d.PlayerUID] = d;
-            foreach (var (key, data) in f.ChunkModData) World.Chunks[key] = new ChunkData(World, key) { ModData = data };
+            foreach (var (key, data) in f.ChunkModData) { var c = new ServerChunk(World, key) { ModData = data }; World.Chunks[key] = c; c.UpdateForVersion(); }
             foreach (var (key, code) in f.Blocks)
             {
                 var block = World.GetBlock(new AssetLocation(code));

@@ -43,6 +43,7 @@ namespace Vintagestory.Common
         {
             entity.Api = Api; entity.World = this;
             side.World.Entities[entity.EntityId] = entity;
+            (side.World.ChunkAt(entity.Pos.AsBlockPos) as Vintagestory.Server.ServerChunk)?.AddEntity(entity);
             entity.OnEntitySpawn();
             ((EventApiBase)Api.Event).TriggerEntitySpawn(entity);
             side.Print($"{side.Prefix}: entity {entity.Code} appeared at {entity.Pos.AsBlockPos}");
@@ -104,7 +105,7 @@ namespace Vintagestory.Common
             var old = GetBlock(pos);
             if (old != null && old.Id != 0 && old.Id != blockId) old.OnBlockRemoved(side.CoreApi.World, pos);
             if (blockId == 0) W.BlockIds.Remove(pos); else W.BlockIds[pos] = blockId;
-            W.ChunkAt(pos).MarkModified();
+            if (side is Vintagestory.Server.ServerSide server) server.Main.WorldMap.MarkBlockModified(pos); else W.ChunkAt(pos).MarkModified();
             var block = W.GetBlock(blockId);
             if (block == null || blockId == 0) return;
             if (block.EntityClass != null) SpawnBlockEntity(block.EntityClass, pos, byItemstack);
@@ -115,7 +116,7 @@ namespace Vintagestory.Common
         {
             W.BlockIds[pos.Copy()] = blockId;
             if (W.BlockEntities.TryGetValue(pos, out var be)) be.Block = W.GetBlock(blockId);
-            W.ChunkAt(pos).MarkModified();
+            if (side is Vintagestory.Server.ServerSide server) server.Main.WorldMap.MarkChunksDirty(pos); else W.ChunkAt(pos).MarkModified();
         }
 
         public void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1f) => GetBlock(pos)?.OnBlockBroken(side.CoreApi.World, pos, byPlayer, dropQuantityMultiplier);
