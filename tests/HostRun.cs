@@ -13,10 +13,10 @@ public sealed class HostRun : IDisposable
     public string Data { get; }
     public List<string> StartOutput { get; }
 
-    public HostRun(string? data = null, IEnumerable<string>? extraClientMods = null)
+    public HostRun(string? data = null, IEnumerable<string>? extraClientMods = null, string playerName = "Player")
     {
         Data = data ?? Path.Combine(Path.GetTempPath(), "belvarex-test-" + Guid.NewGuid().ToString("N"));
-        Host = new GameHost(Data, l => { lock (lines) lines.Add(l); }, extraClientMods: extraClientMods);
+        Host = new GameHost(Data, l => { lock (lines) lines.Add(l); }, playerName, extraClientMods);
         StartOutput = Take();
     }
 

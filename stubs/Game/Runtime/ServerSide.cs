@@ -46,6 +46,7 @@ namespace Vintagestory.Server
             player.Online = true;
             player.client = client;
             client.Player = player;
+            if (client.IsLocal) Game.LocalPlayer = player;
             player.ConnectionState = EnumClientState.Connected;
             player.Entity = Game.CreatePlayerEntity(player);
             player.Entity.WatchedAttributes.SetString("characterClass", "commoner");

@@ -95,7 +95,7 @@ namespace NullCompass.Server
         public void Replace(BeaconRecord record, BlockPos pos)
         {
             record.Pos = pos.Copy();
-            api.Logger.Notification("Beacon re-placed at {0} with {1} slot holder(s)", pos, record.SlotHolders.Count);
+            Api.Logger.Notification("Beacon re-placed at {0} with {1} slot holder(s)", pos, record.SlotHolders.Count);
         }
     }
 
