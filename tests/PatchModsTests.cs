@@ -12,6 +12,9 @@ public class PatchModsTests
         var claim = h.Run("give game:gear-temporal 2", "use 2 1 2");
         Assert.Contains(claim, l => l.Contains("You took a spawn slot"));
         Assert.Contains(claim, l => l.Contains("One temporal gear was spent"));
+        var again = h.Run("use 2 1 2");
+        Assert.Contains(again, l => l.Contains("You already hold a spawn slot"));
+        Assert.DoesNotContain(again, l => l.Contains("spent"));
         Assert.DoesNotContain(h.Run("useitem 2 1 2"), l => l.Contains("Spawn point set"));
         Assert.Contains(h.Run("break 2 1 2", "place nullcompass:temporalbeacon 3 1 3"), l => l.Contains("re-placed at 3, 1, 3 with 0 slot holder(s)"));
     }
@@ -36,7 +39,21 @@ public class PatchModsTests
         Assert.Contains(search, l => l == "client chat: Someone lets you search them");
         Assert.Contains(h.Run("gui"), l => l.Contains("Inventory of Someone"));
         Assert.Contains(h.Run("click slot backpack 0"), l => l.Contains("You cannot take from that slot"));
-        Assert.DoesNotContain(h.Run("click slot hotbar 0"), l => l.Contains("You cannot take from that slot"));
+    }
+
+    [Fact]
+    public void TakeAllTakesOnlyTheHotbar()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "belvarex-test-" + Guid.NewGuid().ToString("N"));
+        using (var bob = new HostRun(data, playerName: "Bob"))
+            bob.Run("give game:ingot-iron 700", ".search Bob", "click Take all", "save");
+        using var h = new HostRun(data);
+        var taken = h.Run("join Bob", "tp Bob 0 1 1", ".search Bob", "click Take all");
+        Assert.Equal(10, taken.Count(l => l == "chat to Player: You took 64x game:ingot-iron"));
+        Assert.DoesNotContain(taken, l => l.Contains("You took 60x"));
+        var left = h.Run("gui");
+        Assert.Contains(left, l => l.Contains("slot backpack 0: 60x game:ingot-iron"));
+        Assert.DoesNotContain(left, l => l.Contains("slot hotbar"));
     }
 
     [Fact]

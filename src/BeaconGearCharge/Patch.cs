@@ -2,7 +2,7 @@
  * Harmony patch bodies that make a beacon charge depend on a gear held in the right hand.
  * Prefix_TryTakeSlot runs before the slot claim. It skips the claim, with a chat notice, unless
  * the player already holds a slot on the record or is holding the gear. Postfix_TryTakeSlot takes
- * one gear once the player's UID is among the record's holders. Prefix_OnHeldInteractStart blocks
+ * one gear once the player's UID has joined the record's holders. Prefix_OnHeldInteractStart blocks
  * held-item interaction aimed at the beacon block, and Prefix_Replace empties the holder list
  * before the original runs. Holder lists are read by field name through reflection.
  */
@@ -27,8 +27,9 @@ public static class Patch
     /// Returning true lets the original method run and false skips it, so a player without the gear
     /// never reaches the slot claim.
     /// </summary>
-    public static bool Prefix_TryTakeSlot(IServerPlayer player, object __1)
+    public static bool Prefix_TryTakeSlot(IServerPlayer player, object __1, out bool __state)
     {
+        __state = player?.Entity != null && __1 != null && HoldsSlot(__1, player.PlayerUID);
         if (player?.Entity == null || __1 == null) return true;
         if (HoldsSlot(__1, player.PlayerUID)) return true;
         if (IsGear(player.Entity.RightHandItemSlot?.Itemstack)) return true;
@@ -36,14 +37,14 @@ public static class Patch
         return false;
     }
 
-    public static void Postfix_TryTakeSlot(IServerPlayer player, object __1)
+    public static void Postfix_TryTakeSlot(IServerPlayer player, object __1, bool __state)
     {
-        if (player?.Entity == null || __1 == null) return;
+        if (__state || player?.Entity == null || __1 == null) return;
         if (!HoldsSlot(__1, player.PlayerUID)) return;
         var slot = player.Entity.RightHandItemSlot;
         if (slot == null || !IsGear(slot.Itemstack)) return;
-        // A claim refused by the prefix leaves the UID out of the holders, so the check above
-        // returns before any gear is taken.
+        // A claim refused by the prefix leaves the UID out of the holders, and a player who already
+        // held a slot (__state) claimed nothing, so neither is charged.
         slot.TakeOut(1);
         slot.MarkDirty();
         player.SendMessage(GlobalConstants.GeneralChatGroup, Lang.Get("belvarex:beaconcharge-spent"), EnumChatType.Notification);

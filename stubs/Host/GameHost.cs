@@ -82,7 +82,17 @@ public sealed class GameHost : IDisposable
         var main = Path.Combine(AppContext.BaseDirectory, "GameApi.dll");
         var alc = new SideLoadContext(name, Path.Combine(AppContext.BaseDirectory, "Host.dll"));
         var asm = alc.LoadFromAssemblyPath(main);
-        return (ISide)Activator.CreateInstance(asm.GetType(typeName, true)!)!;
+        return new ScopedSide(alc, (ISide)Activator.CreateInstance(asm.GetType(typeName, true)!)!);
+    }
+
+    /// <summary>Runs every call into a side with that side's load context as the contextual one, so name lookups stay on that side.</summary>
+    private sealed class ScopedSide(AssemblyLoadContext alc, ISide side) : ISide
+    {
+        public void Start(SideSetup setup, IHostLink link) { using (alc.EnterContextualReflection()) side.Start(setup, link); }
+        public void Handle(string verb, string[] args, string raw) { using (alc.EnterContextualReflection()) side.Handle(verb, args, raw); }
+        public void Receive(string channel, byte[] data) { using (alc.EnterContextualReflection()) side.Receive(channel, data); }
+        public bool Pump() { using (alc.EnterContextualReflection()) return side.Pump(); }
+        public void Stop() { using (alc.EnterContextualReflection()) side.Stop(); }
     }
 
     private static readonly HashSet<string> ServerVerbs = ["join", "leave", "role", "mode", "tp", "kill", "give", "place", "break", "spawn", "save", "say"];

@@ -28,7 +28,6 @@ namespace Vintagestory.Common
 
         public virtual void Start(SideSetup setup, IHostLink link)
         {
-            using var scope = System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(GameSide).Assembly)!.EnterContextualReflection();
             Setup = setup;
             Link = link;
             Logger = new LoggerBase((type, text) => Link.Print($"{Prefix} log [{type}] {text}"));

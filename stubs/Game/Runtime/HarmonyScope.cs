@@ -7,8 +7,8 @@ namespace Vintagestory.Common
 {
     /// <summary>
     /// Both sides live in one process and share one Harmony. AccessTools enumerates every assembly of the
-    /// process, so a lookup by name could find the other side's copy of a type. While a side starts its mods
-    /// it is the contextual load context (GameSide.Start), and Harmony then sees only that context and the
+    /// process, so a lookup by name could find the other side's copy of a type. The host makes a side's load
+    /// context the contextual one while that side runs, and Harmony then sees only that context and the
     /// default one.
     /// </summary>
     public static class HarmonyScope

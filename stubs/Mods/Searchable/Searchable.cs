@@ -58,8 +58,8 @@ namespace Searchable
                 var slot = api.World.PlayerByUid(p.TargetUid)?.InventoryManager.GetOwnInventory(p.InventoryType)?[p.SlotId];
                 if (slot?.Itemstack == null) return;
                 var stack = slot.TakeOutWhole();
-                from.InventoryManager.TryGiveItemstack(stack);
                 from.SendMessage(GlobalConstants.GeneralChatGroup, "You took " + stack, EnumChatType.Notification);
+                from.InventoryManager.TryGiveItemstack(stack);
             });
         }
 
