@@ -46,13 +46,13 @@ public class PatchModsTests
     {
         var data = Path.Combine(Path.GetTempPath(), "belvarex-test-" + Guid.NewGuid().ToString("N"));
         using (var bob = new HostRun(data, playerName: "Bob"))
-            bob.Run("give game:ingot-iron 700", ".search Bob", "click Take all", "save");
+            bob.Run("give game:ingot-iron 170", ".search Bob", "click Take all", "save");
         using var h = new HostRun(data);
         var taken = h.Run("join Bob", "tp Bob 0 1 1", ".search Bob", "click Take all");
-        Assert.Equal(10, taken.Count(l => l == "chat to Player: You took 64x game:ingot-iron"));
-        Assert.DoesNotContain(taken, l => l.Contains("You took 60x"));
+        Assert.Equal(10, taken.Count(l => l == "chat to Player: You took 16x game:ingot-iron"));
+        Assert.DoesNotContain(taken, l => l.Contains("You took 10x"));
         var left = h.Run("gui");
-        Assert.Contains(left, l => l.Contains("slot backpack 0: 60x game:ingot-iron"));
+        Assert.Contains(left, l => l.Contains("slot backpack 0: 10x game:ingot-iron"));
         Assert.DoesNotContain(left, l => l.Contains("slot hotbar"));
     }
 

@@ -223,7 +223,7 @@ public class DailyRewardsPageState : State<DailyRewardsPage>
                 FontSize = 18, Color = AtlasPalette.VellumMuted,
             }),
             new Expanded(new Padding(EdgeInsets.Only(left: 8), new AtlasGauge(
-                total > 0 ? (float)attended / total : 0, rim: false))),
+                total > 0 ? (float)attended / total : 0))),
         };
         // The countdown joins the row only while an event runs, matching the running badge.
         if (Model.EventActive)
@@ -336,7 +336,7 @@ internal static class DailySurface
     internal static readonly BoxShadow[] Gleam =
     {
         AtlasUi.RestShadow[0],
-        new(AtlasPalette.Vellum.WithAlpha(0.12f), new Vector2(0, 1), 2, 0, inset: true),
+        new(AtlasPalette.Vellum.WithAlpha(0.12f), new Vector2(0, 1), 2, 0, Inset: true),
     };
 
     /// <summary>
@@ -345,7 +345,7 @@ internal static class DailySurface
     internal static readonly BoxShadow[] GleamHover =
     {
         AtlasUi.HoverShadow[0],
-        new(AtlasPalette.Vellum.WithAlpha(0.12f), new Vector2(0, 1), 2, 0, inset: true),
+        new(AtlasPalette.Vellum.WithAlpha(0.12f), new Vector2(0, 1), 2, 0, Inset: true),
     };
 
     /// <summary>

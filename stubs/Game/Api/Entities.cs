@@ -251,5 +251,6 @@ namespace Vintagestory.API.Common
             return sb.ToString();
         }
         public override IInventory GearInventory { get => Player?.InventoryManager.GetOwnInventory(GlobalConstants.characterInvClassName); set { } }
+        public override bool ShouldReceiveDamage(DamageSource damageSource, float damage) => base.ShouldReceiveDamage(damageSource, damage);
     }
 }

@@ -1,10 +1,13 @@
 // Game stand-in: positions, vectors and math helpers.
 namespace Vintagestory.API.MathTools
 {
+    [ProtoBuf.ProtoContract]
     public class BlockPos : IEquatable<BlockPos>
     {
-        public int X, Y, Z;
-        public int dimension;
+        [ProtoBuf.ProtoMember(1)] public int X;
+        [ProtoBuf.ProtoMember(2)] public int Y;
+        [ProtoBuf.ProtoMember(3)] public int Z;
+        [ProtoBuf.ProtoMember(4)] public int dimension;
         public BlockPos() { }
         public BlockPos(int x, int y, int z) { X = x; Y = y; Z = z; }
         public BlockPos(int x, int y, int z, int dim) { X = x; Y = y; Z = z; dimension = dim; }
@@ -19,6 +22,7 @@ namespace Vintagestory.API.MathTools
         public BlockPos Up(int l = 1) { Y += l; return this; }
         public BlockPos Down(int l = 1) { Y -= l; return this; }
         public Vec3d ToVec3d() => new(X, Y, Z);
+        public Vec3f ToVec3f() => new(X, Y, Z);
         public Vec3i ToVec3i() => new(X, Y, Z);
         public int ManhattenDistance(BlockPos p) => Math.Abs(X - p.X) + Math.Abs(Y - p.Y) + Math.Abs(Z - p.Z);
         public float DistanceTo(BlockPos p) => (float)Math.Sqrt((double)(X - p.X) * (X - p.X) + (double)(Y - p.Y) * (Y - p.Y) + (double)(Z - p.Z) * (Z - p.Z));

@@ -1,6 +1,6 @@
 // Game stand-in: the game's own classes, registered before any mod starts.
-using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.Common;
 
 [assembly: ModInfo("Game", "game")]
@@ -23,6 +23,7 @@ namespace Vintagestory.GameContent
             reg.BlockClassToTypeMapping["BlockMicroBlock"] = typeof(BlockMicroBlock);
             reg.BlockEntityClasses["Barrel"] = typeof(BlockEntityBarrel);
             reg.BlockEntityClasses["MicroBlock"] = typeof(BlockEntityMicroBlock);
+            reg.BlockEntityBehaviorTypes["Animatable"] = typeof(BEBehaviorAnimatable);
         }
     }
 }
