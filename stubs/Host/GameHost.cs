@@ -14,6 +14,8 @@ public sealed class SideLoadContext(string name, string mainAssemblyPath) : Asse
     protected override Assembly? Load(AssemblyName assemblyName)
     {
         if (assemblyName.Name == typeof(ISide).Assembly.GetName().Name) return typeof(ISide).Assembly;
+        // One Harmony for the process: code it generates at run time binds to the default context's copy.
+        if (assemblyName.Name == "0Harmony") return null;
         var path = resolver.ResolveAssemblyToPath(assemblyName);
         if (path == null)
         {
