@@ -130,8 +130,7 @@ namespace belvarex.GmPass
 
         /// <summary>
         /// Returns true with a localised reason only when the gate is active, the store is
-        /// readable, an account exists, the UID is in _gms and the account is locked out at this
-        /// moment. Every other case returns false with a null reason.
+        /// readable, an account exists and the account is locked out at this moment. Every other case returns false with a null reason.
         /// </summary>
         public bool TryRefuseJoin(string playerUid, out string reason)
         {
@@ -139,8 +138,6 @@ namespace belvarex.GmPass
             if (!Active || _store.Unavailable) return false;
             var account = _store.Find(playerUid);
             if (account == null) return false;
-            // Only act when the player is a known GM.
-            if (!_gms.Contains(playerUid)) return false;
             var now = Now();
             if (!GmPassRules.IsLockedOut(account, now)) return false;
             reason = Lang.Get("belvarex:gmpass-kick-lockout", GmPassRules.LockedMinutesLeft(account, now));
@@ -735,8 +732,10 @@ namespace belvarex.GmPass
             _api.Event.RegisterCallback(_ => Kick(player, "belvarex:gmpass-kick-lockout", failure.LockoutMinutes), 1500);
         }
 
-        void Answer(IServerPlayer player, GmPassOutcome outcome, string messageKey, string nonce, int attemptsLeft = 0, int lockedMinutesLeft = 0)
+        void Answer(IServerPlayer player, GmPassOutcome outcome, string messageKey, string nonce, int? attemptsLeft = null, int? lockedMinutesLeft = null)
         {
+            // An answer that names no counters carries the account's own, so the screen keeps the true numbers.
+            var account = _store.Find(player.PlayerUID);
             // An empty message key is logged as "ok".
             _api.Logger.Notification("[GmPass] Answer to {0}: {1} ({2}).", player.PlayerName, outcome, string.IsNullOrEmpty(messageKey) ? "ok" : messageKey);
             Channel.SendPacket(
@@ -744,8 +743,8 @@ namespace belvarex.GmPass
                 {
                     Outcome = outcome,
                     MessageKey = messageKey,
-                    AttemptsLeft = attemptsLeft,
-                    LockedMinutesLeft = lockedMinutesLeft,
+                    AttemptsLeft = attemptsLeft ?? (account == null ? _policy.MaxAttempts : GmPassRules.AttemptsLeft(account, _policy)),
+                    LockedMinutesLeft = lockedMinutesLeft ?? (account == null ? 0 : GmPassRules.LockedMinutesLeft(account, Now())),
                     Nonce = nonce
                 },
                 player);
