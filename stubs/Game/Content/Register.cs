@@ -13,6 +13,7 @@ namespace Vintagestory.GameContent
             reg.EntityBehaviors["hunger"] = typeof(EntityBehaviorHunger);
             reg.Entities["EntityPlayer"] = typeof(EntityPlayer);
             reg.BlockClassToTypeMapping["BlockBloomery"] = typeof(BlockBloomery);
+            reg.BlockEntityBehaviorTypes["Animatable"] = typeof(BEBehaviorAnimatable);
         }
     }
 }
