@@ -13,9 +13,16 @@ public sealed class HostRun : IDisposable
     public string Data { get; }
     public List<string> StartOutput { get; }
 
-    public HostRun(string? data = null, IEnumerable<string>? extraClientMods = null)
+    public HostRun(string? data = null, IEnumerable<string>? extraClientMods = null, bool gmGate = false)
     {
         Data = data ?? Path.Combine(Path.GetTempPath(), "belvarex-test-" + Guid.NewGuid().ToString("N"));
+        // The GM password gate would freeze every admin a test makes; only the gate's own tests keep it on.
+        var gate = Path.Combine(Data, "ModConfig", "gmpass.json");
+        if (!gmGate && !System.IO.File.Exists(gate))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(gate)!);
+            System.IO.File.WriteAllText(gate, "{ \"Enabled\": false }");
+        }
         Host = new GameHost(Data, l => { lock (lines) lines.Add(l); }, extraClientMods: extraClientMods);
         StartOutput = Take();
     }

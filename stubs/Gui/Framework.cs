@@ -222,6 +222,7 @@ namespace Gui.Widgets.Framework
         }
 
         public ITickerProvider GetTickerProvider() => _tickers;
+        public Gui.Widgets.Input.FocusManager FocusManager { get; } = new();
         internal Gui.Core.Windowing.IWindowHost Host { get; set; }
         public Gui.Core.Windowing.IWindowHost GetWindowHost() => Host;
 

@@ -10,6 +10,7 @@ namespace Gui
     public class WindowConfig
     {
         public Vector2? Size { get; set; }
+        public Vector2? Position { get; set; }
         public bool Draggable { get; set; } = true;
         public bool Resizable { get; set; }
         public bool Clip { get; set; } = true;
@@ -54,6 +55,17 @@ namespace Gui
             _owner.MountRoot(Build());
             OnShrinkWrapLayoutCompleted();
             return true;
+        }
+
+        public float GetUiScale() => Vintagestory.API.Config.RuntimeEnv.GUIScale;
+
+        /// <summary>Builds the window's widget again; the elements and states of the same widgets stay.</summary>
+        public void ForceRebuild() => _owner?.Root?.Update(Build());
+
+        /// <summary>Tab moves the focus to the next text field.</summary>
+        public override void OnKeyDown(KeyEvent args)
+        {
+            if (args.KeyCode == (int)GlKeys.Tab && _owner != null) args.Handled = HostView.FocusNext(_owner);
         }
 
         public override bool TryClose()

@@ -72,6 +72,15 @@ namespace Gui
                          : shown.Contains(text.Trim(), StringComparison.OrdinalIgnoreCase);
         }
 
+        public static bool FocusNext(BuildOwner owner)
+        {
+            var nodes = All(owner).Select(e => e.Widget).OfType<TextField>().Select(f => f.FocusNode).Where(n => n != null).ToList();
+            if (nodes.Count == 0) return false;
+            int at = Math.Max(0, nodes.FindIndex(n => n.HasFocus));
+            owner.FocusManager.RequestFocus(nodes[(at + 1) % nodes.Count]);
+            return true;
+        }
+
         public static bool Type(BuildOwner owner, string text)
         {
             var fields = All(owner).Select(e => e.Widget).OfType<TextField>().ToList();

@@ -13,6 +13,7 @@ namespace Gui.Widgets.Input
             get => _text;
             set { value ??= ""; if (value == _text) return; _text = value; NotifyListeners(); }
         }
+        public void Clear() => Text = "";
     }
 
     public class FocusNode : ChangeNotifier
@@ -20,6 +21,18 @@ namespace Gui.Widgets.Input
         public bool HasFocus { get; private set; }
         public void RequestFocus() { if (HasFocus) return; HasFocus = true; NotifyListeners(); }
         public void Unfocus() { if (!HasFocus) return; HasFocus = false; NotifyListeners(); }
+    }
+
+    /// <summary>Keeps one text field of a window focused at a time.</summary>
+    public class FocusManager
+    {
+        private FocusNode _focused;
+        public void RequestFocus(FocusNode node)
+        {
+            if (_focused != node) _focused?.Unfocus();
+            _focused = node;
+            node?.RequestFocus();
+        }
     }
 
     public class TextFieldStyle
@@ -30,6 +43,8 @@ namespace Gui.Widgets.Input
         public Gui.Widgets.Painting.BoxStyle BoxStyle { get; set; }
         public float Height { get; set; }
         public Vector4 FillColor { get; set; }
+        public Vector4 HoverFillColor { get; set; }
+        public Vector4 FocusFillColor { get; set; }
         public Vector4 CornerRadius { get; set; }
         public Vector4 BorderColor { get; set; }
         public Vector4 HoverBorderColor { get; set; }
@@ -43,7 +58,7 @@ namespace Gui.Widgets.Input
         public TextFieldStyle Style { get; }
         public Action<string> OnChanged { get; }
         public Action<string> OnSubmitted { get; }
-        public TextField(TextEditingController controller, FocusNode focusNode = null, TextFieldStyle style = null, Action<string> onChanged = null, Action<string> onSubmitted = null) : base(null)
+        public TextField(TextEditingController controller, FocusNode focusNode = null, TextFieldStyle style = null, Action<string> onSubmitted = null, Action<string> onChanged = null) : base(null)
         { Controller = controller; FocusNode = focusNode; Style = style; OnChanged = onChanged; OnSubmitted = onSubmitted; }
     }
 

@@ -246,14 +246,4 @@ namespace Vintagestory.API.Common
         public override IInventory GearInventory { get => Player?.InventoryManager.GetOwnInventory(GlobalConstants.characterInvClassName); set { } }
         public override bool ShouldReceiveDamage(DamageSource damageSource, float damage) => base.ShouldReceiveDamage(damageSource, damage);
     }
-
-}
-
-namespace Vintagestory.API.Common.Entities
-{
-    public class EntityItem : Entity
-    {
-        public ItemSlot Slot = new DummySlot();
-        public ItemStack Itemstack { get => Slot.Itemstack; set => Slot.Itemstack = value; }
-    }
 }
