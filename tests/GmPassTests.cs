@@ -47,6 +47,7 @@ public class GmPassTests
         var locked = h.Run("type wrongpass2", "click Unlock", "gui", "wait 2");
         Assert.Contains(locked, l => l.Contains("label: Locked for 15 more minute(s)"));
         Assert.Contains(locked, l => l == "client: disconnected: Too many wrong GM passwords. Locked out for 15 minute(s).");
+        Assert.Contains("client log [Notification] dialog closed: GmPassScreen", locked);
         Assert.Contains(h.Run("join Player"), l => l.StartsWith("server: Player was refused: Too many wrong GM passwords."));
     }
 

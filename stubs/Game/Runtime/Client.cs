@@ -189,6 +189,7 @@ namespace Vintagestory.Client.NoObf
 
         public override void Receive(string channel, byte[] data)
         {
+            if (channel == WorldSync.LeftChannel) { Events.OnLeftWorld(); return; }
             if (channel == WorldSync.Channel) { WorldSync.Apply(this, data, (uid, name) => new ClientPlayer(this, uid, name), lastSync); return; }
             base.Receive(channel, data);
         }

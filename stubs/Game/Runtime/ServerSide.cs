@@ -83,6 +83,7 @@ namespace Vintagestory.Server
             player.client = null;
             Game.Print($"server: {player.PlayerName} left" + (string.IsNullOrEmpty(hisKickMessage) ? "" : ": " + hisKickMessage));
             if (client.IsLocal) Game.Print("client: disconnected" + (string.IsNullOrEmpty(hisKickMessage) ? "" : ": " + hisKickMessage));
+            if (client.IsLocal) Game.Link.Send(WorldSync.LeftChannel, []);
         }
 
         public void SendOwnPlayerData(IServerPlayer player, bool sendInventory, bool sendPrivileges) { }

@@ -10,6 +10,7 @@ namespace Vintagestory.Common
     {
         public const string Channel = "__world";
         public const string ChatChannel = "__chat";
+        public const string LeftChannel = "__left";
 
         private static string Key(BlockPos p) => p.X + "," + p.Y + "," + p.Z;
 
