@@ -224,6 +224,7 @@ namespace Vintagestory.Server
             switch (verb)
             {
                 case "/":
+                    if (me?.client == null) { Print("client: not connected"); break; }
                     RunCommand(me, raw[1..]);
                     break;
                 case "say":
