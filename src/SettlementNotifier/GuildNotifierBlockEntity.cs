@@ -70,7 +70,7 @@ namespace belvarex.SettlementNotifier {
             foreach (var uid in now) {
                 if (!_insidePlayers.Contains(uid) &&
                     Api.World.PlayerByUid(uid) is IServerPlayer sp) {
-                    Mod.SendEnter(sp, Name, TexturePath, includeBookPrompt: false, SettlementTier.Guild, Pos);
+                    Mod.SendEnter(sp, Name, TexturePath, isSuz: false, SettlementTier.Guild, Pos);
                 }
             }
             foreach (var uid in _insidePlayers) {

@@ -7,4 +7,5 @@ public enum NotifierAction
 {
     Break,
     Edit,
+    License,
 }

@@ -1,7 +1,6 @@
 /*
  * Client border settings with defaults: borders shown, reveal distance 48, strength 1.
  */
-using belvarex.ShipTrading;
 
 namespace belvarex.SettlementNotifier {
     public class SettlementClientConfig {

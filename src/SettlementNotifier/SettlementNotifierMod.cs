@@ -206,10 +206,10 @@ namespace belvarex.SettlementNotifier
             // placedByThis needs a recorded OwnerUid. An empty one never matches, so a block with
             // no recorded placer grants nothing through this fact.
             return NotifierPermissions.Can(action, binding, new NotifierActor(
-                admin: IsAdmin(player),
-                creative: IsCreative(player),
-                owner: isOwner,
-                placedByThis: !string.IsNullOrEmpty(be.OwnerUid) && player.PlayerUID == be.OwnerUid));
+                IsAdmin: IsAdmin(player),
+                IsCreative: IsCreative(player),
+                IsSettlementOwner: isOwner,
+                IsPlacer: !string.IsNullOrEmpty(be.OwnerUid) && player.PlayerUID == be.OwnerUid));
         }
 
         /// <summary>
@@ -304,19 +304,19 @@ namespace belvarex.SettlementNotifier
                     ready = false;
                 }
             }
-            // Bypass covers admins and creative players alike, and BypassCreative passes creative
+            // IsPrivileged covers admins and creative players alike, and IsCreative passes creative
             // on its own so the policy can tell the two apart.
             return NotifierPlacementPolicy.Decide(new PlacementInput(
                 HandVariant: handVariant,
-                Backend: backend != null,
+                BackendPresent: backend != null,
                 BackendReady: ready,
-                TargetedSettlementId: targeted,
-                Targeted: settlement,
-                TargetedIsOwnersByWeb: owner,
-                TargetedTaken: taken,
+                StackSettlementId: targeted,
+                StackSettlement: settlement,
+                StackOwnedByPlayer: owner,
+                StackHasPlacement: taken,
                 Owned: owned,
-                Bypass: IsAdmin(player) || IsCreative(player),
-                BypassCreative: IsCreative(player)));
+                IsPrivileged: IsAdmin(player) || IsCreative(player),
+                IsCreative: IsCreative(player)));
         }
 
         /// <summary>
@@ -1000,9 +1000,9 @@ namespace belvarex.SettlementNotifier
             var channel = api.Network.GetChannel("settlementnotifier");
             channel.SetMessageHandler<AllNotifiersUpdate>(pkt => _clientNotifierPositions = pkt.Positions);
             channel.SetMessageHandler<OpenNotifierDialog>(pkt => new SettlementNameDialog(
-                api, pkt.Pos, pkt.Name, pkt.IsSuz, pkt.OwnerUid, asGuild: false, canToggleSuz: pkt.CanToggleSuz).TryOpen());
+                api, pkt.Pos, pkt.Name, pkt.IsSuz, pkt.OwnerUid, guild: false, canToggleSuz: pkt.CanToggleSuz).TryOpen());
             channel.SetMessageHandler<OpenGuildNotifierDialog>(pkt => new SettlementNameDialog(
-                api, pkt.Pos, pkt.Name, isSuz: false, ownerUid: null, asGuild: true, canToggleSuz: false).TryOpen());
+                api, pkt.Pos, pkt.Name, isSuz: false, ownerUid: null, guild: true, canToggleSuz: false).TryOpen());
             channel.SetMessageHandler<SettlementEnter>(msg =>
             {
                 // The crossing direction is 1 on entry and -1 on exit, measured from the local

@@ -46,6 +46,7 @@ namespace Gui.Widgets.Input
         public bool Value { get; }
         public Action<bool> OnChanged { get; }
         public string Label { get; }
-        public Checkbox(bool value, Action<bool> onChanged, string label = null) : base(null) { Value = value; OnChanged = onChanged; Label = label; }
+        public float Size { get; }
+        public Checkbox(bool value, Action<bool> onChanged, string label = null, float size = 0) : base(null) { Value = value; OnChanged = onChanged; Label = label; Size = size; }
     }
 }

@@ -83,7 +83,7 @@ public sealed class GameHost : IDisposable
     }
 
     private static readonly HashSet<string> ServerVerbs = ["join", "leave", "role", "mode", "tp", "kill", "give", "place", "break", "spawn", "save", "say"];
-    private static readonly HashSet<string> ClientVerbs = ["look", "key", "gui", "click", "type", "close"];
+    private static readonly HashSet<string> ClientVerbs = ["key", "gui", "click", "type", "close"];
 
     /// <summary>Runs one input line, then lets both sides settle.</summary>
     public void Run(string line)
@@ -101,7 +101,7 @@ public sealed class GameHost : IDisposable
             else if (verb == ".") client.Handle(verb, args, line);
             else if (ServerVerbs.Contains(verb)) server.Handle(verb, args, line);
             else if (ClientVerbs.Contains(verb)) client.Handle(verb, args, line);
-            else if (verb is "use" or "useitem") { client.Handle(verb, args, line); Settle(); server.Handle(verb, args, line); }
+            else if (verb is "use" or "useitem" or "look") { client.Handle(verb, args, line); Settle(); server.Handle(verb, args, line); }
             else if (verb == "wait")
             {
                 double seconds = double.Parse(args[0], CultureInfo.InvariantCulture);

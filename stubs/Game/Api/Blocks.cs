@@ -141,6 +141,7 @@ namespace Vintagestory.API.Common
         public virtual void OnEntityCollide(IWorldAccessor world, Entity entity, BlockPos pos, BlockFacing facing, Vec3d collideSpeed, bool isImpact) { }
         public virtual WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer) => [];
         public T GetBehavior<T>() where T : BlockBehavior => BlockBehaviors.OfType<T>().FirstOrDefault();
+        public T GetBlockEntity<T>(BlockSelection blockSel) where T : BlockEntity => api.World.BlockAccessor.GetBlockEntity(blockSel.Position) as T;
         public bool HasBehavior<T>() where T : BlockBehavior => GetBehavior<T>() != null;
         public Block GetBlock(IWorldAccessor world, string variantValue) => world.GetBlock(CodeWithVariant(Code.Path.Split('-').Length > 1 ? Variant.Keys.LastOrDefault() : null, variantValue));
         public AssetLocation CodeWithVariant(string type, string value)
@@ -196,6 +197,7 @@ namespace Vintagestory.API.Common
         public virtual void OnBlockBroken(IPlayer byPlayer = null) { }
         public virtual void OnBlockRemoved() { foreach (var id in listeners) Api?.Event.UnregisterGameTickListener(id); }
         public virtual void OnBlockUnloaded() { }
+        public virtual void OnExchanged(Block block) { Block = block; }
         public virtual void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve) { }
         public virtual void ToTreeAttributes(ITreeAttribute tree)
         {

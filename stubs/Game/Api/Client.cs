@@ -233,9 +233,96 @@ namespace Vintagestory.API.Client
     {
         int FrameWidth { get; }
         int FrameHeight { get; }
+        float[] CurrentProjectionMatrix { get; }
+        float[] CameraMatrixOriginf { get; }
+        void GetOrLoadTexture(AssetLocation name, ref LoadedTexture intoTexture);
+        void BindTexture2d(int textureid);
+        void GlGenerateTex2DMipmaps();
+        void GlToggleBlend(bool blend);
+        void GlDisableCullFace();
+        void GlEnableCullFace();
+        void GLDepthMask(bool on);
+        void GLDisableDepthTest();
+        void GLEnableDepthTest();
+        MeshRef UploadMesh(MeshData data);
+        void RenderMesh(MeshRef meshRef);
     }
 
-    public interface IShaderAPI { }
+    public interface IShaderAPI
+    {
+        IShaderProgram NewShaderProgram();
+        IShader NewShader(EnumShaderType shaderType);
+        int RegisterFileShaderProgram(string name, IShaderProgram program);
+    }
+
+    public enum EnumShaderType { FragmentShader, VertexShader, GeometryShader }
+
+    public interface IShader
+    {
+        EnumShaderType Type { get; }
+        string Code { get; set; }
+    }
+
+    public interface IShaderProgram : IDisposable
+    {
+        string AssetDomain { get; set; }
+        IShader VertexShader { get; set; }
+        IShader FragmentShader { get; set; }
+        bool Disposed { get; }
+        bool Compile();
+        void Use();
+        void Stop();
+        void Uniform(string uniformName, float value);
+        void Uniform(string uniformName, int value);
+        void Uniform(string uniformName, Vec2f value);
+        void Uniform(string uniformName, Vec3f value);
+        void Uniform(string uniformName, Vec4f value);
+        void UniformMatrix(string uniformName, float[] matrix);
+    }
+
+    public class LoadedTexture : IDisposable
+    {
+        public int TextureId;
+        public int Width, Height;
+        public LoadedTexture(ICoreClientAPI capi) { }
+        public void Dispose() => TextureId = 0;
+    }
+
+    /// <summary>Vertices, texture coordinates, colours and indices of a mesh, as far as it was made with them.</summary>
+    public class MeshData
+    {
+        public List<float> Xyz = [];
+        public List<float> Uv;
+        public List<int> Rgba;
+        public List<int> Flags;
+        public List<int> Indices = [];
+        public int VerticesCount => Xyz.Count / 3;
+        public int IndicesCount => Indices.Count;
+
+        public MeshData(int initialVerticesCount, int initialIndicesCount, bool withUv = true, bool withFlags = true, bool withColor = true, bool withRenderPass = true)
+        {
+            if (withUv) Uv = [];
+            if (withColor) Rgba = [];
+            if (withFlags) Flags = [];
+        }
+
+        public void AddVertex(float x, float y, float z, float u, float v, int color)
+        {
+            Xyz.AddRange([x, y, z]);
+            Uv?.AddRange([u, v]);
+            Rgba?.Add(color);
+            Flags?.Add(0);
+        }
+
+        public void AddIndices(params int[] indices) => Indices.AddRange(indices);
+    }
+
+    public class MeshRef : IDisposable
+    {
+        public int VerticesCount, IndicesCount;
+        public bool Disposed;
+        public void Dispose() => Disposed = true;
+    }
     public interface ITesselatorAPI { }
     public interface ITextureAtlasAPI { }
 }

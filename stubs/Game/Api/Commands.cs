@@ -159,6 +159,7 @@ namespace Vintagestory.API.Common
                 var err = Args[i].TryParse(words, callargs.Caller, out results[i]);
                 if (err != null) { onCommandComplete(TextCommandResult.Error(err, "invalidargs")); return; }
                 if (results[i] == null && Args[i] is ArgParser ap) results[i] = ap.Default;
+                else callargs.ArgCount++;
             }
             callargs.Parsers = Args;
             callargs.ParserResults = results;
@@ -235,7 +236,10 @@ namespace Vintagestory.API.Common
             public void Execute(TextCommandCallingArgs callargs, Action<TextCommandResult> onCommandComplete = null) => c.Execute(callargs, onCommandComplete);
         }
     }
+}
 
+namespace Vintagestory.API.Server
+{
     public static class Privilege
     {
         public const string build = "build";

@@ -201,6 +201,7 @@ namespace Vintagestory.API.Common.Entities
     {
         public bool Forward, Backward, Left, Right, Jump, Sneak, Sprint, Up, Down;
         public bool RightMouseDown, LeftMouseDown;
+        public bool ShiftKey;
         public EnumHandInteract HandUse;
         public float MovespeedMultiplier = 1;
     }

@@ -106,7 +106,8 @@ namespace Vintagestory.API.Common
         public CmdArgs RawArgs;
         public object[] Parsers;
         public object[] ParserResults = [];
-        public int ArgCount => ParserResults.Length;
+        /// <summary>How many of the arguments the caller actually typed.</summary>
+        public int ArgCount;
         public object this[int index] => index < ParserResults.Length ? ParserResults[index] : null;
         public object LastArg => ParserResults.Length > 0 ? ParserResults[^1] : null;
     }

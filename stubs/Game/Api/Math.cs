@@ -1,10 +1,13 @@
 // Game stand-in: positions, vectors and math helpers.
 namespace Vintagestory.API.MathTools
 {
+    [ProtoBuf.ProtoContract]
     public class BlockPos : IEquatable<BlockPos>
     {
-        public int X, Y, Z;
-        public int dimension;
+        [ProtoBuf.ProtoMember(1)] public int X;
+        [ProtoBuf.ProtoMember(2)] public int Y;
+        [ProtoBuf.ProtoMember(3)] public int Z;
+        [ProtoBuf.ProtoMember(4)] public int dimension;
         public BlockPos() { }
         public BlockPos(int x, int y, int z) { X = x; Y = y; Z = z; }
         public BlockPos(int x, int y, int z, int dim) { X = x; Y = y; Z = z; dimension = dim; }
@@ -43,6 +46,7 @@ namespace Vintagestory.API.MathTools
         public Vec3d AddCopy(double x, double y, double z) => new(X + x, Y + y, Z + z);
         public Vec3d AddCopy(Vec3d o) => AddCopy(o.X, o.Y, o.Z);
         public Vec3d SubCopy(Vec3d o) => new(X - o.X, Y - o.Y, Z - o.Z);
+        public static Vec3d operator -(Vec3d a, Vec3d b) => a.SubCopy(b);
         public Vec3d Mul(double f) { X *= f; Y *= f; Z *= f; return this; }
         public Vec3d Clone() => new(X, Y, Z);
         public double Length() => Math.Sqrt(X * X + Y * Y + Z * Z);
@@ -72,6 +76,22 @@ namespace Vintagestory.API.MathTools
         public int X, Y, Z;
         public Vec3i() { }
         public Vec3i(int x, int y, int z) { X = x; Y = y; Z = z; }
+    }
+
+    public class Vec2f { public float X, Y; public Vec2f() { } public Vec2f(float x, float y) { X = x; Y = y; } }
+
+    /// <summary>4x4 matrices as column-major float arrays.</summary>
+    public static class Mat4f
+    {
+        public static float[] Create() => [1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1];
+
+        public static float[] Translate(float[] output, float[] input, float[] translate)
+        {
+            float x = translate[0], y = translate[1], z = translate[2];
+            if (output != input) Array.Copy(input, output, 12);
+            for (int i = 0; i < 4; i++) output[12 + i] = input[i] * x + input[4 + i] * y + input[8 + i] * z + input[12 + i];
+            return output;
+        }
     }
 
     public class Vec2i { public int X, Y; public Vec2i() { } public Vec2i(int x, int y) { X = x; Y = y; } }

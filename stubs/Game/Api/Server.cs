@@ -12,6 +12,7 @@ namespace Vintagestory.API.Server
     public interface IServerPlayer : IPlayer
     {
         EnumClientState ConnectionState { get; }
+        string LanguageCode { get; }
         IServerPlayerData ServerData { get; }
         string Role { get; }
         string IpAddress { get; }
@@ -143,6 +144,7 @@ namespace Vintagestory.API.Server
     {
         void DespawnEntity(Entity entity, EntityDespawnData reason);
         Dictionary<long, Entity> LoadedEntities { get; }
+        IPlayer[] GetPlayersAroundSquare(Vec3d position, float horRange, float vertRange, ActionConsumable<IPlayer> matches = null);
     }
 
     public interface IPermissionManager

@@ -110,12 +110,6 @@ namespace Vintagestory.Client.NoObf
         }
     }
 
-    public class RenderAPI : IRenderAPI
-    {
-        public int FrameWidth => 1920;
-        public int FrameHeight => 1080;
-    }
-
     public class ClientCoreAPI(ClientSide side) : CoreApiBase(side), ICoreClientAPI
     {
         private readonly ClientSide client = side;
@@ -128,8 +122,8 @@ namespace Vintagestory.Client.NoObf
         public override IChatCommandApi ChatCommands => client.Commands;
         public IInputAPI Input => client.Input;
         public IGuiAPI Gui => client.Gui;
-        public IRenderAPI Render { get; } = new RenderAPI();
-        public IShaderAPI Shader => null;
+        public IRenderAPI Render => client.Render;
+        public IShaderAPI Shader => client.Shader;
         public ITesselatorAPI Tesselator => null;
         public ITextureAtlasAPI EntityTextureAtlas => null;
         public ITextureAtlasAPI BlockTextureAtlas => null;
@@ -155,6 +149,8 @@ namespace Vintagestory.Client.NoObf
         public GuiAPI Gui;
         public ClientSettings Settings;
         public ClientPlayer LocalPlayer;
+        public RenderAPI Render;
+        public ShaderAPI Shader;
         private readonly Dictionary<string, byte[]> lastSync = new();
         public override EnumAppSide Side => EnumAppSide.Client;
         public override ICoreAPI CoreApi => Api;
@@ -166,6 +162,8 @@ namespace Vintagestory.Client.NoObf
             Events = new ClientEventAPI(this);
             Net = new ClientNetworkAPI(this);
             Gui = new GuiAPI(this);
+            Render = new RenderAPI(this);
+            Shader = new ShaderAPI(this);
             Commands = new ChatCommandApi(name => Players.FirstOrDefault(p => p.PlayerName == name));
         }
 
@@ -276,11 +274,23 @@ namespace Vintagestory.Client.NoObf
                     break;
                 case "wait":
                     Clock.Advance((long)(D(a[0]) * 1000));
+                    RenderFrame((float)D(a[0]));
                     break;
                 case "connected":
                     Connected();
                     break;
             }
+        }
+
+        /// <summary>One frame: every registered renderer, stage by stage.</summary>
+        public void RenderFrame(float dt)
+        {
+            foreach (var (r, stage) in Events.Renderers.OrderBy(x => x.stage).ThenBy(x => x.r.RenderOrder).ToArray())
+            {
+                try { r.OnRenderFrame(dt, stage); }
+                catch (Exception e) { Logger.Error("Renderer {0}: {1}", r.GetType().Name, e); }
+            }
+            Render.EndFrame();
         }
 
         public void PressKey(string name)

@@ -66,6 +66,7 @@ namespace Vintagestory.Server
         }
 
         public EnumClientState ConnectionState { get; set; } = EnumClientState.Playing;
+        public string LanguageCode => "en";
         public IServerPlayerData ServerData => serverdata;
         string IServerPlayer.Role => Role.Code;
         public string IpAddress => "127.0.0.1";

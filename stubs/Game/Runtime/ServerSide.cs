@@ -78,6 +78,11 @@ namespace Vintagestory.Server
         }
 
         public void SendOwnPlayerData(IServerPlayer player, bool sendInventory, bool sendPrivileges) { }
+
+        /// <summary>Online players whose entity stands within horRange on X and on Z and within vertRange on Y.</summary>
+        public IPlayer[] GetPlayersAroundSquare(Vec3d position, float horRange, float vertRange, ActionConsumable<IPlayer> matches = null) =>
+            AllOnlinePlayers.Where(p => p.Entity is { } e && Math.Abs(e.Pos.X - position.X) <= horRange && Math.Abs(e.Pos.Z - position.Z) <= horRange
+                && Math.Abs(e.Pos.Y - position.Y) <= vertRange && (matches == null || matches(p))).ToArray();
     }
 
     public class ServerSide : GameSide
@@ -280,9 +285,13 @@ namespace Vintagestory.Server
                     var sel = Sel(Pos(a, 1));
                     if (!Events.OnCanPlaceOrBreak(me, sel, out var claimant)) { me.SendIngameError("claimed", "Claimed by " + claimant); break; }
                     string failure = null;
-                    var stack = new ItemStack(block);
+                    // The held stack is placed when it is this block (and used up in survival); otherwise a new one.
+                    var hand = me.InventoryManager.ActiveHotbarSlot;
+                    bool fromHand = hand.Itemstack?.Collectible == block;
+                    var stack = fromHand ? hand.Itemstack : new ItemStack(block);
                     if (block.TryPlaceBlock(Main, me, stack, sel, ref failure))
                     {
+                        if (fromHand && me.WorldData.CurrentGameMode != EnumGameMode.Creative) { hand.TakeOut(1); hand.MarkDirty(); }
                         Events.OnDidPlace(me, 0, sel, stack);
                         Print($"server: placed {block.Code} at {sel.Position}");
                     }
@@ -303,9 +312,13 @@ namespace Vintagestory.Server
                     Print($"server: broke {block.Code} at {sel.Position}");
                     break;
                 }
+                case "look":
+                    me.CurrentBlockSelection = Sel(Pos(a, 0));
+                    break;
                 case "use":
                 {
                     var sel = Sel(Pos(a, 0));
+                    me.CurrentBlockSelection = sel;
                     if (sel.Block == null || sel.Block.Id == 0) break;
                     if (!Events.OnCanUse(me, sel)) { me.SendIngameError("useblockdenied", "You may not use this block"); break; }
                     sel.Block.OnBlockInteractStart(Main, me, sel);

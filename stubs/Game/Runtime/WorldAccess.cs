@@ -55,7 +55,8 @@ namespace Vintagestory.Common
             e.SetPos(position.X, position.Y, position.Z);
             e.Api = Api; e.World = this;
             side.World.Entities[e.EntityId] = e;
-            side.Print($"{side.Prefix}: dropped {itemstack} at {position.AsBlockPos}");
+            var attrs = string.Join(", ", itemstack.Attributes.Select(kv => kv.Key + " " + kv.Value));
+            side.Print($"{side.Prefix}: dropped {itemstack} at {position.AsBlockPos}" + (attrs.Length > 0 ? $" ({attrs})" : ""));
             return e;
         }
         public Entity SpawnItemEntity(ItemStack itemstack, BlockPos pos, Vec3d velocity = null) => SpawnItemEntity(itemstack, pos.ToVec3d().Add(0.5, 0.5, 0.5), velocity);
@@ -114,7 +115,7 @@ namespace Vintagestory.Common
         public void ExchangeBlock(int blockId, BlockPos pos)
         {
             W.BlockIds[pos.Copy()] = blockId;
-            if (W.BlockEntities.TryGetValue(pos, out var be)) be.Block = W.GetBlock(blockId);
+            if (W.BlockEntities.TryGetValue(pos, out var be)) be.OnExchanged(W.GetBlock(blockId));
             W.ChunkAt(pos).MarkModified();
         }
 

@@ -1,0 +1,109 @@
+// Game stand-in: the client's shader programs, textures and meshes. Nothing is drawn; a frame that draws
+// something other than the last one prints what it drew.
+using System.Globalization;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.Client.NoObf
+{
+    public class Shader(EnumShaderType type) : IShader
+    {
+        public EnumShaderType Type => type;
+        public string Code { get; set; }
+    }
+
+    /// <summary>A shader program: its sources come from the assets (shaders/NAME.vsh and .fsh), its uniforms are kept.</summary>
+    public class ShaderProgram(ClientSide side) : IShaderProgram
+    {
+        public string PassName;
+        public string AssetDomain { get; set; }
+        public IShader VertexShader { get; set; }
+        public IShader FragmentShader { get; set; }
+        public bool Disposed { get; private set; }
+        public readonly Dictionary<string, object> Uniforms = new();
+
+        public bool Compile()
+        {
+            foreach (var (shader, ext) in new[] { (VertexShader, "vsh"), (FragmentShader, "fsh") })
+            {
+                var loc = new AssetLocation(AssetDomain, "shaders/" + PassName + "." + ext);
+                var asset = side.Assets.TryGet(loc);
+                if (shader == null || asset == null) { side.Logger.Error("Shader program {0}: {1} not found", PassName, loc); return false; }
+                shader.Code = asset.ToText();
+            }
+            return true;
+        }
+
+        public void Use() => side.Render.CurrentProgram = this;
+        public void Stop() => side.Render.CurrentProgram = null;
+        public void Uniform(string uniformName, float value) => Uniforms[uniformName] = value;
+        public void Uniform(string uniformName, int value) => Uniforms[uniformName] = value;
+        public void Uniform(string uniformName, Vec2f value) => Uniforms[uniformName] = value;
+        public void Uniform(string uniformName, Vec3f value) => Uniforms[uniformName] = value;
+        public void Uniform(string uniformName, Vec4f value) => Uniforms[uniformName] = value;
+        public void UniformMatrix(string uniformName, float[] matrix) => Uniforms[uniformName] = matrix;
+        public void Dispose() => Disposed = true;
+    }
+
+    public class ShaderAPI(ClientSide side) : IShaderAPI
+    {
+        public IShaderProgram NewShaderProgram() => new ShaderProgram(side);
+        public IShader NewShader(EnumShaderType shaderType) => new Shader(shaderType);
+        public int RegisterFileShaderProgram(string name, IShaderProgram program) { ((ShaderProgram)program).PassName = name; return 1; }
+    }
+
+    public class RenderAPI(ClientSide side) : IRenderAPI
+    {
+        public int FrameWidth => 1920;
+        public int FrameHeight => 1080;
+        public float[] CurrentProjectionMatrix { get; } = Mat4f.Create();
+        public float[] CameraMatrixOriginf { get; } = Mat4f.Create();
+        public ShaderProgram CurrentProgram;
+        private readonly Dictionary<AssetLocation, int> textures = new();
+        private readonly List<string> draws = [];
+        private Dictionary<string, string> lastUniforms = new(), frameUniforms = new();
+        private string lastFrame = "";
+
+        public void GetOrLoadTexture(AssetLocation name, ref LoadedTexture intoTexture)
+        {
+            if (!textures.TryGetValue(name, out int id))
+            {
+                if (side.Assets.TryGet(name.Clone().WithPathAppendixOnce(".png")) == null) { side.Logger.Warning("Texture {0} not found", name); return; }
+                textures[name] = id = textures.Count + 1;
+            }
+            intoTexture.TextureId = id;
+        }
+
+        public void BindTexture2d(int textureid) { }
+        public void GlGenerateTex2DMipmaps() { }
+        public void GlToggleBlend(bool blend) { }
+        public void GlDisableCullFace() { }
+        public void GlEnableCullFace() { }
+        public void GLDepthMask(bool on) { }
+        public void GLDisableDepthTest() { }
+        public void GLEnableDepthTest() { }
+        public MeshRef UploadMesh(MeshData data) => new() { VerticesCount = data.VerticesCount, IndicesCount = data.IndicesCount };
+
+        /// <summary>Records the draw with the program in use and its number uniforms.</summary>
+        public void RenderMesh(MeshRef meshRef)
+        {
+            if (meshRef == null || meshRef.Disposed) return;
+            draws.Add($"{CurrentProgram?.PassName ?? "no shader"} mesh of {meshRef.VerticesCount} vertices");
+            foreach (var (name, value) in CurrentProgram?.Uniforms ?? [])
+                if (value is float or int) frameUniforms[name] = Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Ends a frame: prints what it drew, with the uniforms that held still since the frame before, when that changed.</summary>
+        public void EndFrame()
+        {
+            var still = frameUniforms.Where(kv => lastUniforms.TryGetValue(kv.Key, out var v) && v == kv.Value).OrderBy(kv => kv.Key).Select(kv => kv.Key + " " + kv.Value);
+            var frame = draws.Count == 0 ? "nothing drawn" : "draws " + string.Join(", ", draws.GroupBy(d => d).Select(g => g.Count() + "x " + g.Key)) + " (" + string.Join(", ", still) + ")";
+            if (frame != lastFrame && (lastFrame != "" || draws.Count > 0)) side.Print("client: " + frame);
+            lastFrame = frame;
+            lastUniforms = frameUniforms;
+            frameUniforms = new();
+            draws.Clear();
+        }
+    }
+}
