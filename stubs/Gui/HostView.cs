@@ -44,6 +44,9 @@ namespace Gui
                     return;
                 case AnimatedOpacity { Opacity: <= 0 } or Opacity { Value: <= 0 }:
                     return;
+                case Gui.Widgets.Layout.Image i:
+                    lines.Add($"image: {i.Domain}:{i.Path}");
+                    return;
             }
             var own = OwnText(e.Widget);
             if (!string.IsNullOrWhiteSpace(own)) lines.Add("label: " + own);

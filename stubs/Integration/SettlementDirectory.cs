@@ -87,18 +87,21 @@ public class SettlementDirectory : INotifierBackend
         loaded?.Settlements.Where(s => player != null && s.Owner == player.PlayerUID).Select(ToNotifier).ToList() ?? [];
     public NotifierPlacement GetPlacement(string settlementId) => loaded?.Placements.Find(p => SameId(p.SettlementId, settlementId));
 
-    /// <summary>Reads the store, applies a change and writes it back; an unreadable store changes nothing.</summary>
-    private Task<T> Change<T>(Func<Store, T> change, T unreadable) => Task.Run(() =>
+    /// <summary>
+    /// Reads the store, applies a change and writes it back; an unreadable store changes nothing. The
+    /// answer is ready when the call returns.
+    /// </summary>
+    private Task<T> Change<T>(Func<Store, T> change, T unreadable)
     {
         lock (fileLock)
         {
             var store = Parse(File.Exists(path) ? File.ReadAllText(path) : "{}");
-            if (store == null) return unreadable;
+            if (store == null) return Task.FromResult(unreadable);
             var result = change(store);
             Write(store);
-            return result;
+            return Task.FromResult(result);
         }
-    });
+    }
 
     public Task<NotifierPlacementResult> RegisterPlacementAsync(string settlementId, BlockPos pos, IPlayer placedBy) => Change(store =>
     {
