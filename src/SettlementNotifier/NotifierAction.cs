@@ -1,5 +1,5 @@
 /*
- * Actions on a settlement notifier: Break, which is zero, or Edit.
+ * Actions on a settlement notifier: Break, which is zero, Edit or License.
  */
 namespace belvarex.SettlementNotifier;
 

@@ -203,7 +203,7 @@ namespace belvarex.SettlementNotifier
                 try { isOwner = _backend.IsOwner(player, be.SettlementId); }
                 catch (Exception ex) { _sapi?.Logger.Error($"Notifier: backend failure in IsOwner: {ex}"); }
             }
-            // placedByThis needs a recorded OwnerUid. An empty one never matches, so a block with
+            // IsPlacer needs a recorded OwnerUid. An empty one never matches, so a block with
             // no recorded placer grants nothing through this fact.
             return NotifierPermissions.Can(action, binding, new NotifierActor(
                 IsAdmin: IsAdmin(player),
