@@ -102,6 +102,7 @@ namespace Vintagestory.API.Common
         public string Command;
         public string SubCmdCode;
         public CmdArgs RawArgs;
+        public ICommandArgumentParser[] Parsers = [];
         public ICommandArgumentParser[] Parsers;
         public object[] ParserResults = [];
         /// <summary>How many of the arguments the caller actually typed.</summary>

@@ -124,6 +124,9 @@ namespace Vintagestory.Client.NoObf
         public IGuiAPI Gui => client.Gui;
         public IRenderAPI Render => client.Render;
         public IShaderAPI Shader => client.Shader;
+        public List<GuiDialog> OpenedGuis => client.Gui.OpenedGuis;
+        public IRenderAPI Render { get; } = new RenderAPI();
+        public IShaderAPI Shader => null;
         public ITesselatorAPI Tesselator => null;
         public ITextureAtlasAPI EntityTextureAtlas => null;
         public ITextureAtlasAPI BlockTextureAtlas => null;
