@@ -1,7 +1,10 @@
 // Game stand-in: the game's own classes, registered before any mod starts.
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Common;
 using Vintagestory.Common;
+
+[assembly: ModInfo("Game", "game")]
 
 namespace Vintagestory.GameContent
 {
@@ -14,6 +17,14 @@ namespace Vintagestory.GameContent
             reg.Entities["EntityPlayer"] = typeof(EntityPlayer);
             reg.BlockClassToTypeMapping["BlockBloomery"] = typeof(BlockBloomery);
             reg.BlockEntityBehaviorTypes["Animatable"] = typeof(BEBehaviorAnimatable);
+            reg.ItemClassToTypeMapping["ItemTemporalGear"] = typeof(ItemTemporalGear);
+            reg.ItemClassToTypeMapping["ItemCoolingLiquid"] = typeof(ItemCoolingLiquid);
+            reg.ItemClassToTypeMapping["ItemChisel"] = typeof(ItemChisel);
+            reg.BlockClassToTypeMapping["BlockForge"] = typeof(BlockForge);
+            reg.BlockClassToTypeMapping["BlockBarrel"] = typeof(BlockBarrel);
+            reg.BlockClassToTypeMapping["BlockMicroBlock"] = typeof(BlockMicroBlock);
+            reg.BlockEntityClasses["Barrel"] = typeof(BlockEntityBarrel);
+            reg.BlockEntityClasses["MicroBlock"] = typeof(BlockEntityMicroBlock);
         }
     }
 }
