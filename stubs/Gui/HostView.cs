@@ -44,8 +44,8 @@ namespace Gui
                     return;
                 case AnimatedOpacity { Opacity: <= 0 } or Opacity { Value: <= 0 }:
                     return;
-                case Gui.Widgets.Layout.Image i:
-                    lines.Add($"image: {i.Domain}:{i.Path}");
+                case Image i:
+                    lines.Add($"image: {i.Domain}:{i.Name}");
                     return;
             }
             var own = OwnText(e.Widget);

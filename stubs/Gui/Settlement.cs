@@ -1,4 +1,4 @@
-// Gui framework stand-in: block-entity dialogs, widget transformers, buttons, window frames, slides and images.
+// Gui framework stand-in: block-entity dialogs, widget transformers, buttons, slides and the hotbar HUD.
 using Gui.Rendering.Text;
 using Gui.Widgets.Basic;
 using Gui.Widgets.Events;
@@ -54,31 +54,6 @@ namespace Gui.Widgets.Input
         public Action<PointerEvent> OnPressed { get; }
         public Button(Widget child, ButtonVariant variant, Action<PointerEvent> onPressed) : base(null) { Child = child; Variant = variant; OnPressed = onPressed; }
         public override Widget Build(BuildContext context) => new GestureDetector(Child, onTap: OnPressed);
-    }
-}
-
-namespace Gui.Widgets.Layout
-{
-    /// <summary>A titled window frame around content, with a close control.</summary>
-    public class WindowFrame : StatelessWidget
-    {
-        public string Title { get; }
-        public Widget Content { get; }
-        public Action OnClose { get; }
-        public WindowFrame(string title, Widget content, Action onClose = null) : base(null) { Title = title; Content = content; OnClose = onClose; }
-        public override Widget Build(BuildContext context) => new Column(children:
-        [
-            new Row(children: [new Text(Title), OnClose == null ? null : new GestureDetector(new Text("×"), onTap: _ => OnClose())]),
-            Content,
-        ]);
-    }
-
-    public class Image : Widget
-    {
-        public string Domain { get; }
-        public string Path { get; }
-        public BoxFit Fit { get; }
-        public Image(string domain, string path, BoxFit fit = BoxFit.Contain) : base(null) { Domain = domain; Path = path; Fit = fit; }
     }
 }
 

@@ -1,5 +1,6 @@
 // Stand-in of the server's integration mod: gives each mod its backend through SetBackend before GameReady.
 using belvarex.Mail;
+using belvarex.SettlementNotifier;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
 
@@ -17,11 +18,20 @@ namespace Integration
             api.Event.ServerRunPhase(EnumServerRunPhase.ModsAndConfigReady, () =>
             {
                 SetMailBackend(api);
+                SetNotifierBackend(api);
             });
         }
 
         private static void SetMailBackend(ICoreServerAPI api) =>
             api.ModLoader.GetModSystem<MailModSystem>()?.SetBackend(new MailBackend(api, BackendFile(api, "mail.json")));
+
+        /// <summary>The settlement directory reads its file again each second of game time.</summary>
+        private static void SetNotifierBackend(ICoreServerAPI api)
+        {
+            var directory = new SettlementDirectory(BackendFile(api, "settlements.json"), api.Logger);
+            api.Event.RegisterGameTickListener(_ => directory.Poll(), 1000);
+            api.ModLoader.GetModSystem<SettlementNotifierMod>()?.SetBackend(directory);
+        }
 
         /// <summary>Where a backend keeps its state: Backends/NAME in the data folder.</summary>
         public static string BackendFile(ICoreServerAPI api, string name) => Path.Combine(api.GetOrCreateDataPath("Backends"), name);

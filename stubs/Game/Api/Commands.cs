@@ -21,18 +21,12 @@ namespace Vintagestory.API.Common
         public object GetValue() => last ?? Default;
         public string TryParse(Queue<string> words, Caller caller, out object value)
         {
-            value = lastValue = null;
-            if (words.Count == 0) return mandatory ? "Missing argument " + name : null;
-            var (v, err) = parse(words, caller);
-            value = lastValue = v;
             value = last = null;
             if (words.Count == 0) return mandatory ? "Missing argument " + name : null;
             var (v, err) = parse(words, caller);
             value = last = v;
             return err;
         }
-        private object lastValue;
-        public object GetValue() => lastValue ?? Default;
     }
 
     public class CommandArgumentParsers

@@ -210,11 +210,6 @@ namespace Vintagestory.API.Common.Entities
 
     public enum EnumFoodCategory { Unknown = -1, Fruit, Vegetable, Protein, Grain, Dairy, NoNutrition }
 
-    public class EntityItem : Entity
-    {
-        public ItemSlot Slot = new DummySlot();
-        public ItemStack Itemstack { get => Slot.Itemstack; set => Slot.Itemstack = value; }
-    }
 }
 
 namespace Vintagestory.API.Common

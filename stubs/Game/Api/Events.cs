@@ -103,7 +103,6 @@ namespace Vintagestory.API.Common
         public string SubCmdCode;
         public CmdArgs RawArgs;
         public ICommandArgumentParser[] Parsers = [];
-        public ICommandArgumentParser[] Parsers;
         public object[] ParserResults = [];
         /// <summary>How many of the arguments the caller actually typed.</summary>
         public int ArgCount;

@@ -152,8 +152,6 @@ namespace Vintagestory.Client.NoObf
         public IRenderAPI Render => client.Render;
         public IShaderAPI Shader => client.Shader;
         public List<GuiDialog> OpenedGuis => client.Gui.OpenedGuis;
-        public IRenderAPI Render { get; } = new RenderAPI();
-        public IShaderAPI Shader => null;
         public ITesselatorAPI Tesselator => null;
         public ITextureAtlasAPI EntityTextureAtlas => null;
         public ITextureAtlasAPI BlockTextureAtlas => null;

@@ -118,8 +118,6 @@ namespace Vintagestory.Common
         {
             W.BlockIds[pos.Copy()] = blockId;
             if (W.BlockEntities.TryGetValue(pos, out var be)) be.OnExchanged(W.GetBlock(blockId));
-            W.ChunkAt(pos).MarkModified();
-            if (W.BlockEntities.TryGetValue(pos, out var be)) be.Block = W.GetBlock(blockId);
             if (side is Vintagestory.Server.ServerSide server) server.Main.WorldMap.MarkChunksDirty(pos); else W.ChunkAt(pos).MarkModified();
         }
 
