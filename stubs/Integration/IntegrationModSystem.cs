@@ -1,4 +1,5 @@
 // Stand-in of the server's integration mod: gives each mod its backend through SetBackend before GameReady.
+using belvarex.DailyRewards;
 using belvarex.Mail;
 using belvarex.SettlementNotifier;
 using Vintagestory.API.Common;
@@ -19,6 +20,7 @@ namespace Integration
             {
                 SetMailBackend(api);
                 SetNotifierBackend(api);
+                SetDailyRewardBackend(api);
             });
         }
 
@@ -32,6 +34,9 @@ namespace Integration
             api.Event.RegisterGameTickListener(_ => directory.Poll(), 1000);
             api.ModLoader.GetModSystem<SettlementNotifierMod>()?.SetBackend(directory);
         }
+
+        private static void SetDailyRewardBackend(ICoreServerAPI api) =>
+            api.ModLoader.GetModSystem<DailyRewardModSystem>()?.SetBackend(new DailyRewardFileBackend(api, BackendFile(api, "dailyrewards.json")));
 
         /// <summary>Where a backend keeps its state: Backends/NAME in the data folder.</summary>
         public static string BackendFile(ICoreServerAPI api, string name) => Path.Combine(api.GetOrCreateDataPath("Backends"), name);
