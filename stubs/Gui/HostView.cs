@@ -3,7 +3,6 @@ using Gui.Widgets.Animations;
 using Gui.Widgets.Basic;
 using Gui.Widgets.Framework;
 using Gui.Widgets.Input;
-using Gui.Widgets.Painting;
 
 namespace Gui
 {
@@ -42,7 +41,7 @@ namespace Gui
                 case Checkbox c:
                     lines.Add($"check [{(c.Value ? "x" : " ")}] {c.Label}");
                     return;
-                case AnimatedOpacity { Opacity: <= 0 } or Opacity { Value: <= 0 }:
+                case AnimatedOpacity { Opacity: <= 0 }:
                     return;
                 case Image i:
                     lines.Add($"image: {i.Domain}:{i.Name}");

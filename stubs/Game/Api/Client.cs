@@ -186,7 +186,7 @@ namespace Vintagestory.API.Client
         public virtual bool PrefersUngrabbedMouse => true;
         public virtual bool Focused => opened;
         public virtual EnumDialogType DialogType => EnumDialogType.Dialog;
-        public virtual bool Focusable => true;
+        public virtual bool Focusable => DialogType == EnumDialogType.Dialog;
         public virtual bool ShouldReceiveMouseEvents() => IsOpened();
         public virtual bool ShouldReceiveKeyboardEvents() => IsOpened() && Focusable;
 
