@@ -44,6 +44,7 @@ public sealed class GameHost : IDisposable
 
     private readonly Queue<(string, byte[])> toClient = new(), toServer = new();
     private readonly ISide server, client;
+    private bool clientStarted;
     private readonly Action<string> output;
     private readonly object outputLock = new();
     public string DataPath { get; }
@@ -72,6 +73,7 @@ public sealed class GameHost : IDisposable
         client = CreateSide("client", "Vintagestory.Client.NoObf.ClientSide");
         server.Start(Setup(mods, "server"), new Link(this, true));
         client.Start(Setup([.. mods, .. extraClientMods ?? []], "client"), new Link(this, false));
+        clientStarted = true;
         Settle();
         client.Handle("connected", [], "connected");
         Settle();
@@ -82,7 +84,17 @@ public sealed class GameHost : IDisposable
         var main = Path.Combine(AppContext.BaseDirectory, "GameApi.dll");
         var alc = new SideLoadContext(name, Path.Combine(AppContext.BaseDirectory, "Host.dll"));
         var asm = alc.LoadFromAssemblyPath(main);
-        return (ISide)Activator.CreateInstance(asm.GetType(typeName, true)!)!;
+        return new ScopedSide(alc, (ISide)Activator.CreateInstance(asm.GetType(typeName, true)!)!);
+    }
+
+    /// <summary>Runs every call into a side with that side's load context as the contextual one, so name lookups stay on that side.</summary>
+    private sealed class ScopedSide(AssemblyLoadContext alc, ISide side) : ISide
+    {
+        public void Start(SideSetup setup, IHostLink link) { using (alc.EnterContextualReflection()) side.Start(setup, link); }
+        public void Handle(string verb, string[] args, string raw) { using (alc.EnterContextualReflection()) side.Handle(verb, args, raw); }
+        public void Receive(string channel, byte[] data) { using (alc.EnterContextualReflection()) side.Receive(channel, data); }
+        public bool Pump() { using (alc.EnterContextualReflection()) return side.Pump(); }
+        public void Stop() { using (alc.EnterContextualReflection()) side.Stop(); }
     }
 
     private static readonly HashSet<string> ServerVerbs = ["join", "leave", "role", "mode", "tp", "kill", "give", "place", "break", "spawn", "save", "say"];
@@ -141,7 +153,8 @@ public sealed class GameHost : IDisposable
         while (DateTime.UtcNow < deadline)
         {
             bool any = server.Pump();
-            while (toClient.TryDequeue(out var p)) { client.Receive(p.Item1, p.Item2); any = true; }
+            // What the server sends before the client has started waits for it.
+            while (clientStarted && toClient.TryDequeue(out var p)) { client.Receive(p.Item1, p.Item2); any = true; }
             any |= client.Pump();
             while (toServer.TryDequeue(out var p)) { server.Receive(p.Item1, p.Item2); any = true; }
             if (any) continue;

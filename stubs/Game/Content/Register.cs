@@ -1,7 +1,6 @@
 // Game stand-in: the game's own classes, registered before any mod starts.
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Common;
 using Vintagestory.Common;
 
 [assembly: ModInfo("Game", "game")]
