@@ -158,7 +158,7 @@ namespace Gui.Widgets.Framework
             Children.Clear();
             for (int n = 0; n < widgets.Count; n++)
             {
-                var w = widgets[n];
+                var w = WidgetTransformerRegistry.Apply(widgets[n]);
                 int i = w.Key != null
                     ? old.FindIndex(e => Equals(e.Widget.Key, w.Key))
                     : n < old.Count && old[n].Widget.Key == null ? n : -1;
@@ -229,7 +229,7 @@ namespace Gui.Widgets.Framework
 
         internal void MountRoot(Widget widget)
         {
-            Root = new Element(widget);
+            Root = new Element(WidgetTransformerRegistry.Apply(widget));
             Build(() => Root.Mount(null, this));
         }
 

@@ -3,6 +3,7 @@ using Gui.Widgets.Animations;
 using Gui.Widgets.Basic;
 using Gui.Widgets.Framework;
 using Gui.Widgets.Input;
+using Gui.Widgets.Painting;
 
 namespace Gui
 {
@@ -40,6 +41,11 @@ namespace Gui
                     return;
                 case Checkbox c:
                     lines.Add($"check [{(c.Value ? "x" : " ")}] {c.Label}");
+                    return;
+                case AnimatedOpacity { Opacity: <= 0 } or Opacity { Value: <= 0 }:
+                    return;
+                case Image i:
+                    lines.Add($"image: {i.Domain}:{i.Name}");
                     return;
             }
             var own = OwnText(e.Widget);

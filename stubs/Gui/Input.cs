@@ -52,6 +52,59 @@ namespace Gui.Widgets.Input
         public bool Value { get; }
         public Action<bool> OnChanged { get; }
         public string Label { get; }
-        public Checkbox(bool value, Action<bool> onChanged, string label = null) : base(null) { Value = value; OnChanged = onChanged; Label = label; }
+        public float Size { get; }
+        public Checkbox(bool value, Action<bool> onChanged, string label = null, float size = 0) : base(null) { Value = value; OnChanged = onChanged; Label = label; Size = size; }
+    }
+}
+
+namespace Gui.Widgets.Input
+{
+    public class DropdownItem<T>
+    {
+        public T Value { get; set; }
+        public string Label { get; set; }
+    }
+
+    public class DropdownStyle
+    {
+        public float ButtonHeight { get; set; }
+        public Vector4 ButtonColor { get; set; }
+        public Vector4 BorderColor { get; set; }
+        public float BorderThickness { get; set; }
+        public float ButtonCornerRadius { get; set; }
+        public Gui.Widgets.Layout.EdgeInsets ButtonPadding { get; set; }
+        public float MenuMinWidth { get; set; }
+        public int VisibleItemCount { get; set; }
+        public float ItemSpacing { get; set; }
+        public Vector4 MenuColor { get; set; }
+        public float MenuCornerRadius { get; set; }
+        public Gui.Widgets.Layout.EdgeInsets MenuPadding { get; set; }
+        public Gui.Widgets.Layout.EdgeInsets ItemPadding { get; set; }
+        public float ItemCornerRadius { get; set; }
+        public Vector4 SelectionColor { get; set; }
+        public Vector4 HoverColor { get; set; }
+        public Gui.Rendering.Text.TextStyle TextStyle { get; set; }
+        public Vector4 ChevronColor { get; set; }
+        public float MenuGap { get; set; }
+        public Vector4 SelectionAccentColor { get; set; }
+    }
+
+    /// <summary>A choice among items: the chosen item's label, then each other item as a button that chooses it.</summary>
+    public class Dropdown<T> : StatelessWidget
+    {
+        public T Value { get; }
+        public IReadOnlyList<DropdownItem<T>> Items { get; }
+        public Action<T> OnChanged { get; }
+        public float? Width { get; }
+        public DropdownStyle Style { get; }
+        public Dropdown(T value, IEnumerable<DropdownItem<T>> items, Action<T> onChanged, float? width = null, DropdownStyle style = null) : base(null)
+        { Value = value; Items = items?.ToList() ?? []; OnChanged = onChanged; Width = width; Style = style; }
+
+        public override Widget Build(BuildContext context)
+        {
+            var chosen = Items.FirstOrDefault(i => EqualityComparer<T>.Default.Equals(i.Value, Value));
+            var options = Items.Where(i => i != chosen).Select(i => (Widget)new GestureDetector(new Gui.Widgets.Basic.Text(i.Label), onTap: _ => OnChanged?.Invoke(i.Value)));
+            return new Gui.Widgets.Layout.Column(children: [new Gui.Widgets.Basic.Text(chosen?.Label ?? ""), .. options]);
+        }
     }
 }

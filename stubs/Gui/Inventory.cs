@@ -21,4 +21,28 @@ namespace Gui.Widgets.Inventory
         public float Size { get; }
         public ItemStackSlideshow(IEnumerable<ItemStack> stacks, float size) : base(null) { Stacks = stacks?.ToList() ?? []; Size = size; }
     }
+
+    /// <summary>Follows inventories the grid shows and notifies when one of their slots changes.</summary>
+    public class SlotController : Gui.Widgets.Framework.ChangeNotifier
+    {
+        private readonly Vintagestory.API.Client.ICoreClientAPI _capi;
+        public SlotController(Vintagestory.API.Client.ICoreClientAPI capi) { _capi = capi; }
+        public void WatchInventory(IInventory inventory) { if (inventory != null) inventory.SlotModified += OnSlotModified; }
+        public void UnwatchInventory(IInventory inventory) { if (inventory != null) inventory.SlotModified -= OnSlotModified; }
+        private void OnSlotModified(int slotId) => NotifyListeners();
+    }
+
+    /// <summary>A grid of item slots; each filled slot reads as its stack's name and size.</summary>
+    public class SlotGrid : Widget, IListeningWidget
+    {
+        public IReadOnlyList<ItemSlot> Slots { get; }
+        public SlotController Controller { get; }
+        public int Columns { get; }
+        public float SlotSize { get; }
+        public SlotGrid(IReadOnlyList<ItemSlot> slots, SlotController controller, int columns, float slotSize) : base(null)
+        { Slots = slots ?? []; Controller = controller; Columns = columns; SlotSize = slotSize; }
+        protected internal override IEnumerable<Widget> HostChildren() =>
+            Slots.Where(s => s?.Itemstack != null).Select(s => new Gui.Widgets.Basic.Text($"{s.Itemstack.GetName()} x{s.StackSize}"));
+        IEnumerable<IListenable> IListeningWidget.Listenables => [Controller];
+    }
 }

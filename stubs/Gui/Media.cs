@@ -65,12 +65,26 @@ namespace Gui.Widgets.Overlay
 
 namespace Gui
 {
-    /// <summary>The framework's own client mod system: holds the renderer; no renderer runs here.</summary>
-    public class GuiModSystem
+    /// <summary>The framework's own client mod system: holds the asset loader; no renderer runs here, so there is no GPU context and no item stack renderer.</summary>
+    public class GuiModSystem : Vintagestory.API.Common.ModSystem
     {
         public static GuiModSystem Instance { get; private set; }
         public SkiaRenderer SkiaRenderer { get; }
-        public Gui.Rendering.SkiaAssetLoader SkiaAssetLoader { get; }
+        public Gui.Rendering.SkiaAssetLoader SkiaAssetLoader { get; private set; }
+        public ItemStackRenderer ItemStackRenderer { get; }
+        public override bool ShouldLoad(Vintagestory.API.Common.EnumAppSide forSide) => forSide == Vintagestory.API.Common.EnumAppSide.Client;
+        public override void StartClientSide(Vintagestory.API.Client.ICoreClientAPI api)
+        {
+            Instance = this;
+            SkiaAssetLoader = new Gui.Rendering.SkiaAssetLoader(api);
+        }
+        public override void Dispose() { if (Instance == this) Instance = null; }
+    }
+
+    /// <summary>Renders item stacks to images, queued; a stack not rendered yet gives null.</summary>
+    public class ItemStackRenderer
+    {
+        public SKImage GetOrQueue(Vintagestory.API.Common.ItemStack stack, int size) => null;
     }
 
     public class SkiaRenderer

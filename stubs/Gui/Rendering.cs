@@ -75,6 +75,7 @@ namespace Gui.Rendering
         public Vector4 SurfaceHigh { get; init; } = new(0.2f, 0.18f, 0.16f, 1);
         public Vector4 SurfaceLow { get; init; } = new(0.1f, 0.09f, 0.08f, 1);
         public Vector4 OnSurface { get; init; } = new(0.92f, 0.9f, 0.85f, 1);
+        public Vector4 Background { get; init; } = new(0.08f, 0.07f, 0.06f, 1);
     }
 
     public class Theme
