@@ -72,14 +72,14 @@ namespace Gui.Widgets.Input
         public Vector4 BorderColor { get; set; }
         public float BorderThickness { get; set; }
         public float ButtonCornerRadius { get; set; }
-        public Gui.Widgets.Layout.EdgeInsets ButtonPadding { get; set; }
+        public Gui.Rendering.EdgeInsets ButtonPadding { get; set; }
         public float MenuMinWidth { get; set; }
         public int VisibleItemCount { get; set; }
         public float ItemSpacing { get; set; }
         public Vector4 MenuColor { get; set; }
         public float MenuCornerRadius { get; set; }
-        public Gui.Widgets.Layout.EdgeInsets MenuPadding { get; set; }
-        public Gui.Widgets.Layout.EdgeInsets ItemPadding { get; set; }
+        public Gui.Rendering.EdgeInsets MenuPadding { get; set; }
+        public Gui.Rendering.EdgeInsets ItemPadding { get; set; }
         public float ItemCornerRadius { get; set; }
         public Vector4 SelectionColor { get; set; }
         public Vector4 HoverColor { get; set; }

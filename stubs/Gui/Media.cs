@@ -1,4 +1,5 @@
 // Gui framework stand-in: icons, images, nine-slice boxes and tooltips; they keep their sources and sizes, nothing is drawn.
+using Gui.Rendering;
 using Gui.Widgets.Framework;
 using Gui.Widgets.Layout;
 using OpenTK.Mathematics;

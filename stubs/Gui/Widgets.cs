@@ -20,6 +20,23 @@ namespace Gui.Core.Layout
     public enum MainAxisSize { Min, Max }
 }
 
+namespace Gui.Rendering
+{
+    public readonly struct EdgeInsets
+    {
+        public float Left { get; }
+        public float Top { get; }
+        public float Right { get; }
+        public float Bottom { get; }
+        private EdgeInsets(float l, float t, float r, float b) { Left = l; Top = t; Right = r; Bottom = b; }
+        public static EdgeInsets All(float v) => new(v, v, v, v);
+        public static EdgeInsets Symmetric(float vertical = 0, float horizontal = 0) => new(horizontal, vertical, horizontal, vertical);
+        public static EdgeInsets Only(float left = 0, float top = 0, float right = 0, float bottom = 0) => new(left, top, right, bottom);
+        public static EdgeInsets Ltrb(float left, float top, float right, float bottom) => new(left, top, right, bottom);
+        public static readonly EdgeInsets Zero = new(0, 0, 0, 0);
+    }
+}
+
 namespace Gui.Widgets.Layout
 {
     public enum MainAxisAlignment { Start, End, Center, SpaceBetween, SpaceAround, SpaceEvenly }
@@ -35,20 +52,6 @@ namespace Gui.Widgets.Layout
         public static readonly Alignment TopLeft = new(-1, -1), TopCenter = new(0, -1), TopRight = new(1, -1);
         public static readonly Alignment CenterLeft = new(-1, 0), Center = new(0, 0), CenterRight = new(1, 0);
         public static readonly Alignment BottomLeft = new(-1, 1), BottomCenter = new(0, 1), BottomRight = new(1, 1);
-    }
-
-    public readonly struct EdgeInsets
-    {
-        public float Left { get; }
-        public float Top { get; }
-        public float Right { get; }
-        public float Bottom { get; }
-        private EdgeInsets(float l, float t, float r, float b) { Left = l; Top = t; Right = r; Bottom = b; }
-        public static EdgeInsets All(float v) => new(v, v, v, v);
-        public static EdgeInsets Symmetric(float vertical = 0, float horizontal = 0) => new(horizontal, vertical, horizontal, vertical);
-        public static EdgeInsets Only(float left = 0, float top = 0, float right = 0, float bottom = 0) => new(left, top, right, bottom);
-        public static EdgeInsets Ltrb(float left, float top, float right, float bottom) => new(left, top, right, bottom);
-        public static readonly EdgeInsets Zero = new(0, 0, 0, 0);
     }
 
     public readonly struct LayoutConstraints
