@@ -3,6 +3,7 @@ using Gui.Widgets.Animations;
 using Gui.Widgets.Basic;
 using Gui.Widgets.Framework;
 using Gui.Widgets.Input;
+using Gui.Widgets.Painting;
 
 namespace Gui
 {
@@ -41,7 +42,7 @@ namespace Gui
                 case Checkbox c:
                     lines.Add($"check [{(c.Value ? "x" : " ")}] {c.Label}");
                     return;
-                case AnimatedOpacity { Opacity: <= 0 }:
+                case AnimatedOpacity { Opacity: <= 0 } or Opacity { Value: <= 0 }:
                     return;
                 case Image i:
                     lines.Add($"image: {i.Domain}:{i.Name}");
@@ -75,6 +76,15 @@ namespace Gui
             if (shown == null) return false;
             return exact ? string.Equals(shown.Trim(), text.Trim(), StringComparison.OrdinalIgnoreCase)
                          : shown.Contains(text.Trim(), StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static bool FocusNext(BuildOwner owner)
+        {
+            var nodes = All(owner).Select(e => e.Widget).OfType<TextField>().Select(f => f.FocusNode).Where(n => n != null).ToList();
+            if (nodes.Count == 0) return false;
+            int at = Math.Max(0, nodes.FindIndex(n => n.HasFocus));
+            owner.FocusManager.RequestFocus(nodes[(at + 1) % nodes.Count]);
+            return true;
         }
 
         public static bool Type(BuildOwner owner, string text)

@@ -188,7 +188,7 @@ namespace Vintagestory.API.Client
         public virtual EnumDialogType DialogType => EnumDialogType.Dialog;
         public virtual bool Focusable => DialogType == EnumDialogType.Dialog;
         public virtual bool ShouldReceiveMouseEvents() => IsOpened();
-        public virtual bool ShouldReceiveKeyboardEvents() => IsOpened() && Focusable;
+        public virtual bool ShouldReceiveKeyboardEvents() => IsOpened() && Focusable && DialogType == EnumDialogType.Dialog;
 
         public virtual bool TryOpen()
         {

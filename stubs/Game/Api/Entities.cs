@@ -214,6 +214,7 @@ namespace Vintagestory.API.Common.Entities
     {
         public ItemSlot Slot = new DummySlot();
         public ItemStack Itemstack { get => Slot.Itemstack; set => Slot.Itemstack = value; }
+        public override bool ShouldReceiveDamage(DamageSource damageSource, float damage) => base.ShouldReceiveDamage(damageSource, damage);
     }
 }
 
