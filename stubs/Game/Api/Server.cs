@@ -7,13 +7,14 @@ namespace Vintagestory.API.Server
 {
     public enum EnumServerRunPhase { Start, Initialization, Configuration, LoadGamePre, ModsAndConfigReady, GameReady, WorldReady, RunGame, Shutdown, Exit, Standby }
 
-    public enum EnumClientState { Offline, Connecting, Connected, Playing, Queued }
-
     public delegate void PlayerDelegate(IServerPlayer byPlayer);
+
+    public enum EnumClientState { Offline, Connecting, Connected, Playing, Queued }
 
     public interface IServerPlayer : IPlayer
     {
         EnumClientState ConnectionState { get; }
+        string LanguageCode { get; }
         IServerPlayerData ServerData { get; }
         string IpAddress { get; }
         int ClientId { get; }
@@ -150,6 +151,7 @@ namespace Vintagestory.API.Server
     {
         void DespawnEntity(Entity entity, EntityDespawnData reason);
         Dictionary<long, Entity> LoadedEntities { get; }
+        IPlayer[] GetPlayersAroundSquare(Vec3d position, float horRange, float vertRange, ActionConsumable<IPlayer> matches = null);
     }
 
     public interface IPermissionManager
