@@ -142,4 +142,38 @@ public class PatchModsTests
         Assert.Contains(snapped, l => l.Contains("RegionalBlocksPerSide 1500 is not 256 * a power of two") && l.Contains("using 1024"));
         Assert.Contains(h.Run("useitem 300 1 -40"), l => l.Contains("of 1024 blocks at 4 blocks per pixel") && l.Contains("marker at pixel 107,22"));
     }
+
+    [Fact]
+    public void ChangedReinforcementsAreStillSavedAndTheFixCanBeTurnedOff()
+    {
+        using var h = new HostRun();
+        h.Run("place game:rock-granite 1 1 1", "give game:plumbandsquare", "useitem 1 1 1", "save", "useitem 1 1 1");
+        Assert.Contains(h.Run("save"), l => l.Contains("(1 chunks written)"));
+        File.WriteAllText(h.File("ModConfig/belvarex-chunksaveloopfix.json"), "{ \"Enabled\": false }");
+        Assert.Contains(h.Restart(), l => l.Contains("[belvarex-chunksaveloopfix] disabled by ModConfig"));
+        h.Run("save");
+        Assert.Contains(h.Run("save"), l => l.Contains("(1 chunks written)"));
+    }
+
+    [Fact]
+    public void ReinforcerNameShowsToPrivilegedCreativeViewers()
+    {
+        using var h = new HostRun();
+        h.Run("place game:rock-granite 1 1 1", "give game:plumbandsquare", "useitem 1 1 1", "save");
+        h.Host.Dispose();
+        using var admin = new HostRun(h.Data, playerName: "Bob");
+        Assert.Contains(admin.Run("role Bob admin", "look 1 1 1"), l => l == "client hud: Has been reinforced.");
+        Assert.Contains(admin.Run("mode Bob creative", "look 1 1 1"), l => l == "client hud: Has been reinforced by Player.");
+    }
+
+    [Fact]
+    public void MalformedCartographyConfigFallsBackToTheDefault()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "belvarex-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+        File.WriteAllText(Path.Combine(data, "ModConfig/belvarex-cartography.json"), "{ not json");
+        using var h = new HostRun(data);
+        Assert.Contains(h.StartOutput, l => l.Contains("[Error]") && l.Contains("belvarex-cartography.json is not valid JSON"));
+        Assert.Contains(h.StartOutput, l => l.Contains("regional chart: 2048 blocks a side"));
+    }
 }
