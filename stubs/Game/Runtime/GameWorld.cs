@@ -82,9 +82,10 @@ namespace Vintagestory.Common
         public void TriggerGameTick(long ellapsedMilliseconds, IWorldAccessor world)
         {
             var due = GameTickListeners.Where(l => l.Next <= ellapsedMilliseconds).OrderBy(l => l.Next).ThenBy(l => l.Id).ToList();
-            foreach (var l in due) { if (l.Once) GameTickListeners.Remove(l); else l.Next += l.Interval; }
             foreach (var listener in due)
             {
+                if (!GameTickListeners.Contains(listener)) continue;
+                if (listener.Once) GameTickListeners.Remove(listener); else listener.Next += listener.Interval;
                 float dt = (ellapsedMilliseconds - listener.Last) / 1000f;
                 listener.Last = ellapsedMilliseconds;
                 var originType = listener.Origin().GetType();
