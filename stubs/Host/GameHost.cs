@@ -44,6 +44,7 @@ public sealed class GameHost : IDisposable
 
     private readonly Queue<(string, byte[])> toClient = new(), toServer = new();
     private readonly ISide server, client;
+    private bool clientStarted;
     private readonly Action<string> output;
     private readonly object outputLock = new();
     public string DataPath { get; }
@@ -72,6 +73,7 @@ public sealed class GameHost : IDisposable
         client = CreateSide("client", "Vintagestory.Client.NoObf.ClientSide");
         server.Start(Setup(mods, "server"), new Link(this, true));
         client.Start(Setup([.. mods, .. extraClientMods ?? []], "client"), new Link(this, false));
+        clientStarted = true;
         Settle();
         client.Handle("connected", [], "connected");
         Settle();
@@ -151,7 +153,8 @@ public sealed class GameHost : IDisposable
         while (DateTime.UtcNow < deadline)
         {
             bool any = server.Pump();
-            while (toClient.TryDequeue(out var p)) { client.Receive(p.Item1, p.Item2); any = true; }
+            // What the server sends before the client has started waits for it.
+            while (clientStarted && toClient.TryDequeue(out var p)) { client.Receive(p.Item1, p.Item2); any = true; }
             any |= client.Pump();
             while (toServer.TryDequeue(out var p)) { server.Receive(p.Item1, p.Item2); any = true; }
             if (any) continue;

@@ -156,6 +156,7 @@ namespace Vintagestory.API.Client
         new IClientNetworkAPI Network { get; }
         IInputAPI Input { get; }
         IGuiAPI Gui { get; }
+        List<GuiDialog> OpenedGuis { get; }
         IRenderAPI Render { get; }
         IShaderAPI Shader { get; }
         ITesselatorAPI Tesselator { get; }
@@ -185,6 +186,9 @@ namespace Vintagestory.API.Client
         public virtual bool PrefersUngrabbedMouse => true;
         public virtual bool Focused => opened;
         public virtual EnumDialogType DialogType => EnumDialogType.Dialog;
+        public virtual bool Focusable => DialogType == EnumDialogType.Dialog;
+        public virtual bool ShouldReceiveMouseEvents() => IsOpened();
+        public virtual bool ShouldReceiveKeyboardEvents() => IsOpened() && Focusable;
 
         public virtual bool TryOpen()
         {
