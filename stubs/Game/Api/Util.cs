@@ -11,19 +11,12 @@ namespace Vintagestory.API.Util
 
 namespace Vintagestory.API.Common.CommandAbbr
 {
-    /// <summary>Short forms of the command builder's calls.</summary>
-    public static class CmdAbbreviations
-    {
-        public static IChatCommand BeginSub(this IChatCommand cmd, string name) => cmd.BeginSubCommand(name);
-        public static IChatCommand EndSub(this IChatCommand cmd) => cmd.EndSubCommand();
-    }
+    /// <summary>Short forms of the command builder's calls; the mods import the namespace but call none.</summary>
+    public static class CmdAbbreviations { }
 }
 
 namespace Cairo
 {
-    /// <summary>A drawing context; nothing is drawn here.</summary>
-    public class Context : IDisposable
-    {
-        public void Dispose() { }
-    }
+    /// <summary>A drawing context; the mods import the namespace but draw nothing.</summary>
+    public class Context { }
 }
