@@ -9,6 +9,7 @@ namespace Vintagestory.API.Common
         bool IsMandatoryArg { get; }
         /// <summary>Takes its value from the words; returns an error text or null.</summary>
         string TryParse(Queue<string> words, Caller caller, out object value);
+        /// <summary>The value the last parse gave.</summary>
         object GetValue();
     }
 
