@@ -14,8 +14,8 @@ namespace Gui
     /// <summary>A widget window that belongs to the block entity at a position.</summary>
     public abstract class GuiDialogBlockEntityBase : GuiBase
     {
-        public BlockPos BlockEntityPosition { get; }
-        protected GuiDialogBlockEntityBase(BlockPos blockEntityPos, ICoreClientAPI capi) : base(capi) { BlockEntityPosition = blockEntityPos; }
+        public BlockPos BlockEntityPos { get; }
+        protected GuiDialogBlockEntityBase(BlockPos blockEntityPos, ICoreClientAPI capi) : base(capi) { BlockEntityPos = blockEntityPos; }
     }
 }
 
