@@ -169,4 +169,18 @@ public class SettlementNotifierTests
         Edit(h, Stored(h).Replace("\"Riverford Town\"", "\"Riverford City\""));
         Assert.Contains(h.Run("wait 1", "/notifier info"), l => l.Contains("name \"Riverford City\" (follows the settlement)"));
     }
+
+    [Fact]
+    public void BindingStatesWhenTheDirectoryIsNotReadyOrForgetsTheSettlement()
+    {
+        using var h = Start(Usual);
+        h.Run("place belvarex:notifier-camp 100 2 100", "tp Player 101 2 101", "look 100 2 100");
+        Edit(h, "{ not json");
+        Assert.Contains("error to Player: notifier-refused: You may not break this herald.", h.Run("wait 1", "break 100 2 100"));
+        Assert.Contains(h.Run("role Player admin", "/notifier info"), l => l.EndsWith($"Bound to {Riverford}; the settlement directory is not ready."));
+        Edit(h, Dir([S(Oakmoor, "Oakmoor", "township", "uid-bob")], P(Oakmoor, 300, 300)));
+        Assert.Contains(h.Run("wait 1", "/notifier info"), l => l.EndsWith($"Bound to {Riverford}, which the settlement directory no longer knows."));
+        Assert.Contains("chat to Player: error: That settlement's herald stands at 300, 2, 300.", h.Run($"/notifier bind {Oakmoor}"));
+        Assert.Contains("server: dropped 1x belvarex:notifier-village at 100, 2, 100", h.Run("role Player suplayer", "break 100 2 100"));
+    }
 }
