@@ -68,12 +68,16 @@ namespace Gui
             if (args.KeyCode == (int)GlKeys.Tab && _owner != null) args.Handled = HostView.FocusNext(_owner);
         }
 
+        /// <summary>Raised once the window has closed.</summary>
+        public event Action Closed;
+
         public override bool TryClose()
         {
             if (!IsOpened()) return false;
             bool closed = base.TryClose();
             _owner?.Unmount();
             _owner = null;
+            Closed?.Invoke();
             return closed;
         }
 

@@ -14,8 +14,10 @@ namespace Gui
     /// <summary>A widget window that belongs to the block entity at a position.</summary>
     public abstract class GuiDialogBlockEntityBase : GuiBase
     {
-        public BlockPos BlockEntityPosition { get; }
-        protected GuiDialogBlockEntityBase(BlockPos blockEntityPos, ICoreClientAPI capi) : base(capi) { BlockEntityPosition = blockEntityPos; }
+        public BlockPos BlockEntityPos { get; }
+        public Vintagestory.API.Common.InventoryBase Inventory { get; }
+        protected GuiDialogBlockEntityBase(BlockPos blockEntityPos, ICoreClientAPI capi) : base(capi) { BlockEntityPos = blockEntityPos; }
+        protected GuiDialogBlockEntityBase(BlockPos blockEntityPos, Vintagestory.API.Common.InventoryBase inventory, ICoreClientAPI capi) : this(blockEntityPos, capi) { Inventory = inventory; }
     }
 }
 
