@@ -16,6 +16,14 @@ namespace Gui
         private static string TextOf(Element e) =>
             string.Join(" ", e.Walk().Select(x => OwnText(x.Widget)).Where(t => !string.IsNullOrWhiteSpace(t)));
 
+        /// <summary>A button's text; a button with no text reads as its icons' names, e.g. "[close]".</summary>
+        private static string ButtonText(Element e)
+        {
+            var text = TextOf(e);
+            if (text.Length > 0) return text;
+            return string.Join(" ", e.Walk().Select(x => x.Widget).OfType<Icon>().Select(i => "[" + System.IO.Path.GetFileNameWithoutExtension(i.Path) + "]"));
+        }
+
         private static string OwnText(Widget w) => w switch
         {
             Text t => t.Value,
@@ -34,7 +42,7 @@ namespace Gui
             switch (e.Widget)
             {
                 case GestureDetector g when g.Clickable:
-                    lines.Add("button: " + TextOf(e));
+                    lines.Add("button: " + ButtonText(e));
                     return;
                 case TextField f:
                     lines.Add("field: " + f.Controller?.Text);
@@ -69,7 +77,7 @@ namespace Gui
         {
             string shown = e.Widget switch
             {
-                GestureDetector g when g.Clickable => TextOf(e),
+                GestureDetector g when g.Clickable => ButtonText(e),
                 Checkbox c => c.Label,
                 _ => null,
             };
