@@ -15,7 +15,9 @@ namespace Gui
     public abstract class GuiDialogBlockEntityBase : GuiBase
     {
         public BlockPos BlockEntityPos { get; }
+        public Vintagestory.API.Common.InventoryBase Inventory { get; }
         protected GuiDialogBlockEntityBase(BlockPos blockEntityPos, ICoreClientAPI capi) : base(capi) { BlockEntityPos = blockEntityPos; }
+        protected GuiDialogBlockEntityBase(BlockPos blockEntityPos, Vintagestory.API.Common.InventoryBase inventory, ICoreClientAPI capi) : this(blockEntityPos, capi) { Inventory = inventory; }
     }
 }
 
