@@ -19,7 +19,20 @@ namespace Vintagestory.Common
         {
             var original = AccessTools.Method(typeof(AccessTools), nameof(AccessTools.AllAssemblies));
             if (Harmony.GetPatchInfo(original)?.Owners.Contains(Id) == true) return;
-            new Harmony(Id).Patch(original, postfix: new HarmonyMethod(typeof(HarmonyScope), nameof(OwnOnly)));
+            var harmony = new Harmony(Id);
+            harmony.Patch(original, postfix: new HarmonyMethod(typeof(HarmonyScope), nameof(OwnOnly)));
+            // Once its callers are compiled again, the small method above may be inlined into them and its postfix
+            // skipped, so a type found by name is checked here as well.
+            harmony.Patch(AccessTools.Method(typeof(AccessTools), nameof(AccessTools.TypeByName), [typeof(string)]),
+                postfix: new HarmonyMethod(typeof(HarmonyScope), nameof(OwnType)));
+        }
+
+        private static void OwnType(string __0, ref Type __result)
+        {
+            var own = AssemblyLoadContext.CurrentContextualReflectionContext;
+            if (own == null || __result != null && AssemblyLoadContext.GetLoadContext(__result.Assembly) is var c && (c == own || c == AssemblyLoadContext.Default)) return;
+            var types = own.Assemblies.SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.OfType<Type>(); } }).ToList();
+            __result = types.FirstOrDefault(t => t.FullName == __0) ?? types.FirstOrDefault(t => t.Name == __0);
         }
 
         private static void OwnOnly(ref IEnumerable<Assembly> __result)
