@@ -65,6 +65,12 @@ namespace Gui.Widgets.Animations
             if (_active.Count == 0) StopListening();
         }
 
+        /// <summary>Runs the active tickers in game-tick steps until none is left or <paramref name="max"/> has passed.</summary>
+        internal void RunWhileActive(TimeSpan max)
+        {
+            for (var t = TimeSpan.Zero; _active.Count > 0 && t < max; t += TimeSpan.FromMilliseconds(IntervalMs)) OnGameTick(IntervalMs / 1000f);
+        }
+
         private void StopListening()
         {
             if (_listener < 0) return;

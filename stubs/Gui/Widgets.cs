@@ -458,13 +458,14 @@ namespace Gui.Widgets.Input
 
         internal bool Clickable => OnTap != null || OnTapUp != null || OnTapDown != null;
 
-        /// <summary>A click: the pointer goes down and up over the child.</summary>
-        internal void Click()
+        /// <summary>A click: the pointer goes down over the child, stays while <paramref name="held"/> runs, and comes up unless the control went away meanwhile.</summary>
+        internal void Click(Func<bool> held = null)
         {
             var e = new PointerEvent();
             OnMouseEnter?.Invoke(e);
             OnPointerDown?.Invoke(e);
             OnTapDown?.Invoke(e);
+            if (held != null && !held()) return;
             OnPointerUp?.Invoke(e);
             OnTapUp?.Invoke(e);
             OnTap?.Invoke(e);
