@@ -1,0 +1,102 @@
+using Newtonsoft.Json.Linq;
+using Vintagestory.API.Datastructures;
+using Xunit;
+
+namespace belvarex.Tests;
+
+public class ShipTradingTests
+{
+    /// <summary>An admin with an atlas placed at 0 1 0.</summary>
+    private static HostRun Harbor()
+    {
+        var h = new HostRun();
+        h.Run("role Player admin", "place belvarex:atlas 0 1 0");
+        return h;
+    }
+
+    /// <summary>Changes the running config through its file and /shiptrading reload.</summary>
+    private static void Configure(HostRun h, Action<JObject> change)
+    {
+        var config = JObject.Parse(File.ReadAllText(h.File("ModConfig/shiptrading.json")));
+        change(config);
+        File.WriteAllText(h.File("ModConfig/shiptrading.json"), config.ToString());
+        Assert.Contains(h.Run("/shiptrading reload"), l => l.StartsWith("chat to Player: Конфиг перечитан"));
+    }
+
+    private static JObject Route(JObject config, string id) => (JObject)config["Routes"]!.First(r => (string)r["Id"]! == id);
+
+    private static void RegisterShip(HostRun h, string name)
+    {
+        h.Run("/shiptrading givedeed", "useitem", "type " + name, "click Register a ship");
+    }
+
+    private static int ViewersSaved(HostRun h)
+    {
+        h.Run("save");
+        var save = JObject.Parse(File.ReadAllText(h.File("Saves/world.json")));
+        var tree = TreeAttribute.CreateFromBytes(Convert.FromBase64String((string)save["BlockEntities"]!["0,1,0"]!));
+        return tree.GetInt("atlasViewerCount");
+    }
+
+    [Fact]
+    public void AtlasOpensOnItsTabsAndClosingTellsTheServer()
+    {
+        using var h = Harbor();
+        Assert.Contains("client log [Notification] dialog opened: AtlasScreen", h.Run("use 0 1 0"));
+        Assert.Contains("client gui:   label: You have no ship yet.", h.Run("gui"));
+        Assert.Equal(1, ViewersSaved(h));
+        foreach (var (tab, shows) in new[] { ("Ships", "label: Imperial ships"), ("Routes", "label: ROUTES"), ("Orders", "label: You have no orders."),
+                     ("Shipyard", "label: No ship to upgrade."), ("Log", "label: The log is empty."), ("Fleet", "label: You have no ship yet.") })
+            Assert.Contains("client gui:   " + shows, h.Run("click " + tab, "gui"));
+        h.Run("close");
+        Assert.Equal(0, ViewersSaved(h));
+
+        RegisterShip(h, "Sea Hawk");
+        h.Run("use 0 1 0");
+        Assert.Contains("client gui:   label: Tier I patent", h.Run("click SHIPYARD", "gui"));
+        Assert.Contains("client gui:   button: ■ Sea Hawk", h.Run("click Ships", "click Journal", "gui"));
+    }
+
+    [Fact]
+    public void DeedRegistersANamedShip()
+    {
+        using var h = Harbor();
+        h.Run("/shiptrading givedeed");
+        Assert.Contains("client hud: Registers a ship of your own in the harbor registry.", h.Run("look"));
+        h.Run("useitem", "click Register a ship");
+        Assert.Contains("client gui: [ShipRegistrationScreen]", h.Run("gui"));
+        var done = h.Run("type Sea Hawk", "click Register a ship");
+        Assert.Contains(done, l => l.EndsWith("\"Sea Hawk\" registered by uid-player"));
+        Assert.Contains("client hud: (nothing in hand)", h.Run("look"));
+        Assert.Contains("chat to Player: Судов: 3 (имперских: 2), заказов: 0, записей журнала: 1.", h.Run("/shiptrading status"));
+    }
+
+    [Fact]
+    public void BookingNeedsADocThatUnlocksTheRoute()
+    {
+        using var h = Harbor();
+        h.Run("/shiptrading givedoc coastal grain-run");
+        h.Run("use 0 1 0", "click Routes");
+        Assert.Contains("client gui: no control shows 'Медный берег'", h.Run("click Медный берег"));
+        var booked = h.Run("click Зерновой рейс", "click Book voyage");
+        Assert.Contains(booked, l => l.Contains("route=grain-run") && l.Contains("booked by uid-player"));
+        h.Run("close");
+        Assert.Contains("client hud: Uses left: 4 of 5", h.Run("look"));
+        Assert.Contains("client gui:   label: LOADING", h.Run("use 0 1 0", "click Orders", "gui"));
+    }
+
+    [Fact]
+    public void CargoLoadsIntoTheLotAndCancelRefundsIt()
+    {
+        using var h = Harbor();
+        h.Run("give game:grain-rice 40", "/shiptrading givedoc coastal");
+        h.Run("use 0 1 0", "click Routes", "click Зерновой рейс", "click Book voyage", "click Orders", "click Load all");
+        Assert.Contains("client hud: (nothing in hand)", h.Run("look"));
+        Assert.Contains("client gui:   label: LOADING", h.Run("gui"));
+        h.Run("give game:grain-rice 24", "click Load all");
+        Assert.Contains("client gui:   label: READY TO SAIL", h.Run("gui"));
+        h.Run("click Cancel order");
+        Assert.Contains("chat to Player: Судов: 2 (имперских: 2), заказов: 0, записей журнала: 0.", h.Run("/shiptrading status"));
+        Assert.Contains("server: Player holds 65x game:grain-rice", h.Run("give game:grain-rice 1"));
+    }
+}
