@@ -99,4 +99,49 @@ public class ShipTradingTests
         Assert.Contains("chat to Player: Судов: 2 (имперских: 2), заказов: 0, записей журнала: 0.", h.Run("/shiptrading status"));
         Assert.Contains("server: Player holds 65x game:grain-rice", h.Run("give game:grain-rice 1"));
     }
+
+    [Fact]
+    public void VoyageDepartsResolvesAndPaysOut()
+    {
+        using var h = Harbor();
+        Configure(h, c => Route(c, "grain-run")["DurationMinutes"] = 0);
+        h.Run("give game:grain-rice 64", "/shiptrading givedoc coastal");
+        h.Run("use 0 1 0", "click Routes", "click Зерновой рейс", "click Book voyage", "click Orders", "click Load all");
+        Assert.Contains(h.Run("wait 1"), l => l.Contains("1 lot(s) departed on imperial barge"));
+        Assert.Contains("client gui:   label: AT SEA", h.Run("gui"));
+        // A voyage lasts at least ten seconds of the server's clock.
+        Thread.Sleep(10500);
+        Assert.Contains(h.Run("wait 1"), l => l.StartsWith("chat to Player: Voyage arrived: Зерновой рейс: ") || l.StartsWith("chat to Player: Voyage lost: Зерновой рейс: "));
+        var gui = h.Run("gui");
+        Assert.Contains("client gui:   button: COLLECT", gui);
+        Assert.Contains(h.Run("click Collect"), l => l.Contains("collected by uid-player (Arrived)"));
+        Assert.Contains("client gui:   label: You have no orders.", h.Run("gui"));
+    }
+
+    [Fact]
+    public void LotLeftBehindIsBumpedAndMailed()
+    {
+        using var h = Harbor();
+        Configure(h, c => { c["MinLoadWindowSeconds"] = 1; c["MaxLoadWindowSeconds"] = 1; c["MaxLoadWindows"] = 2; });
+        RegisterShip(h, "Sea Hawk");
+        h.Run("give game:grain-rice 10", "/shiptrading givedoc coastal");
+        h.Run("use 0 1 0", "click Routes", "click Зерновой рейс", "click Sea Hawk", "click Book voyage", "click Orders", "click Load all");
+        var output = new List<string>();
+        for (int i = 0; i < 4 && !output.Any(l => l.Contains("bumped off ship")); i++)
+        {
+            Thread.Sleep(1100);
+            output.AddRange(h.Run("wait 1"));
+        }
+        Assert.Contains(output, l => l.Contains("bumped off ship"));
+        // The mail is stored in the background; give it a moment.
+        JToken? entry = null;
+        for (int i = 0; i < 20 && entry == null; i++, Thread.Sleep(100))
+            entry = JObject.Parse(File.ReadAllText(h.File("Backends/mail.json")))["Mailboxes"]?["uid-player"]?.FirstOrDefault();
+        Assert.NotNull(entry);
+        Assert.Equal("Your lot was left behind", (string)entry["Title"]!);
+        Assert.Contains("waited 2 load windows aboard Sea Hawk", (string)entry["Body"]!);
+        Assert.Contains("client gui:   label: LEFT BEHIND", h.Run("close", "use 0 1 0", "click Orders", "gui"));
+        h.Run("click Collect");
+        Assert.Contains("server: Player holds 11x game:grain-rice", h.Run("give game:grain-rice 1"));
+    }
 }

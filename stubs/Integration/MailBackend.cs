@@ -18,7 +18,12 @@ namespace Integration
         private readonly object fileLock = new();
 
         private State Load() => File.Exists(path) ? JsonConvert.DeserializeObject<State>(File.ReadAllText(path)) ?? new State() : new State();
-        private void Store(State s) => File.WriteAllText(path, JsonConvert.SerializeObject(s, Formatting.Indented));
+        /// <summary>Written aside and moved in, so a reader never sees a half-written file.</summary>
+        private void Store(State s)
+        {
+            File.WriteAllText(path + ".tmp", JsonConvert.SerializeObject(s, Formatting.Indented));
+            File.Move(path + ".tmp", path, true);
+        }
         private static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
         /// <summary>Runs a change on the file's state under the lock and writes it back.</summary>
