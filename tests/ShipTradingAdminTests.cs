@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace belvarex.Tests;
@@ -50,5 +51,40 @@ public class ShipTradingAdminTests
         var text = Assert.Single(currency, l => l.StartsWith("chat to Player: copper: game:gear-rusty (есть в игре)"));
         Assert.Contains("\ngold: game:gear-temporal (есть в игре)", text);
         Assert.Contains("(gold=silver)", text);
+    }
+
+    [Fact]
+    public void CatalogEditorChangesSavesAndReloads()
+    {
+        using var h = new HostRun();
+        h.Run("role Player admin");
+        Assert.Contains("client log [Notification] dialog opened: CatalogAdminScreen", h.Run("/shiptrading catalog"));
+        h.Run("click Rice game:grain-rice", "type 7", "click Available", "click Apply");
+        var applied = h.Run("gui");
+        Assert.Contains("client gui:   label: Updated game:grain-rice (not saved yet).", applied);
+        Assert.Contains("client gui:   label: game:grain-rice: price 7, saturation global", applied);
+        Assert.Contains("client gui:   label: UNAVAILABLE", applied);
+        Assert.Contains("client gui:   label: Catalog saved to shiptrading.json.", h.Run("click Save", "gui"));
+        var saved = JObject.Parse(File.ReadAllText(h.File("ModConfig/shiptrading.json")))["Market"]!["Resources"]!["game:grain-rice"]!;
+        Assert.Equal(7, (int)saved["BasePrice"]!);
+        Assert.False((bool)saved["Available"]!);
+        saved["BasePrice"] = 9;
+        File.WriteAllText(h.File("ModConfig/shiptrading.json"), saved.Root.ToString());
+        var reloaded = h.Run("click Reload", "gui");
+        Assert.Contains("client gui:   label: Catalog reloaded from shiptrading.json.", reloaded);
+        Assert.Contains("client gui:   label: game:grain-rice: price 9, saturation global", reloaded);
+    }
+
+    [Fact]
+    public void CurrencyPickedFromTheInventoryIsSaved()
+    {
+        using var h = new HostRun();
+        h.Run("role Player admin", "give game:charcoal 3", "/shiptrading catalog", "click Pick from inventory");
+        var picked = h.Run("click Charcoal", "gui");
+        Assert.Contains("client gui:   label: Currency set, but denominations share an item: gold=silver. Payouts collapse into fewer denominations.", picked);
+        h.Run("click Save");
+        var market = JObject.Parse(File.ReadAllText(h.File("ModConfig/shiptrading.json")))["Market"]!;
+        Assert.Equal("game:charcoal", (string)market["CurrencyCopper"]!);
+        Assert.Contains(h.Run("/shiptrading currency"), l => l.StartsWith("chat to Player: copper: game:charcoal (есть в игре)"));
     }
 }
