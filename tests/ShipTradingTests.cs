@@ -144,4 +144,19 @@ public class ShipTradingTests
         h.Run("click Collect");
         Assert.Contains("server: Player holds 11x game:grain-rice", h.Run("give game:grain-rice 1"));
     }
+
+    [Fact]
+    public void LogFiltersAndKeepsItsPreferenceAndPricesCarryTrends()
+    {
+        using var h = Harbor();
+        RegisterShip(h, "Sea Hawk");
+        h.Run("use 0 1 0", "click Log");
+        Assert.Contains("client gui:   label: The log is empty.", h.Run("gui"));
+        Assert.Contains(h.Run("click Show fleet service", "gui"), l => l.StartsWith("client gui:   button: Ship registered ") && l.EndsWith(" Sea Hawk"));
+        Assert.Contains("client gui:   label: The log is empty.", h.Run("click Voyages", "gui"));
+        Assert.True((bool)JObject.Parse(File.ReadAllText(h.File("ModConfig/atlas-client.json")))["LogShowService"]!);
+        var routes = h.Run("click Routes", "gui");
+        Assert.Contains("client gui:   label: After tax: ", routes);
+        Assert.Contains("client gui:   label: steady", routes);
+    }
 }
