@@ -87,4 +87,14 @@ public class ShipTradingAdminTests
         Assert.Equal("game:charcoal", (string)market["CurrencyCopper"]!);
         Assert.Contains(h.Run("/shiptrading currency"), l => l.StartsWith("chat to Player: copper: game:charcoal (есть в игре)"));
     }
+
+    [Fact]
+    public void SetRentOnAPlayerShip()
+    {
+        using var h = new HostRun();
+        h.Run("role Player admin", "/shiptrading givedeed", "useitem", "type Gull", "click Register a ship");
+        Assert.Contains("chat to Player: Аренда «Gull»: 5× game:gear-rusty за рейс.", h.Run("/shiptrading setrent gull game:gear-rusty 5"));
+        Assert.Contains("chat to Player: «Gull» теперь сдаётся бесплатно.", h.Run("/shiptrading setrent Gull game:gear-rusty 0"));
+        Assert.Contains("chat to Player: error: Судно «Nobody» не найдено.", h.Run("/shiptrading setrent Nobody game:gear-rusty 5"));
+    }
 }
