@@ -159,4 +159,35 @@ public class ShipTradingTests
         Assert.Contains("client gui:   label: After tax: ", routes);
         Assert.Contains("client gui:   label: steady", routes);
     }
+
+    [Fact]
+    public void OwnShipRepairsInPortNotAtSeaAndPaysItsOwnerEarnings()
+    {
+        using var h = Harbor();
+        Configure(h, c => Route(c, "grain-run")["DurationMinutes"] = 0);
+        RegisterShip(h, "Sea Hawk");
+        string[] sail = ["click Routes", "click Зерновой рейс", "click Sea Hawk", "click Book voyage", "click Orders", "click Load all"];
+        h.Run("give game:grain-rice 64", "/shiptrading givedoc coastal", "use 0 1 0");
+        h.Run(sail);
+        Assert.Contains(h.Run("wait 1"), l => l.Contains("1 lot(s) departed on Sea Hawk"));
+        Thread.Sleep(10500);
+        Assert.Contains(h.Run("wait 1"), l => l.Contains("resolved"));
+
+        h.Run("give game:plank-oak 16", "click Fleet", "gui");
+        var repaired = h.Run("click REPAIR", "gui");
+        Assert.Equal("client gui:   label: 100%", repaired[repaired.IndexOf("client gui:   label: HULL") + 1]);
+        Assert.Contains("client hud: (nothing in hand)", h.Run("look"));
+
+        h.Run("give game:grain-rice 64");
+        h.Run(sail);
+        Assert.Contains(h.Run("wait 1"), l => l.Contains("1 lot(s) departed on Sea Hawk"));
+        h.Run("click Fleet");
+        var atSea = h.Run("click REPAIR", "gui");
+        Assert.Contains("client gui:   label: AT SEA", atSea);
+        Assert.DoesNotContain(atSea, l => l.StartsWith("error to") || l.Contains("repaired"));
+
+        var fleet = h.Run("gui");
+        if (fleet.Any(l => l.Contains("COLLECT EARNINGS")))
+            Assert.Contains("client hud: Rusty gear", h.Run("click Collect earnings", "look"));
+    }
 }

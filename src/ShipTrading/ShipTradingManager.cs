@@ -732,8 +732,8 @@ public partial class ShipTradingManager
             * Math.Max(0.1f, policy.DurationMult * mods.DurationMultiplier)
             * (1f + unmendedPenalty * _config.WearDurationScale));
         // The voyage is dated from the armed window time when the ship has one, otherwise from
-        // now.
-        var start = ship?.DepartUnixTs > 0 ? ship.DepartUnixTs : _now();
+        // now; a hold that sails early, before its window, is dated from now.
+        var start = ship?.DepartUnixTs > 0 ? Math.Min(ship.DepartUnixTs, _now()) : _now();
         // The payout mode is taken from the lead lot's route: any output coded market:coin turns
         // every lot of the voyage into a market sale.
         var marketPayout = route?.Outputs.Any(o => o.Code == "market:coin") ?? false;
