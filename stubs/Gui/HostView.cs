@@ -3,6 +3,7 @@ using Gui.Widgets.Animations;
 using Gui.Widgets.Basic;
 using Gui.Widgets.Framework;
 using Gui.Widgets.Input;
+using Gui.Widgets.Painting;
 
 namespace Gui
 {
@@ -14,6 +15,14 @@ namespace Gui
         /// <summary>The visible text of an element's subtree, joined by spaces.</summary>
         private static string TextOf(Element e) =>
             string.Join(" ", e.Walk().Select(x => OwnText(x.Widget)).Where(t => !string.IsNullOrWhiteSpace(t)));
+
+        /// <summary>A button's text; a button with no text reads as its icons' names, e.g. "[close]".</summary>
+        private static string ButtonText(Element e)
+        {
+            var text = TextOf(e);
+            if (text.Length > 0) return text;
+            return string.Join(" ", e.Walk().Select(x => x.Widget).OfType<Icon>().Select(i => "[" + System.IO.Path.GetFileNameWithoutExtension(i.Path) + "]"));
+        }
 
         private static string OwnText(Widget w) => w switch
         {
@@ -33,13 +42,18 @@ namespace Gui
             switch (e.Widget)
             {
                 case GestureDetector g when g.Clickable:
-                    lines.Add("button: " + TextOf(e));
+                    lines.Add("button: " + ButtonText(e));
                     return;
                 case TextField f:
                     lines.Add("field: " + f.Controller?.Text);
                     return;
                 case Checkbox c:
                     lines.Add($"check [{(c.Value ? "x" : " ")}] {c.Label}");
+                    return;
+                case AnimatedOpacity { Opacity: <= 0 } or Opacity { Value: <= 0 }:
+                    return;
+                case Image i:
+                    lines.Add($"image: {i.Domain}:{i.Name}");
                     return;
             }
             var own = OwnText(e.Widget);
@@ -64,13 +78,22 @@ namespace Gui
         {
             string shown = e.Widget switch
             {
-                GestureDetector g when g.Clickable => TextOf(e),
+                GestureDetector g when g.Clickable => ButtonText(e),
                 Checkbox c => c.Label,
                 _ => null,
             };
             if (shown == null) return false;
             return exact ? string.Equals(shown.Trim(), text.Trim(), StringComparison.OrdinalIgnoreCase)
                          : shown.Contains(text.Trim(), StringComparison.OrdinalIgnoreCase);
+        }
+
+        public static bool FocusNext(BuildOwner owner)
+        {
+            var nodes = All(owner).Select(e => e.Widget).OfType<TextField>().Select(f => f.FocusNode).Where(n => n != null).ToList();
+            if (nodes.Count == 0) return false;
+            int at = Math.Max(0, nodes.FindIndex(n => n.HasFocus));
+            owner.FocusManager.RequestFocus(nodes[(at + 1) % nodes.Count]);
+            return true;
         }
 
         public static bool Type(BuildOwner owner, string text)

@@ -1,4 +1,5 @@
 // Gui framework stand-in: icons, images, nine-slice boxes and tooltips; they keep their sources and sizes, nothing is drawn.
+using Gui.Rendering;
 using Gui.Widgets.Framework;
 using Gui.Widgets.Layout;
 using OpenTK.Mathematics;
@@ -65,11 +66,26 @@ namespace Gui.Widgets.Overlay
 
 namespace Gui
 {
-    /// <summary>The framework's own client mod system: holds the renderer; no renderer runs here.</summary>
-    public class GuiModSystem
+    /// <summary>The framework's own client mod system: holds the asset loader; no renderer runs here, so there is no GPU context and no item stack renderer.</summary>
+    public class GuiModSystem : Vintagestory.API.Common.ModSystem
     {
         public static GuiModSystem Instance { get; private set; }
         public SkiaRenderer SkiaRenderer { get; }
+        public Gui.Rendering.SkiaAssetLoader SkiaAssetLoader { get; private set; }
+        public ItemStackRenderer ItemStackRenderer { get; }
+        public override bool ShouldLoad(Vintagestory.API.Common.EnumAppSide forSide) => forSide == Vintagestory.API.Common.EnumAppSide.Client;
+        public override void StartClientSide(Vintagestory.API.Client.ICoreClientAPI api)
+        {
+            Instance = this;
+            SkiaAssetLoader = new Gui.Rendering.SkiaAssetLoader(api);
+        }
+        public override void Dispose() { if (Instance == this) Instance = null; }
+    }
+
+    /// <summary>Renders item stacks to images, queued; a stack not rendered yet gives null.</summary>
+    public class ItemStackRenderer
+    {
+        public SKImage GetOrQueue(Vintagestory.API.Common.ItemStack stack, int size) => null;
     }
 
     public class SkiaRenderer
@@ -91,10 +107,13 @@ namespace Gui.Widgets.Basic
         public Vector4? TitleBarTextColor { get; }
         public float TitleFontSize { get; }
         public float CornerRadius { get; }
-        public WindowFrame(string title, Widget child, Action onClose = null, float titleBarHeight = 30, Vector4? titleBarColor = null, Vector4? titleBarTextColor = null, float titleFontSize = 14, float cornerRadius = 0) : base(null)
+        public Vector4? BodyColor { get; }
+        public Vector4? BorderColor { get; }
+        public WindowFrame(string title, Widget child, Action onClose = null, float titleBarHeight = 30, Vector4? titleBarColor = null, Vector4? titleBarTextColor = null, float titleFontSize = 14, float cornerRadius = 0, Vector4? bodyColor = null, Vector4? borderColor = null) : base(null)
         {
             Title = title; Child = child; OnClose = onClose; TitleBarHeight = titleBarHeight; TitleBarColor = titleBarColor;
             TitleBarTextColor = titleBarTextColor; TitleFontSize = titleFontSize; CornerRadius = cornerRadius;
+            BodyColor = bodyColor; BorderColor = borderColor;
         }
         protected internal override IEnumerable<Widget> HostChildren() => [new Text(Title), Child];
     }

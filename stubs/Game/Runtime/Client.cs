@@ -128,6 +128,7 @@ namespace Vintagestory.Client.NoObf
         public override IChatCommandApi ChatCommands => client.Commands;
         public IInputAPI Input => client.Input;
         public IGuiAPI Gui => client.Gui;
+        public List<GuiDialog> OpenedGuis => client.Gui.OpenedGuis;
         public IRenderAPI Render { get; } = new RenderAPI();
         public IShaderAPI Shader => null;
         public ITesselatorAPI Tesselator => null;
@@ -189,6 +190,7 @@ namespace Vintagestory.Client.NoObf
 
         public override void Receive(string channel, byte[] data)
         {
+            if (channel == WorldSync.LeftChannel) { Events.OnLeftWorld(); return; }
             if (channel == WorldSync.Channel) { WorldSync.Apply(this, data, (uid, name) => new ClientPlayer(this, uid, name), lastSync); return; }
             base.Receive(channel, data);
         }
