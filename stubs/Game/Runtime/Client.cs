@@ -38,7 +38,7 @@ namespace Vintagestory.Client.NoObf
         public void OnKeyDown(KeyEvent e) { foreach (var h in KeyDown?.GetInvocationList().Cast<KeyEventDelegate>() ?? []) { h(e); if (e.Handled) break; } }
         public void OnLevelFinalize() => LevelFinalize?.Invoke();
         public void OnLeftWorld() => LeftWorld?.Invoke();
-        public bool OnIsPlayerReady() { var h = EnumHandling.PassThrough; IsPlayerReady?.Invoke(ref h); return h == EnumHandling.PassThrough; }
+        public bool OnIsPlayerReady() { var h = EnumHandling.PassThrough; return (IsPlayerReady?.GetInvocationList().Cast<IsPlayerReadyDelegate>().All(d => d(ref h)) ?? true) && h == EnumHandling.PassThrough; }
         public void OnPlayerJoin(IPlayer p) => PlayerJoin?.Invoke(p);
         public bool OnReloadShader() => ReloadShader?.GetInvocationList().Cast<ActionBoolReturn>().All(d => d()) ?? true;
     }
@@ -85,17 +85,44 @@ namespace Vintagestory.Client.NoObf
         public void RegisterDialog(params GuiDialog[] dialogs) => LoadedGuis.AddRange(dialogs);
     }
 
+    /// <summary>The client's own commands: `.setting NAME [VALUE]` shows or changes a client setting.</summary>
+    public class SystemClientCommands
+    {
+        private readonly ClientMain game;
+
+        public SystemClientCommands(ClientMain game, ClientSide side)
+        {
+            this.game = game;
+            side.Commands.Create("setting").WithDescription("Show or set a client setting")
+                .WithArgs(side.Commands.Parsers.Word("name"), side.Commands.Parsers.OptionalWord("value")).HandleWith(OnCmdSetting);
+        }
+
+        private TextCommandResult OnCmdSetting(TextCommandCallingArgs targs)
+        {
+            var name = (string)targs[0];
+            var settings = ClientSettings.Inst;
+            if (targs[1] is not string value) return TextCommandResult.Success(name + " is " + (settings.Values.GetValueOrDefault(name) ?? "not set"));
+            settings.Values[name] = int.TryParse(value, out var n) ? n : value;
+            settings.Save();
+            return TextCommandResult.Success(name + " set to " + value);
+        }
+    }
+
     /// <summary>The client settings, kept in clientsettings.json in the data folder.</summary>
     public class ClientSettings : ISettings
     {
+        public static ClientSettings Inst;
         private readonly string path;
-        private readonly Dictionary<string, object> values;
+        public readonly Dictionary<string, object> Values;
+        private Dictionary<string, object> values => Values;
+        public static int Minbrightness { get => Inst.Int["minbrightness"]; set => Inst.Int["minbrightness"] = value; }
         public ClientSettings(string path)
         {
+            Inst = this;
             this.path = path;
-            values = File.Exists(path) ? JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(path)) ?? new() : new();
+            Values = File.Exists(path) ? JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(path)) ?? new() : new();
         }
-        private void Save() { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllText(path, JsonConvert.SerializeObject(values, Formatting.Indented)); }
+        public void Save() { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllText(path, JsonConvert.SerializeObject(values, Formatting.Indented)); }
         public ISettingsClass<string> String => new Of<string>(this);
         public ISettingsClass<int> Int => new Of<int>(this);
         public ISettingsClass<float> Float => new Of<float>(this);
@@ -110,12 +137,6 @@ namespace Vintagestory.Client.NoObf
         }
     }
 
-    public class RenderAPI : IRenderAPI
-    {
-        public int FrameWidth => 1920;
-        public int FrameHeight => 1080;
-    }
-
     public class ClientCoreAPI(ClientSide side) : CoreApiBase(side), ICoreClientAPI
     {
         private readonly ClientSide client = side;
@@ -128,9 +149,9 @@ namespace Vintagestory.Client.NoObf
         public override IChatCommandApi ChatCommands => client.Commands;
         public IInputAPI Input => client.Input;
         public IGuiAPI Gui => client.Gui;
+        public IRenderAPI Render => client.Render;
+        public IShaderAPI Shader => client.Shader;
         public List<GuiDialog> OpenedGuis => client.Gui.OpenedGuis;
-        public IRenderAPI Render { get; } = new RenderAPI();
-        public IShaderAPI Shader => null;
         public ITesselatorAPI Tesselator => null;
         public ITextureAtlasAPI EntityTextureAtlas => null;
         public ITextureAtlasAPI BlockTextureAtlas => null;
@@ -156,6 +177,8 @@ namespace Vintagestory.Client.NoObf
         public GuiAPI Gui;
         public ClientSettings Settings;
         public ClientPlayer LocalPlayer;
+        public RenderAPI Render;
+        public ShaderAPI Shader;
         private readonly Dictionary<string, byte[]> lastSync = new();
         public override EnumAppSide Side => EnumAppSide.Client;
         public override ICoreAPI CoreApi => Api;
@@ -167,6 +190,8 @@ namespace Vintagestory.Client.NoObf
             Events = new ClientEventAPI(this);
             Net = new ClientNetworkAPI(this);
             Gui = new GuiAPI(this);
+            Render = new RenderAPI(this);
+            Shader = new ShaderAPI(this);
             Commands = new ChatCommandApi(name => Players.FirstOrDefault(p => p.PlayerName == name));
         }
 
@@ -177,6 +202,7 @@ namespace Vintagestory.Client.NoObf
             LocalPlayer.Inventory.CreateInventories(Api);
             Players.Add(LocalPlayer);
             LocalPlayer.Entity = CreatePlayerEntity(LocalPlayer);
+            new SystemClientCommands(Main, this);
             foreach (var s in systems) s.StartClientSide(Api);
         }
 
@@ -184,6 +210,7 @@ namespace Vintagestory.Client.NoObf
         public void Connected()
         {
             Events.OnLevelFinalize();
+            Events.OnIsPlayerReady();
             Events.OnPlayerJoin(LocalPlayer);
             Clock.RunQueued();
         }
@@ -289,11 +316,23 @@ namespace Vintagestory.Client.NoObf
                     break;
                 case "wait":
                     Clock.Advance((long)(D(a[0]) * 1000));
+                    RenderFrame((float)D(a[0]));
                     break;
                 case "connected":
                     Connected();
                     break;
             }
+        }
+
+        /// <summary>One frame: every registered renderer, stage by stage.</summary>
+        public void RenderFrame(float dt)
+        {
+            foreach (var (r, stage) in Events.Renderers.OrderBy(x => x.stage).ThenBy(x => x.r.RenderOrder).ToArray())
+            {
+                try { r.OnRenderFrame(dt, stage); }
+                catch (Exception e) { Logger.Error("Renderer {0}: {1}", r.GetType().Name, e); }
+            }
+            Render.EndFrame();
         }
 
         public void PressKey(string name)
