@@ -60,17 +60,17 @@ public class ShipTradingAdminTests
         h.Run("role Player admin");
         Assert.Contains("client log [Notification] dialog opened: CatalogAdminScreen", h.Run("/shiptrading catalog"));
         h.Run("click Rice game:grain-rice", "type 7", "click Available", "click Apply");
-        var applied = h.Run("gui");
+        var applied = h.Run("wait 1", "gui");
         Assert.Contains("client gui:   label: Updated game:grain-rice (not saved yet).", applied);
         Assert.Contains("client gui:   label: game:grain-rice: price 7, saturation global", applied);
         Assert.Contains("client gui:   label: UNAVAILABLE", applied);
-        Assert.Contains("client gui:   label: Catalog saved to shiptrading.json.", h.Run("click Save", "gui"));
+        Assert.Contains("client gui:   label: Catalog saved to shiptrading.json.", h.Run("click Save", "wait 1", "gui"));
         var saved = JObject.Parse(File.ReadAllText(h.File("ModConfig/shiptrading.json")))["Market"]!["Resources"]!["game:grain-rice"]!;
         Assert.Equal(7, (int)saved["BasePrice"]!);
         Assert.False((bool)saved["Available"]!);
         saved["BasePrice"] = 9;
         File.WriteAllText(h.File("ModConfig/shiptrading.json"), saved.Root.ToString());
-        var reloaded = h.Run("click Reload", "gui");
+        var reloaded = h.Run("click Reload", "wait 1", "gui");
         Assert.Contains("client gui:   label: Catalog reloaded from shiptrading.json.", reloaded);
         Assert.Contains("client gui:   label: game:grain-rice: price 9, saturation global", reloaded);
     }
@@ -80,7 +80,7 @@ public class ShipTradingAdminTests
     {
         using var h = new HostRun();
         h.Run("role Player admin", "give game:charcoal 3", "/shiptrading catalog", "click Pick from inventory");
-        var picked = h.Run("click Charcoal", "gui");
+        var picked = h.Run("click Charcoal", "wait 1", "gui");
         Assert.Contains("client gui:   label: Currency set, but denominations share an item: gold=silver. Payouts collapse into fewer denominations.", picked);
         h.Run("click Save");
         var market = JObject.Parse(File.ReadAllText(h.File("ModConfig/shiptrading.json")))["Market"]!;

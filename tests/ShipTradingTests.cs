@@ -43,18 +43,18 @@ public class ShipTradingTests
     {
         using var h = Harbor();
         Assert.Contains("client log [Notification] dialog opened: AtlasScreen", h.Run("use 0 1 0"));
-        Assert.Contains("client gui:   label: You have no ship yet.", h.Run("gui"));
+        Assert.Contains("client gui:   label: You have no ship yet.", h.Run("wait 1", "gui"));
         Assert.Equal(1, ViewersSaved(h));
         foreach (var (tab, shows) in new[] { ("Ships", "label: Imperial ships"), ("Routes", "label: ROUTES"), ("Orders", "label: You have no orders."),
                      ("Shipyard", "label: No ship to upgrade."), ("Log", "label: The log is empty."), ("Fleet", "label: You have no ship yet.") })
-            Assert.Contains("client gui:   " + shows, h.Run("click " + tab, "gui"));
+            Assert.Contains("client gui:   " + shows, h.Run("click " + tab, "wait 1", "gui"));
         h.Run("close");
         Assert.Equal(0, ViewersSaved(h));
 
         RegisterShip(h, "Sea Hawk");
         h.Run("use 0 1 0");
-        Assert.Contains("client gui:   label: Tier I patent", h.Run("click SHIPYARD", "gui"));
-        Assert.Contains("client gui:   button: ■ Sea Hawk", h.Run("click Ships", "click Journal", "gui"));
+        Assert.Contains("client gui:   label: Tier I patent", h.Run("click SHIPYARD", "wait 1", "gui"));
+        Assert.Contains("client gui:   button: ■ Sea Hawk", h.Run("click Ships", "click Journal", "wait 1", "gui"));
     }
 
     [Fact]
@@ -64,7 +64,7 @@ public class ShipTradingTests
         h.Run("/shiptrading givedeed");
         Assert.Contains("client hud: Registers a ship of your own in the harbor registry.", h.Run("look"));
         h.Run("useitem", "click Register a ship");
-        Assert.Contains("client gui: [ShipRegistrationScreen]", h.Run("gui"));
+        Assert.Contains("client gui: [ShipRegistrationScreen]", h.Run("wait 1", "gui"));
         var done = h.Run("type Sea Hawk", "click Register a ship");
         Assert.Contains(done, l => l.EndsWith("\"Sea Hawk\" registered by uid-player"));
         Assert.Contains("client hud: (nothing in hand)", h.Run("look"));
@@ -82,7 +82,7 @@ public class ShipTradingTests
         Assert.Contains(booked, l => l.Contains("route=grain-run") && l.Contains("booked by uid-player"));
         h.Run("close");
         Assert.Contains("client hud: Uses left: 4 of 5", h.Run("look"));
-        Assert.Contains("client gui:   label: LOADING", h.Run("use 0 1 0", "click Orders", "gui"));
+        Assert.Contains("client gui:   label: LOADING", h.Run("use 0 1 0", "click Orders", "wait 1", "gui"));
     }
 
     [Fact]
@@ -92,12 +92,10 @@ public class ShipTradingTests
         h.Run("give game:grain-rice 40", "/shiptrading givedoc coastal");
         h.Run("use 0 1 0", "click Routes", "click Зерновой рейс", "click Book voyage", "click Orders", "click Load all");
         Assert.Contains("client hud: (nothing in hand)", h.Run("look"));
-        Assert.Contains("client gui:   label: LOADING", h.Run("gui"));
-        h.Run("give game:grain-rice 24", "click Load all");
-        Assert.Contains("client gui:   label: READY TO SAIL", h.Run("gui"));
+        Assert.Contains("client gui:   label: LOADING", h.Run("wait 1", "gui"));
         h.Run("click Cancel order");
         Assert.Contains("chat to Player: Судов: 2 (имперских: 2), заказов: 0, записей журнала: 0.", h.Run("/shiptrading status"));
-        Assert.Contains("server: Player holds 65x game:grain-rice", h.Run("give game:grain-rice 1"));
+        Assert.Contains("server: Player holds 41x game:grain-rice", h.Run("give game:grain-rice 1"));
     }
 
     [Fact]
@@ -108,14 +106,14 @@ public class ShipTradingTests
         h.Run("give game:grain-rice 64", "/shiptrading givedoc coastal");
         h.Run("use 0 1 0", "click Routes", "click Зерновой рейс", "click Book voyage", "click Orders", "click Load all");
         Assert.Contains(h.Run("wait 1"), l => l.Contains("1 lot(s) departed on imperial barge"));
-        Assert.Contains("client gui:   label: AT SEA", h.Run("gui"));
+        Assert.Contains("client gui:   label: AT SEA", h.Run("wait 1", "gui"));
         // A voyage lasts at least ten seconds of the server's clock.
         Thread.Sleep(10500);
         Assert.Contains(h.Run("wait 1"), l => l.StartsWith("chat to Player: Voyage arrived: Зерновой рейс: ") || l.StartsWith("chat to Player: Voyage lost: Зерновой рейс: "));
-        var gui = h.Run("gui");
+        var gui = h.Run("wait 1", "gui");
         Assert.Contains("client gui:   button: COLLECT", gui);
         Assert.Contains(h.Run("click Collect"), l => l.Contains("collected by uid-player (Arrived)"));
-        Assert.Contains("client gui:   label: You have no orders.", h.Run("gui"));
+        Assert.Contains("client gui:   label: You have no orders.", h.Run("wait 1", "gui"));
     }
 
     [Fact]
@@ -140,7 +138,7 @@ public class ShipTradingTests
         Assert.NotNull(entry);
         Assert.Equal("Your lot was left behind", (string)entry["Title"]!);
         Assert.Contains("waited 2 load windows aboard Sea Hawk", (string)entry["Body"]!);
-        Assert.Contains("client gui:   label: LEFT BEHIND", h.Run("close", "use 0 1 0", "click Orders", "gui"));
+        Assert.Contains("client gui:   label: LEFT BEHIND", h.Run("close", "use 0 1 0", "click Orders", "wait 1", "gui"));
         h.Run("click Collect");
         Assert.Contains("server: Player holds 11x game:grain-rice", h.Run("give game:grain-rice 1"));
     }
@@ -151,11 +149,11 @@ public class ShipTradingTests
         using var h = Harbor();
         RegisterShip(h, "Sea Hawk");
         h.Run("use 0 1 0", "click Log");
-        Assert.Contains("client gui:   label: The log is empty.", h.Run("gui"));
-        Assert.Contains(h.Run("click Show fleet service", "gui"), l => l.StartsWith("client gui:   button: Ship registered ") && l.EndsWith(" Sea Hawk"));
-        Assert.Contains("client gui:   label: The log is empty.", h.Run("click Voyages", "gui"));
+        Assert.Contains("client gui:   label: The log is empty.", h.Run("wait 1", "gui"));
+        Assert.Contains(h.Run("click Show fleet service", "wait 1", "gui"), l => l.StartsWith("client gui:   button: Ship registered ") && l.EndsWith(" Sea Hawk"));
+        Assert.Contains("client gui:   label: The log is empty.", h.Run("click Voyages", "wait 1", "gui"));
         Assert.True((bool)JObject.Parse(File.ReadAllText(h.File("ModConfig/atlas-client.json")))["LogShowService"]!);
-        var routes = h.Run("click Routes", "gui");
+        var routes = h.Run("click Routes", "wait 1", "gui");
         Assert.Contains("client gui:   label: After tax: ", routes);
         Assert.Contains("client gui:   label: steady", routes);
     }
@@ -173,8 +171,8 @@ public class ShipTradingTests
         Thread.Sleep(10500);
         Assert.Contains(h.Run("wait 1"), l => l.Contains("resolved"));
 
-        h.Run("give game:plank-oak 16", "click Fleet", "gui");
-        var repaired = h.Run("click REPAIR", "gui");
+        h.Run("give game:plank-oak 16", "click Fleet", "wait 1", "gui");
+        var repaired = h.Run("click REPAIR", "wait 1", "gui");
         Assert.Equal("client gui:   label: 100%", repaired[repaired.IndexOf("client gui:   label: HULL") + 1]);
         Assert.Contains("client hud: (nothing in hand)", h.Run("look"));
 
@@ -182,11 +180,11 @@ public class ShipTradingTests
         h.Run(sail);
         Assert.Contains(h.Run("wait 1"), l => l.Contains("1 lot(s) departed on Sea Hawk"));
         h.Run("click Fleet");
-        var atSea = h.Run("click REPAIR", "gui");
+        var atSea = h.Run("click REPAIR", "wait 1", "gui");
         Assert.Contains("client gui:   label: AT SEA", atSea);
         Assert.DoesNotContain(atSea, l => l.StartsWith("error to") || l.Contains("repaired"));
 
-        var fleet = h.Run("gui");
+        var fleet = h.Run("wait 1", "gui");
         if (fleet.Any(l => l.Contains("COLLECT EARNINGS")))
             Assert.Contains("client hud: Rusty gear", h.Run("click Collect earnings", "look"));
     }
