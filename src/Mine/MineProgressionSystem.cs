@@ -386,7 +386,7 @@ public class MineProgressionSystem : ModSystem
         // mine is not found.
         if (_catalog.Mines.Count == 0)
             _sapi.Logger.Warning($"[mine] Шахт не найдено: в {GamePaths.ModConfig} нет " +
-                                 $"{MineCatalog.ConfigFilePrefix}*{MineCatalog.ConfigExtension}.");
+                                 $"{MineCatalog.ConfigPrefix}*{MineCatalog.ConfigExtension}.");
     }
 
     private List<string> FindConfigFiles()
@@ -397,7 +397,7 @@ public class MineProgressionSystem : ModSystem
             // A missing directory means no mines and is not an error. Only the top level is
             // searched, and only bare file names are returned, as LoadModConfig expects.
             if (!Directory.Exists(directory)) return new List<string>();
-            return Directory.GetFiles(directory, MineCatalog.ConfigFilePrefix + "*" + MineCatalog.ConfigExtension,
+            return Directory.GetFiles(directory, MineCatalog.ConfigPrefix + "*" + MineCatalog.ConfigExtension,
                     SearchOption.TopDirectoryOnly)
                 .Select(Path.GetFileName)
                 .ToList();

@@ -233,9 +233,17 @@ namespace Vintagestory.API.Client
     {
         int FrameWidth { get; }
         int FrameHeight { get; }
+        MultiTextureMeshRef UploadMultiTextureMesh(MeshData data);
     }
 
     public interface IShaderAPI { }
-    public interface ITesselatorAPI { }
-    public interface ITextureAtlasAPI { }
+    public interface ITesselatorAPI
+    {
+        void TesselateShape(CollectibleObject textureSourceCollectible, Shape shape, out MeshData modeldata);
+    }
+
+    public interface ITextureAtlasAPI
+    {
+        bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos);
+    }
 }

@@ -244,7 +244,7 @@ namespace Vintagestory.API.Common
         IAsset TryGet(AssetLocation location, bool loadAsset = true);
         IAsset TryGet(string path, bool loadAsset = true);
         bool Exists(AssetLocation location);
-        List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAsset = true);
+        List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAssetContent = true);
         Dictionary<AssetLocation, T> GetMany<T>(ILogger logger, string pathBegins, string domain = null);
         List<IAsset> GetManyInCategory(string categoryCode, string pathBegins, string domain = null, bool loadAsset = true);
         void AddModOrigin(string domain, string fullPath);

@@ -33,6 +33,7 @@ namespace Vintagestory.API.Common.Entities
         public EnumHabitat Habitat;
         public JsonObject[] ServerBehaviors = [];
         public JsonObject[] ClientBehaviors = [];
+        public EntityClientProperties Client = new();
     }
 
     public enum EnumHabitat { Sea, Land, Air, Underwater }
@@ -57,6 +58,7 @@ namespace Vintagestory.API.Common.Entities
         public virtual void OnReceivedClientPacket(Vintagestory.API.Server.IServerPlayer player, int packetid, byte[] data, ref EnumHandling handled) { }
         public virtual void ToBytes(bool forClient) { }
         public virtual void FromBytes(bool isSync) { }
+        public virtual void OnTesselation(ref Shape entityShape, string shapePathForLogging, ref bool shapeIsCloned, ref string[] willDeleteElements) { }
     }
 
     public enum EnumInteractMode { Attack, Interact }
@@ -184,7 +186,9 @@ namespace Vintagestory.API.Common.Entities
         public virtual void OnCollideWithLiquid() { }
         public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
         public virtual void OnReceivedClientPacket(Vintagestory.API.Server.IServerPlayer player, int packetid, byte[] data) { }
-        public virtual void MarkShapeModified() { }
+        /// <summary>On the client the entity's shape is tesselated again in the next frame.</summary>
+        public virtual void MarkShapeModified() { if (World?.Side == EnumAppSide.Client) shapeModified = true; }
+        internal bool shapeModified;
         public virtual void StartAnimation(string code) => AnimManager.StartAnimation(code);
         public virtual void StopAnimation(string code) => AnimManager.StopAnimation(code);
         public virtual bool IsInteractable => true;

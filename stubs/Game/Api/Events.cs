@@ -22,6 +22,7 @@ namespace Vintagestory.API.Common
         event EntityDelegate OnEntitySpawn;
         event EntityDelegate OnEntityLoaded;
         event EntityDeathDelegate OnEntityDeath;
+        event Vintagestory.API.Server.TestBlockAccessClaimDelegate2 OnTestBlockAccessClaim;
         void PushEvent(string eventName, IAttribute data = null);
         void RegisterEventBusListener(EventBusListenerDelegate OnEvent, double priority = 0.5, string filterByEventName = null);
     }

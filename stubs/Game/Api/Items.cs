@@ -62,7 +62,12 @@ namespace Vintagestory.API.Common
         public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
         public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling) { }
         public virtual void OnHeldIdle(ItemSlot slot, EntityAgent byEntity) { }
-        public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo) { }
+        public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo)
+        {
+            foreach (var b in CollectibleBehaviors) b.OnBeforeRender(capi, itemstack, target, ref renderinfo);
+        }
+        public virtual void OnUnloaded(ICoreAPI api) { foreach (var b in CollectibleBehaviors) b.OnUnloaded(api); }
+        public T GetBehavior<T>() where T : CollectibleBehavior => CollectibleBehaviors.OfType<T>().FirstOrDefault();
         public T GetCollectibleBehavior<T>(bool withInheritance = false) where T : CollectibleBehavior => CollectibleBehaviors.OfType<T>().FirstOrDefault();
         public bool HasBehavior<T>() where T : CollectibleBehavior => GetCollectibleBehavior<T>() != null;
         public override string ToString() => Code?.ToString();
@@ -78,6 +83,8 @@ namespace Vintagestory.API.Common
         public CollectibleBehavior(CollectibleObject collObj) { this.collObj = collObj; }
         public virtual void Initialize(JsonObject properties) { }
         public virtual void OnLoaded(ICoreAPI api) { }
+        public virtual void OnUnloaded(ICoreAPI api) { }
+        public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo) { }
         public virtual void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
         public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling) { }
     }
@@ -85,6 +92,7 @@ namespace Vintagestory.API.Common
     public class Item : CollectibleObject
     {
         public override EnumItemClass ItemClass => EnumItemClass.Item;
+        public Dictionary<string, CompositeTexture> Textures = new();
         public int ItemId { get => Id; set => Id = value; }
     }
 

@@ -43,6 +43,7 @@ namespace Vintagestory.API.MathTools
         public Vec3d AddCopy(double x, double y, double z) => new(X + x, Y + y, Z + z);
         public Vec3d AddCopy(Vec3d o) => AddCopy(o.X, o.Y, o.Z);
         public Vec3d SubCopy(Vec3d o) => new(X - o.X, Y - o.Y, Z - o.Z);
+        public Vec3d Sub(Vec3d o) { X -= o.X; Y -= o.Y; Z -= o.Z; return this; }
         public Vec3d Mul(double f) { X *= f; Y *= f; Z *= f; return this; }
         public Vec3d Clone() => new(X, Y, Z);
         public double Length() => Math.Sqrt(X * X + Y * Y + Z * Z);
@@ -127,6 +128,8 @@ namespace Vintagestory.API.MathTools
         public static float Mod(float k, float n) => ((k % n) + n) % n;
         public static float Sin(float v) => (float)Math.Sin(v);
         public static float Cos(float v) => (float)Math.Cos(v);
+        /// <summary>Rounds up with the chance of the fraction: 4.5 is 4 or 5 half the time each.</summary>
+        public static int RoundRandom(Random rand, float value) => (int)value + (rand.NextDouble() < value - (int)value ? 1 : 0);
     }
 
     public class NatFloat

@@ -32,3 +32,22 @@ namespace Vintagestory.GameContent
 
     public class BlockBloomery : Block { }
 }
+
+namespace Vintagestory.GameContent
+{
+    /// <summary>Clothing: right-clicking with it in hand puts it on (into the first free character slot).</summary>
+    public class ItemWearable : Item
+    {
+        public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling)
+        {
+            if (byEntity is not EntityPlayer player || player.Player == null) return;
+            var free = player.Player.InventoryManager.GetOwnInventory(GlobalConstants.characterInvClassName)?.FirstOrDefault(s => s.Empty);
+            if (free == null) return;
+            handHandling = EnumHandHandling.PreventDefault;
+            if (byEntity.World.Side != EnumAppSide.Server) return;
+            free.Itemstack = slot.TakeOut(1);
+            free.MarkDirty();
+            slot.MarkDirty();
+        }
+    }
+}

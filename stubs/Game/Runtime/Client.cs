@@ -110,7 +110,7 @@ namespace Vintagestory.Client.NoObf
         }
     }
 
-    public class RenderAPI : IRenderAPI
+    public partial class RenderAPI : IRenderAPI
     {
         public int FrameWidth => 1920;
         public int FrameHeight => 1080;
@@ -128,10 +128,10 @@ namespace Vintagestory.Client.NoObf
         public override IChatCommandApi ChatCommands => client.Commands;
         public IInputAPI Input => client.Input;
         public IGuiAPI Gui => client.Gui;
-        public IRenderAPI Render { get; } = new RenderAPI();
+        public IRenderAPI Render => client.Render;
         public IShaderAPI Shader => null;
-        public ITesselatorAPI Tesselator => null;
-        public ITextureAtlasAPI EntityTextureAtlas => null;
+        public ITesselatorAPI Tesselator => client.Tess;
+        public ITextureAtlasAPI EntityTextureAtlas => client.EntityAtlas;
         public ITextureAtlasAPI BlockTextureAtlas => null;
         public ITextureAtlasAPI ItemTextureAtlas => null;
         public ISettings Settings => client.Settings;
@@ -144,8 +144,11 @@ namespace Vintagestory.Client.NoObf
         public void SendChatMessage(string message, int groupId, string data = null) => client.Link.Send(WorldSync.ChatChannel, System.Text.Encoding.UTF8.GetBytes(message));
     }
 
-    public class ClientSide : GameSide
+    public partial class ClientSide : GameSide
     {
+        public readonly RenderAPI Render = new();
+        public Tesselator Tess;
+        public EntityTextureAtlas EntityAtlas;
         public ClientMain Main;
         public ClientCoreAPI Api;
         public ClientEventAPI Events;
@@ -167,6 +170,9 @@ namespace Vintagestory.Client.NoObf
             Net = new ClientNetworkAPI(this);
             Gui = new GuiAPI(this);
             Commands = new ChatCommandApi(name => Players.FirstOrDefault(p => p.PlayerName == name));
+            Render.Side = this;
+            Tess = new Tesselator(this);
+            EntityAtlas = new EntityTextureAtlas(this);
         }
 
         protected override void StartSide(List<ModSystem> systems)
@@ -177,18 +183,28 @@ namespace Vintagestory.Client.NoObf
             Players.Add(LocalPlayer);
             LocalPlayer.Entity = CreatePlayerEntity(LocalPlayer);
             foreach (var s in systems) s.StartClientSide(Api);
+            Clock.Register(Frame, 100, 0, false);
         }
 
         /// <summary>The client has the world from the server: the level is final and the player is in.</summary>
         public void Connected()
         {
+            var early = beforeConnected;
+            beforeConnected = null;
+            foreach (var (channel, data) in early) Receive(channel, data);
+            Clock.RunQueued();
+            Events.TriggerEntityLoaded(LocalPlayer.Entity);
             Events.OnLevelFinalize();
             Events.OnPlayerJoin(LocalPlayer);
             Clock.RunQueued();
         }
 
+        /// <summary>What the server sent while the client was still starting; it is handled once the client is connected.</summary>
+        private List<(string, byte[])> beforeConnected = [];
+
         public override void Receive(string channel, byte[] data)
         {
+            if (beforeConnected != null) { beforeConnected.Add((channel, data)); return; }
             if (channel == WorldSync.Channel) { WorldSync.Apply(this, data, (uid, name) => new ClientPlayer(this, uid, name), lastSync); return; }
             base.Receive(channel, data);
         }

@@ -74,6 +74,7 @@ namespace Vintagestory.Common
 
         public virtual void Stop()
         {
+            foreach (var c in World.Collectibles) c.OnUnloaded(CoreApi);
             foreach (var s in ModLoader.Systems.Reverse())
             {
                 try { s.Dispose(); } catch (Exception e) { Logger.Error("Dispose of {0}: {1}", s.GetType().Name, e.Message); }
@@ -223,6 +224,12 @@ namespace Vintagestory.Common
         public event EntityDelegate OnEntitySpawn;
         public event EntityDelegate OnEntityLoaded;
         public event EntityDeathDelegate OnEntityDeath;
+        public event Vintagestory.API.Server.TestBlockAccessClaimDelegate2 OnTestBlockAccessClaim;
+        public EnumWorldAccessResponse TestBlockAccessClaim(IPlayer player, BlockSelection sel, EnumBlockAccessFlags flags, ref string claimant, LandClaim claim, EnumWorldAccessResponse response)
+        {
+            foreach (var d in OnTestBlockAccessClaim?.GetInvocationList().Cast<Vintagestory.API.Server.TestBlockAccessClaimDelegate2>() ?? []) response = d(player, sel, flags, ref claimant, claim, response);
+            return response;
+        }
         private readonly List<(EventBusListenerDelegate h, string filter)> bus = [];
         public void PushEvent(string eventName, IAttribute data = null)
         {

@@ -72,7 +72,7 @@ namespace Vintagestory.Common
         public IAsset TryGet(AssetLocation location, bool loadAsset = true) => location != null && assets.TryGetValue(new AssetLocation(location.Domain, location.Path.ToLowerInvariant()), out var a) ? a : null;
         public IAsset TryGet(string path, bool loadAsset = true) => TryGet(new AssetLocation(path), loadAsset);
         public bool Exists(AssetLocation location) => TryGet(location) != null;
-        public List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAsset = true) =>
+        public List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAssetContent = true) =>
             assets.Values.Where(a => a.Location.Path.StartsWith(pathBegins) && (domain == null || a.Location.Domain == domain)).OrderBy(a => a.Location.ToString()).Cast<IAsset>().ToList();
         public Dictionary<AssetLocation, T> GetMany<T>(ILogger logger, string pathBegins, string domain = null) =>
             GetMany(pathBegins, domain).ToDictionary(a => a.Location, a => a.ToObject<T>());
@@ -128,6 +128,11 @@ namespace Vintagestory.Common
                     Attributes = new JsonObject(json["attributes"]),
                     ServerBehaviors = (json["behaviors"] as JArray)?.Select(t => new JsonObject(t)).ToArray() ?? [],
                     ClientBehaviors = (json["behaviors"] as JArray)?.Select(t => new JsonObject(t)).ToArray() ?? [],
+                    Client = new EntityClientProperties
+                    {
+                        Shape = json["client"]?["shape"]?["base"] is { } shape ? AssetLocation.Create(shape.ToString(), a.Location.Domain) : null,
+                        Textures = (json["client"]?["textures"] as JObject)?.Properties().ToDictionary(p => p.Name, p => new CompositeTexture(AssetLocation.Create(p.Value["base"]!.ToString(), a.Location.Domain))) ?? new(),
+                    },
                 });
             }
             foreach (var a in assets.GetMany("recipes/grid/"))

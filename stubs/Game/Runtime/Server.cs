@@ -92,12 +92,12 @@ namespace Vintagestory.Server
 
     public class ServerEventAPI(ServerSide side) : EventApiBase(side), IServerEventAPI
     {
-        public event PlayerDelegate PlayerCreate;
-        public event PlayerDelegate PlayerRespawn;
-        public event PlayerDelegate PlayerJoin;
-        public event PlayerDelegate PlayerNowPlaying;
-        public event PlayerDelegate PlayerLeave;
-        public event PlayerDelegate PlayerDisconnect;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerCreate;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerRespawn;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerJoin;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerNowPlaying;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerLeave;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerDisconnect;
         public event PlayerChatDelegate PlayerChat;
         public event PlayerDeathDelegate PlayerDeath;
         public event Action GameWorldSave;
@@ -131,7 +131,7 @@ namespace Vintagestory.Server
         public bool OnCanUse(IServerPlayer p, BlockSelection sel) => CanUseBlock?.GetInvocationList().Cast<CanUseDelegate>().All(d => d(p, sel)) ?? true;
         public bool OnCanPlaceOrBreak(IServerPlayer p, BlockSelection sel, out string claimant)
         {
-            claimant = null;
+            if (((ServerSide)side).Main.TestAccess(p, sel.Position, EnumBlockAccessFlags.BuildOrBreak, out claimant) != EnumWorldAccessResponse.Granted) return false;
             foreach (var d in CanPlaceOrBreakBlock?.GetInvocationList().Cast<CanPlaceOrBreakDelegate>() ?? []) if (!d(p, sel, out claimant)) return false;
             return true;
         }
@@ -189,6 +189,7 @@ namespace Vintagestory.Server
         public string WorldName { get; set; } = "world";
         [JsonIgnore] public bool IsNew { get; set; } = true;
         public string SavegameIdentifier { get; set; } = Guid.NewGuid().ToString();
+        public List<LandClaim> LandClaims { get; set; } = [];
         public byte[] GetData(string name) => ModData.GetValueOrDefault(name);
         public void StoreData(string name, byte[] value) => ModData[name] = value;
         public T GetData<T>(string name, T defaultValue = default) => ModData.TryGetValue(name, out var d) ? SerializerUtil.Deserialize(d, defaultValue) : defaultValue;

@@ -17,6 +17,7 @@ namespace Vintagestory.Server
         public Dictionary<int, ConnectedClient> Clients { get; } = new();
         private int nextClientId = 1;
         public Dictionary<long, Entity> LoadedEntities => Game.World.Entities;
+        public override List<LandClaim> All => Game.Save.LandClaims;
 
         public void DespawnEntity(Entity entity, EntityDespawnData reason)
         {
@@ -48,6 +49,7 @@ namespace Vintagestory.Server
             if (data.Inventory != null) player.Inventory.FromTree(TreeAttribute.CreateFromBytes(Convert.FromBase64String(data.Inventory)));
             if (data.Position != null) player.Entity.SetPos(data.Position[0], data.Position[1], data.Position[2]);
             Clients[client.Id] = client;
+            if (client.IsLocal) Game.LocalPlayer = player;
             if (isNew) Game.Events.OnPlayerCreate(player);
             Game.Print($"server: {player.PlayerName} joins");
             Game.Events.OnPlayerJoin(player);

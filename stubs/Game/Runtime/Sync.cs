@@ -113,7 +113,7 @@ namespace Vintagestory.Common
                 if (Changed("inv" + uid, inv.ToBytes())) p.Inventory.FromTree(inv);
                 if (t.GetBytes("watched") is { } watched)
                 {
-                    if (p.Entity == null || !p.Online && p.Entity != null) p.Entity ??= client.CreatePlayerEntity(p);
+                    if (p.Entity == null) { p.Entity = client.CreatePlayerEntity(p); ((EventApiBase)api.Event).TriggerEntityLoaded(p.Entity); }
                     if (Changed("pw" + uid, watched)) { p.Entity.WatchedAttributes.FromBytes(watched); p.Entity.WatchedAttributes.MarkAllDirty(); }
                     p.Entity.SetPos(t.GetDouble("x"), t.GetDouble("y"), t.GetDouble("z"));
                     p.Entity.Alive = t.GetBool("alive", true);

@@ -79,11 +79,20 @@ namespace Vintagestory.Common
         public float SpeedOfTime => 60;
 
         // ---- land claims ----
-        public List<LandClaim> All { get; } = [];
+        public virtual List<LandClaim> All { get; } = [];
         public LandClaim[] Get(BlockPos pos) => All.Where(c => c.Areas.Any(a => a.Contains(pos))).ToArray();
         public bool TryAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag) => TestAccess(player, pos, accessFlag) == EnumWorldAccessResponse.Granted;
-        public virtual EnumWorldAccessResponse TestAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag) =>
-            Get(pos).Any(c => c.OwnedByPlayerUid != player?.PlayerUID) ? EnumWorldAccessResponse.LandClaimed : EnumWorldAccessResponse.Granted;
+        public virtual EnumWorldAccessResponse TestAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag) => TestAccess(player, pos, accessFlag, out _);
+
+        /// <summary>A claim someone else owns denies access; then the mods' OnTestBlockAccessClaim handlers have their say.</summary>
+        public EnumWorldAccessResponse TestAccess(IPlayer player, BlockPos pos, EnumBlockAccessFlags accessFlag, out string claimant)
+        {
+            var claim = Get(pos).FirstOrDefault(c => c.OwnedByPlayerUid != player?.PlayerUID);
+            claimant = claim?.LastKnownOwnerName;
+            var response = claim != null ? EnumWorldAccessResponse.LandClaimed : EnumWorldAccessResponse.Granted;
+            var sel = new BlockSelection(pos, BlockFacing.UP, BlockAccessor.GetBlock(pos));
+            return ((EventApiBase)Api.Event).TestBlockAccessClaim(player, sel, accessFlag, ref claimant, claim, response);
+        }
         public void Add(LandClaim claim) => All.Add(claim);
     }
 
