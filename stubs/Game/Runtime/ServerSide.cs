@@ -109,10 +109,13 @@ namespace Vintagestory.Server
 
         protected override void StartSide(List<ModSystem> systems)
         {
+            // The save game (its mod data) is there when the mods start; the world in it is loaded after.
+            var file = File.Exists(SavePath) ? JsonConvert.DeserializeObject<SaveFile>(File.ReadAllText(SavePath))! : null;
+            if (file != null) { Save = file.Game; Save.IsNew = false; }
             foreach (var s in systems) s.StartServerSide(Api);
             Events.EnterPhase(EnumServerRunPhase.ModsAndConfigReady);
             Events.EnterPhase(EnumServerRunPhase.LoadGamePre);
-            bool isNew = !LoadSave();
+            bool isNew = !LoadSave(file);
             Events.OnSaveGameLoaded(isNew);
             Events.EnterPhase(EnumServerRunPhase.GameReady);
             Events.EnterPhase(EnumServerRunPhase.WorldReady);
@@ -136,11 +139,9 @@ namespace Vintagestory.Server
         private static string Key(BlockPos p) => p.X + "," + p.Y + "," + p.Z;
         public static BlockPos ParsePos(string key) { var a = key.Split(','); return new BlockPos(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2])); }
 
-        private bool LoadSave()
+        private bool LoadSave(SaveFile f)
         {
-            if (!File.Exists(SavePath)) return false;
-            var f = JsonConvert.DeserializeObject<SaveFile>(File.ReadAllText(SavePath))!;
-            Save = f.Game; Save.IsNew = false;
+            if (f == null) return false;
             Clock.ElapsedMilliseconds = f.ElapsedMilliseconds;
             foreach (var d in f.Players) PlayerData[d.PlayerUID] = d;
             foreach (var (key, data) in f.ChunkModData) World.Chunks[key] = new ChunkData(World, key) { ModData = data };
