@@ -1,4 +1,5 @@
 // Game stand-in: the game's own classes, registered before any mod starts.
+using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.Common;
 
@@ -13,6 +14,7 @@ namespace Vintagestory.GameContent
             reg.Entities["EntityPlayer"] = typeof(EntityPlayer);
             reg.BlockClassToTypeMapping["BlockBloomery"] = typeof(BlockBloomery);
             reg.ItemClassToTypeMapping["ItemWearable"] = typeof(ItemWearable);
+            reg.BlockEntityBehaviorTypes["Animatable"] = typeof(BEBehaviorAnimatable);
         }
     }
 }
