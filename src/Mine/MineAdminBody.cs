@@ -169,14 +169,14 @@ internal class MineAdminBody(ICoreClientAPI capi, MineAdminModel model) : Statef
                                 [
                                     new Expanded(new Text(mine.DisplayName, AtlasUi.Subtitle)),
                                     new AtlasBadge(mine.Enabled ? "включена" : "выключена",
-                                        mine.Enabled ? BadgeTone.Good : BadgeTone.Bad)
+                                        mine.Enabled ? BadgeTone.Good : BadgeTone.Danger)
                                 ]),
                             new Text($"{mine.MineId}   ·   блоков: {mine.OreBlocks}", AtlasUi.Caption)
                         ]),
                     onTap: () => Model.Select(mine.MineId),
                     accent: selected ? AtlasPalette.BurnishedGold
                         : mine.Enabled ? AtlasPalette.VellumMuted : AtlasPalette.SignalRed,
-                    emphasized: selected));
+                    selected: selected));
             }
             return BuildColumn("Шахты", _mineScroll, children, "Шахты не найдены");
         }
@@ -267,7 +267,7 @@ internal class MineAdminBody(ICoreClientAPI capi, MineAdminModel model) : Statef
                         onTap: current ? null : () => Send(MineAdminAction.SetGrade, tier.Id),
                         accent: current ? AtlasPalette.BurnishedGold
                             : tier.IsNext ? AtlasPalette.SignalGreen : AtlasPalette.VellumMuted,
-                        emphasized: current)));
+                        selected: current)));
             }
             return BuildColumn("Грейды", _tierScroll, children, "Грейды не загружены");
         }
@@ -294,7 +294,7 @@ internal class MineAdminBody(ICoreClientAPI capi, MineAdminModel model) : Statef
                             ]),
                         onTap: () => Send(MineAdminAction.ToggleAddon, addon.Id),
                         accent: addon.Active ? AtlasPalette.BurnishedGold : AtlasPalette.VellumMuted,
-                        emphasized: addon.Active)));
+                        selected: addon.Active)));
             }
             return BuildColumn("Аддоны", _addonScroll, children, "Аддоны не настроены");
         }

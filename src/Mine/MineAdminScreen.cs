@@ -42,10 +42,10 @@ public class MineAdminScreen : GuiBase
             "Шахты — управление",
             new ListenableBuilder(_model, _ => new MineAdminBody(_capi, _model)),
             () => TryClose(),
-            titleHeight:     34,
-            frameColor:      AtlasPalette.MidnightLeather,
-            accentColor:     AtlasPalette.BurnishedGold,
-            titleTextSize:   16);
+            titleBarHeight:  34,
+            titleBarColor:   AtlasPalette.MidnightLeather,
+            titleBarTextColor: AtlasPalette.BurnishedGold,
+            titleFontSize:   16);
     }
 
     public override void OnGuiClosed()

@@ -49,7 +49,7 @@ public class SkinListState : State<SkinList>
                         {
                             Color = new Vector4(0.2f, 0.5f, 0.9f, 1f),
                             CornerRadius = new Vector4(6),
-                            Padding = Gui.Rendering.EdgeInsets.Symmetric(8, 16),
+                            Padding = Gui.Widgets.Layout.EdgeInsets.Symmetric(8, 16),
                         },
                         new Text(skin.Id, new TextStyle { FontSize = 14 })),
                     _ =>

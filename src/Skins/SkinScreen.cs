@@ -39,7 +39,7 @@ public class SkinScreen : GuiBase
             new BoxStyle
             {
                 Color = new Vector4(0.08f, 0.09f, 0.11f, 0.97f),
-                Padding = Gui.Rendering.EdgeInsets.All(12),
+                Padding = Gui.Widgets.Layout.EdgeInsets.All(12),
             },
             new SkinList(capi, _system));
 
