@@ -4,6 +4,8 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Client
 {
+    public delegate void PlayerDelegate(IPlayer byPlayer);
+
     public interface IClientPlayer : IPlayer
     {
         EnumCameraMode CameraMode { get; }
@@ -143,6 +145,8 @@ namespace Vintagestory.API.Client
     public class LinkTextComponent
     {
         public string Href;
+        public LinkTextComponent() { }
+        public LinkTextComponent(string href) { Href = href; }
     }
 
     public interface ICoreClientAPI : ICoreAPI
