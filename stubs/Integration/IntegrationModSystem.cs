@@ -1,5 +1,6 @@
 // Stand-in of the server's integration mod: gives each mod its backend through SetBackend before GameReady.
 using belvarex.Mail;
+using belvarex.Skins;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
 
@@ -17,6 +18,7 @@ namespace Integration
             api.Event.ServerRunPhase(EnumServerRunPhase.ModsAndConfigReady, () =>
             {
                 SetMailBackend(api);
+                api.ModLoader.GetModSystem<SkinModSystem>()?.SetBackend(new MockSkinBackend());
             });
         }
 

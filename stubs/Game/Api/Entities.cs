@@ -249,15 +249,4 @@ namespace Vintagestory.API.Common
         public override string GetName() => Player?.PlayerName ?? base.GetName();
         public override IInventory GearInventory { get => Player?.InventoryManager.GetOwnInventory(GlobalConstants.characterInvClassName); set { } }
     }
-
-}
-
-namespace Vintagestory.API.Common.Entities
-{
-    public class EntityItem : Entity
-    {
-        public ItemSlot Slot = new DummySlot();
-        public ItemStack Itemstack { get => Slot.Itemstack; set => Slot.Itemstack = value; }
-        public override bool ShouldReceiveDamage(DamageSource damageSource, float damage) => base.ShouldReceiveDamage(damageSource, damage);
-    }
 }

@@ -11,7 +11,6 @@ namespace Vintagestory.API.Server
 
     public enum EnumClientState { Offline, Connecting, Connected, Playing, Queued }
 
-    public delegate void PlayerDelegate(IServerPlayer byPlayer);
 
     public interface IServerPlayer : IPlayer
     {
