@@ -248,5 +248,6 @@ namespace Vintagestory.API.Common
         public override bool TryGiveItemStack(ItemStack itemstack) => Player?.InventoryManager.TryGiveItemstack(itemstack) ?? false;
         public override string GetName() => Player?.PlayerName ?? base.GetName();
         public override IInventory GearInventory { get => Player?.InventoryManager.GetOwnInventory(GlobalConstants.characterInvClassName); set { } }
+        public override bool ShouldReceiveDamage(DamageSource damageSource, float damage) => base.ShouldReceiveDamage(damageSource, damage);
     }
 }
