@@ -110,7 +110,7 @@ namespace Vintagestory.Common
                 p.WorldDataImpl.CurrentGameMode = (EnumGameMode)t.GetInt("mode");
                 p.WorldDataImpl.MoveSpeedMultiplier = t.GetFloat("speed");
                 var inv = (TreeAttribute)t.GetTreeAttribute("inv");
-                if (Changed("inv" + uid, inv.ToBytes())) p.Inventory.FromTree(inv);
+                if (Changed("inv" + uid, inv.ToBytes())) { p.Inventory.FromTree(inv); p.Entity?.MarkShapeModified(); }
                 if (t.GetBytes("watched") is { } watched)
                 {
                     if (p.Entity == null) { p.Entity = client.CreatePlayerEntity(p); ((EventApiBase)api.Event).TriggerEntityLoaded(p.Entity); }
