@@ -71,6 +71,24 @@ public class MineTests
     }
 
     [Fact]
+    public void TheAdminWindowSetsTheTierTogglesTheMineAndItsAddons()
+    {
+        using var h = new HostRun();
+        h.Run("role Player admin", $"place {Ready} 1 1 1");
+        Assert.Contains(h.Run("/minegrade gui copper"), l => l == "client log [Notification] dialog opened: MineAdminScreen");
+        var window = h.Run("gui");
+        Assert.Contains("client gui:   button: Deep vein t2   ·   откат 2 сек   ·   дропов: 1 СЛЕДУЮЩИЙ", window);
+        Assert.Contains("client gui:   button: Rich seam руда: богатая", window);
+        h.Run("click Deep vein", "click Rich seam", "click ВЫКЛЮЧИТЬ");
+        window = h.Run("gui");
+        Assert.Contains("client gui:   button: Rich seam АКТИВЕН руда: богатая", window);
+        Assert.Contains("client gui:   button: ВКЛЮЧИТЬ", window);
+        Assert.Contains(h.Run("/minegrade list"), l => l.Contains("copper · Copper mine · выключена · грейд t2 · блоков 1"));
+        h.Run("click ВКЛЮЧИТЬ");
+        Assert.Contains(h.Run("break 1 1 1"), l => l.Contains("dropped 3x game:ore-rich-copper-granite"));
+    }
+
+    [Fact]
     public void UnknownIdsAndPlayersWithoutThePrivilegeAreRefused()
     {
         using var h = new HostRun();
