@@ -76,10 +76,11 @@ public class MineTests
         using var h = new HostRun();
         h.Run("role Player admin", $"place {Ready} 1 1 1");
         Assert.Contains(h.Run("/minegrade gui copper"), l => l == "client log [Notification] dialog opened: MineAdminScreen");
-        var window = h.Run("gui");
+        var window = h.Run("wait 1", "gui");
         Assert.Contains("client gui:   button: Deep vein t2   ·   откат 2 сек   ·   дропов: 1 СЛЕДУЮЩИЙ", window);
         Assert.Contains("client gui:   button: Rich seam руда: богатая", window);
-        h.Run("click Deep vein", "click Rich seam", "click ВЫКЛЮЧИТЬ");
+        // The lists fade in again after each refresh.
+        h.Run("click Deep vein", "click Rich seam", "click ВЫКЛЮЧИТЬ", "wait 1");
         window = h.Run("gui");
         Assert.Contains("client gui:   button: Rich seam АКТИВЕН руда: богатая", window);
         Assert.Contains("client gui:   button: ВКЛЮЧИТЬ", window);
