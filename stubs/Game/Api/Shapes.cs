@@ -105,14 +105,10 @@ namespace Vintagestory.API.Client
     public class MultiTextureMeshRef : IDisposable
     {
         public int Id;
-        public bool Disposed;
-        public void Dispose() => Disposed = true;
+        public void Dispose() { }
     }
 
-    public class TextureAtlasPosition
-    {
-        public int atlasTextureId;
-    }
+    public class TextureAtlasPosition { }
 }
 
 namespace Vintagestory.API.Util

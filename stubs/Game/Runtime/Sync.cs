@@ -110,7 +110,12 @@ namespace Vintagestory.Common
                 p.WorldDataImpl.CurrentGameMode = (EnumGameMode)t.GetInt("mode");
                 p.WorldDataImpl.MoveSpeedMultiplier = t.GetFloat("speed");
                 var inv = (TreeAttribute)t.GetTreeAttribute("inv");
-                if (Changed("inv" + uid, inv.ToBytes())) { p.Inventory.FromTree(inv); p.Entity?.MarkShapeModified(); }
+                if (Changed("inv" + uid, inv.ToBytes()))
+                {
+                    p.Inventory.FromTree(inv);
+                    // What a player wears is part of the player's shape.
+                    if (inv.GetTreeAttribute(GlobalConstants.characterInvClassName) is TreeAttribute gear && Changed("gear" + uid, gear.ToBytes())) p.Entity?.MarkShapeModified();
+                }
                 if (t.GetBytes("watched") is { } watched)
                 {
                     if (p.Entity == null) { p.Entity = client.CreatePlayerEntity(p); ((EventApiBase)api.Event).TriggerEntityLoaded(p.Entity); }
