@@ -14,6 +14,10 @@ public sealed class SideLoadContext(string name, string mainAssemblyPath) : Asse
     protected override Assembly? Load(AssemblyName assemblyName)
     {
         if (assemblyName.Name == typeof(ISide).Assembly.GetName().Name) return typeof(ISide).Assembly;
+        // Harmony (with the MonoMod it carries) cannot be loaded twice in one process: the helper code it
+        // generates is found by name, so the second copy would pick up the first one's. Both sides share the
+        // default context's copy; each still patches only its own copies of the game and the mods.
+        if (assemblyName.Name == "0Harmony") return null;
         var path = resolver.ResolveAssemblyToPath(assemblyName);
         if (path == null)
         {
@@ -40,6 +44,7 @@ public sealed class GameHost : IDisposable
 
     private readonly Queue<(string, byte[])> toClient = new(), toServer = new();
     private readonly ISide server, client;
+    private bool clientStarted;
     private readonly Action<string> output;
     private readonly object outputLock = new();
     public string DataPath { get; }
@@ -67,8 +72,8 @@ public sealed class GameHost : IDisposable
         server = CreateSide("server", "Vintagestory.Server.ServerSide");
         client = CreateSide("client", "Vintagestory.Client.NoObf.ClientSide");
         server.Start(Setup(mods, "server"), new Link(this, true));
-        Settle();
         client.Start(Setup([.. mods, .. extraClientMods ?? []], "client"), new Link(this, false));
+        clientStarted = true;
         Settle();
         client.Handle("connected", [], "connected");
         Settle();
@@ -79,7 +84,17 @@ public sealed class GameHost : IDisposable
         var main = Path.Combine(AppContext.BaseDirectory, "GameApi.dll");
         var alc = new SideLoadContext(name, Path.Combine(AppContext.BaseDirectory, "Host.dll"));
         var asm = alc.LoadFromAssemblyPath(main);
-        return (ISide)Activator.CreateInstance(asm.GetType(typeName, true)!)!;
+        return new ScopedSide(alc, (ISide)Activator.CreateInstance(asm.GetType(typeName, true)!)!);
+    }
+
+    /// <summary>Runs every call into a side with that side's load context as the contextual one, so name lookups stay on that side.</summary>
+    private sealed class ScopedSide(AssemblyLoadContext alc, ISide side) : ISide
+    {
+        public void Start(SideSetup setup, IHostLink link) { using (alc.EnterContextualReflection()) side.Start(setup, link); }
+        public void Handle(string verb, string[] args, string raw) { using (alc.EnterContextualReflection()) side.Handle(verb, args, raw); }
+        public void Receive(string channel, byte[] data) { using (alc.EnterContextualReflection()) side.Receive(channel, data); }
+        public bool Pump() { using (alc.EnterContextualReflection()) return side.Pump(); }
+        public void Stop() { using (alc.EnterContextualReflection()) side.Stop(); }
     }
 
     private static readonly HashSet<string> ServerVerbs = ["join", "leave", "role", "mode", "tp", "kill", "give", "place", "break", "spawn", "save", "say"];
@@ -138,7 +153,8 @@ public sealed class GameHost : IDisposable
         while (DateTime.UtcNow < deadline)
         {
             bool any = server.Pump();
-            while (toClient.TryDequeue(out var p)) { client.Receive(p.Item1, p.Item2); any = true; }
+            // What the server sends before the client has started waits for it.
+            while (clientStarted && toClient.TryDequeue(out var p)) { client.Receive(p.Item1, p.Item2); any = true; }
             any |= client.Pump();
             while (toServer.TryDequeue(out var p)) { server.Receive(p.Item1, p.Item2); any = true; }
             if (any) continue;

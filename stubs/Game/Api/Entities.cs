@@ -248,6 +248,13 @@ namespace Vintagestory.API.Common
         public override ItemSlot RightHandItemSlot { get => Player?.InventoryManager.ActiveHotbarSlot; set { } }
         public override bool TryGiveItemStack(ItemStack itemstack) => Player?.InventoryManager.TryGiveItemstack(itemstack) ?? false;
         public override string GetName() => Player?.PlayerName ?? base.GetName();
+        public override string GetInfoText()
+        {
+            var sb = new System.Text.StringBuilder(base.GetInfoText());
+            var cls = WatchedAttributes.GetString("characterClass");
+            if (cls != null && Lang.HasTranslation("characterclass-" + cls)) sb.AppendLine(Lang.Get("Class: {0}", Lang.Get("characterclass-" + cls)));
+            return sb.ToString();
+        }
         public override IInventory GearInventory { get => Player?.InventoryManager.GetOwnInventory(GlobalConstants.characterInvClassName); set { } }
         public override bool ShouldReceiveDamage(DamageSource damageSource, float damage) => base.ShouldReceiveDamage(damageSource, damage);
     }

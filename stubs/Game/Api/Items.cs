@@ -72,6 +72,7 @@ namespace Vintagestory.API.Common
         public virtual void OnUnloaded(ICoreAPI api) { foreach (var b in CollectibleBehaviors) b.OnUnloaded(api); }
         public T GetBehavior<T>() where T : CollectibleBehavior => CollectibleBehaviors.OfType<T>().FirstOrDefault();
         public T GetCollectibleBehavior<T>(bool withInheritance = false) where T : CollectibleBehavior => CollectibleBehaviors.OfType<T>().FirstOrDefault();
+        public T GetCollectibleInterface<T>() where T : class => this as T ?? CollectibleBehaviors.OfType<T>().FirstOrDefault();
         public bool HasBehavior<T>() where T : CollectibleBehavior => GetCollectibleBehavior<T>() != null;
         public override string ToString() => Code?.ToString();
     }

@@ -1,4 +1,4 @@
-// Game stand-in: shapes, textures and meshes as data (nothing is drawn), and the wildcard and array helpers.
+// Game stand-in: shapes, textures and meshes as data (nothing is drawn), and the array helper.
 using Newtonsoft.Json;
 using Vintagestory.API.Client;
 
@@ -113,14 +113,6 @@ namespace Vintagestory.API.Client
 
 namespace Vintagestory.API.Util
 {
-    using Vintagestory.API.Common;
-
-    public static class WildcardUtil
-    {
-        public static bool Match(AssetLocation wildCard, AssetLocation inputText) => wildCard.WildCardMatch(inputText);
-        public static bool Match(string wildCard, string text) => new AssetLocation(wildCard).WildCardMatch(new AssetLocation(text));
-    }
-
     public static class ArrayExtensions
     {
         public static T[] Append<T>(this T[] array, T value) => [.. array ?? [], value];
