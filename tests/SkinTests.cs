@@ -44,7 +44,7 @@ public class SkinTests
         h.Run("give game:cloak-plain", "key k", "click royal");
         var held = h.Run("wait 0.3");
         Assert.Contains("client: tesselated game:cloak-plain: elements Cape; textures cape=belvarex:skins/cloak-royal", held);
-        Assert.Contains("client: uploaded mesh #1 (Cape)", held);
+        Assert.Contains("client: uploaded mesh #1", held);
         h.Run("click ember");
         Assert.Contains("client: tesselated game:cloak-plain: elements Cape; textures cape=belvarex:skins/cloak-ember", h.Run("wait 0.3"));
         h.Run("useitem");

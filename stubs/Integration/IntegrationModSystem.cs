@@ -1,6 +1,7 @@
 // Stand-in of the server's integration mod: gives each mod its backend through SetBackend before GameReady.
 using belvarex.DailyRewards;
 using belvarex.Mail;
+using belvarex.SettlementNotifier;
 using belvarex.Skins;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
@@ -19,6 +20,7 @@ namespace Integration
             api.Event.ServerRunPhase(EnumServerRunPhase.ModsAndConfigReady, () =>
             {
                 SetMailBackend(api);
+                SetNotifierBackend(api);
                 SetDailyRewardBackend(api);
                 api.ModLoader.GetModSystem<SkinModSystem>()?.SetBackend(new MockSkinBackend());
             });
@@ -26,6 +28,14 @@ namespace Integration
 
         private static void SetMailBackend(ICoreServerAPI api) =>
             api.ModLoader.GetModSystem<MailModSystem>()?.SetBackend(new MailBackend(api, BackendFile(api, "mail.json")));
+
+        /// <summary>The settlement directory reads its file again each second of game time.</summary>
+        private static void SetNotifierBackend(ICoreServerAPI api)
+        {
+            var directory = new SettlementDirectory(BackendFile(api, "settlements.json"), api.Logger);
+            api.Event.RegisterGameTickListener(_ => directory.Poll(), 1000);
+            api.ModLoader.GetModSystem<SettlementNotifierMod>()?.SetBackend(directory);
+        }
 
         private static void SetDailyRewardBackend(ICoreServerAPI api) =>
             api.ModLoader.GetModSystem<DailyRewardModSystem>()?.SetBackend(new DailyRewardFileBackend(api, BackendFile(api, "dailyrewards.json")));

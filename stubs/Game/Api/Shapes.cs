@@ -97,11 +97,6 @@ namespace Vintagestory.API.Common
 
 namespace Vintagestory.API.Client
 {
-    public class MeshData
-    {
-        public string[] ElementNames = [];
-    }
-
     public class MultiTextureMeshRef : IDisposable
     {
         public int Id;

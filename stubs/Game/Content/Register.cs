@@ -16,6 +16,7 @@ namespace Vintagestory.GameContent
             reg.Entities["EntityPlayer"] = typeof(EntityPlayer);
             reg.BlockClassToTypeMapping["BlockBloomery"] = typeof(BlockBloomery);
             reg.ItemClassToTypeMapping["ItemWearable"] = typeof(ItemWearable);
+            reg.BlockEntityBehaviorTypes["Animatable"] = typeof(BEBehaviorAnimatable);
             reg.ItemClassToTypeMapping["ItemTemporalGear"] = typeof(ItemTemporalGear);
             reg.ItemClassToTypeMapping["ItemCoolingLiquid"] = typeof(ItemCoolingLiquid);
             reg.ItemClassToTypeMapping["ItemChisel"] = typeof(ItemChisel);
@@ -24,7 +25,6 @@ namespace Vintagestory.GameContent
             reg.BlockClassToTypeMapping["BlockMicroBlock"] = typeof(BlockMicroBlock);
             reg.BlockEntityClasses["Barrel"] = typeof(BlockEntityBarrel);
             reg.BlockEntityClasses["MicroBlock"] = typeof(BlockEntityMicroBlock);
-            reg.BlockEntityBehaviorTypes["Animatable"] = typeof(BEBehaviorAnimatable);
         }
     }
 }

@@ -137,12 +137,6 @@ namespace Vintagestory.Client.NoObf
         }
     }
 
-    public partial class RenderAPI : IRenderAPI
-    {
-        public int FrameWidth => 1920;
-        public int FrameHeight => 1080;
-    }
-
     public class ClientCoreAPI(ClientSide side) : CoreApiBase(side), ICoreClientAPI
     {
         private readonly ClientSide client = side;
@@ -155,9 +149,9 @@ namespace Vintagestory.Client.NoObf
         public override IChatCommandApi ChatCommands => client.Commands;
         public IInputAPI Input => client.Input;
         public IGuiAPI Gui => client.Gui;
-        public List<GuiDialog> OpenedGuis => client.Gui.OpenedGuis;
         public IRenderAPI Render => client.Render;
-        public IShaderAPI Shader => null;
+        public IShaderAPI Shader => client.Shader;
+        public List<GuiDialog> OpenedGuis => client.Gui.OpenedGuis;
         public ITesselatorAPI Tesselator => client.Tess;
         public ITextureAtlasAPI EntityTextureAtlas => client.EntityAtlas;
         public ITextureAtlasAPI BlockTextureAtlas => null;
@@ -174,7 +168,6 @@ namespace Vintagestory.Client.NoObf
 
     public partial class ClientSide : GameSide
     {
-        public readonly RenderAPI Render = new();
         public Tesselator Tess;
         public EntityTextureAtlas EntityAtlas;
         public ClientMain Main;
@@ -186,6 +179,8 @@ namespace Vintagestory.Client.NoObf
         public GuiAPI Gui;
         public ClientSettings Settings;
         public ClientPlayer LocalPlayer;
+        public RenderAPI Render;
+        public ShaderAPI Shader;
         private readonly Dictionary<string, byte[]> lastSync = new();
         public override EnumAppSide Side => EnumAppSide.Client;
         public override ICoreAPI CoreApi => Api;
@@ -197,8 +192,9 @@ namespace Vintagestory.Client.NoObf
             Events = new ClientEventAPI(this);
             Net = new ClientNetworkAPI(this);
             Gui = new GuiAPI(this);
+            Render = new RenderAPI(this);
+            Shader = new ShaderAPI(this);
             Commands = new ChatCommandApi(name => Players.FirstOrDefault(p => p.PlayerName == name));
-            Render.Side = this;
             Tess = new Tesselator(this);
             EntityAtlas = new EntityTextureAtlas(this);
         }
@@ -212,7 +208,7 @@ namespace Vintagestory.Client.NoObf
             LocalPlayer.Entity = CreatePlayerEntity(LocalPlayer);
             new SystemClientCommands(Main, this);
             foreach (var s in systems) s.StartClientSide(Api);
-            Clock.Register(Frame, 100, 0, false);
+            Clock.Register(TickEntities, 100, 0, false);
         }
 
         /// <summary>The client has the world from the server: the level is final and the player is in.</summary>
@@ -334,11 +330,24 @@ namespace Vintagestory.Client.NoObf
                     break;
                 case "wait":
                     Clock.Advance((long)(D(a[0]) * 1000));
+                    RenderFrame((float)D(a[0]));
                     break;
                 case "connected":
                     Connected();
                     break;
             }
+        }
+
+        /// <summary>One frame: every registered renderer, stage by stage.</summary>
+        public void RenderFrame(float dt)
+        {
+            foreach (var (r, stage) in Events.Renderers.OrderBy(x => x.stage).ThenBy(x => x.r.RenderOrder).ToArray())
+            {
+                try { r.OnRenderFrame(dt, stage); }
+                catch (Exception e) { Logger.Error("Renderer {0}: {1}", r.GetType().Name, e); }
+            }
+            RenderPlayers();
+            Render.EndFrame();
         }
 
         public void PressKey(string name)

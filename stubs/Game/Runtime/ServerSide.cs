@@ -94,6 +94,11 @@ namespace Vintagestory.Server
         }
 
         public void SendOwnPlayerData(IServerPlayer player, bool sendInventory, bool sendPrivileges) { }
+
+        /// <summary>Online players whose entity stands within horRange on X and on Z and within vertRange on Y.</summary>
+        public IPlayer[] GetPlayersAroundSquare(Vec3d position, float horRange, float vertRange, ActionConsumable<IPlayer> matches = null) =>
+            AllOnlinePlayers.Where(p => p.Entity is { } e && Math.Abs(e.Pos.X - position.X) <= horRange && Math.Abs(e.Pos.Z - position.Z) <= horRange
+                && Math.Abs(e.Pos.Y - position.Y) <= vertRange && (matches == null || matches(p))).ToArray();
     }
 
     /// <summary>A chunk on the server; what marks it for saving.</summary>
@@ -319,9 +324,13 @@ namespace Vintagestory.Server
                     if (!me.HasPrivilege(Privilege.build)) { me.SendIngameError("noprivilege", "No privilege to build"); break; }
                     if (!Events.OnCanPlaceOrBreak(me, sel, out var claimant)) { me.SendIngameError("claimed", "Claimed by " + claimant); break; }
                     string failure = null;
-                    var stack = new ItemStack(block);
+                    // The held stack is placed when it is this block (and used up in survival); otherwise a new one.
+                    var hand = me.InventoryManager.ActiveHotbarSlot;
+                    bool fromHand = hand.Itemstack?.Collectible == block;
+                    var stack = fromHand ? hand.Itemstack : new ItemStack(block);
                     if (block.TryPlaceBlock(Main, me, stack, sel, ref failure))
                     {
+                        if (fromHand && me.WorldData.CurrentGameMode != EnumGameMode.Creative) { hand.TakeOut(1); hand.MarkDirty(); }
                         Events.OnDidPlace(me, 0, sel, stack);
                         Print($"server: placed {block.Code} at {sel.Position}");
                     }
@@ -343,9 +352,13 @@ namespace Vintagestory.Server
                     Print($"server: broke {block.Code} at {sel.Position}");
                     break;
                 }
+                case "look":
+                    me.CurrentBlockSelection = Sel(Pos(a, 0));
+                    break;
                 case "use":
                 {
                     var sel = Sel(Pos(a, 0));
+                    me.CurrentBlockSelection = sel;
                     if (sel.Block == null || sel.Block.Id == 0) break;
                     if (!me.HasPrivilege(Privilege.useblock)) { me.SendIngameError("noprivilege", "No privilege to use blocks"); break; }
                     if (!Events.OnCanUse(me, sel)) { me.SendIngameError("useblockdenied", "You may not use this block"); break; }
