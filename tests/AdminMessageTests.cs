@@ -8,7 +8,7 @@ public class AdminMessageTests
     public void AdminMessageShowsTheCardOnThePlayersScreen()
     {
         using var h = new HostRun();
-        var sent = h.Run("role Player admin", "/adminmsg Player Server restarts soon", "wait 1", "gui");
+        var sent = h.Run("role Player admin", "/adminmsg Player Server restarts soon", "gui");
         Assert.Contains("chat to Player: Message sent to Player.", sent);
         Assert.Contains("client gui:   label: Message from the administration", sent);
         Assert.Contains("client gui:   label: Server restarts soon", sent);
