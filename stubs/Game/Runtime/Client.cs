@@ -285,7 +285,7 @@ namespace Vintagestory.Client.NoObf
                     break;
                 }
                 case "close":
-                    if (Gui.OpenedGuis.FirstOrDefault() is { } top) top.TryClose(); else Print("client gui: (no dialogs open)");
+                    if (Gui.OpenedGuis.FirstOrDefault(d => d.DialogType == EnumDialogType.Dialog) is { } top) top.TryClose(); else Print("client gui: (no dialogs open)");
                     break;
                 case "wait":
                     Clock.Advance((long)(D(a[0]) * 1000));
