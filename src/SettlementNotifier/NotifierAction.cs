@@ -1,5 +1,5 @@
 /*
- * Actions on a settlement notifier: Break, which is zero, or Edit.
+ * Actions on a settlement notifier: Break, which is zero, Edit or License.
  */
 namespace belvarex.SettlementNotifier;
 
@@ -7,4 +7,5 @@ public enum NotifierAction
 {
     Break,
     Edit,
+    License,
 }

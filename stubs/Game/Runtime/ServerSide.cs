@@ -17,11 +17,14 @@ namespace Vintagestory.Server
         public Dictionary<int, ConnectedClient> Clients { get; } = new();
         private int nextClientId = 1;
         public Dictionary<long, Entity> LoadedEntities => Game.World.Entities;
+        private readonly Dictionary<string, WorldChunk> loadedChunks = side.World.Chunks;
+        public readonly ServerWorldMap WorldMap = new(side);
 
         public void DespawnEntity(Entity entity, EntityDespawnData reason)
         {
             entity.OnEntityDespawn(reason);
             Game.World.Entities.Remove(entity.EntityId);
+            ((ServerChunk)Game.World.ChunkAt(entity.Pos.AsBlockPos)).RemoveEntity(entity.EntityId);
             Game.Print($"server: entity {entity.Code} despawned");
         }
 
@@ -43,8 +46,10 @@ namespace Vintagestory.Server
             player.Online = true;
             player.client = client;
             client.Player = player;
+            if (client.IsLocal) Game.LocalPlayer = player;
             player.ConnectionState = EnumClientState.Connected;
             player.Entity = Game.CreatePlayerEntity(player);
+            player.Entity.WatchedAttributes.SetString("characterClass", "commoner");
             if (data.Inventory != null) player.Inventory.FromTree(TreeAttribute.CreateFromBytes(Convert.FromBase64String(data.Inventory)));
             if (data.Position != null) player.Entity.SetPos(data.Position[0], data.Position[1], data.Position[2]);
             player.Entity.OnEntitySpawn();
@@ -87,6 +92,28 @@ namespace Vintagestory.Server
         }
 
         public void SendOwnPlayerData(IServerPlayer player, bool sendInventory, bool sendPrivileges) { }
+
+        /// <summary>Online players whose entity stands within horRange on X and on Z and within vertRange on Y.</summary>
+        public IPlayer[] GetPlayersAroundSquare(Vec3d position, float horRange, float vertRange, ActionConsumable<IPlayer> matches = null) =>
+            AllOnlinePlayers.Where(p => p.Entity is { } e && Math.Abs(e.Pos.X - position.X) <= horRange && Math.Abs(e.Pos.Z - position.Z) <= horRange
+                && Math.Abs(e.Pos.Y - position.Y) <= vertRange && (matches == null || matches(p))).ToArray();
+    }
+
+    /// <summary>A chunk on the server; what marks it for saving.</summary>
+    public class ServerChunk(GameWorld world, string key) : WorldChunk(world, key)
+    {
+        public readonly HashSet<long> EntityIds = [];
+        public override void MarkModified() => base.MarkModified();
+        /// <summary>Brings a chunk read from the save up to this version; nothing to change here.</summary>
+        public void UpdateForVersion() { }
+        public void AddEntity(Entity entity) { if (EntityIds.Add(entity.EntityId)) MarkModified(); }
+        public void RemoveEntity(long entityId) { if (EntityIds.Remove(entityId)) MarkModified(); }
+    }
+
+    public class ServerWorldMap(ServerSide side)
+    {
+        public void MarkBlockModified(BlockPos pos) => side.World.ChunkAt(pos).MarkModified();
+        public void MarkChunksDirty(BlockPos pos) => side.World.ChunkAt(pos).MarkModified();
     }
 
     public class ServerSide : GameSide
@@ -112,6 +139,7 @@ namespace Vintagestory.Server
             Events = new ServerEventAPI(this);
             Net = new ServerNetworkAPI(this);
             Commands = new ChatCommandApi(name => Players.FirstOrDefault(p => p.Online && p.PlayerName.Equals(name, StringComparison.OrdinalIgnoreCase)));
+            World.NewChunk = key => new ServerChunk(World, key);
         }
 
         protected override void StartSide(List<ModSystem> systems)
@@ -150,7 +178,7 @@ namespace Vintagestory.Server
             Save = f.Game; Save.IsNew = false;
             Clock.ElapsedMilliseconds = f.ElapsedMilliseconds;
             foreach (var d in f.Players) PlayerData[d.PlayerUID] = d;
-            foreach (var (key, data) in f.ChunkModData) World.Chunks[key] = new ChunkData(World, key) { ModData = data };
+            foreach (var (key, data) in f.ChunkModData) { var c = new ServerChunk(World, key) { ModData = data }; World.Chunks[key] = c; c.UpdateForVersion(); }
             foreach (var (key, code) in f.Blocks)
             {
                 var block = World.GetBlock(new AssetLocation(code));
@@ -293,9 +321,13 @@ namespace Vintagestory.Server
                     if (!me.HasPrivilege(Privilege.build)) { me.SendIngameError("noprivilege", "No privilege to build"); break; }
                     if (!Events.OnCanPlaceOrBreak(me, sel, out var claimant)) { me.SendIngameError("claimed", "Claimed by " + claimant); break; }
                     string failure = null;
-                    var stack = new ItemStack(block);
+                    // The held stack is placed when it is this block (and used up in survival); otherwise a new one.
+                    var hand = me.InventoryManager.ActiveHotbarSlot;
+                    bool fromHand = hand.Itemstack?.Collectible == block;
+                    var stack = fromHand ? hand.Itemstack : new ItemStack(block);
                     if (block.TryPlaceBlock(Main, me, stack, sel, ref failure))
                     {
+                        if (fromHand && me.WorldData.CurrentGameMode != EnumGameMode.Creative) { hand.TakeOut(1); hand.MarkDirty(); }
                         Events.OnDidPlace(me, 0, sel, stack);
                         Print($"server: placed {block.Code} at {sel.Position}");
                     }
@@ -317,9 +349,13 @@ namespace Vintagestory.Server
                     Print($"server: broke {block.Code} at {sel.Position}");
                     break;
                 }
+                case "look":
+                    me.CurrentBlockSelection = Sel(Pos(a, 0));
+                    break;
                 case "use":
                 {
                     var sel = Sel(Pos(a, 0));
+                    me.CurrentBlockSelection = sel;
                     if (sel.Block == null || sel.Block.Id == 0) break;
                     if (!me.HasPrivilege(Privilege.useblock)) { me.SendIngameError("noprivilege", "No privilege to use blocks"); break; }
                     if (!Events.OnCanUse(me, sel)) { me.SendIngameError("useblockdenied", "You may not use this block"); break; }

@@ -43,6 +43,7 @@ namespace Vintagestory.Common
         {
             entity.Api = Api; entity.World = this;
             side.World.Entities[entity.EntityId] = entity;
+            (side.World.ChunkAt(entity.Pos.AsBlockPos) as Vintagestory.Server.ServerChunk)?.AddEntity(entity);
             entity.OnEntitySpawn();
             ((EventApiBase)Api.Event).TriggerEntitySpawn(entity);
             side.Print($"{side.Prefix}: entity {entity.Code} appeared at {entity.Pos.AsBlockPos}");
@@ -55,7 +56,8 @@ namespace Vintagestory.Common
             e.SetPos(position.X, position.Y, position.Z);
             e.Api = Api; e.World = this;
             side.World.Entities[e.EntityId] = e;
-            side.Print($"{side.Prefix}: dropped {itemstack} at {position.AsBlockPos}");
+            var attrs = string.Join(", ", itemstack.Attributes.Select(kv => kv.Key + " " + kv.Value));
+            side.Print($"{side.Prefix}: dropped {itemstack} at {position.AsBlockPos}" + (attrs.Length > 0 ? $" ({attrs})" : ""));
             return e;
         }
         public Entity SpawnItemEntity(ItemStack itemstack, BlockPos pos, Vec3d velocity = null) => SpawnItemEntity(itemstack, pos.ToVec3d().Add(0.5, 0.5, 0.5), velocity);
@@ -105,7 +107,7 @@ namespace Vintagestory.Common
             var old = GetBlock(pos);
             if (old != null && old.Id != 0 && old.Id != blockId) old.OnBlockRemoved(side.CoreApi.World, pos);
             if (blockId == 0) W.BlockIds.Remove(pos); else W.BlockIds[pos] = blockId;
-            W.ChunkAt(pos).MarkModified();
+            if (side is Vintagestory.Server.ServerSide server) server.Main.WorldMap.MarkBlockModified(pos); else W.ChunkAt(pos).MarkModified();
             var block = W.GetBlock(blockId);
             if (block == null || blockId == 0) return;
             if (block.EntityClass != null) SpawnBlockEntity(block.EntityClass, pos, byItemstack);
@@ -115,8 +117,8 @@ namespace Vintagestory.Common
         public void ExchangeBlock(int blockId, BlockPos pos)
         {
             W.BlockIds[pos.Copy()] = blockId;
-            if (W.BlockEntities.TryGetValue(pos, out var be)) be.Block = W.GetBlock(blockId);
-            W.ChunkAt(pos).MarkModified();
+            if (W.BlockEntities.TryGetValue(pos, out var be)) be.OnExchanged(W.GetBlock(blockId));
+            if (side is Vintagestory.Server.ServerSide server) server.Main.WorldMap.MarkChunksDirty(pos); else W.ChunkAt(pos).MarkModified();
         }
 
         public void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1f) => GetBlock(pos)?.OnBlockBroken(side.CoreApi.World, pos, byPlayer, dropQuantityMultiplier);
