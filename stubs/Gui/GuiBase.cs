@@ -68,12 +68,16 @@ namespace Gui
             if (args.KeyCode == (int)GlKeys.Tab && _owner != null) args.Handled = HostView.FocusNext(_owner);
         }
 
+        /// <summary>Raised once the window has closed.</summary>
+        public event Action Closed;
+
         public override bool TryClose()
         {
             if (!IsOpened()) return false;
             bool closed = base.TryClose();
             _owner?.Unmount();
             _owner = null;
+            Closed?.Invoke();
             return closed;
         }
 
@@ -84,7 +88,12 @@ namespace Gui
             base.Dispose();
         }
 
-        public override void Describe(List<string> lines) => HostView.Describe(_owner, lines);
+        /// <summary>The window as it settles: running animations play out (at most two seconds of them) before it is read.</summary>
+        public override void Describe(List<string> lines)
+        {
+            (_owner?.GetTickerProvider() as Gui.Widgets.Animations.TickerProvider)?.RunWhileActive(TimeSpan.FromSeconds(2));
+            HostView.Describe(_owner, lines);
+        }
         public override bool HostClick(string text) => HostView.Click(_owner, text);
         public override bool HostType(string text) => HostView.Type(_owner, text);
     }
