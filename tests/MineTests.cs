@@ -71,7 +71,7 @@ public class MineTests
     }
 
     [Fact]
-    public void TheAdminWindowSetsTheTierTogglesTheMineAndItsAddons()
+    public void TheAdminWindowSetsTheTierTogglesTheMineResetsItsTimersAndItsAddons()
     {
         using var h = new HostRun();
         h.Run("role Player admin", $"place {Ready} 1 1 1");
@@ -86,6 +86,10 @@ public class MineTests
         Assert.Contains("client gui:   button: ВКЛЮЧИТЬ", window);
         Assert.Contains(h.Run("/minegrade list"), l => l.Contains("copper · Copper mine · выключена · грейд t2 · блоков 1"));
         h.Run("click ВКЛЮЧИТЬ");
+        Assert.Contains(h.Run("break 1 1 1"), l => l.Contains("dropped 3x game:ore-rich-copper-granite"));
+        Assert.DoesNotContain(h.Run("break 1 1 1"), l => l.Contains("dropped"));
+        // The reset is a press-and-hold control.
+        h.Run("click СБРОСИТЬ ТАЙМЕРЫ");
         Assert.Contains(h.Run("break 1 1 1"), l => l.Contains("dropped 3x game:ore-rich-copper-granite"));
     }
 
