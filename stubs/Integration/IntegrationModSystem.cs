@@ -2,6 +2,7 @@
 using belvarex.DailyRewards;
 using belvarex.Mail;
 using belvarex.SettlementNotifier;
+using belvarex.Skins;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
 
@@ -21,6 +22,7 @@ namespace Integration
                 SetMailBackend(api);
                 SetNotifierBackend(api);
                 SetDailyRewardBackend(api);
+                api.ModLoader.GetModSystem<SkinModSystem>()?.SetBackend(new MockSkinBackend());
             });
         }
 

@@ -256,6 +256,7 @@ namespace Vintagestory.API.Client
         void GLEnableDepthTest();
         MeshRef UploadMesh(MeshData data);
         void RenderMesh(MeshRef meshRef);
+        MultiTextureMeshRef UploadMultiTextureMesh(MeshData data);
     }
 
     public interface IShaderAPI
@@ -333,6 +334,13 @@ namespace Vintagestory.API.Client
         public bool Disposed;
         public void Dispose() => Disposed = true;
     }
-    public interface ITesselatorAPI { }
-    public interface ITextureAtlasAPI { }
+    public interface ITesselatorAPI
+    {
+        void TesselateShape(CollectibleObject textureSourceCollectible, Shape shape, out MeshData modeldata);
+    }
+
+    public interface ITextureAtlasAPI
+    {
+        bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos);
+    }
 }

@@ -15,6 +15,7 @@ namespace Vintagestory.GameContent
             reg.EntityBehaviors["hunger"] = typeof(EntityBehaviorHunger);
             reg.Entities["EntityPlayer"] = typeof(EntityPlayer);
             reg.BlockClassToTypeMapping["BlockBloomery"] = typeof(BlockBloomery);
+            reg.ItemClassToTypeMapping["ItemWearable"] = typeof(ItemWearable);
             reg.BlockEntityBehaviorTypes["Animatable"] = typeof(BEBehaviorAnimatable);
             reg.ItemClassToTypeMapping["ItemTemporalGear"] = typeof(ItemTemporalGear);
             reg.ItemClassToTypeMapping["ItemCoolingLiquid"] = typeof(ItemCoolingLiquid);

@@ -152,8 +152,8 @@ namespace Vintagestory.Client.NoObf
         public IRenderAPI Render => client.Render;
         public IShaderAPI Shader => client.Shader;
         public List<GuiDialog> OpenedGuis => client.Gui.OpenedGuis;
-        public ITesselatorAPI Tesselator => null;
-        public ITextureAtlasAPI EntityTextureAtlas => null;
+        public ITesselatorAPI Tesselator => client.Tess;
+        public ITextureAtlasAPI EntityTextureAtlas => client.EntityAtlas;
         public ITextureAtlasAPI BlockTextureAtlas => null;
         public ITextureAtlasAPI ItemTextureAtlas => null;
         public ISettings Settings => client.Settings;
@@ -166,8 +166,10 @@ namespace Vintagestory.Client.NoObf
         public void SendChatMessage(string message, int groupId, string data = null) => client.Link.Send(WorldSync.ChatChannel, System.Text.Encoding.UTF8.GetBytes(message));
     }
 
-    public class ClientSide : GameSide
+    public partial class ClientSide : GameSide
     {
+        public Tesselator Tess;
+        public EntityTextureAtlas EntityAtlas;
         public ClientMain Main;
         public ClientCoreAPI Api;
         public ClientEventAPI Events;
@@ -193,6 +195,8 @@ namespace Vintagestory.Client.NoObf
             Render = new RenderAPI(this);
             Shader = new ShaderAPI(this);
             Commands = new ChatCommandApi(name => Players.FirstOrDefault(p => p.PlayerName == name));
+            Tess = new Tesselator(this);
+            EntityAtlas = new EntityTextureAtlas(this);
         }
 
         protected override void StartSide(List<ModSystem> systems)
@@ -204,19 +208,29 @@ namespace Vintagestory.Client.NoObf
             LocalPlayer.Entity = CreatePlayerEntity(LocalPlayer);
             new SystemClientCommands(Main, this);
             foreach (var s in systems) s.StartClientSide(Api);
+            Clock.Register(TickEntities, 100, 0, false);
         }
 
         /// <summary>The client has the world from the server: the level is final and the player is in.</summary>
         public void Connected()
         {
+            var early = beforeConnected;
+            beforeConnected = null;
+            foreach (var (channel, data) in early) Receive(channel, data);
+            Clock.RunQueued();
+            Events.TriggerEntityLoaded(LocalPlayer.Entity);
             Events.OnLevelFinalize();
             Events.OnIsPlayerReady();
             Events.OnPlayerJoin(LocalPlayer);
             Clock.RunQueued();
         }
 
+        /// <summary>What the server sent while the client was still starting; it is handled once the client is connected.</summary>
+        private List<(string, byte[])> beforeConnected = [];
+
         public override void Receive(string channel, byte[] data)
         {
+            if (beforeConnected != null) { beforeConnected.Add((channel, data)); return; }
             if (channel == WorldSync.LeftChannel) { Events.OnLeftWorld(); return; }
             if (channel == WorldSync.Channel) { WorldSync.Apply(this, data, (uid, name) => new ClientPlayer(this, uid, name), lastSync); return; }
             base.Receive(channel, data);
@@ -312,7 +326,7 @@ namespace Vintagestory.Client.NoObf
                     break;
                 }
                 case "close":
-                    if (Gui.OpenedGuis.FirstOrDefault() is { } top) top.TryClose(); else Print("client gui: (no dialogs open)");
+                    if (Gui.OpenedGuis.FirstOrDefault(d => d.DialogType == EnumDialogType.Dialog) is { } top) top.TryClose(); else Print("client gui: (no dialogs open)");
                     break;
                 case "wait":
                     Clock.Advance((long)(D(a[0]) * 1000));
@@ -332,6 +346,7 @@ namespace Vintagestory.Client.NoObf
                 try { r.OnRenderFrame(dt, stage); }
                 catch (Exception e) { Logger.Error("Renderer {0}: {1}", r.GetType().Name, e); }
             }
+            RenderPlayers();
             Render.EndFrame();
         }
 

@@ -53,7 +53,7 @@ namespace Vintagestory.Client.NoObf
         public int RegisterFileShaderProgram(string name, IShaderProgram program) { ((ShaderProgram)program).PassName = name; return 1; }
     }
 
-    public class RenderAPI(ClientSide side) : IRenderAPI
+    public partial class RenderAPI(ClientSide side) : IRenderAPI
     {
         public int FrameWidth => 1920;
         public int FrameHeight => 1080;
@@ -104,6 +104,85 @@ namespace Vintagestory.Client.NoObf
             lastUniforms = frameUniforms;
             frameUniforms = new();
             draws.Clear();
+        }
+    }
+}
+
+namespace Vintagestory.Client.NoObf
+{
+    using Vintagestory.API.Common.Entities;
+
+    /// <summary>Takes shapes and reports what it took; the mesh it makes holds no vertices.</summary>
+    public class Tesselator(ClientSide side) : ITesselatorAPI
+    {
+        private static string Describe(Shape shape) =>
+            "elements " + string.Join(", ", shape.ElementPaths()) + "; textures " + string.Join(", ", (shape.Textures ?? new()).Select(kv => kv.Key + "=" + kv.Value));
+
+        public void TesselateShape(CollectibleObject textureSourceCollectible, Shape shape, out MeshData modeldata)
+        {
+            side.Print($"client: tesselated {textureSourceCollectible.Code}: {Describe(shape)}");
+            modeldata = new MeshData(0, 0);
+        }
+
+        /// <summary>The entity renderer's step: the entity's shape, handed to its behaviours, then tesselated.</summary>
+        public void TesselateEntity(Entity entity)
+        {
+            var path = entity.Properties.Client?.Shape;
+            var shape = (path == null ? null : Shape.TryGet(side.Api, path.WithPathPrefixOnce("shapes/").WithPathAppendixOnce(".json"))) ?? new Shape();
+            bool cloned = false;
+            string[] willDelete = null;
+            foreach (var b in entity.SidedBehaviors.ToArray()) b.OnTesselation(ref shape, path?.ToString(), ref cloned, ref willDelete);
+            side.Print($"client: tesselated {entity.Code} of {entity.GetName()}: {Describe(shape)}");
+        }
+    }
+
+    public class EntityTextureAtlas(ClientSide side) : ITextureAtlasAPI
+    {
+        private readonly List<AssetLocation> textures = [];
+
+        public bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos)
+        {
+            texPos = null;
+            textureSubId = textures.IndexOf(path);
+            if (textureSubId >= 0) { texPos = new TextureAtlasPosition(); return true; }
+            if (!side.Assets.Exists(path)) return false;
+            textures.Add(path);
+            textureSubId = textures.Count - 1;
+            texPos = new TextureAtlasPosition();
+            return true;
+        }
+    }
+
+    public partial class RenderAPI
+    {
+        private int nextMesh = 1;
+
+        public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data)
+        {
+            var meshRef = new MultiTextureMeshRef { Id = nextMesh++ };
+            side.Print($"client: uploaded mesh #{meshRef.Id}");
+            return meshRef;
+        }
+    }
+
+    public partial class ClientSide
+    {
+        public void TickEntities(float dt)
+        {
+            foreach (var e in World.Entities.Values.ToArray()) e.OnGameTick(dt);
+        }
+
+        /// <summary>The players in a frame: a changed shape is tesselated again, and each held item is rendered.</summary>
+        public void RenderPlayers()
+        {
+            foreach (var e in World.Entities.Values.OfType<EntityPlayer>().ToArray())
+            {
+                if (e.shapeModified) { e.shapeModified = false; Tess.TesselateEntity(e); }
+                var stack = e.RightHandItemSlot?.Itemstack;
+                if (stack?.Collectible == null) continue;
+                var info = new ItemRenderInfo();
+                stack.Collectible.OnBeforeRender(Api, stack, EnumItemRenderTarget.HandTp, ref info);
+            }
         }
     }
 }

@@ -133,7 +133,7 @@ namespace Vintagestory.Server
         public bool OnCanUse(IServerPlayer p, BlockSelection sel) => CanUseBlock?.GetInvocationList().Cast<CanUseDelegate>().All(d => d(p, sel)) ?? true;
         public bool OnCanPlaceOrBreak(IServerPlayer p, BlockSelection sel, out string claimant)
         {
-            claimant = null;
+            if (((ServerSide)side).Main.TestAccess(p, sel.Position, EnumBlockAccessFlags.BuildOrBreak, out claimant) != EnumWorldAccessResponse.Granted) return false;
             foreach (var d in CanPlaceOrBreakBlock?.GetInvocationList().Cast<CanPlaceOrBreakDelegate>() ?? []) if (!d(p, sel, out claimant)) return false;
             return true;
         }
@@ -196,6 +196,7 @@ namespace Vintagestory.Server
         public string WorldName { get; set; } = "world";
         [JsonIgnore] public bool IsNew { get; set; } = true;
         public string SavegameIdentifier { get; set; } = Guid.NewGuid().ToString();
+        public List<LandClaim> LandClaims { get; set; } = [];
         public byte[] GetData(string name) => ModData.GetValueOrDefault(name);
         public void StoreData(string name, byte[] value) => ModData[name] = value;
         public T GetData<T>(string name, T defaultValue = default) => ModData.TryGetValue(name, out var d) ? SerializerUtil.Deserialize(d, defaultValue) : defaultValue;

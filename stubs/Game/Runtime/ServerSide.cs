@@ -17,6 +17,7 @@ namespace Vintagestory.Server
         public Dictionary<int, ConnectedClient> Clients { get; } = new();
         private int nextClientId = 1;
         public Dictionary<long, Entity> LoadedEntities => Game.World.Entities;
+        public override List<LandClaim> All => Game.Save.LandClaims;
         private readonly Dictionary<string, WorldChunk> loadedChunks = side.World.Chunks;
         public readonly ServerWorldMap WorldMap = new(side);
 
@@ -55,6 +56,7 @@ namespace Vintagestory.Server
             player.Entity.OnEntitySpawn();
             Game.Events.TriggerEntitySpawn(player.Entity);
             Clients[client.Id] = client;
+            if (client.IsLocal) Game.LocalPlayer = player;
             if (isNew) Game.Events.OnPlayerCreate(player);
             Game.Print($"server: {player.PlayerName} joins");
             Game.Events.OnPlayerJoin(player);
@@ -144,10 +146,13 @@ namespace Vintagestory.Server
 
         protected override void StartSide(List<ModSystem> systems)
         {
+            // The save game (its mod data) is there when the mods start; the world in it is loaded after.
+            var file = File.Exists(SavePath) ? JsonConvert.DeserializeObject<SaveFile>(File.ReadAllText(SavePath))! : null;
+            if (file != null) { Save = file.Game; Save.IsNew = false; }
             foreach (var s in systems) s.StartServerSide(Api);
             Events.EnterPhase(EnumServerRunPhase.ModsAndConfigReady);
             Events.EnterPhase(EnumServerRunPhase.LoadGamePre);
-            bool isNew = !LoadSave();
+            bool isNew = !LoadSave(file);
             Events.OnSaveGameLoaded(isNew);
             Events.EnterPhase(EnumServerRunPhase.GameReady);
             Events.EnterPhase(EnumServerRunPhase.WorldReady);
@@ -171,11 +176,9 @@ namespace Vintagestory.Server
         private static string Key(BlockPos p) => p.X + "," + p.Y + "," + p.Z;
         public static BlockPos ParsePos(string key) { var a = key.Split(','); return new BlockPos(int.Parse(a[0]), int.Parse(a[1]), int.Parse(a[2])); }
 
-        private bool LoadSave()
+        private bool LoadSave(SaveFile f)
         {
-            if (!File.Exists(SavePath)) return false;
-            var f = JsonConvert.DeserializeObject<SaveFile>(File.ReadAllText(SavePath))!;
-            Save = f.Game; Save.IsNew = false;
+            if (f == null) return false;
             Clock.ElapsedMilliseconds = f.ElapsedMilliseconds;
             foreach (var d in f.Players) PlayerData[d.PlayerUID] = d;
             foreach (var (key, data) in f.ChunkModData) { var c = new ServerChunk(World, key) { ModData = data }; World.Chunks[key] = c; c.UpdateForVersion(); }

@@ -111,10 +111,15 @@ namespace Vintagestory.Common
                 p.WorldDataImpl.CurrentGameMode = (EnumGameMode)t.GetInt("mode");
                 p.WorldDataImpl.MoveSpeedMultiplier = t.GetFloat("speed");
                 var inv = (TreeAttribute)t.GetTreeAttribute("inv");
-                if (Changed("inv" + uid, inv.ToBytes())) p.Inventory.FromTree(inv);
+                if (Changed("inv" + uid, inv.ToBytes()))
+                {
+                    p.Inventory.FromTree(inv);
+                    // What a player wears is part of the player's shape.
+                    if (inv.GetTreeAttribute(GlobalConstants.characterInvClassName) is TreeAttribute gear && Changed("gear" + uid, gear.ToBytes())) p.Entity?.MarkShapeModified();
+                }
                 if (t.GetBytes("watched") is { } watched)
                 {
-                    if (p.Entity == null || !p.Online && p.Entity != null) p.Entity ??= client.CreatePlayerEntity(p);
+                    if (p.Entity == null) { p.Entity = client.CreatePlayerEntity(p); ((EventApiBase)api.Event).TriggerEntityLoaded(p.Entity); }
                     if (Changed("pw" + uid, watched)) { p.Entity.WatchedAttributes.FromBytes(watched); p.Entity.WatchedAttributes.MarkAllDirty(); }
                     p.Entity.SetPos(t.GetDouble("x"), t.GetDouble("y"), t.GetDouble("z"));
                     p.Entity.Alive = t.GetBool("alive", true);
