@@ -128,11 +128,11 @@ public class MailModSystem : ModSystem
         if (backend == null) return;
         RunBackend(async () =>
         {
-            // The result packet is queued before the fresh state; both go through the main-thread
-            // queue in that order.
+            // The fresh state is queued before the result packet, so a refusal is not cleared by the
+            // state that follows it; both go through the main-thread queue in that order.
             var status = await backend.ClaimAsync(player, packet.MailId);
-            Send(player, new MailActionResultPacket { MailId = packet.MailId, Status = (int)status });
             await PushStateAsync(backend, player);
+            Send(player, new MailActionResultPacket { MailId = packet.MailId, Status = (int)status });
         }, "claim", player);
     }
 

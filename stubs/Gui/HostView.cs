@@ -15,6 +15,13 @@ namespace Gui
         private static string TextOf(Element e) =>
             string.Join(" ", e.Walk().Select(x => OwnText(x.Widget)).Where(t => !string.IsNullOrWhiteSpace(t)));
 
+        /// <summary>A control's text; one that shows only icons goes by their file names, e.g. [scroll].</summary>
+        private static string ControlText(Element e)
+        {
+            var text = TextOf(e);
+            return text.Length > 0 ? text : string.Join(" ", e.Walk().Select(x => x.Widget).OfType<Icon>().Select(i => $"[{System.IO.Path.GetFileNameWithoutExtension(i.Path)}]"));
+        }
+
         private static string OwnText(Widget w) => w switch
         {
             Text t => t.Value,
@@ -33,7 +40,7 @@ namespace Gui
             switch (e.Widget)
             {
                 case GestureDetector g when g.Clickable:
-                    lines.Add("button: " + TextOf(e));
+                    lines.Add("button: " + ControlText(e));
                     return;
                 case TextField f:
                     lines.Add("field: " + f.Controller?.Text);
@@ -63,7 +70,7 @@ namespace Gui
         {
             string shown = e.Widget switch
             {
-                GestureDetector g when g.Clickable => TextOf(e),
+                GestureDetector g when g.Clickable => ControlText(e),
                 Checkbox c => c.Label,
                 _ => null,
             };

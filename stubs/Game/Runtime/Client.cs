@@ -182,13 +182,22 @@ namespace Vintagestory.Client.NoObf
         /// <summary>The client has the world from the server: the level is final and the player is in.</summary>
         public void Connected()
         {
+            var early = beforeConnected;
+            beforeConnected = null;
+            foreach (var (channel, data) in early) Receive(channel, data);
+            Clock.RunQueued();
+            Events.TriggerEntityLoaded(LocalPlayer.Entity);
             Events.OnLevelFinalize();
             Events.OnPlayerJoin(LocalPlayer);
             Clock.RunQueued();
         }
 
+        /// <summary>What the server sent while the client was still starting; it is handled once the client is connected.</summary>
+        private List<(string, byte[])> beforeConnected = [];
+
         public override void Receive(string channel, byte[] data)
         {
+            if (beforeConnected != null) { beforeConnected.Add((channel, data)); return; }
             if (channel == WorldSync.Channel) { WorldSync.Apply(this, data, (uid, name) => new ClientPlayer(this, uid, name), lastSync); return; }
             base.Receive(channel, data);
         }
