@@ -15,11 +15,13 @@ namespace Gui
         private static string TextOf(Element e) =>
             string.Join(" ", e.Walk().Select(x => OwnText(x.Widget)).Where(t => !string.IsNullOrWhiteSpace(t)));
 
-        /// <summary>A control's text; one that shows only icons goes by their file names, e.g. [scroll].</summary>
+        /// <summary>A control's text; one that shows icons and no words (at most a count) goes by their file names too, e.g. [scroll] 2.</summary>
         private static string ControlText(Element e)
         {
             var text = TextOf(e);
-            return text.Length > 0 ? text : string.Join(" ", e.Walk().Select(x => x.Widget).OfType<Icon>().Select(i => $"[{System.IO.Path.GetFileNameWithoutExtension(i.Path)}]"));
+            if (text.Any(char.IsLetter)) return text;
+            var icons = e.Walk().Select(x => x.Widget).OfType<Icon>().Select(i => $"[{System.IO.Path.GetFileNameWithoutExtension(i.Path)}]");
+            return string.Join(" ", icons.Append(text).Where(t => t.Length > 0));
         }
 
         private static string OwnText(Widget w) => w switch
