@@ -13,7 +13,7 @@ public class GuideTests
         return data;
     }
 
-    internal static object Mail(string id, string title, int state = 0, long expiresIn = 86400 * 3, int coins = 5, string item = "game:flaxtwine")
+    internal static object Letter(string id, string title, int state = 0, long expiresIn = 86400 * 3 + 3600, int coins = 5, string item = "game:flaxtwine")
     {
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         return new
@@ -27,7 +27,7 @@ public class GuideTests
     [Fact]
     public void HudButtonAndGuidebookOpenTheServerMenu()
     {
-        using var h = new HostRun(DataWithMail(Mail("m1", "Welcome aboard")));
+        using var h = new HostRun(DataWithMail(Letter("m1", "Welcome aboard")));
         Assert.Contains("client log [Notification] dialog opened: ServerMenuHudGui", h.StartOutput);
         Assert.Contains("server log [Notification] Mail: backend set to MailBackend", h.StartOutput);
         Assert.Contains("server log [Notification] DailyRewards: backend set to DailyRewardFileBackend", h.StartOutput);
