@@ -38,4 +38,26 @@ public class DailyRewardsTests
         Assert.Equal(5, (int)Player(h)["Coins"]!);
         Assert.Contains("client gui:   button: [scroll] 1", h.Run("gui"));
     }
+
+    [Fact]
+    public void ClaimsOfClaimedOrLockedDaysAreRefusedWithTheReasonKeptAndAClosedEventOffersNone()
+    {
+        using var h = new HostRun();
+        h.Run("click [scroll] 1");
+        EditPlayer(h, p => p["ClaimedDays"] = new JArray(1));
+        Assert.Contains("client gui:   label: ALREADY CLAIMED", h.Run("click CLAIM", "gui"));
+        EditPlayer(h, p => p["ClaimedDays"] = new JArray());
+        h.Run("close", "click [scroll]");
+        EditPlayer(h, p => p["AttendedDays"] = 0);
+        Assert.Contains("client gui:   label: LOCKED", h.Run("click CLAIM", "gui"));
+        Assert.Equal(0, (int)Player(h)["Coins"]!);
+
+        var config = JObject.Parse(File.ReadAllText(h.File("ModConfig/dailyrewards.json")));
+        config["Enabled"] = false;
+        File.WriteAllText(h.File("ModConfig/dailyrewards.json"), config.ToString());
+        h.Restart();
+        var closed = h.Run("click [scroll]", "gui");
+        Assert.Contains("client gui:   label: CLOSED", closed);
+        Assert.DoesNotContain(closed, l => l.Contains("CLAIM") || l.Contains("Next day in"));
+    }
 }

@@ -39,4 +39,25 @@ public class MailTests
         Assert.Equal(2, (int)Entry(Box(h), "m1")["State"]!);
         Assert.Equal(5, (int)Box(h)["Coins"]!["uid-player"]!);
     }
+
+    [Fact]
+    public void ClaimsOfClaimedExpiredOrRevokedMailAreRefusedWithTheReasonKept()
+    {
+        using var h = new HostRun(DataWithMail(Letter("m1", "First parcel"), Letter("m2", "Second parcel"), Letter("m3", "Third parcel")));
+        h.Run("click [scroll] 4", "click Mail");
+        (string id, string title, Action<JObject> change, string reason)[] cases =
+        [
+            ("m1", "First parcel", m => m["State"] = 2, "These attachments were already claimed."),
+            ("m2", "Second parcel", m => m["ExpiresAtUnix"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 10, "This mail has expired."),
+            ("m3", "Third parcel", m => m["State"] = 4, "This mail was revoked."),
+        ];
+        foreach (var (id, title, change, reason) in cases)
+        {
+            h.Run("click " + title);
+            EditEntry(h, id, change);
+            Assert.Contains("client gui:   label: " + reason, h.Run("click Claim attachments", "click Back to the inbox", "gui"));
+        }
+        Assert.Contains("client hud: (nothing in hand)", h.Run("look"));
+        Assert.Null(Box(h)["Coins"]!["uid-player"]);
+    }
 }
