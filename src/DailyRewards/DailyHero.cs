@@ -177,7 +177,7 @@ internal class DailyHero : StatelessWidget
     DailyCardPacket? TakenToday()
     {
         // AttendedDays is matched against DayIndex. For example, 3 attended days looks up the card
-        // with DayIndex 3, and that card counts only if its state is Taken. If no card matches,
+        // with DayIndex 3, and that card counts only if its state is Claimed. If no card matches,
         // the result is null.
         var attended = Model.AttendedDays;
         if (attended <= 0) return null;

@@ -128,8 +128,8 @@ public class MailModSystem : ModSystem
         if (backend == null) return;
         RunBackend(async () =>
         {
-            // The fresh state is queued before the result packet, so a refusal is not cleared by the
-            // state that follows it; both go through the main-thread queue in that order.
+            // The fresh state is queued before the result packet, so the state that repaints the
+            // list does not clear a refusal; both go through the main-thread queue in that order.
             var status = await backend.ClaimAsync(player, packet.MailId);
             await PushStateAsync(backend, player);
             Send(player, new MailActionResultPacket { MailId = packet.MailId, Status = (int)status });

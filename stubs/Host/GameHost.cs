@@ -149,6 +149,10 @@ public sealed class GameHost : IDisposable
     public void Settle()
     {
         int baseline = BusyThreads();
+        // Pool threads busy with something else when the settle starts (a test runner's own work)
+        // may go idle while ours run: then quiet also needs no pool work to finish between checks.
+        bool othersBusy = baseline > (Thread.CurrentThread.IsThreadPoolThread ? 1 : 0);
+        long completed = -1;
         var deadline = DateTime.UtcNow.AddSeconds(20);
         while (DateTime.UtcNow < deadline)
         {
@@ -158,7 +162,13 @@ public sealed class GameHost : IDisposable
             any |= client.Pump();
             while (toServer.TryDequeue(out var p)) { server.Receive(p.Item1, p.Item2); any = true; }
             if (any) continue;
-            if (ThreadPool.PendingWorkItemCount == 0 && BusyThreads() <= baseline) break;
+            if (ThreadPool.PendingWorkItemCount == 0 && BusyThreads() <= baseline)
+            {
+                long done = ThreadPool.CompletedWorkItemCount;
+                if (!othersBusy || done == completed) break;
+                completed = done;
+            }
+            else completed = -1;
             Thread.Sleep(5);
         }
     }
