@@ -57,8 +57,11 @@ namespace Integration
             ? JsonConvert.DeserializeObject<Dictionary<string, PlayerRecord>>(File.ReadAllText(statePath)) ?? new()
             : new();
 
-        private void Store(Dictionary<string, PlayerRecord> records) =>
-            File.WriteAllText(statePath, JsonConvert.SerializeObject(records, Formatting.Indented));
+        private void Store(Dictionary<string, PlayerRecord> records)
+        {
+            File.WriteAllText(statePath + ".tmp", JsonConvert.SerializeObject(records, Formatting.Indented));
+            File.Move(statePath + ".tmp", statePath, true);
+        }
 
         public Task NotePlayerVisitAsync(IServerPlayer player)
         {
