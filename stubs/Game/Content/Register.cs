@@ -15,6 +15,7 @@ namespace Vintagestory.GameContent
             reg.EntityBehaviors["hunger"] = typeof(EntityBehaviorHunger);
             reg.Entities["EntityPlayer"] = typeof(EntityPlayer);
             reg.BlockClassToTypeMapping["BlockBloomery"] = typeof(BlockBloomery);
+            reg.BlockEntityBehaviorTypes["Animatable"] = typeof(BEBehaviorAnimatable);
             reg.ItemClassToTypeMapping["ItemTemporalGear"] = typeof(ItemTemporalGear);
             reg.ItemClassToTypeMapping["ItemCoolingLiquid"] = typeof(ItemCoolingLiquid);
             reg.ItemClassToTypeMapping["ItemChisel"] = typeof(ItemChisel);
@@ -23,7 +24,6 @@ namespace Vintagestory.GameContent
             reg.BlockClassToTypeMapping["BlockMicroBlock"] = typeof(BlockMicroBlock);
             reg.BlockEntityClasses["Barrel"] = typeof(BlockEntityBarrel);
             reg.BlockEntityClasses["MicroBlock"] = typeof(BlockEntityMicroBlock);
-            reg.BlockEntityBehaviorTypes["Animatable"] = typeof(BEBehaviorAnimatable);
         }
     }
 }
