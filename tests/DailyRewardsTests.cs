@@ -36,27 +36,27 @@ public class DailyRewardsTests
         Assert.Contains("client hud: Flax fibers", claimed);
         Assert.Equal([2], Player(h)["ClaimedDays"]!.Values<int>());
         Assert.Equal(5, (int)Player(h)["Coins"]!);
-        Assert.Contains("client gui:   button: [scroll] 1", h.Run("gui"));
+        Assert.Contains("client gui:   button: [scroll] 1", h.Run("wait 1", "gui"));
     }
 
     [Fact]
     public void ClaimsOfClaimedOrLockedDaysAreRefusedWithTheReasonKeptAndAClosedEventOffersNone()
     {
         using var h = new HostRun();
-        h.Run("click [scroll] 1");
+        h.Run("click [scroll] 1", "wait 1");
         EditPlayer(h, p => p["ClaimedDays"] = new JArray(1));
-        Assert.Contains("client gui:   label: ALREADY CLAIMED", h.Run("click CLAIM", "gui"));
+        Assert.Contains("client gui:   label: ALREADY CLAIMED", h.Run("click CLAIM", "wait 1", "gui"));
         EditPlayer(h, p => p["ClaimedDays"] = new JArray());
-        h.Run("close", "click [scroll]");
+        h.Run("close", "click [scroll]", "wait 1");
         EditPlayer(h, p => p["AttendedDays"] = 0);
-        Assert.Contains("client gui:   label: LOCKED", h.Run("click CLAIM", "gui"));
+        Assert.Contains("client gui:   label: LOCKED", h.Run("click CLAIM", "wait 1", "gui"));
         Assert.Equal(0, (int)Player(h)["Coins"]!);
 
         var config = JObject.Parse(File.ReadAllText(h.File("ModConfig/dailyrewards.json")));
         config["Enabled"] = false;
         File.WriteAllText(h.File("ModConfig/dailyrewards.json"), config.ToString());
         h.Restart();
-        var closed = h.Run("click [scroll]", "gui");
+        var closed = h.Run("click [scroll]", "wait 1", "gui");
         Assert.Contains("client gui:   label: CLOSED", closed);
         Assert.DoesNotContain(closed, l => l.Contains("CLAIM") || l.Contains("Next day in"));
     }

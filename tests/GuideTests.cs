@@ -34,7 +34,7 @@ public class GuideTests
         // One claimable day and one unread mail.
         Assert.Contains("client gui:   button: [scroll] 2", h.Run("gui"));
 
-        var menu = h.Run("click [scroll] 2", "gui");
+        var menu = h.Run("click [scroll] 2", "wait 1", "gui");
         Assert.Contains("client log [Notification] dialog opened: GuideScreen", menu);
         Assert.Contains("client gui:   button: Events 1", menu);
         Assert.Contains("client gui:   button: Mail 1", menu);
