@@ -16,12 +16,13 @@ namespace Gui
         private static string TextOf(Element e) =>
             string.Join(" ", e.Walk().Select(x => OwnText(x.Widget)).Where(t => !string.IsNullOrWhiteSpace(t)));
 
-        /// <summary>A button's text; a button with no text reads as its icons' names, e.g. "[close]".</summary>
-        private static string ButtonText(Element e)
+        /// <summary>A control's text; one that shows icons and no words (at most a count) goes by their file names too, e.g. [scroll] 2.</summary>
+        private static string ControlText(Element e)
         {
             var text = TextOf(e);
-            if (text.Length > 0) return text;
-            return string.Join(" ", e.Walk().Select(x => x.Widget).OfType<Icon>().Select(i => "[" + System.IO.Path.GetFileNameWithoutExtension(i.Path) + "]"));
+            if (text.Any(char.IsLetter)) return text;
+            var icons = e.Walk().Select(x => x.Widget).OfType<Icon>().Select(i => $"[{System.IO.Path.GetFileNameWithoutExtension(i.Path)}]");
+            return string.Join(" ", icons.Append(text).Where(t => t.Length > 0));
         }
 
         private static string OwnText(Widget w) => w switch
@@ -42,7 +43,7 @@ namespace Gui
             switch (e.Widget)
             {
                 case GestureDetector g when g.Clickable:
-                    lines.Add("button: " + ButtonText(e));
+                    lines.Add("button: " + ControlText(e));
                     return;
                 case TextField f:
                     lines.Add("field: " + f.Controller?.Text);
@@ -67,8 +68,7 @@ namespace Gui
             if (target == null) return false;
             switch (target.Widget)
             {
-                // The press lasts while the window's animations run (a hold control fills and commits meanwhile).
-                case GestureDetector g: g.Click(() => { (owner.GetTickerProvider() as TickerProvider)?.RunWhileActive(TimeSpan.FromSeconds(2)); return !target.Defunct; }); break;
+                case GestureDetector g: g.Click(); break;
                 case Checkbox c: c.OnChanged?.Invoke(!c.Value); break;
             }
             return true;
@@ -78,7 +78,7 @@ namespace Gui
         {
             string shown = e.Widget switch
             {
-                GestureDetector g when g.Clickable => ButtonText(e),
+                GestureDetector g when g.Clickable => ControlText(e),
                 Checkbox c => c.Label,
                 _ => null,
             };
