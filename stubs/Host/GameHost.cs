@@ -14,6 +14,9 @@ public sealed class SideLoadContext(string name, string mainAssemblyPath) : Asse
     protected override Assembly? Load(AssemblyName assemblyName)
     {
         if (assemblyName.Name == typeof(ISide).Assembly.GetName().Name) return typeof(ISide).Assembly;
+        // One Harmony for the process: its code generator does not work from two copies. Patches stay per side,
+        // since each side patches its own copies of the game's and the mods' methods.
+        if (assemblyName.Name == "0Harmony") return null;
         var path = resolver.ResolveAssemblyToPath(assemblyName);
         if (path == null)
         {

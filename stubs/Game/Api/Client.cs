@@ -15,6 +15,7 @@ namespace Vintagestory.API.Client
     public interface IClientWorldAccessor : IWorldAccessor
     {
         IClientPlayer Player { get; }
+        void AddCameraShake(float strengh);
     }
 
     public delegate void KeyEventDelegate(KeyEvent e);

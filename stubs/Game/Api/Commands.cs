@@ -9,6 +9,8 @@ namespace Vintagestory.API.Common
         bool IsMandatoryArg { get; }
         /// <summary>Takes its value from the words; returns an error text or null.</summary>
         string TryParse(Queue<string> words, Caller caller, out object value);
+        /// <summary>The value of the last parse.</summary>
+        object GetValue();
     }
 
     public partial class ArgParser(string name, bool mandatory, Func<Queue<string>, Caller, (object, string)> parse) : ICommandArgumentParser
@@ -17,12 +19,14 @@ namespace Vintagestory.API.Common
         public bool IsMandatoryArg => mandatory;
         public string TryParse(Queue<string> words, Caller caller, out object value)
         {
-            value = null;
+            value = last = null;
             if (words.Count == 0) return mandatory ? "Missing argument " + name : null;
             var (v, err) = parse(words, caller);
-            value = v;
+            value = last = v;
             return err;
         }
+        private object last;
+        public object GetValue() => last ?? Default;
     }
 
     public class CommandArgumentParsers
@@ -160,7 +164,7 @@ namespace Vintagestory.API.Common
                 if (err != null) { onCommandComplete(TextCommandResult.Error(err, "invalidargs")); return; }
                 if (results[i] == null && Args[i] is ArgParser ap) results[i] = ap.Default;
             }
-            callargs.Parsers = Args;
+            callargs.Parsers = Args.ToList();
             callargs.ParserResults = results;
             onCommandComplete(Handler(callargs));
         }

@@ -2,6 +2,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Client;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.Server;
 
@@ -124,6 +125,7 @@ namespace Vintagestory.API.Common
         void RegisterBlockBehaviorClass(string className, Type blockBehaviorType);
         void RegisterCollectibleBehaviorClass(string className, Type collectibleBehaviorType);
         void RegisterItemClass(string className, Type itemType);
+        void RegisterBlockEntityBehaviorClass(string className, Type blockEntityBehaviorType);
         T LoadModConfig<T>(string jsonfilename);
         JsonObject LoadModConfig(string filename);
         void StoreModConfig<T>(T jsonSerializeableData, string filename);
@@ -159,6 +161,7 @@ namespace Vintagestory.API.Common
         Type GetCollectibleBehaviorClass(string code);
         Type GetEntityBehaviorClass(string code);
         BlockEntity CreateBlockEntity(string className);
+        Entity CreateEntity(EntityProperties entityType);
     }
 
     public class AssetLocation : IEquatable<AssetLocation>, IComparable<AssetLocation>

@@ -33,6 +33,7 @@ namespace Vintagestory.API.Common.Entities
         public EnumHabitat Habitat;
         public JsonObject[] ServerBehaviors = [];
         public JsonObject[] ClientBehaviors = [];
+        public AnimationMetaData[] Animations = [];
     }
 
     public enum EnumHabitat { Sea, Land, Air, Underwater }
@@ -61,22 +62,24 @@ namespace Vintagestory.API.Common.Entities
 
     public enum EnumInteractMode { Attack, Interact }
 
-    public class EntityStats
+    /// <summary>Stat modifiers by category and code, kept in the entity's watched attributes so the client sees them.</summary>
+    public class EntityStats(Entity entity)
     {
-        private readonly Dictionary<string, Dictionary<string, float>> stats = new();
+        private ITreeAttribute Category(string category) => entity.WatchedAttributes.GetTreeAttribute("stats")?.GetTreeAttribute(category);
         public EntityStats Set(string category, string code, float value, bool persistent = false)
         {
-            if (!stats.TryGetValue(category, out var d)) stats[category] = d = new();
-            d[code] = value;
+            entity.WatchedAttributes.GetOrAddTreeAttribute("stats").GetOrAddTreeAttribute(category).SetFloat(code, value);
+            entity.WatchedAttributes.MarkPathDirty("stats");
             return this;
         }
-        public EntityStats Remove(string category, string code) { if (stats.TryGetValue(category, out var d)) d.Remove(code); return this; }
-        public float GetBlended(string category)
+        public EntityStats Remove(string category, string code)
         {
-            if (!stats.TryGetValue(category, out var d)) return 1;
-            return 1 + d.Values.Sum();
+            if (Category(category) is { } c && c.HasAttribute(code)) { c.RemoveAttribute(code); entity.WatchedAttributes.MarkPathDirty("stats"); }
+            return this;
         }
-        public IReadOnlyDictionary<string, float> this[string category] => stats.TryGetValue(category, out var d) ? d : new Dictionary<string, float>();
+        public float GetBlended(string category) => 1 + this[category].Values.Sum();
+        public IReadOnlyDictionary<string, float> this[string category] =>
+            Category(category)?.ToDictionary(kv => kv.Key, kv => Convert.ToSingle(kv.Value.GetValue())) ?? new Dictionary<string, float>();
     }
 
     public class AnimationMetaData
@@ -84,7 +87,17 @@ namespace Vintagestory.API.Common.Entities
         public string Code;
         public string Animation;
         public float AnimationSpeed = 1;
+        public JsonObject Attributes = new(null);
         public AnimationMetaData Init() => this;
+    }
+
+    /// <summary>A playing animation: its frame runs at 30 frames a second and loops over the animation's frames.</summary>
+    public class RunningAnimation
+    {
+        public AnimationMetaData Meta;
+        public float CurrentFrame;
+        public int QuantityFrames => Meta.Attributes["quantityFrames"].AsInt(30);
+        public void Progress(float dt) => CurrentFrame = (CurrentFrame + dt * 30 * Meta.AnimationSpeed) % QuantityFrames;
     }
 
     public interface IAnimationManager
@@ -94,15 +107,28 @@ namespace Vintagestory.API.Common.Entities
         void StopAnimation(string code);
         bool IsAnimationActive(params string[] anims);
         Dictionary<string, AnimationMetaData> ActiveAnimationsByAnimCode { get; }
+        RunningAnimation GetAnimationState(string anim);
     }
 
     public class AnimationManager : IAnimationManager
     {
+        public Entity Entity;
+        private readonly Dictionary<string, RunningAnimation> running = new();
         public Dictionary<string, AnimationMetaData> ActiveAnimationsByAnimCode { get; } = new();
-        public bool StartAnimation(string configCode) { ActiveAnimationsByAnimCode[configCode] = new AnimationMetaData { Code = configCode, Animation = configCode }; return true; }
-        public bool StartAnimation(AnimationMetaData animdata) { ActiveAnimationsByAnimCode[animdata.Animation ?? animdata.Code] = animdata; return true; }
-        public void StopAnimation(string code) => ActiveAnimationsByAnimCode.Remove(code);
+        /// <summary>Starts an animation by code, with the entity type's config for it where it has one.</summary>
+        public bool StartAnimation(string configCode) =>
+            StartAnimation(Entity?.Properties?.Animations.FirstOrDefault(a => a.Code == configCode) ?? new AnimationMetaData { Code = configCode, Animation = configCode });
+        public bool StartAnimation(AnimationMetaData animdata)
+        {
+            var code = animdata.Animation ?? animdata.Code;
+            ActiveAnimationsByAnimCode[code] = animdata;
+            running[code] = new RunningAnimation { Meta = animdata };
+            return true;
+        }
+        public void StopAnimation(string code) { ActiveAnimationsByAnimCode.Remove(code); running.Remove(code); }
         public bool IsAnimationActive(params string[] anims) => anims.Any(ActiveAnimationsByAnimCode.ContainsKey);
+        public RunningAnimation GetAnimationState(string anim) => anim != null ? running.GetValueOrDefault(anim) : null;
+        public void OnFrame(float dt) { foreach (var r in running.Values) r.Progress(dt); }
     }
 
     public class Entity
@@ -119,7 +145,7 @@ namespace Vintagestory.API.Common.Entities
         public Vec3d PositionBeforeFalling = new();
         public SyncedTreeAttribute WatchedAttributes = new();
         public ITreeAttribute Attributes = new TreeAttribute();
-        public EntityStats Stats = new();
+        public EntityStats Stats;
         public IAnimationManager AnimManager = new AnimationManager();
         public List<EntityBehavior> SidedBehaviors = [];
         public bool Alive = true;
@@ -131,11 +157,12 @@ namespace Vintagestory.API.Common.Entities
         public bool Collided;
         public Vec3f CollisionBox;
 
-        public Entity() { EntityId = Interlocked.Increment(ref nextId); }
+        public Entity() { EntityId = Interlocked.Increment(ref nextId); Stats = new EntityStats(this); }
 
         public virtual void Initialize(EntityProperties properties, ICoreAPI api, long InChunkIndex3d)
         {
             Properties = properties; Code = properties?.Code ?? Code; Api = api; World = api.World;
+            if (AnimManager is AnimationManager am) am.Entity = this;
         }
         public void SetPos(double x, double y, double z) { Pos.SetPos(x, y, z); ServerPos.SetPos(x, y, z); }
         public virtual void TeleportTo(Vec3d position) => SetPos(position.X, position.Y, position.Z);
@@ -172,7 +199,11 @@ namespace Vintagestory.API.Common.Entities
             if (World?.Api is { } api && api.Event is Vintagestory.Common.IEntityEvents ev) ev.TriggerEntityDeath(this, damageSourceForDeath);
         }
         public virtual void Revive() { Alive = true; }
-        public virtual void OnGameTick(float dt) { foreach (var b in SidedBehaviors.ToArray()) b.OnGameTick(dt); }
+        public virtual void OnGameTick(float dt)
+        {
+            (AnimManager as AnimationManager)?.OnFrame(dt);
+            foreach (var b in SidedBehaviors.ToArray()) b.OnGameTick(dt);
+        }
         public virtual void OnEntitySpawn() { foreach (var b in SidedBehaviors.ToArray()) b.OnEntitySpawn(); }
         public virtual void OnEntityLoaded() { foreach (var b in SidedBehaviors.ToArray()) b.OnEntityLoaded(); }
         public virtual void OnEntityDespawn(EntityDespawnData despawn) { foreach (var b in SidedBehaviors.ToArray()) b.OnEntityDespawn(despawn); }
@@ -188,6 +219,7 @@ namespace Vintagestory.API.Common.Entities
         public virtual void StartAnimation(string code) => AnimManager.StartAnimation(code);
         public virtual void StopAnimation(string code) => AnimManager.StopAnimation(code);
         public virtual bool IsInteractable => true;
+        public virtual bool CanCollect(Entity byEntity) => false;
         public virtual bool ApplyGravity => true;
         public virtual float MaterialDensity => 3000;
         public virtual void ToBytes(BinaryWriter writer, bool forClient) { WatchedAttributes.Write(writer); }

@@ -104,7 +104,7 @@ namespace Vintagestory.API.Common
         public string Command;
         public string SubCmdCode;
         public CmdArgs RawArgs;
-        public object[] Parsers;
+        public List<ICommandArgumentParser> Parsers = [];
         public object[] ParserResults = [];
         public int ArgCount => ParserResults.Length;
         public object this[int index] => index < ParserResults.Length ? ParserResults[index] : null;

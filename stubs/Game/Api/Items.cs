@@ -21,6 +21,7 @@ namespace Vintagestory.API.Common
         public JsonObject Attributes;
         public Dictionary<string, string> Variant = new();
         public CollectibleBehavior[] CollectibleBehaviors = [];
+        public Dictionary<EnumBlockMaterial, float> MiningSpeed;
         public ICoreAPI api;
         public abstract EnumItemClass ItemClass { get; }
         public string FirstCodePart(int partIndex = 0) => Code?.Path.Split('-').ElementAtOrDefault(partIndex);
@@ -61,6 +62,50 @@ namespace Vintagestory.API.Common
         public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) => false;
         public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
         public virtual void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandHandling handling) { }
+        public virtual bool OnHeldAttackStep(float secondsPassed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSelection, EntitySelection entitySel) => false;
+        public virtual void OnHeldAttackStop(float secondsPassed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSelection, EntitySelection entitySel)
+        {
+            foreach (var b in CollectibleBehaviors)
+            {
+                var handling = EnumHandling.PassThrough;
+                b.OnHeldAttackStop(secondsPassed, slot, byEntity, blockSelection, entitySel, ref handling);
+                if (handling == EnumHandling.PreventSubsequent) return;
+            }
+        }
+        public virtual string GetHeldTpHitAnimation(ItemSlot slot, Entity byEntity) => Attributes?["heldTpHitAnimation"].AsString("breakhand") ?? "breakhand";
+        public virtual float GetMiningSpeed(IItemStack itemstack, BlockSelection blockSel, Block block, IPlayer forPlayer) =>
+            MiningSpeed != null && block != null && MiningSpeed.TryGetValue(block.BlockMaterial, out var speed) ? speed : 1;
+
+        /// <summary>One step of breaking a block with this in hand: what is left of the block's resistance.</summary>
+        public virtual float OnBlockBreaking(IPlayer player, BlockSelection blockSel, ItemSlot itemslot, float remainingResistance, float dt, int counter)
+        {
+            bool preventDefault = false;
+            foreach (var b in CollectibleBehaviors)
+            {
+                var handled = EnumHandling.PassThrough;
+                float left = b.OnBlockBreaking(player, blockSel, itemslot, remainingResistance, dt, counter, ref handled);
+                if (handled != EnumHandling.PassThrough) { preventDefault = true; remainingResistance = left; }
+                if (handled == EnumHandling.PreventSubsequent) return remainingResistance;
+            }
+            if (preventDefault) return remainingResistance;
+            var block = player.Entity.World.BlockAccessor.GetBlock(blockSel.Position);
+            return remainingResistance - GetMiningSpeed(itemslot.Itemstack, blockSel, block, player) * dt;
+        }
+        /// <summary>The block this broke breaks.</summary>
+        public virtual bool OnBlockBrokenWith(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, BlockSelection blockSel, float dropQuantityMultiplier = 1)
+        {
+            world.BlockAccessor.GetBlock(blockSel.Position).OnBlockBroken(world, blockSel.Position, (byEntity as EntityPlayer)?.Player, dropQuantityMultiplier);
+            return true;
+        }
+
+        /// <summary>Refills an emptied slot from the player's other slots with a stack that matches.</summary>
+        public void RefillSlotIfEmpty(ItemSlot slot, EntityAgent byEntity, ActionConsumable<ItemStack> matcher)
+        {
+            if (!slot.Empty || byEntity is not EntityPlayer ep || ep.Player == null) return;
+            foreach (var inv in ep.Player.InventoryManager.InventoriesOrdered)
+                foreach (var other in inv)
+                    if (other != slot && !other.Empty && matcher(other.Itemstack)) { other.TryPutInto(byEntity.World, slot, other.StackSize); return; }
+        }
         public virtual void OnHeldIdle(ItemSlot slot, EntityAgent byEntity) { }
         public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo) { }
         public T GetCollectibleBehavior<T>(bool withInheritance = false) where T : CollectibleBehavior => CollectibleBehaviors.OfType<T>().FirstOrDefault();
@@ -80,6 +125,8 @@ namespace Vintagestory.API.Common
         public virtual void OnLoaded(ICoreAPI api) { }
         public virtual void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
         public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling) { }
+        public virtual float OnBlockBreaking(IPlayer player, BlockSelection blockSel, ItemSlot itemslot, float remainingResistance, float dt, int counter, ref EnumHandling handled) => remainingResistance;
+        public virtual void OnHeldAttackStop(float secondsPassed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSelection, EntitySelection entitySel, ref EnumHandling handling) { }
     }
 
     public class Item : CollectibleObject
@@ -144,7 +191,7 @@ namespace Vintagestory.API.Common
         public bool Equals(IWorldAccessor world, ItemStack sourceStack, params string[] ignoreAttributeSubTrees) => sourceStack != null && sourceStack.Collectible == Collectible;
         public bool ResolveBlockOrItem(IWorldAccessor resolver) { if (collectible == null && pendingCode != null) collectible = Class == EnumItemClass.Block ? resolver.GetBlock(new AssetLocation(pendingCode)) : resolver.GetItem(new AssetLocation(pendingCode)); return collectible != null; }
         public JsonObject ItemAttributes => collectible?.Attributes;
-        public override string ToString() => StackSize + "x " + collectible?.Code;
+        public override string ToString() => StackSize + "x " + collectible?.Code + (Attributes.HasAttribute("durability") ? $" (durability {Attributes.GetInt("durability")}/{collectible?.GetMaxDurability(this)})" : "");
     }
 
     public class JsonItemStack

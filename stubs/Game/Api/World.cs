@@ -27,6 +27,7 @@ namespace Vintagestory.API.Common
         bool FreeMove { get; set; }
         bool NoClip { get; set; }
         int Deaths { get; }
+        EntityPlayer EntityPlayer { get; }
     }
 
     public interface IPlayer
@@ -99,6 +100,9 @@ namespace Vintagestory.API.Common
         Entity SpawnItemEntity(ItemStack itemstack, BlockPos pos, Vec3d velocity = null);
         void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1f);
         void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1f);
+        void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer, float pitch, float range = 32, float volume = 1f);
+        void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffsetFromCenter, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1f);
+        IClassRegistryAPI ClassRegistry { get; }
         void SpawnParticles(float quantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength, float gravityEffect, float scale = 1f, EnumParticleModel model = EnumParticleModel.Quad, IPlayer dualCallByPlayer = null);
         void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
         long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
@@ -132,13 +136,23 @@ namespace Vintagestory.API.Common
         public Vec3f MinVelocity = new(), AddVelocity = new();
         public float LifeLength, GravityEffect, MinSize = 1, MaxSize = 1, WindAffectednes;
         public EnumParticleModel ParticleModel;
-        public bool ShouldDieInLiquid, ShouldDieInAir, SelfPropelled;
+        public bool ShouldDieInLiquid, ShouldDieInAir, SelfPropelled, WithTerrainCollision = true, ShouldSwimOnLiquid, Async;
+        public float Bounciness;
+        public EvolvingNatFloat OpacityEvolve, SizeEvolve;
         public SimpleParticleProperties() { }
         public SimpleParticleProperties(float minQuantity, float maxQuantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength = 1, float gravityEffect = 1, float minSize = 1, float maxSize = 1, EnumParticleModel model = EnumParticleModel.Cube)
         {
             MinQuantity = minQuantity; AddQuantity = maxQuantity - minQuantity; Color = color; MinPos = minPos; AddPos = maxPos.SubCopy(minPos);
             MinVelocity = minVelocity; AddVelocity = maxVelocity; LifeLength = lifeLength; GravityEffect = gravityEffect; MinSize = minSize; MaxSize = maxSize; ParticleModel = model;
         }
+    }
+
+    public enum EnumTransformFunction { IDENTICAL, LINEAR, LINEARNULLIFY, SMOOTHSTEP, QUADRATIC, INVERSELINEAR }
+
+    public class EvolvingNatFloat(EnumTransformFunction transform, float factor)
+    {
+        public EnumTransformFunction Transform = transform;
+        public float Factor = factor;
     }
 
     public static class ColorUtil

@@ -2,6 +2,9 @@
 using Vintagestory.API.Common.Entities;
 using Vintagestory.Common;
 
+// The game's own mod systems (character classes, reinforcement) load as the mod "game".
+[assembly: Vintagestory.API.Common.ModInfo("Game", "game")]
+
 namespace Vintagestory.GameContent
 {
     public static class GameContentRegistry
@@ -12,6 +15,13 @@ namespace Vintagestory.GameContent
             reg.EntityBehaviors["hunger"] = typeof(EntityBehaviorHunger);
             reg.Entities["EntityPlayer"] = typeof(EntityPlayer);
             reg.BlockClassToTypeMapping["BlockBloomery"] = typeof(BlockBloomery);
+            reg.EntityBehaviors["passivephysics"] = typeof(EntityBehaviorPassivePhysics);
+            reg.BlockBehaviors["Door"] = typeof(BlockBehaviorDoor);
+            reg.BlockEntityBehaviorTypes["Door"] = typeof(BEBehaviorDoor);
+            reg.BlockEntityClasses["Generic"] = typeof(BlockEntityGeneric);
+            reg.CollectibleBehaviors["AnimationAuthoritative"] = typeof(CollectibleBehaviorAnimationAuthoritative);
+            reg.ItemClassToTypeMapping["ItemPlumbAndSquare"] = typeof(ItemPlumbAndSquare);
+            reg.ItemClassToTypeMapping["ItemClosedBeenade"] = typeof(ItemClosedBeenade);
         }
     }
 }

@@ -19,6 +19,7 @@ namespace Vintagestory.Client.NoObf
     public class ClientMain(ClientSide client) : WorldAccessorBase(client), IClientWorldAccessor
     {
         public IClientPlayer Player => client.LocalPlayer;
+        public void AddCameraShake(float strengh) { }
     }
 
     public class ClientEventAPI(ClientSide side) : EventApiBase(side), IClientEventAPI
@@ -174,6 +175,9 @@ namespace Vintagestory.Client.NoObf
             Settings = new ClientSettings(Path.Combine(Setup.DataPath, "clientsettings.json"));
             LocalPlayer = new ClientPlayer(this, Setup.PlayerUid, Setup.PlayerName);
             LocalPlayer.Inventory.CreateInventories(Api);
+            // The world may have arrived before the client started: the local player replaces what it said about this player.
+            foreach (var early in Players.Where(p => p.PlayerUID == LocalPlayer.PlayerUID).ToList()) { Players.Remove(early); if (early.Entity != null) World.Entities.Remove(early.Entity.EntityId); }
+            lastSync.Clear();
             Players.Add(LocalPlayer);
             LocalPlayer.Entity = CreatePlayerEntity(LocalPlayer);
             foreach (var s in systems) s.StartClientSide(Api);

@@ -35,9 +35,10 @@ namespace Vintagestory.Common
             GamePaths.DataPath = setup.DataPath;
             ItemStack.Resolver = World.GetCollectible;
             Vintagestory.GameContent.GameContentRegistry.Register(Registry);
+            Registry.EntityFactory = CreateEntity;
             foreach (var folder in setup.AssetFolders) Assets.AddOrigin(folder);
             TypeLoader.LoadLang(Assets);
-            ModLoader.Load(setup.ModAssemblies, CoreApi, ModInfoOf, Logger);
+            ModLoader.Load([typeof(GameSide).Assembly.Location, .. setup.ModAssemblies], CoreApi, ModInfoOf, Logger);
             var systems = ModLoader.Systems.ToList();
             foreach (var s in systems) s.StartPre(CoreApi);
             foreach (var s in systems) s.Start(CoreApi);
@@ -177,6 +178,7 @@ namespace Vintagestory.Common
         public void RegisterBlockBehaviorClass(string className, Type blockBehaviorType) => side.Registry.BlockBehaviors[className] = blockBehaviorType;
         public void RegisterCollectibleBehaviorClass(string className, Type collectibleBehaviorType) => side.Registry.CollectibleBehaviors[className] = collectibleBehaviorType;
         public void RegisterItemClass(string className, Type itemType) => side.Registry.ItemClassToTypeMapping[className] = itemType;
+        public void RegisterBlockEntityBehaviorClass(string className, Type blockEntityBehaviorType) => side.Registry.BlockEntityBehaviorTypes[className] = blockEntityBehaviorType;
 
         public T LoadModConfig<T>(string jsonfilename)
         {

@@ -24,7 +24,8 @@ namespace Vintagestory.Common
         {
             foreach (var path in assemblyPaths)
             {
-                var asm = System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(ModLoaderImpl).Assembly)!.LoadFromAssemblyPath(path);
+                var asm = path == typeof(ModLoaderImpl).Assembly.Location ? typeof(ModLoaderImpl).Assembly
+                    : System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(ModLoaderImpl).Assembly)!.LoadFromAssemblyPath(path);
                 var info = infoOf(asm);
                 var mod = new Mod { Info = info, Logger = logger, SourcePath = path };
                 var list = new List<ModSystem>();
@@ -102,6 +103,9 @@ namespace Vintagestory.Common
         public Type GetCollectibleBehaviorClass(string code) => CollectibleBehaviors.GetValueOrDefault(code);
         public Type GetEntityBehaviorClass(string code) => EntityBehaviors.GetValueOrDefault(code);
         public BlockEntity CreateBlockEntity(string className) => GetBlockEntity(className) is { } t ? (BlockEntity)Activator.CreateInstance(t)! : null;
+        /// <summary>Set by the side: makes an entity of a type with its class and behaviours.</summary>
+        public Func<EntityProperties, Entity> EntityFactory;
+        public Entity CreateEntity(EntityProperties entityType) => EntityFactory(entityType);
     }
 
     /// <summary>Reads block, item and entity types and grid recipes from the assets.</summary>
@@ -118,9 +122,11 @@ namespace Vintagestory.Common
             world.BlocksById.Add(new Block { Code = new AssetLocation("game:air"), BlockMaterial = EnumBlockMaterial.Air, Id = 0 });
             foreach (var a in assets.GetMany("blocktypes/")) foreach (var (code, json) in Expand(a)) Add(world, reg, logger, code, json, true);
             foreach (var a in assets.GetMany("itemtypes/")) foreach (var (code, json) in Expand(a)) Add(world, reg, logger, code, json, false);
+            var patches = assets.GetMany("patches/").SelectMany(p => JArray.Parse(p.ToText()).Cast<JObject>()).ToList();
             foreach (var a in assets.GetMany("entities/"))
             {
                 var json = JObject.Parse(a.ToText());
+                ApplyPatches(json, a.Location, patches);
                 world.EntityTypes.Add(new EntityProperties
                 {
                     Code = AssetLocation.Create(json["code"]!.ToString(), a.Location.Domain),
@@ -128,6 +134,11 @@ namespace Vintagestory.Common
                     Attributes = new JsonObject(json["attributes"]),
                     ServerBehaviors = (json["behaviors"] as JArray)?.Select(t => new JsonObject(t)).ToArray() ?? [],
                     ClientBehaviors = (json["behaviors"] as JArray)?.Select(t => new JsonObject(t)).ToArray() ?? [],
+                    Animations = (json["animations"] as JArray)?.Select(t => new AnimationMetaData
+                    {
+                        Code = t["code"]!.ToString(), Animation = t["animation"]?.ToString() ?? t["code"]!.ToString(),
+                        AnimationSpeed = t["animationSpeed"]?.Value<float>() ?? 1, Attributes = new JsonObject(t["attributes"]),
+                    }).ToArray() ?? [],
                 });
             }
             foreach (var a in assets.GetMany("recipes/grid/"))
@@ -140,6 +151,19 @@ namespace Vintagestory.Common
                     if (recipe.Output?.Code != null && !recipe.Output.Code.ToString().Contains(':')) recipe.Output.Code = new AssetLocation(a.Location.Domain, recipe.Output.Code.Path);
                     world.GridRecipes.Add(recipe);
                 }
+            }
+        }
+
+        /// <summary>JSON patches from any domain: "add" of a value to an array ("/path/-") or an object key of the named file.</summary>
+        private static void ApplyPatches(JObject json, AssetLocation file, List<JObject> patches)
+        {
+            foreach (var p in patches.Where(p => p["op"]?.ToString() == "add" && new AssetLocation(p["file"]!.ToString().Replace(".json", "") + ".json") == file))
+            {
+                var parts = p["path"]!.ToString().Trim('/').Split('/');
+                JToken target = json;
+                foreach (var part in parts[..^1]) target = target[part] ??= new JArray();
+                if (parts[^1] == "-") ((JArray)target).Add(p["value"]!.DeepClone());
+                else target[parts[^1]] = p["value"]!.DeepClone();
             }
         }
 
@@ -180,6 +204,7 @@ namespace Vintagestory.Common
             c.Attributes = new JsonObject(json["attributes"]);
             c.MaxStackSize = json["maxstacksize"]?.Value<int>() ?? (isBlock ? 64 : 64);
             c.Durability = json["durability"]?.Value<int>() ?? 0;
+            c.MiningSpeed = (json["miningspeed"] as JObject)?.Properties().ToDictionary(p => Enum.Parse<EnumBlockMaterial>(p.Name, true), p => p.Value.Value<float>());
             c.Variant = json["__variant"]!.ToObject<Dictionary<string, string>>()!;
             var behaviors = new List<CollectibleBehavior>();
             foreach (var bj in (json["behaviors"] as JArray) ?? [])
@@ -197,6 +222,7 @@ namespace Vintagestory.Common
                 block.EntityClass = json["entityClass"]?.ToString();
                 block.BlockBehaviors = behaviors.OfType<BlockBehavior>().ToArray();
                 block.CollectibleBehaviors = behaviors.Where(b => b is not BlockBehavior).ToArray();
+                if (json["resistance"] != null) block.Resistance = json["resistance"]!.Value<float>();
                 if (json["blockmaterial"] != null) block.BlockMaterial = Enum.Parse<EnumBlockMaterial>(json["blockmaterial"]!.ToString(), true);
                 block.Drops = json["drops"]?.ToObject<BlockDropItemStack[]>();
                 block.BlockEntityBehaviors = (json["entityBehaviors"] as JArray)?.Select(t => new BlockEntityBehaviorType { Name = t["name"]!.ToString(), properties = new JsonObject(t["properties"]) }).ToArray() ?? [];

@@ -14,6 +14,8 @@ namespace Vintagestory.Common
         public bool FreeMove { get; set; }
         public bool NoClip { get; set; }
         public int Deaths { get; set; }
+        public PlayerBase Owner;
+        public EntityPlayer EntityPlayer => Owner?.Entity;
     }
 
     public class PlayerRole : IPlayerRole
@@ -126,7 +128,7 @@ namespace Vintagestory.Common
         public PlayerGroupMembership[] Groups => [];
         public PlayerGroupMembership GetGroup(int groupId) => null;
 
-        protected PlayerBase(string uid, string name) { PlayerUID = uid; PlayerName = name; WorldDataImpl.PlayerUID = uid; Inventory = new PlayerInventoryManager(this); }
+        protected PlayerBase(string uid, string name) { PlayerUID = uid; PlayerName = name; WorldDataImpl.PlayerUID = uid; WorldDataImpl.Owner = this; Inventory = new PlayerInventoryManager(this); }
         public override string ToString() => PlayerName;
     }
 }

@@ -41,6 +41,7 @@ namespace Vintagestory.Server
         public EnumGameMode GameMode { get; set; } = EnumGameMode.Survival;
         public Dictionary<string, byte[]> ModData { get; set; } = new();
         public string Inventory { get; set; }
+        public string Watched { get; set; }
         public double[] Position { get; set; }
 
         /// <summary>The server's privilege check: the role's privileges plus granted ones, less denied ones.</summary>
@@ -92,12 +93,12 @@ namespace Vintagestory.Server
 
     public class ServerEventAPI(ServerSide side) : EventApiBase(side), IServerEventAPI
     {
-        public event PlayerDelegate PlayerCreate;
-        public event PlayerDelegate PlayerRespawn;
-        public event PlayerDelegate PlayerJoin;
-        public event PlayerDelegate PlayerNowPlaying;
-        public event PlayerDelegate PlayerLeave;
-        public event PlayerDelegate PlayerDisconnect;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerCreate;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerRespawn;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerJoin;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerNowPlaying;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerLeave;
+        public event Vintagestory.API.Server.PlayerDelegate PlayerDisconnect;
         public event PlayerChatDelegate PlayerChat;
         public event PlayerDeathDelegate PlayerDeath;
         public event Action GameWorldSave;

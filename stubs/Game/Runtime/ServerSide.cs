@@ -44,7 +44,9 @@ namespace Vintagestory.Server
             player.client = client;
             client.Player = player;
             player.ConnectionState = EnumClientState.Connected;
+            var watched = player.Entity?.WatchedAttributes.ToBytes() ?? (data.Watched != null ? Convert.FromBase64String(data.Watched) : null);
             player.Entity = Game.CreatePlayerEntity(player);
+            if (watched != null) player.Entity.WatchedAttributes.FromBytes(watched);
             if (data.Inventory != null) player.Inventory.FromTree(TreeAttribute.CreateFromBytes(Convert.FromBase64String(data.Inventory)));
             if (data.Position != null) player.Entity.SetPos(data.Position[0], data.Position[1], data.Position[2]);
             Clients[client.Id] = client;
@@ -75,6 +77,23 @@ namespace Vintagestory.Server
             player.client = null;
             Game.Print($"server: {player.PlayerName} left" + (string.IsNullOrEmpty(hisKickMessage) ? "" : ": " + hisKickMessage));
             if (client.IsLocal) Game.Print("client: disconnected" + (string.IsNullOrEmpty(hisKickMessage) ? "" : ": " + hisKickMessage));
+        }
+
+        /// <summary>A player's world data by uid, online or not; an offline player's entity is read from the save.</summary>
+        public IWorldPlayerData GetWorldPlayerData(string playerUid)
+        {
+            var player = Game.Players.OfType<ServerPlayer>().FirstOrDefault(p => p.PlayerUID == playerUid);
+            if (player == null && Game.PlayerData.TryGetValue(playerUid, out var data))
+            {
+                player = new ServerPlayer(Game, data) { Online = false, ConnectionState = EnumClientState.Offline };
+                player.Inventory.CreateInventories(Game.Api);
+                if (data.Inventory != null) player.Inventory.FromTree(TreeAttribute.CreateFromBytes(Convert.FromBase64String(data.Inventory)));
+                Game.Players.Add(player);
+                player.Entity = Game.CreatePlayerEntity(player);
+                Game.World.Entities.Remove(player.Entity.EntityId);
+                if (data.Watched != null) player.Entity.WatchedAttributes.FromBytes(Convert.FromBase64String(data.Watched));
+            }
+            return player?.WorldDataImpl;
         }
 
         public void SendOwnPlayerData(IServerPlayer player, bool sendInventory, bool sendPrivileges) { }
@@ -166,13 +185,14 @@ namespace Vintagestory.Server
             p.serverdata.Inventory = Convert.ToBase64String(tree.ToBytes());
             p.serverdata.GameMode = p.WorldData.CurrentGameMode;
             if (p.Entity != null) p.serverdata.Position = [p.Entity.Pos.X, p.Entity.Pos.Y, p.Entity.Pos.Z];
+            if (p.Entity != null) p.serverdata.Watched = Convert.ToBase64String(p.Entity.WatchedAttributes.ToBytes());
         }
 
         /// <summary>Saves the game: mods store their data first, then every modified chunk is written.</summary>
         public void SaveGame()
         {
             Events.OnGameWorldSave();
-            foreach (var p in Players.OfType<ServerPlayer>().Where(p => p.Online)) StorePlayer(p);
+            foreach (var p in Players.OfType<ServerPlayer>()) StorePlayer(p);
             var f = new SaveFile { Game = Save, ElapsedMilliseconds = Clock.ElapsedMilliseconds, Players = PlayerData.Values.ToList() };
             foreach (var (pos, id) in World.BlockIds) f.Blocks[Key(pos)] = World.GetBlock(id).Code.ToString();
             foreach (var (pos, be) in World.BlockEntities)
@@ -295,12 +315,27 @@ namespace Vintagestory.Server
                     var block = sel.Block;
                     if (block == null || block.Id == 0) { Print("server: nothing to break there"); break; }
                     if (!Events.OnCanPlaceOrBreak(me, sel, out var claimant)) { me.SendIngameError("claimed", "Claimed by " + claimant); break; }
+                    // The player holds the attack: the held item wears the block's resistance down step by step.
+                    var slot = me.InventoryManager.ActiveHotbarSlot;
+                    var held = slot.Itemstack?.Collectible;
+                    var hh = EnumHandHandling.NotHandled;
+                    held?.OnHeldAttackStart(slot, me.Entity, sel, null, ref hh);
+                    float left = block.Resistance, step = 0.05f;
+                    int counter = 0;
+                    for (; left > 0 && counter < 1200; counter++)
+                    {
+                        (me.Entity.AnimManager as AnimationManager)?.OnFrame(step);
+                        left = held != null ? held.OnBlockBreaking(me, sel, slot, left, step, counter) : left - step;
+                    }
+                    held?.OnHeldAttackStop(counter * step, slot, me.Entity, sel, null);
+                    if (left > 0) { Print($"server: could not break {block.Code} at {sel.Position}"); break; }
                     float mul = 1; var handling = EnumHandling.PassThrough;
                     Events.OnBreakBlock(me, sel, ref mul, ref handling);
                     if (handling == EnumHandling.PreventDefault) break;
-                    block.OnBlockBroken(Main, sel.Position, me, mul);
+                    if (held != null) held.OnBlockBrokenWith(Main, me.Entity, slot, sel, mul); else block.OnBlockBroken(Main, sel.Position, me, mul);
+                    if (Main.BlockAccessor.GetBlockId(sel.Position) == block.Id) { Print($"server: {block.Code} at {sel.Position} holds" + (slot.Itemstack != null ? $" against {slot.Itemstack}" : "") + $" ({counter * step:0.00} s)"); break; }
                     Events.OnDidBreak(me, block.Id, sel);
-                    Print($"server: broke {block.Code} at {sel.Position}");
+                    Print($"server: broke {block.Code} at {sel.Position}" + (slot.Itemstack != null ? $" with {slot.Itemstack}" : "") + $" ({counter * step:0.00} s)");
                     break;
                 }
                 case "use":
@@ -367,6 +402,9 @@ namespace Vintagestory.Server
         public void TickEntities(float dt)
         {
             foreach (var e in World.Entities.Values.ToArray()) e.OnGameTick(dt);
+            // Things that are not creatures (thrown and dropped things) go away once they die.
+            foreach (var e in World.Entities.Values.Where(e => !e.Alive && e is not EntityAgent).ToArray())
+                Main.DespawnEntity(e, new EntityDespawnData { Reason = EnumDespawnReason.Death });
         }
     }
 }

@@ -44,6 +44,9 @@ namespace Vintagestory.Common
                     t.SetBool("alive", p.Entity.Alive);
                 }
             }
+            var chunks = root.GetOrAddTreeAttribute("chunkdata");
+            foreach (var c in w.Chunks.Values.Where(c => c.ModData.Count > 0))
+                foreach (var (k, bytes) in c.ModData) chunks.GetOrAddTreeAttribute(c.Key).SetBytes(k, bytes);
             var entities = root.GetOrAddTreeAttribute("entities");
             foreach (var e in w.Entities.Values.Where(e => e is not EntityPlayer && e is not EntityItem))
             {
@@ -66,6 +69,9 @@ namespace Vintagestory.Common
                 last[key] = bytes;
                 return true;
             }
+
+            foreach (var (key, attr) in root.GetTreeAttribute("chunkdata"))
+                w.Chunks[key] = new ChunkData(w, key) { ModData = ((ITreeAttribute)attr).ToDictionary(kv => kv.Key, kv => (byte[])kv.Value.GetValue()) };
 
             var blocks = root.GetTreeAttribute("blocks");
             var seen = new HashSet<BlockPos>();
