@@ -173,6 +173,7 @@ namespace Vintagestory.Client.NoObf
         protected override void StartSide(List<ModSystem> systems)
         {
             Settings = new ClientSettings(Path.Combine(Setup.DataPath, "clientsettings.json"));
+            if (!Settings.String.Exists("playername")) Settings.String["playername"] = Setup.PlayerName;
             LocalPlayer = new ClientPlayer(this, Setup.PlayerUid, Setup.PlayerName);
             LocalPlayer.Inventory.CreateInventories(Api);
             // The world may have arrived before the client started: the local player replaces what it said about this player.

@@ -380,6 +380,12 @@ namespace Vintagestory.Server
 
         private byte[] lastSync;
 
+        public override void Stop()
+        {
+            Events.EnterPhase(EnumServerRunPhase.Shutdown);
+            base.Stop();
+        }
+
         /// <summary>Runs queued tasks, then sends the client what changed in the world.</summary>
         public override bool Pump()
         {

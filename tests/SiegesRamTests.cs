@@ -1,0 +1,48 @@
+using Xunit;
+
+namespace belvarex.Tests;
+
+public class SiegesRamTests
+{
+    [Fact]
+    public void TheRamWearsDownAReinforcedGateByTheConfigAndLosesDurabilityAsRamWearSays()
+    {
+        using var h = new HostRun();
+        h.Run("place portcullis:portcullis 5 1 5", "give game:plumbandsquare", "useitem 5 1 5", "give belvarex:siegesram-bronze");
+        Assert.Contains("server: portcullis:portcullis at 5, 1, 5 holds against 1x belvarex:siegesram-bronze (durability 390/400) (1.55 s)", h.Run("break 5 1 5"));
+        Assert.Contains("client hud: Reinforced, strength 20", h.Run("look 5 1 5"));
+        h.Run("place game:door 1 1 1", "give game:plumbandsquare", "useitem 1 1 1", "give belvarex:siegesram-bronze");
+        Assert.Contains("server: game:door at 1, 1, 1 holds against 1x belvarex:siegesram-bronze (durability 399/400) (1.55 s)", h.Run("break 1 1 1"));
+    }
+
+    [Fact]
+    public void WithoutARamReinforcementHoldsAndWideGatesLoseNothing()
+    {
+        using var h = new HostRun();
+        h.Run("give game:plumbandsquare", "place game:door 1 1 1", "useitem 1 1 1", "place portcullis:portcullis 5 1 5", "useitem 5 1 5");
+        h.Run("break 1 1 1", "break 5 1 5");
+        Assert.Contains("client hud: Reinforced, strength 29", h.Run("look 1 1 1"));
+        Assert.Contains("client hud: Reinforced, strength 30", h.Run("look 5 1 5"));
+    }
+
+    [Fact]
+    public void SwingingTheRamSlowsWalkingUntilTheFatigueDecays()
+    {
+        using var h = new HostRun();
+        h.Run("give belvarex:siegesram-wood", "place game:door 1 1 1");
+        Assert.Contains("server: broke game:door at 1, 1, 1 with 1x belvarex:siegesram-wood (durability 99/100) (1.55 s)", h.Run("break 1 1 1"));
+        Assert.Contains("client gui:   Walk speed: 53%", h.Run("wait 0.1", "key C", "gui", "close"));
+        Assert.Contains("client gui:   Walk speed: 100%", h.Run("wait 10", "key C", "gui"));
+    }
+
+    [Fact]
+    public void TheConfigSetsTheDamagePerRamHit()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "belvarex-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
+        File.WriteAllText(Path.Combine(data, "ModConfig/belvarex-siegesram.json"), "{ \"RamReinforcmentDamage\": 4 }");
+        using var h = new HostRun(data);
+        h.Run("place game:door 1 1 1", "give game:plumbandsquare", "useitem 1 1 1", "give belvarex:siegesram-wood", "break 1 1 1");
+        Assert.Contains("client hud: Reinforced, strength 26", h.Run("look 1 1 1"));
+    }
+}
