@@ -19,6 +19,14 @@ public class CharSelSplitTests
     }
 
     [Fact]
+    public void CreativeModeNeedsNoFlag()
+    {
+        using var h = new HostRun();
+        h.Run("mode Player creative", ".classsel", "click Blackguard");
+        Assert.Contains("server log [Notification] Player is now of class blackguard", h.Run("click Confirm"));
+    }
+
+    [Fact]
     public void TheFlagCanBeArmedForAnOfflinePlayerKnownOnlyFromTheSave()
     {
         using var h = new HostRun();

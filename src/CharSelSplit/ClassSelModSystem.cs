@@ -24,7 +24,7 @@ namespace belvarex.CharSelSplit;
 //   - On confirm the CLIENT sends the chosen class code; the SERVER then, in order: gates (creative OR the
 //     flag in the player's own watched attributes), validates the class code, applies it through the
 //     vanilla CharacterSystem.setCharacterClass, and REMOVES the flag.
-//   - `.classonce <player>` (grantrevoke) sets the flag on a player by last known name, looked up through
+//   - `/classonce <player>` (grantrevoke) sets the flag on a player by last known name, looked up through
 //     the server player database, so it also works for a player whose entity is not loaded.
 public class ClassSelModSystem : ModSystem
 {
@@ -80,7 +80,7 @@ public class ClassSelModSystem : ModSystem
         IClientPlayer? p = _capi!.World.Player;
         EntityPlayer? entity = p.Entity;
         // With no entity the flag test is false, so only creative mode opens the dialog; a
-        // survival player sees the noperm message until .classonce has armed the flag.
+        // survival player sees the noperm message until /classonce has armed the flag.
         bool openable = p.WorldData.CurrentGameMode == EnumGameMode.Creative
                         || (entity?.WatchedAttributes.GetBool(Flag, false) == true);
         if (!openable)
@@ -122,7 +122,7 @@ public class ClassSelModSystem : ModSystem
         watched.RemoveAttribute(Flag); // applied first, flag removed after
     }
 
-    // `.classonce <player>`
+    // `/classonce <player>`
     private TextCommandResult OnClassOnce(TextCommandCallingArgs args)
     {
         // The single Word argument is read back as a string; an empty value fails before any

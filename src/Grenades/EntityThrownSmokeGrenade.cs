@@ -3,7 +3,8 @@
  * server once it collides with something. Every tick it forces a fixed flat orientation on both
  * sides. On the server, the first collision sets the smoking flag, starts the 15-second countdown
  * and emits one burst. After that, puffs are emitted at intervals until the countdown runs out and
- * the entity dies. The smoking flag is carried in the entity's byte serialization.
+ * the entity dies. The smoking flag and the smoke time left are carried in the entity's byte
+ * serialization.
  */
 using System;
 using System.IO;
@@ -176,15 +177,17 @@ public class EntityThrownSmokeGrenade : Entity, IProjectile
     // Persist smoke state on save/load or client sync
     public override void ToBytes(BinaryWriter writer, bool forClient)
     {
-        // The flag is written after the base data and read back at the same position in FromBytes;
-        // the two must keep the same order or the stream misaligns.
+        // The flag and the time left are written after the base data and read back at the same
+        // position in FromBytes; the two must keep the same order or the stream misaligns.
         base.ToBytes(writer, forClient);
         writer.Write(_isSmoking);
+        writer.Write(_smokeTimeRemaining);
     }
 
     public override void FromBytes(BinaryReader reader, bool fromServer)
     {
         base.FromBytes(reader, fromServer);
         _isSmoking = reader.ReadBoolean();
+        _smokeTimeRemaining = reader.ReadSingle();
     }
 }
