@@ -16,6 +16,16 @@ public class SiegesRamTests
     }
 
     [Fact]
+    public void OneRamHitWearsBothLeavesOfALargeDoor()
+    {
+        using var h = new HostRun();
+        h.Run("place portcullis:largedoor-1x2 8 1 8", "place portcullis:largedoor-1x2 10 1 8", "give game:plumbandsquare", "useitem 8 1 8", "useitem 10 1 8");
+        h.Run("give belvarex:siegesram-wood", "break 8 1 8");
+        Assert.Contains("client hud: Reinforced, strength 20", h.Run("look 8 1 8"));
+        Assert.Contains("client hud: Reinforced, strength 20", h.Run("look 10 1 8"));
+    }
+
+    [Fact]
     public void WithoutARamReinforcementHoldsAndWideGatesLoseNothing()
     {
         using var h = new HostRun();
