@@ -17,6 +17,8 @@ namespace Vintagestory.API.Common
     {
         public string ArgName => name;
         public bool IsMandatoryArg => mandatory;
+        private object last;
+        public object GetValue() => last ?? Default;
         public string TryParse(Queue<string> words, Caller caller, out object value)
         {
             value = last = null;

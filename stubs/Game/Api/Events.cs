@@ -7,8 +7,6 @@ using Vintagestory.API.Server;
 
 namespace Vintagestory.API.Common
 {
-    public delegate void PlayerDelegate(IPlayer byPlayer);
-
     public interface IEventAPI
     {
         long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
@@ -105,6 +103,7 @@ namespace Vintagestory.API.Common
         public string SubCmdCode;
         public CmdArgs RawArgs;
         public List<ICommandArgumentParser> Parsers = [];
+        public ICommandArgumentParser[] Parsers;
         public object[] ParserResults = [];
         public int ArgCount => ParserResults.Length;
         public object this[int index] => index < ParserResults.Length ? ParserResults[index] : null;
