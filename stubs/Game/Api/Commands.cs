@@ -27,8 +27,6 @@ namespace Vintagestory.API.Common
             value = last = v;
             return err;
         }
-        private object last;
-        public object GetValue() => last ?? Default;
     }
 
     public class CommandArgumentParsers
@@ -166,7 +164,7 @@ namespace Vintagestory.API.Common
                 if (err != null) { onCommandComplete(TextCommandResult.Error(err, "invalidargs")); return; }
                 if (results[i] == null && Args[i] is ArgParser ap) results[i] = ap.Default;
             }
-            callargs.Parsers = Args.ToList();
+            callargs.Parsers = Args;
             callargs.ParserResults = results;
             onCommandComplete(Handler(callargs));
         }

@@ -102,7 +102,6 @@ namespace Vintagestory.API.Common
         public string Command;
         public string SubCmdCode;
         public CmdArgs RawArgs;
-        public List<ICommandArgumentParser> Parsers = [];
         public ICommandArgumentParser[] Parsers;
         public object[] ParserResults = [];
         public int ArgCount => ParserResults.Length;

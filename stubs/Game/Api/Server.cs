@@ -69,7 +69,6 @@ namespace Vintagestory.API.Server
         void ShutDown();
     }
 
-    public delegate void PlayerDelegate(IServerPlayer byPlayer);
     public delegate void PlayerChatDelegate(IServerPlayer byPlayer, int channelId, ref string message, ref string data, Vintagestory.API.Datastructures.BoolRef consumed);
     public delegate void PlayerDeathDelegate(IServerPlayer byPlayer, DamageSource damageSource);
     public delegate void BlockPlacedDelegate(IServerPlayer byPlayer, int oldblockId, BlockSelection blockSel, ItemStack withItemStack);

@@ -92,12 +92,12 @@ namespace Vintagestory.Server
 
     public class ServerEventAPI(ServerSide side) : EventApiBase(side), IServerEventAPI
     {
-        public event Vintagestory.API.Server.PlayerDelegate PlayerCreate;
-        public event Vintagestory.API.Server.PlayerDelegate PlayerRespawn;
-        public event Vintagestory.API.Server.PlayerDelegate PlayerJoin;
-        public event Vintagestory.API.Server.PlayerDelegate PlayerNowPlaying;
-        public event Vintagestory.API.Server.PlayerDelegate PlayerLeave;
-        public event Vintagestory.API.Server.PlayerDelegate PlayerDisconnect;
+        public event PlayerDelegate PlayerCreate;
+        public event PlayerDelegate PlayerRespawn;
+        public event PlayerDelegate PlayerJoin;
+        public event PlayerDelegate PlayerNowPlaying;
+        public event PlayerDelegate PlayerLeave;
+        public event PlayerDelegate PlayerDisconnect;
         public event PlayerChatDelegate PlayerChat;
         public event PlayerDeathDelegate PlayerDeath;
         public event Action GameWorldSave;
