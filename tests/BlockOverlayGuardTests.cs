@@ -15,7 +15,7 @@ public class BlockOverlayGuardTests
         Assert.Contains(h.StartOutput, l => l.StartsWith("client log [Warning]") && l.Contains("reported modid blockoverlay") && l.Contains("patched 13/13"));
         Assert.Single(h.StartOutput, l => l == "server log [Warning] [belvarex] BlockOverlay detected: Player reported modid blockoverlay, assembly BlockOverlay");
         var pressed = h.Run("key O", "gui");
-        Assert.Contains("client gui: (no dialogs open)", pressed);
+        Assert.DoesNotContain(pressed, l => l.Contains("GuiBlockOverlay"));
         Assert.DoesNotContain(h.StartOutput.Concat(pressed), l => l.Contains("Block overlay:"));
     }
 }

@@ -82,15 +82,6 @@ namespace Vintagestory.API.Common.Entities
             Category(category)?.ToDictionary(kv => kv.Key, kv => Convert.ToSingle(kv.Value.GetValue())) ?? new Dictionary<string, float>();
     }
 
-    public class AnimationMetaData
-    {
-        public string Code;
-        public string Animation;
-        public float AnimationSpeed = 1;
-        public JsonObject Attributes = new(null);
-        public AnimationMetaData Init() => this;
-    }
-
     /// <summary>A playing animation: its frame runs at 30 frames a second and loops over the animation's frames.</summary>
     public class RunningAnimation
     {

@@ -23,6 +23,7 @@ namespace Vintagestory.GameContent
             reg.CollectibleBehaviors["AnimationAuthoritative"] = typeof(CollectibleBehaviorAnimationAuthoritative);
             reg.ItemClassToTypeMapping["ItemPlumbAndSquare"] = typeof(ItemPlumbAndSquare);
             reg.ItemClassToTypeMapping["ItemClosedBeenade"] = typeof(ItemClosedBeenade);
+            reg.BlockEntityBehaviorTypes["Animatable"] = typeof(BEBehaviorAnimatable);
         }
     }
 }

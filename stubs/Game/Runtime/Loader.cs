@@ -205,6 +205,7 @@ namespace Vintagestory.Common
             c.MaxStackSize = json["maxstacksize"]?.Value<int>() ?? (isBlock ? 64 : 64);
             c.Durability = json["durability"]?.Value<int>() ?? 0;
             c.MiningSpeed = (json["miningspeed"] as JObject)?.Properties().ToDictionary(p => Enum.Parse<EnumBlockMaterial>(p.Name, true), p => p.Value.Value<float>());
+            c.NutritionProps = json["nutritionProps"]?.ToObject<FoodNutritionProperties>();
             c.Variant = json["__variant"]!.ToObject<Dictionary<string, string>>()!;
             var behaviors = new List<CollectibleBehavior>();
             foreach (var bj in (json["behaviors"] as JArray) ?? [])
