@@ -177,9 +177,6 @@ namespace Vintagestory.Client.NoObf
             if (!Settings.String.Exists("playername")) Settings.String["playername"] = Setup.PlayerName;
             LocalPlayer = new ClientPlayer(this, Setup.PlayerUid, Setup.PlayerName);
             LocalPlayer.Inventory.CreateInventories(Api);
-            // The world may have arrived before the client started: the local player replaces what it said about this player.
-            foreach (var early in Players.Where(p => p.PlayerUID == LocalPlayer.PlayerUID).ToList()) { Players.Remove(early); if (early.Entity != null) World.Entities.Remove(early.Entity.EntityId); }
-            lastSync.Clear();
             Players.Add(LocalPlayer);
             LocalPlayer.Entity = CreatePlayerEntity(LocalPlayer);
             foreach (var s in systems) s.StartClientSide(Api);
