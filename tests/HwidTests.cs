@@ -21,6 +21,7 @@ public class HwidTests
         Assert.Contains("ABC123", File.ReadAllText(h.File("hwid/banned_hwids.json")));
 
         h.Restart();
+        Assert.DoesNotContain("uid-player", File.ReadAllText(h.File("hwid/hwid_history.json")));
         h.Run("role Player sumod");
         Assert.Contains("chat to Player: Removed HWID ban for 'Bob' (1 record(s)). They can reconnect now.", h.Run("/unbanhwid Bob"));
         Assert.Contains("chat to Player: No HWID ban found for 'Bob'.", h.Run("/unbanhwid Bob"));
