@@ -4,14 +4,17 @@ namespace belvarex.Tests;
 
 public class SiegesRamTests
 {
+    /// <summary>The plumb and square reinforces by one a use.</summary>
+    private static string[] Reinforce(string pos, int times) => ["give game:plumbandsquare", .. Enumerable.Repeat("useitem " + pos, times)];
+
     [Fact]
     public void TheRamWearsDownAReinforcedGateByTheConfigAndLosesDurabilityAsRamWearSays()
     {
         using var h = new HostRun();
-        h.Run("place portcullis:portcullis 5 1 5", "give game:plumbandsquare", "useitem 5 1 5", "give belvarex:siegesram-bronze");
+        h.Run(["place portcullis:portcullis 5 1 5", .. Reinforce("5 1 5", 12), "give belvarex:siegesram-bronze"]);
         Assert.Contains("server: portcullis:portcullis at 5, 1, 5 holds against 1x belvarex:siegesram-bronze (durability 390/400) (1.55 s)", h.Run("break 5 1 5"));
-        Assert.Contains("client hud: Reinforced, strength 20", h.Run("look 5 1 5"));
-        h.Run("place game:door 1 1 1", "give game:plumbandsquare", "useitem 1 1 1", "give belvarex:siegesram-bronze");
+        Assert.Contains("client hud: Strength: 2", h.Run("look 5 1 5"));
+        h.Run(["place game:door 1 1 1", .. Reinforce("1 1 1", 12), "give belvarex:siegesram-bronze"]);
         Assert.Contains("server: game:door at 1, 1, 1 holds against 1x belvarex:siegesram-bronze (durability 399/400) (1.55 s)", h.Run("break 1 1 1"));
     }
 
@@ -19,20 +22,20 @@ public class SiegesRamTests
     public void OneRamHitWearsBothLeavesOfALargeDoor()
     {
         using var h = new HostRun();
-        h.Run("place portcullis:largedoor-1x2 8 1 8", "place portcullis:largedoor-1x2 10 1 8", "give game:plumbandsquare", "useitem 8 1 8", "useitem 10 1 8");
+        h.Run(["place portcullis:largedoor-1x2 8 1 8", "place portcullis:largedoor-1x2 10 1 8", .. Reinforce("8 1 8", 12), .. Reinforce("10 1 8", 12)]);
         h.Run("give belvarex:siegesram-wood", "break 8 1 8");
-        Assert.Contains("client hud: Reinforced, strength 20", h.Run("look 8 1 8"));
-        Assert.Contains("client hud: Reinforced, strength 20", h.Run("look 10 1 8"));
+        Assert.Contains("client hud: Strength: 2", h.Run("look 8 1 8"));
+        Assert.Contains("client hud: Strength: 2", h.Run("look 10 1 8"));
     }
 
     [Fact]
     public void WithoutARamReinforcementHoldsAndWideGatesLoseNothing()
     {
         using var h = new HostRun();
-        h.Run("give game:plumbandsquare", "place game:door 1 1 1", "useitem 1 1 1", "place portcullis:portcullis 5 1 5", "useitem 5 1 5");
+        h.Run(["place game:door 1 1 1", "place portcullis:portcullis 5 1 5", .. Reinforce("1 1 1", 3), .. Reinforce("5 1 5", 3)]);
         h.Run("break 1 1 1", "break 5 1 5");
-        Assert.Contains("client hud: Reinforced, strength 29", h.Run("look 1 1 1"));
-        Assert.Contains("client hud: Reinforced, strength 30", h.Run("look 5 1 5"));
+        Assert.Contains("client hud: Strength: 2", h.Run("look 1 1 1"));
+        Assert.Contains("client hud: Strength: 3", h.Run("look 5 1 5"));
     }
 
     [Fact]
@@ -52,7 +55,7 @@ public class SiegesRamTests
         Directory.CreateDirectory(Path.Combine(data, "ModConfig"));
         File.WriteAllText(Path.Combine(data, "ModConfig/belvarex-siegesram.json"), "{ \"RamReinforcmentDamage\": 4 }");
         using var h = new HostRun(data);
-        h.Run("place game:door 1 1 1", "give game:plumbandsquare", "useitem 1 1 1", "give belvarex:siegesram-wood", "break 1 1 1");
-        Assert.Contains("client hud: Reinforced, strength 26", h.Run("look 1 1 1"));
+        h.Run(["place game:door 1 1 1", .. Reinforce("1 1 1", 6), "give belvarex:siegesram-wood", "break 1 1 1"]);
+        Assert.Contains("client hud: Strength: 2", h.Run("look 1 1 1"));
     }
 }

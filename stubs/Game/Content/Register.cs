@@ -3,8 +3,7 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.Common;
 
-// The game's own mod systems (character classes, reinforcement) load as the mod "game".
-[assembly: Vintagestory.API.Common.ModInfo("Game", "game")]
+[assembly: ModInfo("Game", "game")]
 
 namespace Vintagestory.GameContent
 {
@@ -21,8 +20,15 @@ namespace Vintagestory.GameContent
             reg.BlockEntityBehaviorTypes["Door"] = typeof(BEBehaviorDoor);
             reg.BlockEntityClasses["Generic"] = typeof(BlockEntityGeneric);
             reg.CollectibleBehaviors["AnimationAuthoritative"] = typeof(CollectibleBehaviorAnimationAuthoritative);
-            reg.ItemClassToTypeMapping["ItemPlumbAndSquare"] = typeof(ItemPlumbAndSquare);
             reg.ItemClassToTypeMapping["ItemClosedBeenade"] = typeof(ItemClosedBeenade);
+            reg.ItemClassToTypeMapping["ItemTemporalGear"] = typeof(ItemTemporalGear);
+            reg.ItemClassToTypeMapping["ItemCoolingLiquid"] = typeof(ItemCoolingLiquid);
+            reg.ItemClassToTypeMapping["ItemChisel"] = typeof(ItemChisel);
+            reg.BlockClassToTypeMapping["BlockForge"] = typeof(BlockForge);
+            reg.BlockClassToTypeMapping["BlockBarrel"] = typeof(BlockBarrel);
+            reg.BlockClassToTypeMapping["BlockMicroBlock"] = typeof(BlockMicroBlock);
+            reg.BlockEntityClasses["Barrel"] = typeof(BlockEntityBarrel);
+            reg.BlockEntityClasses["MicroBlock"] = typeof(BlockEntityMicroBlock);
             reg.BlockEntityBehaviorTypes["Animatable"] = typeof(BEBehaviorAnimatable);
         }
     }

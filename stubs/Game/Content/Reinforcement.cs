@@ -1,99 +1,123 @@
-// Game stand-in: block reinforcement (the plumb and square, the reinforcement system, the behaviour every block carries) and doors.
+// Game stand-in: block reinforcement (the plumb and square, the reinforcable behaviour and the system that keeps reinforcements in chunk data), doors and the hit timing of held-item animations.
+using Newtonsoft.Json;
 using ProtoBuf;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Client;
 
 namespace Vintagestory.GameContent
 {
-    [ProtoContract]
     public class BlockReinforcement
     {
-        [ProtoMember(1)] public int Strength;
-        [ProtoMember(2)] public string PlayerUID;
-        [ProtoMember(3)] public string LastPlayername;
+        public int Strength;
+        public string PlayerUID;
+        public string LastPlayername;
+        public bool Locked;
+        public int GroupUid;
+        public string LastGroupname;
     }
 
     [ProtoContract]
-    public class ReinforcementsOfChunk
-    {
-        [ProtoMember(1)] public Dictionary<string, BlockReinforcement> ByPos = new();
-    }
+    public class ReinforcementsPacket { [ProtoMember(1)] public string Json; }
 
-    /// <summary>Keeps each reinforced block's strength in its chunk's mod data.</summary>
+    /// <summary>Keeps every reinforcement in the mod data of its chunk; the server tells the client.</summary>
     public class ModSystemBlockReinforcement : ModSystem
     {
         private ICoreAPI api;
+        private Dictionary<string, BlockReinforcement> byPos = new();
+        private static string Key(BlockPos p) => p.X + "," + p.Y + "," + p.Z;
 
-        public override void Start(ICoreAPI api) { this.api = api; }
-
-        /// <summary>Every block can be reinforced.</summary>
-        public override void AssetsFinalize(ICoreAPI api)
+        public override void Start(ICoreAPI api)
         {
-            foreach (var block in api.World.Blocks.Where(b => b.Id != 0))
-                block.BlockBehaviors = [.. block.BlockBehaviors, new BlockBehaviorReinforcable(block)];
+            this.api = api;
+            api.RegisterBlockBehaviorClass("Reinforcable", typeof(BlockBehaviorReinforcable));
+            api.RegisterItemClass("ItemPlumbAndSquare", typeof(ItemPlumbAndSquare));
+            api.Network.RegisterChannel("blockreinforcement").RegisterMessageType<ReinforcementsPacket>();
         }
 
-        private static string Key(BlockPos pos) => pos.X + "," + pos.Y + "," + pos.Z;
-
-        private ReinforcementsOfChunk Of(BlockPos pos, out IWorldChunk chunk)
+        public override void StartServerSide(ICoreServerAPI sapi)
         {
-            chunk = api.World.BlockAccessor.GetChunkAtBlockPos(pos);
-            return chunk.GetModdata<ReinforcementsOfChunk>("reinforcements") ?? new ReinforcementsOfChunk();
+            sapi.Event.SaveGameLoaded += () =>
+            {
+                foreach (var c in ((Vintagestory.Server.ServerMain)sapi.World).Game.World.Chunks.Values)
+                    if (c.GetModdata("reinforcements") is { } data)
+                        foreach (var kv in JsonConvert.DeserializeObject<Dictionary<string, BlockReinforcement>>(System.Text.Encoding.UTF8.GetString(data))) byPos[kv.Key] = kv.Value;
+            };
+            sapi.Event.PlayerJoin += _ => Sync();
+            // The stock save hands each chunk its reinforcements again, changed or not.
+            sapi.Event.GameWorldSave += () =>
+            {
+                foreach (var group in byPos.GroupBy(kv => sapi.World.BlockAccessor.GetChunkAtBlockPos(Vintagestory.Server.ServerSide.ParsePos(kv.Key))))
+                    group.Key.SetModdata("reinforcements", System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(group.ToDictionary(kv => kv.Key, kv => kv.Value))));
+            };
         }
 
-        public BlockReinforcement GetReinforcment(BlockPos pos) => Of(pos, out _).ByPos.GetValueOrDefault(Key(pos));
+        public override void StartClientSide(ICoreClientAPI capi)
+        {
+            capi.Network.GetChannel("blockreinforcement").SetMessageHandler<ReinforcementsPacket>(p => byPos = JsonConvert.DeserializeObject<Dictionary<string, BlockReinforcement>>(p.Json));
+        }
+
+        private void Sync() => ((IServerNetworkChannel)api.Network.GetChannel("blockreinforcement")).BroadcastPacket(new ReinforcementsPacket { Json = JsonConvert.SerializeObject(byPos) });
+
+        public BlockReinforcement GetReinforcment(BlockPos pos) => byPos.GetValueOrDefault(Key(pos));
+
+        public bool IsReinforced(BlockPos pos) => byPos.ContainsKey(Key(pos));
 
         public bool StrengthenBlock(BlockPos pos, IPlayer byPlayer, int strength)
         {
-            var all = Of(pos, out var chunk);
-            var r = all.ByPos.GetValueOrDefault(Key(pos)) ?? new BlockReinforcement { PlayerUID = byPlayer?.PlayerUID, LastPlayername = byPlayer?.PlayerName };
+            if (!api.World.BlockAccessor.GetBlock(pos).HasBehavior<BlockBehaviorReinforcable>()) return false;
+            if (!byPos.TryGetValue(Key(pos), out var r)) byPos[Key(pos)] = r = new BlockReinforcement { PlayerUID = byPlayer.PlayerUID, LastPlayername = byPlayer.PlayerName };
             r.Strength += strength;
-            all.ByPos[Key(pos)] = r;
-            chunk.SetModdata("reinforcements", all);
+            api.World.BlockAccessor.GetChunkAtBlockPos(pos).MarkModified();
+            Sync();
             return true;
         }
 
+        public void ConsumeStrength(BlockPos pos) => ConsumeStrength(pos, 1);
+
         public void ConsumeStrength(BlockPos pos, int byAmount)
         {
-            var all = Of(pos, out var chunk);
-            if (!all.ByPos.TryGetValue(Key(pos), out var r)) return;
-            r.Strength = Math.Max(0, r.Strength - byAmount);
-            if (r.Strength == 0) all.ByPos.Remove(Key(pos));
-            chunk.SetModdata("reinforcements", all);
+            if (!byPos.TryGetValue(Key(pos), out var r)) return;
+            if ((r.Strength -= byAmount) <= 0) byPos.Remove(Key(pos));
+            api.World.BlockAccessor.GetChunkAtBlockPos(pos).MarkModified();
+            Sync();
         }
     }
 
-    /// <summary>A reinforced block is not broken: each break takes one strength off instead.</summary>
     public class BlockBehaviorReinforcable(Block block) : BlockBehavior(block)
     {
         public override void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, ref EnumHandling handling)
         {
-            var system = world.Api.ModLoader.GetModSystem<ModSystemBlockReinforcement>();
-            var r = system?.GetReinforcment(pos);
-            if (r == null || r.Strength <= 0) return;
-            if (world.Side == EnumAppSide.Server) system.ConsumeStrength(pos, 1);
+            var sys = world.Api.ModLoader.GetModSystem<ModSystemBlockReinforcement>();
+            if (sys?.IsReinforced(pos) != true) return;
+            sys.ConsumeStrength(pos);
             handling = EnumHandling.PreventSubsequent;
         }
 
         public override string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer)
         {
             var r = world.Api.ModLoader.GetModSystem<ModSystemBlockReinforcement>()?.GetReinforcment(pos);
-            return r != null && r.Strength > 0 ? Lang.Get("reinforcementstrength", r.Strength) + "\n" : "";
+            if (r == null) return "";
+            var owner = r.GroupUid != 0 ? Lang.Get(r.Locked ? "Has been locked and reinforced by group {0}." : "Has been reinforced by group {0}.", r.LastGroupname)
+                : Lang.Get(r.Locked ? "Has been locked and reinforced by {0}." : "Has been reinforced by {0}.", r.LastPlayername);
+            return owner + "\n" + Lang.Get("Strength: {0}", r.Strength) + "\n";
         }
     }
 
-    /// <summary>Right-click on a block reinforces it by the item's strength.</summary>
+    /// <summary>Reinforces the block it is used on, one strength per use.</summary>
     public class ItemPlumbAndSquare : Item
     {
         public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
         {
-            if (blockSel == null) return;
+            if (blockSel == null || byEntity.World.Side != EnumAppSide.Server) return;
+            var player = ((EntityPlayer)byEntity).Player;
+            if (byEntity.World.Api.ModLoader.GetModSystem<ModSystemBlockReinforcement>().StrengthenBlock(blockSel.Position, player, 1))
+                ((IServerPlayer)player).SendMessage(GlobalConstants.GeneralChatGroup, Lang.Get("Block reinforced"), EnumChatType.Notification);
             handling = EnumHandHandling.PreventDefault;
-            if (byEntity.World.Side != EnumAppSide.Server) return;
-            api.ModLoader.GetModSystem<ModSystemBlockReinforcement>().StrengthenBlock(blockSel.Position, (byEntity as EntityPlayer)?.Player, Attributes["reinforcementStrength"].AsInt(1));
         }
     }
 

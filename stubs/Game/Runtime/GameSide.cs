@@ -33,6 +33,7 @@ namespace Vintagestory.Common
             Logger = new LoggerBase((type, text) => Link.Print($"{Prefix} log [{type}] {text}"));
             Clock.Logger = Logger;
             GamePaths.DataPath = setup.DataPath;
+            HarmonyScope.Confine();
             ItemStack.Resolver = World.GetCollectible;
             Vintagestory.GameContent.GameContentRegistry.Register(Registry);
             Registry.EntityFactory = CreateEntity;
