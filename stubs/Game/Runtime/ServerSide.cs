@@ -90,6 +90,7 @@ namespace Vintagestory.Server
             player.client = null;
             Game.Print($"server: {player.PlayerName} left" + (string.IsNullOrEmpty(hisKickMessage) ? "" : ": " + hisKickMessage));
             if (client.IsLocal) Game.Print("client: disconnected" + (string.IsNullOrEmpty(hisKickMessage) ? "" : ": " + hisKickMessage));
+            if (client.IsLocal) Game.Link.Send(WorldSync.LeftChannel, []);
         }
 
         /// <summary>A player's world data by uid, online or not; an offline player's entity is read from the save.</summary>
@@ -266,6 +267,7 @@ namespace Vintagestory.Server
             switch (verb)
             {
                 case "/":
+                    if (me?.client == null) { Print("client: not connected"); break; }
                     RunCommand(me, raw[1..]);
                     break;
                 case "say":
