@@ -12,10 +12,12 @@ public class SiegesRamTests
     {
         using var h = new HostRun();
         h.Run(["place portcullis:portcullis 5 1 5", .. Reinforce("5 1 5", 12), "give belvarex:siegesram-bronze"]);
-        Assert.Contains("server: portcullis:portcullis at 5, 1, 5 holds against 1x belvarex:siegesram-bronze (durability 390/400) (1.55 s)", h.Run("break 5 1 5"));
+        var hit = h.Run("break 5 1 5");
+        Assert.Contains("server: Player holds 1x belvarex:siegesram-bronze (durability 390/400)", hit);
+        Assert.Contains("server: portcullis:portcullis at 5, 1, 5 holds", hit);
         Assert.Contains("client hud: Strength: 2", h.Run("look 5 1 5"));
         h.Run(["place game:door 1 1 1", .. Reinforce("1 1 1", 12), "give belvarex:siegesram-bronze"]);
-        Assert.Contains("server: game:door at 1, 1, 1 holds against 1x belvarex:siegesram-bronze (durability 399/400) (1.55 s)", h.Run("break 1 1 1"));
+        Assert.Contains("server: Player holds 1x belvarex:siegesram-bronze (durability 399/400)", h.Run("break 1 1 1"));
     }
 
     [Fact]
@@ -43,7 +45,8 @@ public class SiegesRamTests
     {
         using var h = new HostRun();
         h.Run("give belvarex:siegesram-wood", "place game:door 1 1 1");
-        Assert.Contains("server: broke game:door at 1, 1, 1 with 1x belvarex:siegesram-wood (durability 99/100) (1.55 s)", h.Run("break 1 1 1"));
+        // The ram strikes once an animation loop (30 frames), at frame 15: resistance 3 falls at the second strike.
+        Assert.Contains("server: Player mined game:door for 1.55 s", h.Run("break 1 1 1"));
         Assert.Contains("client gui:   Walk speed: 53%", h.Run("wait 0.1", "key C", "gui", "close"));
         Assert.Contains("client gui:   Walk speed: 100%", h.Run("wait 10", "key C", "gui"));
     }

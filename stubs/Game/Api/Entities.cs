@@ -224,6 +224,7 @@ namespace Vintagestory.API.Common.Entities
     {
         public bool Forward, Backward, Left, Right, Jump, Sneak, Sprint, Up, Down;
         public bool RightMouseDown, LeftMouseDown;
+        public bool ShiftKey;
         public EnumHandInteract HandUse;
         public float MovespeedMultiplier = 1;
     }
@@ -236,6 +237,7 @@ namespace Vintagestory.API.Common.Entities
     {
         public ItemSlot Slot = new DummySlot();
         public ItemStack Itemstack { get => Slot.Itemstack; set => Slot.Itemstack = value; }
+        public override bool ShouldReceiveDamage(DamageSource damageSource, float damage) => base.ShouldReceiveDamage(damageSource, damage);
     }
 }
 

@@ -21,6 +21,7 @@ namespace Vintagestory.GameContent
             reg.BlockEntityClasses["Generic"] = typeof(BlockEntityGeneric);
             reg.CollectibleBehaviors["AnimationAuthoritative"] = typeof(CollectibleBehaviorAnimationAuthoritative);
             reg.ItemClassToTypeMapping["ItemClosedBeenade"] = typeof(ItemClosedBeenade);
+            reg.BlockEntityBehaviorTypes["Animatable"] = typeof(BEBehaviorAnimatable);
             reg.ItemClassToTypeMapping["ItemTemporalGear"] = typeof(ItemTemporalGear);
             reg.ItemClassToTypeMapping["ItemCoolingLiquid"] = typeof(ItemCoolingLiquid);
             reg.ItemClassToTypeMapping["ItemChisel"] = typeof(ItemChisel);
@@ -29,7 +30,6 @@ namespace Vintagestory.GameContent
             reg.BlockClassToTypeMapping["BlockMicroBlock"] = typeof(BlockMicroBlock);
             reg.BlockEntityClasses["Barrel"] = typeof(BlockEntityBarrel);
             reg.BlockEntityClasses["MicroBlock"] = typeof(BlockEntityMicroBlock);
-            reg.BlockEntityBehaviorTypes["Animatable"] = typeof(BEBehaviorAnimatable);
         }
     }
 }
