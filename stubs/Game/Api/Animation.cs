@@ -1,4 +1,5 @@
-// Game stand-in: block entity animations; a clip is only marked active or not, nothing is drawn.
+// Game stand-in: animation configs and block entity animations; a clip is only marked active or not, nothing is drawn.
+using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
@@ -7,6 +8,9 @@ namespace Vintagestory.API.Common
     {
         public string Code;
         public string Animation;
+        public float AnimationSpeed = 1;
+        public JsonObject Attributes = new(null);
+        public AnimationMetaData Init() => this;
     }
 
     public class AnimationState { public string Code; }

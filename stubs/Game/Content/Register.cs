@@ -16,6 +16,12 @@ namespace Vintagestory.GameContent
             reg.Entities["EntityPlayer"] = typeof(EntityPlayer);
             reg.BlockClassToTypeMapping["BlockBloomery"] = typeof(BlockBloomery);
             reg.ItemClassToTypeMapping["ItemWearable"] = typeof(ItemWearable);
+            reg.EntityBehaviors["passivephysics"] = typeof(EntityBehaviorPassivePhysics);
+            reg.BlockBehaviors["Door"] = typeof(BlockBehaviorDoor);
+            reg.BlockEntityBehaviorTypes["Door"] = typeof(BEBehaviorDoor);
+            reg.BlockEntityClasses["Generic"] = typeof(BlockEntityGeneric);
+            reg.CollectibleBehaviors["AnimationAuthoritative"] = typeof(CollectibleBehaviorAnimationAuthoritative);
+            reg.ItemClassToTypeMapping["ItemClosedBeenade"] = typeof(ItemClosedBeenade);
             reg.BlockEntityBehaviorTypes["Animatable"] = typeof(BEBehaviorAnimatable);
             reg.ItemClassToTypeMapping["ItemTemporalGear"] = typeof(ItemTemporalGear);
             reg.ItemClassToTypeMapping["ItemCoolingLiquid"] = typeof(ItemCoolingLiquid);

@@ -1,8 +1,10 @@
-// Game stand-in: block reinforcement (the plumb and square, the reinforcable behaviour and the system that keeps reinforcements in chunk data).
+// Game stand-in: block reinforcement (the plumb and square, the reinforcable behaviour and the system that keeps reinforcements in chunk data), doors and the hit timing of held-item animations.
 using Newtonsoft.Json;
 using ProtoBuf;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.API.Client;
@@ -75,10 +77,12 @@ namespace Vintagestory.GameContent
             return true;
         }
 
-        public void ConsumeStrength(BlockPos pos)
+        public void ConsumeStrength(BlockPos pos) => ConsumeStrength(pos, 1);
+
+        public void ConsumeStrength(BlockPos pos, int byAmount)
         {
             if (!byPos.TryGetValue(Key(pos), out var r)) return;
-            if (--r.Strength <= 0) byPos.Remove(Key(pos));
+            if ((r.Strength -= byAmount) <= 0) byPos.Remove(Key(pos));
             api.World.BlockAccessor.GetChunkAtBlockPos(pos).MarkModified();
             Sync();
         }
@@ -115,5 +119,40 @@ namespace Vintagestory.GameContent
                 ((IServerPlayer)player).SendMessage(GlobalConstants.GeneralChatGroup, Lang.Get("Block reinforced"), EnumChatType.Notification);
             handling = EnumHandHandling.PreventDefault;
         }
+    }
+
+    public class BlockBehaviorDoor(Block block) : BlockBehavior(block)
+    {
+        public int height, width;
+
+        public override void Initialize(JsonObject properties)
+        {
+            height = properties["height"].AsInt(1);
+            width = properties["width"].AsInt(1);
+        }
+    }
+
+    public class BEBehaviorDoor(BlockEntity blockentity) : BlockEntityBehavior(blockentity)
+    {
+        public BEBehaviorDoor LeftDoor, RightDoor;
+        public BlockBehaviorDoor doorBh;
+
+        public override void Initialize(ICoreAPI api, JsonObject properties)
+        {
+            base.Initialize(api, properties);
+            doorBh = Block.GetBehavior<BlockBehaviorDoor>();
+        }
+    }
+
+    public class BlockEntityGeneric : BlockEntity { }
+
+    /// <summary>Timing of a held item's hit animation, read from the animation's config on the entity type.</summary>
+    public class CollectibleBehaviorAnimationAuthoritative(CollectibleObject collObj) : CollectibleBehavior(collObj)
+    {
+        private static AnimationMetaData Meta(Entity entity, string anim) =>
+            entity.AnimManager.GetAnimationState(anim)?.Meta ?? entity.Properties?.Animations.FirstOrDefault(a => a.Code == anim);
+
+        public static float getSoundAtFrame(EntityPlayer entity, string anim) => Meta(entity, anim)?.Attributes["soundAtFrame"].AsFloat(-1) ?? -1;
+        public static float getHitDamageAtFrame(EntityPlayer entity, string anim) => Meta(entity, anim)?.Attributes["hitDamageAtFrame"].AsFloat(-1) ?? -1;
     }
 }

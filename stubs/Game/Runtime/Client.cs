@@ -19,6 +19,7 @@ namespace Vintagestory.Client.NoObf
     public class ClientMain(ClientSide client) : WorldAccessorBase(client), IClientWorldAccessor
     {
         public IClientPlayer Player => client.LocalPlayer;
+        public void AddCameraShake(float strengh) { }
     }
 
     public class ClientEventAPI(ClientSide side) : EventApiBase(side), IClientEventAPI
@@ -202,6 +203,7 @@ namespace Vintagestory.Client.NoObf
         protected override void StartSide(List<ModSystem> systems)
         {
             Settings = new ClientSettings(Path.Combine(Setup.DataPath, "clientsettings.json"));
+            if (!Settings.String.Exists("playername")) Settings.String["playername"] = Setup.PlayerName;
             LocalPlayer = new ClientPlayer(this, Setup.PlayerUid, Setup.PlayerName);
             LocalPlayer.Inventory.CreateInventories(Api);
             Players.Add(LocalPlayer);

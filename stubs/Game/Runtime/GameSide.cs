@@ -36,6 +36,7 @@ namespace Vintagestory.Common
             HarmonyScope.Confine();
             ItemStack.Resolver = World.GetCollectible;
             Vintagestory.GameContent.GameContentRegistry.Register(Registry);
+            Registry.EntityFactory = CreateEntity;
             foreach (var folder in setup.AssetFolders) Assets.AddOrigin(folder);
             TypeLoader.LoadLang(Assets);
             ModLoader.Load([typeof(GameSide).Assembly.Location, .. setup.ModAssemblies], CoreApi, ModInfoOf, Logger);
@@ -179,6 +180,7 @@ namespace Vintagestory.Common
         public void RegisterBlockBehaviorClass(string className, Type blockBehaviorType) => side.Registry.BlockBehaviors[className] = blockBehaviorType;
         public void RegisterCollectibleBehaviorClass(string className, Type collectibleBehaviorType) => side.Registry.CollectibleBehaviors[className] = collectibleBehaviorType;
         public void RegisterItemClass(string className, Type itemType) => side.Registry.ItemClassToTypeMapping[className] = itemType;
+        public void RegisterBlockEntityBehaviorClass(string className, Type blockEntityBehaviorType) => side.Registry.BlockEntityBehaviorTypes[className] = blockEntityBehaviorType;
 
         public T LoadModConfig<T>(string jsonfilename)
         {

@@ -41,6 +41,7 @@ namespace Vintagestory.Server
         public EnumGameMode GameMode { get; set; } = EnumGameMode.Survival;
         public Dictionary<string, byte[]> ModData { get; set; } = new();
         public string Inventory { get; set; }
+        public string Watched { get; set; }
         public double[] Position { get; set; }
 
         /// <summary>The server's privilege check: the role's privileges plus granted ones, less denied ones.</summary>
