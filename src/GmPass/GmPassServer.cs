@@ -62,7 +62,7 @@ namespace belvarex.GmPass
         readonly HashSet<string> _unlocked = new HashSet<string>(StringComparer.Ordinal);
         /// <summary>
         /// UIDs currently judged GMs by EvaluateGm. Join, the tick, and the clear and repair
-        /// commands rebuild it. TryRefuseJoin, OnHello and OnAttempt's callers only read it.
+        /// commands rebuild it. OnHello and OnAttempt's callers only read it.
         /// </summary>
         readonly HashSet<string> _gms = new HashSet<string>(StringComparer.Ordinal);
         /// <summary>
@@ -130,7 +130,8 @@ namespace belvarex.GmPass
 
         /// <summary>
         /// Returns true with a localised reason only when the gate is active, the store is
-        /// readable, an account exists and the account is locked out at this moment. Every other case returns false with a null reason.
+        /// readable, an account exists and the account is locked out at this moment. Every other
+        /// case returns false with a null reason.
         /// </summary>
         public bool TryRefuseJoin(string playerUid, out string reason)
         {
