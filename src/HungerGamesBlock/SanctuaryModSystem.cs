@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using belvarex.Guide;
-using belvarex.ServerSettings;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;

@@ -45,11 +45,11 @@ public class KitCaptureScreen : GuiDialogBlockEntityBase
   {
     return new WindowFrame(
       title: Lang.Get("belvarex:kitcapture-title"),
-      body: new KitCaptureBody(_capi, _pos, _inventory, () => TryClose()),
+      child: new KitCaptureBody(_capi, _pos, _inventory, () => TryClose()),
       onClose: () => TryClose(),
       titleBarHeight: 34f,
       titleBarColor: AtlasPalette.MidnightLeather,
-      titleBarAccent: AtlasPalette.BurnishedGold,
+      borderColor: AtlasPalette.BurnishedGold,
       cornerRadius: 16f);
   }
 }

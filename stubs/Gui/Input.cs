@@ -8,6 +8,8 @@ namespace Gui.Widgets.Input
     {
         private string _text;
         public TextEditingController(string text = "") { _text = text ?? ""; }
+        /// <summary>The focus of a field given no focus node of its own; it lasts as long as the controller.</summary>
+        internal FocusNode OwnFocus { get; } = new();
         public string Text
         {
             get => _text;
@@ -59,7 +61,7 @@ namespace Gui.Widgets.Input
         public Action<string> OnChanged { get; }
         public Action<string> OnSubmitted { get; }
         public TextField(TextEditingController controller, FocusNode focusNode = null, TextFieldStyle style = null, Action<string> onSubmitted = null, Action<string> onChanged = null) : base(null)
-        { Controller = controller; FocusNode = focusNode; Style = style; OnChanged = onChanged; OnSubmitted = onSubmitted; }
+        { Controller = controller; FocusNode = focusNode ?? controller?.OwnFocus; Style = style; OnChanged = onChanged; OnSubmitted = onSubmitted; }
     }
 
     public class Checkbox : Widget

@@ -54,7 +54,7 @@ namespace Gui.Widgets.Input
         public Widget Child { get; }
         public ButtonVariant Variant { get; }
         public Action<PointerEvent> OnPressed { get; }
-        public Button(Widget child, ButtonVariant variant, Action<PointerEvent> onPressed) : base(null) { Child = child; Variant = variant; OnPressed = onPressed; }
+        public Button(Widget child, ButtonVariant variant = ButtonVariant.Primary, Action<PointerEvent> onPressed = null) : base(null) { Child = child; Variant = variant; OnPressed = onPressed; }
         public override Widget Build(BuildContext context) => new GestureDetector(Child, onTap: OnPressed);
     }
 }

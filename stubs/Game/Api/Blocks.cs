@@ -42,6 +42,7 @@ namespace Vintagestory.API.Common
         public EnumBlockMaterial BlockMaterial = EnumBlockMaterial.Stone;
         public BlockDropItemStack[] Drops;
         public float Resistance = 1;
+        public bool PlacedPriorityInteract;
         public CompositeShape Shape;
         public bool IsLiquid() => BlockMaterial == EnumBlockMaterial.Liquid;
 

@@ -89,7 +89,7 @@ namespace Vintagestory.API.Client
 
     public delegate bool ActionBoolReturn();
 
-    public enum EnumRenderStage { Before, Opaque, OIT, AfterOIT, ShadowFar, ShadowFarDone, ShadowNear, ShadowNearDone, AfterPostProcessing, AfterBlit, Ortho, AfterFinalComposition, Done }
+    public enum EnumRenderStage { Before, Opaque, OIT, AfterOIT, AfterPlayerEntities, ShadowFar, ShadowFarDone, ShadowNear, ShadowNearDone, AfterPostProcessing, AfterBlit, Ortho, AfterFinalComposition, Done }
 
     public interface IRenderer : IDisposable
     {
@@ -263,6 +263,7 @@ namespace Vintagestory.API.Client
         IShaderProgram NewShaderProgram();
         IShader NewShader(EnumShaderType shaderType);
         int RegisterFileShaderProgram(string name, IShaderProgram program);
+        int RegisterMemoryShaderProgram(string name, IShaderProgram program);
     }
 
     public enum EnumShaderType { FragmentShader, VertexShader, GeometryShader }

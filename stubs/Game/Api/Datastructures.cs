@@ -68,6 +68,7 @@ namespace Vintagestory.API.Datastructures
         void SetItemstack(string key, ItemStack value);
         new ITreeAttribute Clone();
         void MergeTree(ITreeAttribute tree);
+        void ToBytes(BinaryWriter stream);
     }
 
     public class TreeAttribute : ITreeAttribute
@@ -139,6 +140,7 @@ namespace Vintagestory.API.Datastructures
             using (var w = new BinaryWriter(ms)) Write(w);
             return ms.ToArray();
         }
+        public void ToBytes(BinaryWriter stream) => Write(stream);
         public void FromBytes(byte[] data)
         {
             attributes.Clear();

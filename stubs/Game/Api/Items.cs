@@ -254,7 +254,7 @@ namespace Vintagestory.API.Common
         public string className, instanceID;
         public ICoreAPI Api;
         public InventoryBase(string className, string instanceID, ICoreAPI api) { this.className = className; this.instanceID = instanceID; Api = api; }
-        public InventoryBase(string inventoryID, ICoreAPI api) : this(inventoryID.Split('-')[0], inventoryID.Contains('-') ? inventoryID[(inventoryID.IndexOf('-') + 1)..] : "", api) { }
+        public InventoryBase(string inventoryID, ICoreAPI api) : this(inventoryID?.Split('-')[0], inventoryID?.Contains('-') == true ? inventoryID[(inventoryID.IndexOf('-') + 1)..] : "", api) { }
         public virtual string InventoryID => className + "-" + instanceID;
         public string ClassName => className;
         public abstract int Count { get; }
@@ -264,7 +264,12 @@ namespace Vintagestory.API.Common
         public int GetSlotId(ItemSlot slot) { for (int i = 0; i < Count; i++) if (this[i] == slot) return i; return -1; }
         public virtual void DidModifyItemSlot(ItemSlot slot) { MarkSlotDirty(GetSlotId(slot)); }
         public virtual void MarkSlotDirty(int slotId) { SlotModified?.Invoke(slotId); }
-        public virtual void LateInitialize(string inventoryID, ICoreAPI api) { Api = api; }
+        public virtual void LateInitialize(string inventoryID, ICoreAPI api)
+        {
+            Api = api;
+            className = inventoryID.Split('-')[0];
+            instanceID = inventoryID.Contains('-') ? inventoryID[(inventoryID.IndexOf('-') + 1)..] : "";
+        }
         public virtual ItemSlot NewSlot(int i) => new ItemSlot(this);
         public virtual void FromTreeAttributes(ITreeAttribute tree)
         {

@@ -51,6 +51,7 @@ namespace Vintagestory.Client.NoObf
         public IShaderProgram NewShaderProgram() => new ShaderProgram(side);
         public IShader NewShader(EnumShaderType shaderType) => new Shader(shaderType);
         public int RegisterFileShaderProgram(string name, IShaderProgram program) { ((ShaderProgram)program).PassName = name; return 1; }
+        public int RegisterMemoryShaderProgram(string name, IShaderProgram program) { ((ShaderProgram)program).PassName = name; return 1; }
     }
 
     public class RenderAPI(ClientSide side) : IRenderAPI
