@@ -144,6 +144,8 @@ namespace Vintagestory.Server
 
         protected override void StartSide(List<ModSystem> systems)
         {
+            // The save game's own data is there when the mods start; the world in it is loaded after.
+            if (File.Exists(SavePath)) { Save = JsonConvert.DeserializeObject<SaveFile>(File.ReadAllText(SavePath))!.Game; Save.IsNew = false; }
             foreach (var s in systems) s.StartServerSide(Api);
             Events.EnterPhase(EnumServerRunPhase.ModsAndConfigReady);
             Events.EnterPhase(EnumServerRunPhase.LoadGamePre);
@@ -175,7 +177,6 @@ namespace Vintagestory.Server
         {
             if (!File.Exists(SavePath)) return false;
             var f = JsonConvert.DeserializeObject<SaveFile>(File.ReadAllText(SavePath))!;
-            Save = f.Game; Save.IsNew = false;
             Clock.ElapsedMilliseconds = f.ElapsedMilliseconds;
             foreach (var d in f.Players) PlayerData[d.PlayerUID] = d;
             foreach (var (key, data) in f.ChunkModData) { var c = new ServerChunk(World, key) { ModData = data }; World.Chunks[key] = c; c.UpdateForVersion(); }
