@@ -66,13 +66,13 @@ namespace Gui.Widgets.Overlay
 
 namespace Gui
 {
-    /// <summary>The framework's own client mod system: holds the asset loader; no renderer runs here, so there is no GPU context and no item stack renderer.</summary>
+    /// <summary>The framework's own client mod system: holds the asset loader and the item stack renderer; there is no GPU context.</summary>
     public class GuiModSystem : Vintagestory.API.Common.ModSystem
     {
         public static GuiModSystem Instance { get; private set; }
         public SkiaRenderer SkiaRenderer { get; }
         public Gui.Rendering.SkiaAssetLoader SkiaAssetLoader { get; private set; }
-        public ItemStackRenderer ItemStackRenderer { get; }
+        public ItemStackRenderer ItemStackRenderer { get; } = new();
         public override bool ShouldLoad(Vintagestory.API.Common.EnumAppSide forSide) => forSide == Vintagestory.API.Common.EnumAppSide.Client;
         public override void StartClientSide(Vintagestory.API.Client.ICoreClientAPI api)
         {
@@ -82,10 +82,14 @@ namespace Gui
         public override void Dispose() { if (Instance == this) Instance = null; }
     }
 
-    /// <summary>Renders item stacks to images, queued; a stack not rendered yet gives null.</summary>
+    /// <summary>Renders item stacks to images; nothing is drawn, so each is a blank image of the asked size.</summary>
     public class ItemStackRenderer
     {
-        public SKImage GetOrQueue(Vintagestory.API.Common.ItemStack stack, int size) => null;
+        public SKImage GetOrQueue(Vintagestory.API.Common.ItemStack stack, int size)
+        {
+            using var bitmap = new SKBitmap(size, size);
+            return SKImage.FromBitmap(bitmap);
+        }
     }
 
     public class SkiaRenderer

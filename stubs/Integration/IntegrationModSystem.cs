@@ -1,5 +1,6 @@
 // Stand-in of the server's integration mod: gives each mod its backend through SetBackend before GameReady.
 using belvarex.DailyRewards;
+using belvarex.KitCapture;
 using belvarex.Mail;
 using belvarex.SettlementNotifier;
 using Vintagestory.API.Common;
@@ -21,6 +22,7 @@ namespace Integration
                 SetMailBackend(api);
                 SetNotifierBackend(api);
                 SetDailyRewardBackend(api);
+                SetKitCaptureBackend(api);
             });
         }
 
@@ -37,6 +39,9 @@ namespace Integration
 
         private static void SetDailyRewardBackend(ICoreServerAPI api) =>
             api.ModLoader.GetModSystem<DailyRewardModSystem>()?.SetBackend(new DailyRewardFileBackend(api, BackendFile(api, "dailyrewards.json")));
+
+        private static void SetKitCaptureBackend(ICoreServerAPI api) =>
+            api.ModLoader.GetModSystem<KitCaptureModSystem>()?.SetBackend(new KitStore(api, BackendFile(api, "kits.json")));
 
         /// <summary>Where a backend keeps its state: Backends/NAME in the data folder.</summary>
         public static string BackendFile(ICoreServerAPI api, string name) => Path.Combine(api.GetOrCreateDataPath("Backends"), name);

@@ -1,0 +1,39 @@
+using Xunit;
+
+namespace belvarex.Tests;
+
+public class KitCaptureTests
+{
+    [Fact]
+    public void SavedKitReachesTheStoreAndTheScreenCloses()
+    {
+        using var h = new HostRun();
+        h.Run("role Player admin", "place belvarex:kitcapture 0 0 0", "use 0 0 0", "type starter-2", "click Privilege");
+        var saved = h.Run("click Save kit");
+        Assert.Contains("client log [Notification] dialog closed: KitCaptureScreen", saved);
+        Assert.Contains("client chat: Kit starter-2 (privilege) saved with 0 items.", saved);
+        Assert.Contains("\"Category\": \"privilege\"", File.ReadAllText(h.File("Backends/kits.json")));
+    }
+
+    [Fact]
+    public void KitIconWritesAPngAndRefusesUnknownCodes()
+    {
+        using var h = new HostRun();
+        h.Run("role Player admin");
+        Assert.Contains("client chat: error: Unknown code 'game:nonesuch'.", h.Run(".kiticon game:nonesuch 64"));
+        var wrote = h.Run(".kiticon belvarex:kitcapture 64", "wait 1");
+        Assert.Contains("client chat: kiticon: wrote " + h.File("KitIcons/belvarex-kitcapture-64.png"), wrote);
+        Assert.Equal(0x89, File.ReadAllBytes(h.File("KitIcons/belvarex-kitcapture-64.png"))[0]);
+    }
+
+    [Fact]
+    public void InvalidCodesAndPlayersWithoutControlServerAreRefused()
+    {
+        using var h = new HostRun();
+        h.Run("role Player admin", "place belvarex:kitcapture 0 0 0", "use 0 0 0", "type Bad Code");
+        Assert.Contains("client gui:   label: Invalid code: use only lowercase letters, digits and hyphens.", h.Run("click Save kit", "gui"));
+        Assert.False(File.Exists(h.File("Backends/kits.json")));
+        h.Run("close", "role Player suplayer");
+        Assert.DoesNotContain(h.Run("use 0 0 0"), l => l.Contains("dialog opened: KitCaptureScreen"));
+    }
+}
