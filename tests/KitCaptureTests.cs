@@ -30,7 +30,7 @@ public class KitCaptureTests
     public void InvalidCodesAndPlayersWithoutControlServerAreRefused()
     {
         using var h = new HostRun();
-        h.Run("role Player admin", "place belvarex:kitcapture 0 0 0", "use 0 0 0", "type Bad Code");
+        h.Run("role Player admin", "place belvarex:kitcapture 0 0 0", "use 0 0 0", "wait 1", "type Bad Code");
         Assert.Contains("client gui:   label: Invalid code: use only lowercase letters, digits and hyphens.", h.Run("click Save kit", "gui"));
         Assert.False(File.Exists(h.File("Backends/kits.json")));
         h.Run("close", "role Player suplayer");
