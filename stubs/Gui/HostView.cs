@@ -68,7 +68,8 @@ namespace Gui
             if (target == null) return false;
             switch (target.Widget)
             {
-                case GestureDetector g: g.Click(); break;
+                // The press lasts while the window's animations run (a hold control fills and commits meanwhile).
+                case GestureDetector g: g.Click(() => { (owner.GetTickerProvider() as TickerProvider)?.RunWhileActive(TimeSpan.FromSeconds(2)); return !target.Defunct; }); break;
                 case Checkbox c: c.OnChanged?.Invoke(!c.Value); break;
             }
             return true;

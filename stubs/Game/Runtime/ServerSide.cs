@@ -389,7 +389,7 @@ namespace Vintagestory.Server
                     Print($"server: broke {block.Code} at {sel.Position}");
                     break;
                 }
-                case "look":
+                case "look" when a.Length >= 3:
                     me.CurrentBlockSelection = Sel(Pos(a, 0));
                     break;
                 case "use":
