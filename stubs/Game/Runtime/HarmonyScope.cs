@@ -27,10 +27,17 @@ namespace Vintagestory.Common
                 postfix: new HarmonyMethod(typeof(HarmonyScope), nameof(OwnType)));
         }
 
+        /// <summary>A side sees its own assemblies, and the default context's ones it has no copy of.</summary>
+        private static bool Sees(AssemblyLoadContext own, Assembly a)
+        {
+            var c = AssemblyLoadContext.GetLoadContext(a);
+            return c == own || c == AssemblyLoadContext.Default && !own.Assemblies.Any(o => o.GetName().Name == a.GetName().Name);
+        }
+
         private static void OwnType(string __0, ref Type __result)
         {
             var own = AssemblyLoadContext.CurrentContextualReflectionContext;
-            if (own == null || __result != null && AssemblyLoadContext.GetLoadContext(__result.Assembly) is var c && (c == own || c == AssemblyLoadContext.Default)) return;
+            if (own == null || __result != null && Sees(own, __result.Assembly)) return;
             var types = own.Assemblies.SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.OfType<Type>(); } }).ToList();
             __result = types.FirstOrDefault(t => t.FullName == __0) ?? types.FirstOrDefault(t => t.Name == __0);
         }
@@ -39,7 +46,7 @@ namespace Vintagestory.Common
         {
             var own = AssemblyLoadContext.CurrentContextualReflectionContext;
             if (own == null) return;
-            __result = __result.Where(a => AssemblyLoadContext.GetLoadContext(a) is var c && (c == own || c == AssemblyLoadContext.Default)).ToList();
+            __result = __result.Where(a => Sees(own, a)).ToList();
         }
     }
 }
