@@ -144,6 +144,30 @@ public class ShipTradingTests
     }
 
     [Fact]
+    public void ShipyardBuysANodeAndResetsTheTreeOnce()
+    {
+        using var h = Harbor();
+        Configure(h, c =>
+        {
+            c["Tier2Percent"] = 1;
+            var mainmast = c["UpgradeNodeDefs"]!.First(n => (int)n["Id"]! == 1);
+            mainmast["TierPoints"] = 4;
+            mainmast["Cost"] = JArray.Parse("[{ \"Code\": \"game:gear-rusty\", \"Quantity\": 15 }]");
+        });
+        RegisterShip(h, "Sea Hawk");
+        h.Run("give game:gear-rusty 30", "use 0 1 0", "click SHIPYARD");
+        var bought = h.Run("click [01_mainmast]", "wait 1", "gui");
+        Assert.Contains("client gui:   label: Tier II patent", bought);
+        Assert.Contains("client gui:   image: belvarex:textures/ship_trading/tree/01_mainmast.png", bought);
+        Assert.Contains("server: Player holds 16x game:gear-rusty", h.Run("give game:gear-rusty 1"));
+
+        var reset = h.Run("click reached tier II", "click RESET TREE", "wait 1", "gui");
+        Assert.Contains("client gui:   label: Tier I patent", reset);
+        Assert.Contains("client gui:   label: 0/28", reset);
+        Assert.DoesNotContain("client gui:   button: RESET TREE", h.Run("click [01_mainmast]", "wait 1", "gui"));
+    }
+
+    [Fact]
     public void LogFiltersAndKeepsItsPreferenceAndPricesCarryTrends()
     {
         using var h = Harbor();

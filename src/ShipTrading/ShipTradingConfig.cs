@@ -141,6 +141,7 @@ public class ShipTradingConfig
 	/// </summary>
 	private UpgradeTreeDef _upgradeTreeCache = null!;
 	/// <summary>Cached diagram tree; invariants are enforced by <see cref="UpgradeTreeDef.FromConfig"/>.</summary>
+	[JsonIgnore]
 	public UpgradeTreeDef UpgradeTree => _upgradeTreeCache ??= UpgradeTreeDef.FromConfig(this.UpgradeNodeDefs);
 
 	public PolicyDef PolicyFor(VoyagePolicy policy)

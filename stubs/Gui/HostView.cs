@@ -21,7 +21,8 @@ namespace Gui
         {
             var text = TextOf(e);
             if (text.Any(char.IsLetter)) return text;
-            var icons = e.Walk().Select(x => x.Widget).OfType<Icon>().Select(i => $"[{System.IO.Path.GetFileNameWithoutExtension(i.Path)}]");
+            var icons = e.Walk().Select(x => x.Widget switch { Icon i => i.Path, Image i => i.Name, _ => null }).Where(p => p != null)
+                .Select(p => $"[{System.IO.Path.GetFileNameWithoutExtension(p)}]");
             return string.Join(" ", icons.Append(text).Where(t => t.Length > 0));
         }
 
@@ -31,6 +32,10 @@ namespace Gui
             AnimatedText a => a.Text,
             _ => null,
         };
+
+        /// <summary>A pressable control; a surface that only starts drags is not one when it holds controls of its own.</summary>
+        private static bool IsControl(Element e) => e.Widget is GestureDetector { Clickable: true } g
+            && (g.OnTap != null || g.OnTapUp != null || !e.Walk().Skip(1).Any(x => x.Widget is GestureDetector { Clickable: true }));
 
         public static void Describe(BuildOwner owner, List<string> lines)
         {
@@ -42,7 +47,7 @@ namespace Gui
         {
             switch (e.Widget)
             {
-                case GestureDetector g when g.Clickable:
+                case GestureDetector when IsControl(e):
                     lines.Add("button: " + ControlText(e));
                     return;
                 case TextField f:
@@ -79,7 +84,7 @@ namespace Gui
         {
             string shown = e.Widget switch
             {
-                GestureDetector g when g.Clickable => ControlText(e),
+                GestureDetector when IsControl(e) => ControlText(e),
                 Checkbox c => c.Label,
                 _ => null,
             };
