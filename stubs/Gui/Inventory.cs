@@ -26,13 +26,14 @@ namespace Gui.Widgets.Inventory
     public class SlotController : Gui.Widgets.Framework.ChangeNotifier
     {
         private readonly Vintagestory.API.Client.ICoreClientAPI _capi;
+        internal Vintagestory.API.Client.ICoreClientAPI Capi => _capi;
         public SlotController(Vintagestory.API.Client.ICoreClientAPI capi) { _capi = capi; }
         public void WatchInventory(IInventory inventory) { if (inventory != null) inventory.SlotModified += OnSlotModified; }
         public void UnwatchInventory(IInventory inventory) { if (inventory != null) inventory.SlotModified -= OnSlotModified; }
         private void OnSlotModified(int slotId) => NotifyListeners();
     }
 
-    /// <summary>A grid of item slots; each filled slot reads as its stack's name and size.</summary>
+    /// <summary>A grid of item slots; each filled slot reads as its stack's name and size, the first empty one as "empty slot". A click on one is a click with the held stack.</summary>
     public class SlotGrid : Widget, IListeningWidget
     {
         public IReadOnlyList<ItemSlot> Slots { get; }
@@ -42,7 +43,15 @@ namespace Gui.Widgets.Inventory
         public SlotGrid(IReadOnlyList<ItemSlot> slots, SlotController controller, int columns, float slotSize) : base(null)
         { Slots = slots ?? []; Controller = controller; Columns = columns; SlotSize = slotSize; }
         protected internal override IEnumerable<Widget> HostChildren() =>
-            Slots.Where(s => s?.Itemstack != null).Select(s => new Gui.Widgets.Basic.Text($"{s.Itemstack.GetName()} x{s.StackSize}"));
+            Slots.Where(s => s?.Itemstack != null).Append(Slots.FirstOrDefault(s => s != null && s.Itemstack == null)).Where(s => s != null)
+                .Select(s => new Gui.Widgets.Input.GestureDetector(new Gui.Widgets.Basic.Text(s.Itemstack == null ? "empty slot" : $"{s.Itemstack.GetName()} x{s.StackSize}"), _ => Activate(s)));
+
+        private void Activate(ItemSlot slot)
+        {
+            var capi = Controller?.Capi;
+            var hand = capi?.World.Player.InventoryManager.ActiveHotbarSlot;
+            if (hand != null) capi.Network.SendPacketClient(slot.Inventory.ActivateSlot(slot.Inventory.GetSlotId(slot), hand));
+        }
         IEnumerable<IListenable> IListeningWidget.Listenables => [Controller];
     }
 }

@@ -103,6 +103,7 @@ namespace Vintagestory.API.Client
     {
         new IClientNetworkChannel RegisterChannel(string channelName);
         new IClientNetworkChannel GetChannel(string channelName);
+        void SendPacketClient(object packetClient);
     }
 
     public delegate void NetworkServerMessageHandler<T>(T packet);

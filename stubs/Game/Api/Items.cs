@@ -345,6 +345,19 @@ namespace Vintagestory.API.Common
         public IEnumerator<ItemSlot> GetEnumerator() { for (int i = 0; i < Count; i++) yield return this[i]; }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
         public virtual ItemSlot FirstNonEmptySlot => this.FirstOrDefault(s => !s.Empty);
+
+        /// <summary>A click on one of these slots with <paramref name="sourceSlot"/> in hand: a held stack goes in (onto the same item), an empty hand takes the slot's stack. Returns what the client tells the server.</summary>
+        public virtual object ActivateSlot(int slotId, ItemSlot sourceSlot)
+        {
+            if (!sourceSlot.Empty) sourceSlot.TryPutInto(Api?.World, this[slotId], sourceSlot.StackSize);
+            else this[slotId].TryPutInto(Api?.World, sourceSlot, this[slotId].StackSize);
+            var packet = new TreeAttribute();
+            packet.SetString("inv", InventoryID);
+            packet.SetInt("slot", slotId);
+            packet.SetString("sourceinv", sourceSlot.Inventory.InventoryID);
+            packet.SetInt("sourceslot", sourceSlot.Inventory.GetSlotId(sourceSlot));
+            return packet;
+        }
     }
 
     public class InventoryGeneric : InventoryBase

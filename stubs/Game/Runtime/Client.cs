@@ -62,6 +62,7 @@ namespace Vintagestory.Client.NoObf
             return ch;
         }
         public IClientNetworkChannel GetChannel(string channelName) => side.Channels.GetValueOrDefault(channelName) as IClientNetworkChannel;
+        public void SendPacketClient(object packetClient) => side.Link.Send(WorldSync.SlotChannel, ((Vintagestory.API.Datastructures.TreeAttribute)packetClient).ToBytes());
         INetworkChannel INetworkAPI.RegisterChannel(string channelName) => RegisterChannel(channelName);
         INetworkChannel INetworkAPI.GetChannel(string channelName) => GetChannel(channelName);
     }

@@ -459,7 +459,17 @@ namespace Vintagestory.Server
         {
             if (channel == WorldSync.ChatChannel) { var text = System.Text.Encoding.UTF8.GetString(data); Clock.Enqueue(() => Handle(text.StartsWith('/') ? "/" : "say", [], text.StartsWith('/') ? text : "say " + text)); return; }
             if (LocalPlayer?.client == null) return;
+            if (channel == WorldSync.SlotChannel) { Clock.Enqueue(() => ActivateSlot(TreeAttribute.CreateFromBytes(data))); return; }
             if (Channels.TryGetValue(channel, out var ch)) Clock.Enqueue(() => ch.Dispatch(data, LocalPlayer));
+        }
+
+        /// <summary>The local player's click on a slot of an inventory of theirs or one they have opened.</summary>
+        private void ActivateSlot(ITreeAttribute packet)
+        {
+            var inventories = LocalPlayer.InventoryManager;
+            var target = inventories.OpenedInventories.Concat(inventories.Inventories.Values).FirstOrDefault(i => i.InventoryID == packet.GetString("inv")) as InventoryBase;
+            var source = inventories.GetInventory(packet.GetString("sourceinv"))?[packet.GetInt("sourceslot")];
+            if (target != null && source != null) target.ActivateSlot(packet.GetInt("slot"), source);
         }
 
         /// <summary>Advances every entity by one game tick.</summary>
