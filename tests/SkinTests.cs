@@ -50,4 +50,14 @@ public class SkinTests
         h.Run("useitem");
         Assert.Contains("client: tesselated game:player of Player: elements Body, Body/Head, Body/Cape; textures body=game:entity/player/body, cape=belvarex:skins/cloak-ember", h.Run("wait 0.3"));
     }
+
+    [Fact]
+    public void AJoiningPlayerReceivesEveryonesLoadouts()
+    {
+        using var h = new HostRun();
+        h.Run("give game:cloak-plain", "key k", "click royal");
+        var joined = h.Run("join Bob");
+        Assert.Contains("server: to Bob on lhguiskins: SyncLoadoutPacket {\"PlayerUid\":\"uid-player\",\"Loadout\":{\"cloak\":\"royal\"}}", joined);
+        Assert.Contains("server: to Bob on lhguiskins: SyncLoadoutPacket {\"PlayerUid\":\"uid-bob\",\"Loadout\":{}}", joined);
+    }
 }

@@ -160,13 +160,17 @@ namespace Vintagestory.Server
         }
         public void SendPacket<T>(T message, params IServerPlayer[] players)
         {
-            // Only the local player has a client here; packets to others go nowhere.
+            // Only the local player has a client here; what the others are sent is printed.
             if (players.Any(p => p == side.LocalPlayer && side.LocalPlayer.client != null)) side.Link.Send(ChannelName, Encode(message));
+            foreach (var p in players.Where(p => p != side.LocalPlayer)) Unheard(p, message);
         }
         public void BroadcastPacket<T>(T message, params IServerPlayer[] exceptPlayers)
         {
             if (side.LocalPlayer?.client != null && !exceptPlayers.Contains(side.LocalPlayer)) side.Link.Send(ChannelName, Encode(message));
+            foreach (var p in side.Players.OfType<ServerPlayer>().Where(p => p.Online && p != side.LocalPlayer && !exceptPlayers.Contains(p))) Unheard(p, message);
         }
+        private void Unheard<T>(IServerPlayer player, T message) =>
+            side.Print($"server: to {player.PlayerName} on {ChannelName}: {typeof(T).Name} {JsonConvert.SerializeObject(message)}");
     }
 
     public class ServerNetworkAPI(ServerSide side) : IServerNetworkAPI
