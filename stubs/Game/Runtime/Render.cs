@@ -13,7 +13,7 @@ namespace Vintagestory.Client.NoObf
         public string Code { get; set; }
     }
 
-    /// <summary>A shader program: its sources come from the assets (shaders/NAME.vsh and .fsh), its uniforms are kept.</summary>
+    /// <summary>A shader program: its sources are set or come from the assets (shaders/NAME.vsh and .fsh), its uniforms are kept.</summary>
     public class ShaderProgram(ClientSide side) : IShaderProgram
     {
         public string PassName;
@@ -27,6 +27,8 @@ namespace Vintagestory.Client.NoObf
         {
             foreach (var (shader, ext) in new[] { (VertexShader, "vsh"), (FragmentShader, "fsh") })
             {
+                // A memory program's sources were set by the caller; a file program's come from the assets.
+                if (shader?.Code != null) continue;
                 var loc = new AssetLocation(AssetDomain, "shaders/" + PassName + "." + ext);
                 var asset = side.Assets.TryGet(loc);
                 if (shader == null || asset == null) { side.Logger.Error("Shader program {0}: {1} not found", PassName, loc); return false; }
