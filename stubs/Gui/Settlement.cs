@@ -61,15 +61,9 @@ namespace Gui.Widgets.Input
 
 namespace Gui.Widgets.Animations
 {
-    public class AnimatedSlide : Widget
+    public class AnimatedSlide(Vector2 targetOffset, TimeSpan duration, Curve curve = null, Widget child = null) : ImplicitlyAnimatedWidget(duration, curve, null, child)
     {
-        public Vector2 TargetOffset { get; }
-        public TimeSpan Duration { get; }
-        public Curve Curve { get; }
-        public Widget Child { get; }
-        public AnimatedSlide(Vector2 targetOffset, TimeSpan duration, Curve curve = null, Widget child = null) : base(null)
-        { TargetOffset = targetOffset; Duration = duration; Curve = curve; Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public Vector2 TargetOffset { get; } = targetOffset;
     }
 }
 

@@ -336,75 +336,43 @@ namespace Gui.Widgets.Basic
 
 namespace Gui.Widgets.Animations
 {
-    public class AnimatedContainer : Widget
+    /// <summary>What the implicitly animated widgets share: how long and along which curve they ease to their value, what runs at the end, and their child.</summary>
+    public abstract class ImplicitlyAnimatedWidget(TimeSpan duration, Curve curve, Action onEnd, Widget child) : Widget(null)
     {
-        public BoxStyle Style { get; }
-        public TimeSpan Duration { get; }
-        public Curve Curve { get; }
-        public Action OnEnd { get; }
-        public Widget Child { get; }
-        public AnimatedContainer(BoxStyle style, TimeSpan duration, Curve curve = null, Action onEnd = null, Widget child = null) : base(null)
-        { Style = style; Duration = duration; Curve = curve; OnEnd = onEnd; Child = child; }
+        public TimeSpan Duration { get; } = duration;
+        public Curve Curve { get; } = curve;
+        public Action OnEnd { get; } = onEnd;
+        public Widget Child { get; } = child;
         protected internal override IEnumerable<Widget> HostChildren() => [Child];
     }
 
-    public class AnimatedScale : Widget
+    public class AnimatedContainer(BoxStyle style, TimeSpan duration, Curve curve = null, Action onEnd = null, Widget child = null) : ImplicitlyAnimatedWidget(duration, curve, onEnd, child)
     {
-        public float Scale { get; }
-        public TimeSpan Duration { get; }
-        public Curve Curve { get; }
-        public Alignment? Alignment { get; }
-        public Action OnEnd { get; }
-        public Widget Child { get; }
-        public AnimatedScale(float scale, TimeSpan duration, Curve curve = null, Action onEnd = null, Alignment? alignment = null, Widget child = null) : base(null)
-        { Scale = scale; Duration = duration; Curve = curve; Alignment = alignment; OnEnd = onEnd; Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public BoxStyle Style { get; } = style;
     }
 
-    public class AnimatedRotation : Widget
+    public class AnimatedScale(float scale, TimeSpan duration, Curve curve = null, Action onEnd = null, Alignment? alignment = null, Widget child = null) : ImplicitlyAnimatedWidget(duration, curve, onEnd, child)
     {
-        public float Turns { get; }
-        public TimeSpan Duration { get; }
-        public Curve Curve { get; }
-        public Action OnEnd { get; }
-        public Alignment? Alignment { get; }
-        public Widget Child { get; }
-        public AnimatedRotation(float turns, TimeSpan duration, Curve curve = null, Action onEnd = null, Alignment? alignment = null, Widget child = null) : base(null)
-        { Turns = turns; Duration = duration; Curve = curve; OnEnd = onEnd; Alignment = alignment; Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public float Scale { get; } = scale;
+        public Alignment? Alignment { get; } = alignment;
     }
 
-    public class AnimatedPadding : Widget
+    public class AnimatedRotation(float turns, TimeSpan duration, Curve curve = null, Action onEnd = null, Alignment? alignment = null, Widget child = null) : ImplicitlyAnimatedWidget(duration, curve, onEnd, child)
     {
-        public EdgeInsets Padding { get; }
-        public TimeSpan Duration { get; }
-        public Curve Curve { get; }
-        public Action OnEnd { get; }
-        public Widget Child { get; }
-        public AnimatedPadding(EdgeInsets padding, TimeSpan duration, Curve curve = null, Action onEnd = null, Widget child = null) : base(null)
-        { Padding = padding; Duration = duration; Curve = curve; OnEnd = onEnd; Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public float Turns { get; } = turns;
+        public Alignment? Alignment { get; } = alignment;
     }
 
-    public class AnimatedSize : Widget
+    public class AnimatedPadding(EdgeInsets padding, TimeSpan duration, Curve curve = null, Action onEnd = null, Widget child = null) : ImplicitlyAnimatedWidget(duration, curve, onEnd, child)
     {
-        public TimeSpan Duration { get; }
-        public Curve Curve { get; }
-        public Widget Child { get; }
-        public AnimatedSize(TimeSpan duration, Curve curve = null, Widget child = null) : base(null) { Duration = duration; Curve = curve; Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public EdgeInsets Padding { get; } = padding;
     }
 
-    public class AnimatedOpacity : Widget
+    public class AnimatedSize(TimeSpan duration, Curve curve = null, Widget child = null) : ImplicitlyAnimatedWidget(duration, curve, null, child) { }
+
+    public class AnimatedOpacity(float opacity, TimeSpan duration, Curve curve = null, Action onEnd = null, Widget child = null) : ImplicitlyAnimatedWidget(duration, curve, onEnd, child)
     {
-        public float Opacity { get; }
-        public TimeSpan Duration { get; }
-        public Curve Curve { get; }
-        public Action OnEnd { get; }
-        public Widget Child { get; }
-        public AnimatedOpacity(float opacity, TimeSpan duration, Curve curve = null, Action onEnd = null, Widget child = null) : base(null)
-        { Opacity = opacity; Duration = duration; Curve = curve; OnEnd = onEnd; Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public float Opacity { get; } = opacity;
     }
 
     public class AnimatedText : Widget

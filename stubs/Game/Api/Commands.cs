@@ -175,7 +175,7 @@ namespace Vintagestory.API.Common
     {
         private readonly Dictionary<string, ChatCommandImpl> commands = new(StringComparer.OrdinalIgnoreCase);
         public CommandArgumentParsers Parsers { get; } = new(onlinePlayerByName);
-        public IChatCommand Create(string name) { var c = new ChatCommandImpl(name, null); commands[name] = c; return new RootCommand(c, this); }
+        public IChatCommand Create(string name) { var c = new ChatCommandImpl(name, null); commands[name] = c; return new Builder(c, null, this); }
         public IChatCommand Create() => Create("");
         public IChatCommand Get(string name) => commands.TryGetValue(name, out var c) ? c : null;
         public IChatCommand GetOrCreate(string name) => Get(name) ?? Create(name);
@@ -196,8 +196,8 @@ namespace Vintagestory.API.Common
             return result;
         }
 
-        /// <summary>The root command as returned by Create: WithAlias on it registers a root alias.</summary>
-        private sealed class RootCommand(ChatCommandImpl c, ChatCommandApi owner) : IChatCommand
+        /// <summary>A command under construction: the root as returned by Create (no parent; WithAlias on it registers a root alias), or a subcommand whose EndSubCommand returns to its parent builder.</summary>
+        private sealed class Builder(ChatCommandImpl c, IChatCommand parent, ChatCommandApi owner) : IChatCommand
         {
             public string Name => c.Name;
             public string Description => c.Description;
@@ -205,37 +205,20 @@ namespace Vintagestory.API.Common
             public IChatCommand WithDescription(string description) { c.WithDescription(description); return this; }
             public IChatCommand WithAdditionalInformation(string detail) => this;
             public IChatCommand WithExamples(params string[] examples) => this;
-            public IChatCommand WithAlias(params string[] name) { foreach (var n in name) owner.AddAlias(n, c); return this; }
-            public IChatCommand WithRootAlias(string name) => WithAlias(name);
+            public IChatCommand WithAlias(params string[] name)
+            {
+                if (parent == null) foreach (var n in name) owner.AddAlias(n, c);
+                else c.WithAlias(name);
+                return this;
+            }
+            public IChatCommand WithRootAlias(string name) => parent == null ? WithAlias(name) : this;
             public IChatCommand RequiresPrivilege(string privilege) { c.RequiresPrivilege(privilege); return this; }
             public IChatCommand RequiresPlayer() { c.RequiresPlayer(); return this; }
             public IChatCommand WithArgs(params ICommandArgumentParser[] args) { c.WithArgs(args); return this; }
             public IChatCommand HandleWith(OnCommandDelegate handler) { c.HandleWith(handler); return this; }
-            public IChatCommand BeginSubCommand(string name) => new SubBuilder((ChatCommandImpl)c.BeginSubCommand(name), this);
-            public IChatCommand BeginSubCommands(params string[] name) => new SubBuilder((ChatCommandImpl)c.BeginSubCommands(name), this);
-            public IChatCommand EndSubCommand() => this;
-            public IChatCommand IgnoreAdditionalArgs() => this;
-            public void Execute(TextCommandCallingArgs callargs, Action<TextCommandResult> onCommandComplete = null) => c.Execute(callargs, onCommandComplete);
-        }
-
-        /// <summary>A subcommand under construction; EndSubCommand returns to its parent builder.</summary>
-        private sealed class SubBuilder(ChatCommandImpl c, IChatCommand parent) : IChatCommand
-        {
-            public string Name => c.Name;
-            public string Description => c.Description;
-            public IChatCommand WithName(string name) { c.WithName(name); return this; }
-            public IChatCommand WithDescription(string description) { c.WithDescription(description); return this; }
-            public IChatCommand WithAdditionalInformation(string detail) => this;
-            public IChatCommand WithExamples(params string[] examples) => this;
-            public IChatCommand WithAlias(params string[] name) { c.WithAlias(name); return this; }
-            public IChatCommand WithRootAlias(string name) => this;
-            public IChatCommand RequiresPrivilege(string privilege) { c.RequiresPrivilege(privilege); return this; }
-            public IChatCommand RequiresPlayer() { c.RequiresPlayer(); return this; }
-            public IChatCommand WithArgs(params ICommandArgumentParser[] args) { c.WithArgs(args); return this; }
-            public IChatCommand HandleWith(OnCommandDelegate handler) { c.HandleWith(handler); return this; }
-            public IChatCommand BeginSubCommand(string name) => new SubBuilder((ChatCommandImpl)c.BeginSubCommand(name), this);
-            public IChatCommand BeginSubCommands(params string[] name) => new SubBuilder((ChatCommandImpl)c.BeginSubCommands(name), this);
-            public IChatCommand EndSubCommand() => parent;
+            public IChatCommand BeginSubCommand(string name) => new Builder((ChatCommandImpl)c.BeginSubCommand(name), this, owner);
+            public IChatCommand BeginSubCommands(params string[] name) => new Builder((ChatCommandImpl)c.BeginSubCommands(name), this, owner);
+            public IChatCommand EndSubCommand() => parent ?? this;
             public IChatCommand IgnoreAdditionalArgs() => this;
             public void Execute(TextCommandCallingArgs callargs, Action<TextCommandResult> onCommandComplete = null) => c.Execute(callargs, onCommandComplete);
         }
