@@ -241,16 +241,5 @@ namespace Gui.Widgets.Animations
     }
 
     /// <summary>Rebuilds its child from the builder each time the animation changes.</summary>
-    public class AnimatedBuilder : Widget, IBuilderWidget, IListeningWidget
-    {
-        public IListenable Animation { get; }
-        public Func<BuildContext, Widget> Builder { get; }
-        public AnimatedBuilder(IListenable animation, Func<BuildContext, Widget> builder, Key key = null) : base(key)
-        {
-            Animation = animation;
-            Builder = builder;
-        }
-        Widget IBuilderWidget.BuildChild(BuildContext context) => Builder(context);
-        IEnumerable<IListenable> IListeningWidget.Listenables => [Animation];
-    }
+    public class AnimatedBuilder(IListenable animation, Func<BuildContext, Widget> builder, Key key = null) : ListenableBuilder(animation, builder, key) { }
 }

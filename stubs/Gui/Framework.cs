@@ -27,6 +27,13 @@ namespace Gui.Widgets.Framework
         internal static bool CanUpdate(Widget a, Widget b) => a.GetType() == b.GetType() && Equals(a.Key, b.Key);
     }
 
+    /// <summary>A widget that wraps one child and only keeps its own arguments beside it.</summary>
+    public abstract class WrapperWidget(Widget child, Key key = null) : Widget(key)
+    {
+        public Widget Child { get; } = child;
+        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+    }
+
     public abstract class StatelessWidget : Widget
     {
         protected StatelessWidget(Key key = null) : base(key) { }

@@ -36,7 +36,7 @@ namespace Gui.Widgets.Painting
 {
     public enum ImageDrawMode { Stretch, Tile }
 
-    public class NineSliceBox : Widget
+    public class NineSliceBox : WrapperWidget
     {
         public SKBitmap Bitmap { get; }
         public EdgeInsets Slices { get; }
@@ -45,22 +45,18 @@ namespace Gui.Widgets.Painting
         public float? Width { get; }
         public float? Height { get; }
         public Vector4? Tint { get; }
-        public Widget Child { get; }
-        public NineSliceBox(SKBitmap bitmap, EdgeInsets slices, float scale = 1, ImageDrawMode mode = ImageDrawMode.Stretch, Vector4? tint = null, float? width = null, float? height = null, Widget child = null) : base(null)
-        { Bitmap = bitmap; Slices = slices; Scale = scale; Mode = mode; Width = width; Height = height; Tint = tint; Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public NineSliceBox(SKBitmap bitmap, EdgeInsets slices, float scale = 1, ImageDrawMode mode = ImageDrawMode.Stretch, Vector4? tint = null, float? width = null, float? height = null, Widget child = null) : base(child)
+        { Bitmap = bitmap; Slices = slices; Scale = scale; Mode = mode; Width = width; Height = height; Tint = tint; }
     }
 }
 
 namespace Gui.Widgets.Overlay
 {
     /// <summary>Shows its tooltip while the child is hovered; the host never hovers, so only the child is read.</summary>
-    public class Tooltip : Widget
+    public class Tooltip : WrapperWidget
     {
-        public Widget Child { get; }
         public Widget TooltipContent { get; }
-        public Tooltip(Widget child, Widget tooltip) : base(null) { Child = child; TooltipContent = tooltip; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public Tooltip(Widget child, Widget tooltip) : base(child) { TooltipContent = tooltip; }
     }
 }
 

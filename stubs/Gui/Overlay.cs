@@ -70,15 +70,13 @@ namespace Gui.Widgets.Overlay
     public enum HorizontalAnchor { Start, Center, End }
 
 
-    public class CompositedTransformTarget : Widget
+    public class CompositedTransformTarget : WrapperWidget
     {
         public LayerLink Link { get; }
-        public Widget Child { get; }
-        public CompositedTransformTarget(LayerLink link, Widget child) : base(null) { Link = link; Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public CompositedTransformTarget(LayerLink link, Widget child) : base(child) { Link = link; }
     }
 
-    public class AnchoredOverlay : Widget
+    public class AnchoredOverlay : WrapperWidget
     {
         public float OffsetX { get; }
         public float OffsetY { get; }
@@ -87,9 +85,7 @@ namespace Gui.Widgets.Overlay
         public OverlaySide Side { get; }
         public HorizontalAnchor Anchor { get; }
         public LayerLink Link { get; }
-        public Widget Child { get; }
-        public AnchoredOverlay(float offsetX, float offsetY, float marginX, float gap, OverlaySide side, HorizontalAnchor anchor, LayerLink link, Widget child) : base(null)
-        { OffsetX = offsetX; OffsetY = offsetY; MarginX = marginX; Gap = gap; Side = side; Anchor = anchor; Link = link; Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public AnchoredOverlay(float offsetX, float offsetY, float marginX, float gap, OverlaySide side, HorizontalAnchor anchor, LayerLink link, Widget child) : base(child)
+        { OffsetX = offsetX; OffsetY = offsetY; MarginX = marginX; Gap = gap; Side = side; Anchor = anchor; Link = link; }
     }
 }

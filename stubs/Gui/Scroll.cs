@@ -15,25 +15,21 @@ namespace Gui.Widgets.Scroll
 {
     using Gui.Widgets.Gestures;
 
-    public class SingleChildScrollView : Widget
+    public class SingleChildScrollView : WrapperWidget
     {
-        public Widget Child { get; }
         public ScrollController Controller { get; }
-        public SingleChildScrollView(Widget child, ScrollController controller = null) : base(null) { Child = child; Controller = controller; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public SingleChildScrollView(Widget child, ScrollController controller = null) : base(child) { Controller = controller; }
     }
 
-    public class Scrollbar : Widget
+    public class Scrollbar : WrapperWidget
     {
-        public Widget Child { get; }
         public ScrollController Controller { get; }
         public float Thickness { get; }
         public Vector4 TrackColor { get; }
         public Vector4 ThumbColor { get; }
         public bool AutoHide { get; set; }
-        public Scrollbar(ScrollController controller, Widget child, float thickness = 6, Vector4 trackColor = default, Vector4 thumbColor = default) : base(null)
-        { Child = child; Controller = controller; Thickness = thickness; TrackColor = trackColor; ThumbColor = thumbColor; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public Scrollbar(ScrollController controller, Widget child, float thickness = 6, Vector4 trackColor = default, Vector4 thumbColor = default) : base(child)
+        { Controller = controller; Thickness = thickness; TrackColor = trackColor; ThumbColor = thumbColor; }
     }
 }
 

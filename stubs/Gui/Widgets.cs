@@ -126,7 +126,7 @@ namespace Gui.Widgets.Layout
         protected internal override IEnumerable<Widget> HostChildren() => Children;
     }
 
-    public class Positioned : Widget
+    public class Positioned : WrapperWidget
     {
         public float? Left { get; }
         public float? Top { get; }
@@ -134,77 +134,59 @@ namespace Gui.Widgets.Layout
         public float? Bottom { get; }
         public float? Width { get; }
         public float? Height { get; }
-        public Widget Child { get; }
         public Positioned(float? left, float? top, float? right, float? bottom, Widget child) : this(left, top, right, bottom, null, null, child) { }
-        public Positioned(float? left = null, float? top = null, float? right = null, float? bottom = null, float? width = null, float? height = null, Widget child = null) : base(null)
+        public Positioned(float? left = null, float? top = null, float? right = null, float? bottom = null, float? width = null, float? height = null, Widget child = null) : base(child)
         {
-            Left = left; Top = top; Right = right; Bottom = bottom; Width = width; Height = height; Child = child;
+            Left = left; Top = top; Right = right; Bottom = bottom; Width = width; Height = height;
         }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
     }
 
-    public class SizedBox : Widget
+    public class SizedBox : WrapperWidget
     {
         public float? Width { get; }
         public float? Height { get; }
-        public Widget Child { get; }
-        public SizedBox(float? width = null, float? height = null, Widget child = null) : base(null) { Width = width; Height = height; Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public SizedBox(float? width = null, float? height = null, Widget child = null) : base(child) { Width = width; Height = height; }
     }
 
-    public class Expanded : Widget
+    public class Expanded : WrapperWidget
     {
-        public Widget Child { get; }
         public int Flex { get; }
-        public Expanded(Widget child, int flex = 1) : base(null) { Child = child; Flex = flex; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public Expanded(Widget child, int flex = 1) : base(child) { Flex = flex; }
     }
 
-    public class Flexible : Widget
+    public class Flexible : WrapperWidget
     {
-        public Widget Child { get; }
         public int Flex { get; }
-        public Flexible(Widget child, int flex = 1) : base(null) { Child = child; Flex = flex; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public Flexible(Widget child, int flex = 1) : base(child) { Flex = flex; }
     }
 
-    public class Padding : Widget
+    public class Padding : WrapperWidget
     {
         public EdgeInsets Insets { get; }
-        public Widget Child { get; }
-        public Padding(EdgeInsets padding, Widget child, Key key = null) : base(key) { Insets = padding; Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public Padding(EdgeInsets padding, Widget child, Key key = null) : base(child, key) { Insets = padding; }
     }
 
-    public class Center : Widget
+    public class Center : WrapperWidget
     {
-        public Widget Child { get; }
-        public Center(Widget child, Key key = null) : base(key) { Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public Center(Widget child, Key key = null) : base(child, key) { }
     }
 
-    public class Align : Widget
+    public class Align : WrapperWidget
     {
         public Alignment Alignment { get; }
-        public Widget Child { get; }
-        public Align(Alignment alignment, Widget child) : base(null) { Alignment = alignment; Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public Align(Alignment alignment, Widget child) : base(child) { Alignment = alignment; }
     }
 
-    public class AspectRatio : Widget
+    public class AspectRatio : WrapperWidget
     {
-        public Widget Child { get; }
         public float Ratio { get; }
-        public AspectRatio(Widget child, float ratio) : base(null) { Child = child; Ratio = ratio; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public AspectRatio(Widget child, float ratio) : base(child) { Ratio = ratio; }
     }
 
-    public class ConstrainedBox : Widget
+    public class ConstrainedBox : WrapperWidget
     {
         public LayoutConstraints Constraints { get; }
-        public Widget Child { get; }
-        public ConstrainedBox(LayoutConstraints constraints, Widget child) : base(null) { Constraints = constraints; Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public ConstrainedBox(LayoutConstraints constraints, Widget child) : base(child) { Constraints = constraints; }
     }
 
     /// <summary>Builds its child from the constraints; with no layout, the window's design size is given.</summary>
@@ -281,31 +263,25 @@ namespace Gui.Widgets.Painting
         public float? Height { get; set; }
     }
 
-    public class Opacity : Widget
+    public class Opacity : WrapperWidget
     {
         public float Value { get; }
-        public Widget Child { get; }
-        public Opacity(float opacity, Widget child) : base(null) { Value = opacity; Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public Opacity(float opacity, Widget child) : base(child) { Value = opacity; }
     }
 
-    public class RepaintBoundary : Widget
+    public class RepaintBoundary : WrapperWidget
     {
-        public Widget Child { get; }
-        public RepaintBoundary(Widget child) : base(null) { Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public RepaintBoundary(Widget child) : base(child) { }
     }
 
-    public class Transform : Widget
+    public class Transform : WrapperWidget
     {
         public SkiaSharp.SKMatrix Matrix { get; }
         public Alignment? Alignment { get; }
-        public Widget Child { get; }
-        public Transform(Widget child, SkiaSharp.SKMatrix matrix, Alignment? alignment = null) : base(null) { Child = child; Matrix = matrix; Alignment = alignment; }
+        public Transform(Widget child, SkiaSharp.SKMatrix matrix, Alignment? alignment = null) : base(child) { Matrix = matrix; Alignment = alignment; }
         public static Transform Rotate(Widget child, float angle, Alignment? alignment = null) => new(child, SkiaSharp.SKMatrix.CreateRotation(angle), alignment);
         public static Transform Scale(Widget child, float scale, Alignment? alignment = null) => new(child, SkiaSharp.SKMatrix.CreateScale(scale, scale), alignment);
         public static Transform Translate(Widget child, Vector2 offset) => new(child, SkiaSharp.SKMatrix.CreateTranslation(offset.X, offset.Y));
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
     }
 
     public static class Colors
@@ -325,25 +301,21 @@ namespace Gui.Widgets.Basic
         public Text(string text, TextStyle style = null, Key key = null) : base(key) { Value = text; Style = style; }
     }
 
-    public class Container : Widget
+    public class Container : WrapperWidget
     {
         public BoxStyle Style { get; }
-        public Widget Child { get; }
-        public Container(BoxStyle decoration = null, Widget child = null) : base(null) { Style = decoration; Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public Container(BoxStyle decoration = null, Widget child = null) : base(child) { Style = decoration; }
     }
 }
 
 namespace Gui.Widgets.Animations
 {
     /// <summary>What the implicitly animated widgets share: how long and along which curve they ease to their value, what runs at the end, and their child.</summary>
-    public abstract class ImplicitlyAnimatedWidget(TimeSpan duration, Curve curve, Action onEnd, Widget child) : Widget(null)
+    public abstract class ImplicitlyAnimatedWidget(TimeSpan duration, Curve curve, Action onEnd, Widget child) : WrapperWidget(child)
     {
         public TimeSpan Duration { get; } = duration;
         public Curve Curve { get; } = curve;
         public Action OnEnd { get; } = onEnd;
-        public Widget Child { get; } = child;
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
     }
 
     public class AnimatedContainer(BoxStyle style, TimeSpan duration, Curve curve = null, Action onEnd = null, Widget child = null) : ImplicitlyAnimatedWidget(duration, curve, onEnd, child)
@@ -443,23 +415,19 @@ namespace Gui.Widgets.Input
         }
     }
 
-    public class MouseRegion : Widget
+    public class MouseRegion : WrapperWidget
     {
-        public Widget Child { get; }
         public Action<PointerEvent> OnEnter { get; }
         public Action<PointerEvent> OnExit { get; }
         public Action<PointerEvent> OnHover { get; }
         public MouseCursor? Cursor { get; }
-        public MouseRegion(Widget child, Action<PointerEvent> onEnter = null, Action<PointerEvent> onExit = null, Action<PointerEvent> onHover = null, MouseCursor? cursor = null) : base(null)
-        { Child = child; OnEnter = onEnter; OnExit = onExit; OnHover = onHover; Cursor = cursor; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public MouseRegion(Widget child, Action<PointerEvent> onEnter = null, Action<PointerEvent> onExit = null, Action<PointerEvent> onHover = null, MouseCursor? cursor = null) : base(child)
+        { OnEnter = onEnter; OnExit = onExit; OnHover = onHover; Cursor = cursor; }
     }
 
-    public class IgnorePointer : Widget
+    public class IgnorePointer : WrapperWidget
     {
         public bool Ignoring { get; }
-        public Widget Child { get; }
-        public IgnorePointer(bool ignoring, Widget child) : base(null) { Ignoring = ignoring; Child = child; }
-        protected internal override IEnumerable<Widget> HostChildren() => [Child];
+        public IgnorePointer(bool ignoring, Widget child) : base(child) { Ignoring = ignoring; }
     }
 }

@@ -93,11 +93,12 @@ namespace Vintagestory.Common
                 var bytes = (byte[])attr.GetValue();
                 if (!w.BlockEntities.TryGetValue(Vintagestory.Server.ServerSide.ParsePos(key), out var be) || !Changed("be" + key, bytes)) continue;
                 bool fresh = be.Api == null;
-                var before = (be as Vintagestory.GameContent.BlockEntityContainer)?.Inventory.Select(s => s.Itemstack?.ToString()).ToArray();
+                var container = be as Vintagestory.GameContent.BlockEntityContainer;
+                var before = container?.Inventory.Select(s => s.Itemstack?.ToString()).ToArray();
                 be.FromTreeAttributes(TreeAttribute.CreateFromBytes(bytes), api.World);
                 // A grid that shows the container hears of the slots the server changed.
                 for (int i = 0; before != null && i < before.Length; i++)
-                    if (before[i] != ((Vintagestory.GameContent.BlockEntityContainer)be).Inventory[i].Itemstack?.ToString()) ((Vintagestory.GameContent.BlockEntityContainer)be).Inventory.MarkSlotDirty(i);
+                    if (before[i] != container.Inventory[i].Itemstack?.ToString()) container.Inventory.MarkSlotDirty(i);
                 if (fresh) be.Initialize(api);
             }
 
