@@ -12,7 +12,9 @@ public class CharSelSplitTests
         Assert.Contains("chat to Player: error: Sorry, you don't have the privilege to use this command", h.Run("/classonce Player"));
         h.Run("role Player admin");
         Assert.Contains("chat to Player: Player 'Player' can now change class once via .classsel", h.Run("/classonce Player"));
-        Assert.Contains("client gui:   button: Hunter", h.Run(".classsel", "gui"));
+        var picker = h.Run(".classsel", "gui");
+        Assert.Contains("client gui:   button: Hunter", picker);
+        Assert.Contains("client gui:   button: Commoner (current)", picker);
         Assert.Contains("server log [Notification] Player is now of class hunter", h.Run("click Hunter", "click Confirm"));
         Assert.Contains("client chat: You may not change your class. Ask an admin for a one-time class change.", h.Run(".classsel"));
         Assert.Contains("client gui:   Class: Hunter", h.Run("key C", "gui"));

@@ -60,9 +60,12 @@ public class SmallModsTests
     public void UndroppedBloomeryDropsNothingForSurvivalPlayers()
     {
         using var h = new HostRun();
-        var survival = h.Run("place belvarex:bloomery 1 2 3", "break 1 2 3");
+        var survival = h.Run("place game:bloomery 1 2 3", "break 1 2 3");
+        Assert.Contains(survival, l => l.Contains("broke"));
         Assert.DoesNotContain(survival, l => l.Contains("dropped"));
-        var creative = h.Run("mode Player creative", "place belvarex:bloomery 4 2 3", "break 4 2 3");
+        Assert.Contains(h.Run("place game:rock-granite 5 2 3", "break 5 2 3"), l => l.Contains("dropped"));
+        var creative = h.Run("mode Player creative", "place game:bloomery 4 2 3", "break 4 2 3");
+        Assert.Contains(creative, l => l.Contains("broke"));
         Assert.DoesNotContain(creative, l => l.Contains("dropped"));
     }
 }

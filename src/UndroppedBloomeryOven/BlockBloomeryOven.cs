@@ -1,8 +1,8 @@
 /*
  * Handles breaking a bloomery. In creative mode it defers entirely to the inherited bloomery
  * logic. In every other mode it runs each block behavior's break hook and then, unless a behavior
- * stopped it, only tells the block entity that it was broken. The base method, where the inherited
- * handling happens, is never called outside creative mode.
+ * stopped it, tells the block entity that it was broken and removes the block, dropping nothing.
+ * The base method, where the inherited handling happens, is never called outside creative mode.
  */
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
@@ -66,6 +66,8 @@ namespace belvarex.UndroppedBloomeryOven
                 BlockEntity blockEntity = world.BlockAccessor.GetBlockEntity(pos);
                 blockEntity?.OnBlockBroken(byPlayer);
             }
+
+            world.BlockAccessor.SetBlock(0, pos);
 
 /// Vanilla Code ends Here.
         }

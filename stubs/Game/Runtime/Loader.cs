@@ -120,9 +120,9 @@ namespace Vintagestory.Common
         public static void LoadCollectibles(GameWorld world, AssetManagerImpl assets, ClassRegistryImpl reg, ILogger logger)
         {
             world.BlocksById.Add(new Block { Code = new AssetLocation("game:air"), BlockMaterial = EnumBlockMaterial.Air, Id = 0 });
-            foreach (var a in assets.GetMany("blocktypes/")) foreach (var (code, json) in Expand(a)) Add(world, reg, logger, code, json, true);
-            foreach (var a in assets.GetMany("itemtypes/")) foreach (var (code, json) in Expand(a)) Add(world, reg, logger, code, json, false);
             var patches = assets.GetMany("patches/").SelectMany(p => JArray.Parse(p.ToText()).Cast<JObject>()).ToList();
+            foreach (var a in assets.GetMany("blocktypes/")) foreach (var (code, json) in Expand(a, patches)) Add(world, reg, logger, code, json, true);
+            foreach (var a in assets.GetMany("itemtypes/")) foreach (var (code, json) in Expand(a, patches)) Add(world, reg, logger, code, json, false);
             foreach (var a in assets.GetMany("entities/"))
             {
                 var json = JObject.Parse(a.ToText());
@@ -159,10 +159,10 @@ namespace Vintagestory.Common
             }
         }
 
-        /// <summary>JSON patches from any domain: "add" of a value to an array ("/path/-") or an object key of the named file.</summary>
+        /// <summary>JSON patches from any domain: "add" of a value to an array ("/path/-"), "add" or "replace" of an object key of the named file.</summary>
         private static void ApplyPatches(JObject json, AssetLocation file, List<JObject> patches)
         {
-            foreach (var p in patches.Where(p => p["op"]?.ToString() == "add" && new AssetLocation(p["file"]!.ToString().Replace(".json", "") + ".json") == file))
+            foreach (var p in patches.Where(p => p["op"]?.ToString() is "add" or "replace" && new AssetLocation(p["file"]!.ToString().Replace(".json", "") + ".json") == file))
             {
                 var parts = p["path"]!.ToString().Trim('/').Split('/');
                 JToken target = json;
@@ -173,9 +173,10 @@ namespace Vintagestory.Common
         }
 
         /// <summary>One entry per variant: the code with each variant state appended.</summary>
-        private static IEnumerable<(string code, JObject json)> Expand(IAsset a)
+        private static IEnumerable<(string code, JObject json)> Expand(IAsset a, List<JObject> patches)
         {
             var json = JObject.Parse(a.ToText());
+            ApplyPatches(json, a.Location, patches);
             var baseCode = AssetLocation.Create(json["code"]!.ToString(), a.Location.Domain).ToString();
             var combos = new List<(string code, Dictionary<string, string> variant)> { (baseCode, new()) };
             foreach (var g in (json["variantgroups"] as JArray) ?? [])
