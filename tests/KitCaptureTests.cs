@@ -51,5 +51,6 @@ public class KitCaptureTests
         Assert.False(File.Exists(h.File("Backends/kits.json")));
         h.Run("close", "role Player suplayer");
         Assert.DoesNotContain(h.Run("use 0 0 0"), l => l.Contains("dialog opened: KitCaptureScreen"));
+        Assert.Contains("client chat: error: Sorry, you don't have the privilege to use this command", h.Run(".kiticon belvarex:kitcapture 64"));
     }
 }

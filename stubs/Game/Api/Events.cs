@@ -91,7 +91,7 @@ namespace Vintagestory.API.Common
         public string[] CallerPrivileges;
         public string CallerRole;
         public bool HasPrivilege(string privilege) =>
-            Player is IServerPlayer sp ? sp.HasPrivilege(privilege) : Player != null || (CallerPrivileges?.Contains(privilege) ?? false) || CallerPrivileges?.Contains("*") == true;
+            Player?.HasPrivilege(privilege) ?? ((CallerPrivileges?.Contains(privilege) ?? false) || CallerPrivileges?.Contains("*") == true);
         public string GetName() => Player?.PlayerName ?? Type.ToString();
     }
 
