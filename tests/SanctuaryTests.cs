@@ -1,3 +1,5 @@
+using Newtonsoft.Json.Linq;
+using Vintagestory.API.Datastructures;
 using Xunit;
 
 namespace belvarex.Tests;
@@ -19,5 +21,18 @@ public class SanctuaryTests
         Assert.Contains(gui, l => l.StartsWith("client gui:   label: • Bob — "));
         h.Run("click Очистить лог смертей", "use 0 0 0");
         Assert.DoesNotContain(h.Run("gui"), l => l.Contains("• Bob"));
+    }
+
+    [Fact]
+    public void MaxHealthCapLowersMaxHealthAndHealthInside()
+    {
+        using var h = new HostRun();
+        h.Run("role Player admin", "join Bob", "tp Player 15 0 0", "place belvarex:sanctuary 0 0 0", "use 0 0 0",
+            "key Tab", "key Tab", "type 12", "click Сохранить", "tp Bob 2 0 0", "wait 1", "save");
+        var save = JObject.Parse(File.ReadAllText(h.File("Saves/world.json")));
+        var bob = save["Players"]!.First(p => (string)p["PlayerUID"]! == "uid-bob");
+        var health = TreeAttribute.CreateFromBytes(Convert.FromBase64String((string)bob["Watched"]!)).GetTreeAttribute("health");
+        Assert.Equal(12f, health.GetFloat("maxhealth"));
+        Assert.Equal(12f, health.GetFloat("currenthealth"));
     }
 }

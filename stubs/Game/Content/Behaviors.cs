@@ -19,7 +19,12 @@ namespace Vintagestory.GameContent
         public float Health { get => Tree.GetFloat("currenthealth", 15); set { Tree.SetFloat("currenthealth", value); entity.WatchedAttributes.MarkPathDirty("health"); } }
         public float BaseMaxHealth { get => Tree.GetFloat("basemaxhealth", 15); set { Tree.SetFloat("basemaxhealth", value); MarkDirty(); } }
         public float MaxHealth { get => Tree.GetFloat("maxhealth", 15); set { Tree.SetFloat("maxhealth", value); entity.WatchedAttributes.MarkPathDirty("health"); } }
-        public void MarkDirty() => entity.WatchedAttributes.MarkPathDirty("health");
+        /// <summary>Max health follows the base value (no modifiers are held here); health is clamped down to it.</summary>
+        public void MarkDirty()
+        {
+            MaxHealth = BaseMaxHealth;
+            if (Health > MaxHealth) Health = MaxHealth;
+        }
         public override string PropertyName() => "health";
 
         public override void OnEntityReceiveDamage(DamageSource damageSource, ref float damage)
