@@ -237,6 +237,7 @@ namespace belvarex.SettlementNotifier {
             prog.Uniform("color2", new Vec4f(0.1f, 0.8f, 0.9f, 0.8f));
             prog.Uniform("color3", new Vec4f(0.4f, 0.9f, 1f, 0.9f));
             prog.Uniform("visibleDistance", RevealDistance);
+            prog.Uniform("strength", Strength);
             
             prog.Uniform("gridDensity", 1.5f);
             prog.Uniform("runeSpeed", 0.5f);
