@@ -144,10 +144,11 @@ public sealed class BattleZoneRenderer : IRenderer, IDisposable
             // Indices are offset by the current vertex count so each quad refers only to its own
             // four vertices.
             int baseIdx = mesh.VerticesCount;
-            // Y runs from -20 to 50 in absolute world height, not relative to the block. U goes
-            // from 0 to 1 across each segment, and V is 1 at the bottom and 0 at the top.
-            mesh.AddVertex(x0, -20, z0, 0, 1, unchecked((int)0xAA44CCFF)); mesh.AddVertex(x1, -20, z1, 1, 1, unchecked((int)0xAA44CCFF));
-            mesh.AddVertex(x1, 50, z1, 1, 0, unchecked((int)0xAA44CCFF)); mesh.AddVertex(x0, 50, z0, 0, 0, unchecked((int)0xAA44CCFF));
+            // Y runs from 20 below to 50 above the block. U goes from 0 to 1 across each segment,
+            // and V is 1 at the bottom and 0 at the top.
+            float y0 = pos.Y - 20, y1 = pos.Y + 50;
+            mesh.AddVertex(x0, y0, z0, 0, 1, unchecked((int)0xAA44CCFF)); mesh.AddVertex(x1, y0, z1, 1, 1, unchecked((int)0xAA44CCFF));
+            mesh.AddVertex(x1, y1, z1, 1, 0, unchecked((int)0xAA44CCFF)); mesh.AddVertex(x0, y1, z0, 0, 0, unchecked((int)0xAA44CCFF));
             // Two triangles per quad: 0-1-2 and 0-2-3.
             mesh.AddIndices(baseIdx, baseIdx + 1, baseIdx + 2, baseIdx, baseIdx + 2, baseIdx + 3);
         }
