@@ -212,4 +212,16 @@ public class ShipTradingTests
         if (fleet.Any(l => l.Contains("COLLECT EARNINGS")))
             Assert.Contains("client hud: Rusty gear", h.Run("click Collect earnings", "look"));
     }
+
+    [Fact]
+    public void PaymentReadsAsAmountsAndLoadingCargoShowsItsProgress()
+    {
+        using var h = Harbor();
+        Configure(h, c => Route(c, "grain-run")["Outputs"] = JArray.Parse("[{ \"Code\": \"game:ingot-iron\", \"Quantity\": 3 }]"));
+        h.Run("give game:grain-rice 10", "/shiptrading givedoc coastal", "use 0 1 0", "click Routes", "click Зерновой рейс");
+        var route = h.Run("wait 1", "gui");
+        Assert.Equal("client gui:   label: 3× ", route[route.IndexOf("client gui:   label: PAYMENT") + 1]);
+        var order = h.Run("click Book voyage", "click Orders", "click Load all", "wait 1", "gui");
+        Assert.Equal("client gui:   label: 10/64", order[order.IndexOf("client gui:   label: Rice: ") + 1]);
+    }
 }

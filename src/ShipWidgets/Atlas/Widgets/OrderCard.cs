@@ -265,10 +265,10 @@ public class OrderCard : StatefulWidget
         /// open, the cargo picker.</summary>
         private IEnumerable<Widget> BuildLoading(AtlasOrderVm order)
         {
-            // Target cargo is charted against its target. Deposited: false marks these as lines
-            // still being loaded.
+            // Target cargo is charted against its target: lines still being loaded show what is
+            // deposited of it.
             foreach (var cargo in order.Cargo)
-                yield return new AtlasItemRow(cargo, showDeposited: false);
+                yield return new AtlasItemRow(cargo, showDeposited: true);
             // extra cargo is listed without a chart
             foreach (var w in ExtraCargo(order)) yield return w;
             // the contract bonus, named while it is above zero
@@ -398,7 +398,7 @@ public class OrderCard : StatefulWidget
         private IEnumerable<Widget> BuildReadyToSend(AtlasOrderVm order)
         {
             foreach (var cargo in order.Cargo)
-                yield return new AtlasItemRow(cargo, showDeposited: false);
+                yield return new AtlasItemRow(cargo, showDeposited: true);
             // extra cargo is listed without a chart
             foreach (var w in ExtraCargo(order)) yield return w;
             var window = WindowCaption(order);
@@ -583,10 +583,10 @@ public class OrderCard : StatefulWidget
                 var small = AtlasUi.Caption; small.Color = AtlasPalette.Vellum; small.SoftWrap = true;
                 yield return new Text(note, small);
             }
-            // Arriving lines are marked deposited and drawn without charts, because there are no
+            // Arriving lines are drawn as complete outputs, without charts, because there are no
             // targets left to fill.
             foreach (var cargo in order.Arriving)
-                yield return new AtlasItemRow(cargo, showDeposited: true);
+                yield return new AtlasItemRow(cargo, isOutput: true);
             yield return new Align(Alignment.CenterRight, CollectAction(order, "belvarex:shiptrading-gui-order-collect", primary: true));
         }
 

@@ -142,7 +142,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                     children.Add(SectionLabel("belvarex:shiptrading-gui-route-payment"));
                     // Payment rows show the needed amount, while the cargo rows above hide both
                     // need and stock.
-                    children.AddRange(route.Outputs.Select(o => (Widget)new AtlasItemRow(o, showDeposited: true)));
+                    children.AddRange(route.Outputs.Select(o => (Widget)new AtlasItemRow(o, showDeposited: false)));
                 }
                 if (opaquePayment)
                 {
