@@ -224,4 +224,14 @@ public class ShipTradingTests
         var order = h.Run("click Book voyage", "click Orders", "click Load all", "wait 1", "gui");
         Assert.Equal("client gui:   label: 10/64", order[order.IndexOf("client gui:   label: Rice: ") + 1]);
     }
+
+    [Fact]
+    public void ZeroTaxAndBreakdownReachTheRoutePage()
+    {
+        using var h = Harbor();
+        Configure(h, c => { c["Market"]!["ImperialTax"] = 0; c["BreakdownBaseChance"] = 0; });
+        var route = h.Run("/shiptrading givedoc coastal", "use 0 1 0", "click Routes", "click Зерновой рейс", "wait 1", "gui");
+        Assert.Contains("client gui:   label: Success 92%, breakdown 0%", route);
+        Assert.Equal(route[route.IndexOf("client gui:   label: MARKET PRICES") + 1], route[route.IndexOf("client gui:   label: After tax: ") + 1]);
+    }
 }

@@ -26,13 +26,13 @@ namespace belvarex.ShipTrading
         /// </summary>
         [ProtoMember(13)] public int ActiveOrderCount;
         [ProtoMember(14)] public List<PolicyDefDto> Policies = new();
-        [ProtoMember(15)] public float BreakdownBaseChance = 0.1f;
+        [ProtoMember(15)] [System.ComponentModel.DefaultValue(0.1f)] public float BreakdownBaseChance = 0.1f;
         [ProtoMember(16)] public float MinLoadFraction;
         [ProtoMember(17)] public int MaxLoadWindows;
         public bool HasTradeDoc;
         public List<LogDto> Log = new();
         public List<MarketPriceDto> MarketPrices = new();
-        public float ImperialTax = 0.15f;
+        [System.ComponentModel.DefaultValue(0.15f)] public float ImperialTax = 0.15f;
         public List<NodeDefDto> UpgradeNodes = new();
         [ProtoMember(18)] public float ContractBonusPercent;
         [ProtoMember(19)] public List<string> TierUpShipIds = new();
@@ -43,7 +43,7 @@ namespace belvarex.ShipTrading
         [ProtoMember(24)] public float WearBreakdownScale;
         public float InsuranceCostPercent;
         public int MaxPurchasedNodes;
-        public int MaxActiveOrders = 1;
+        [System.ComponentModel.DefaultValue(1)] public int MaxActiveOrders = 1;
         [ProtoMember(25)] public string CurrencyCopper = "";
     }
 }

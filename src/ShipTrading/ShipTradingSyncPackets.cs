@@ -2,8 +2,8 @@
  * Protobuf snapshots the server sends to clients for display: routes, policies, ships, orders,
  * journal entries, market prices and upgrade-node availability. Item amounts travel as StackDto,
  * and values such as Status, Policy and Category travel as plain ints. Some fields carry explicit
- * tags alongside the implicitly tagged ones. The ship condition tracks use DefaultValue so that an
- * unset value reads back as 1.
+ * tags alongside the implicitly tagged ones. The ship condition tracks and the policy multipliers use
+ * DefaultValue so that an unset value reads back as 1.
  */
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -48,9 +48,13 @@ public class PolicyDefDto
     /// <summary>
     /// The multipliers default to 1, so a policy that sets none of them changes nothing.
     /// </summary>
+    [DefaultValue(1f)]
     public float FailChanceMult = 1f;
+    [DefaultValue(1f)]
     public float PayoutMult = 1f;
+    [DefaultValue(1f)]
     public float BreakdownChanceMult = 1f;
+    [DefaultValue(1f)]
     public float DurationMult = 1f;
 }
 

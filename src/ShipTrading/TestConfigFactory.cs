@@ -40,7 +40,9 @@ public class NodeDefDto
     /// </summary>
     [System.ComponentModel.DefaultValue(1)]
     public int TierPoints = 1;
+    [System.ComponentModel.DefaultValue(1f)]
     public float DurationMultiplier = 1f;
+    [System.ComponentModel.DefaultValue(1f)]
     public float PayoutMultiplier = 1f;
     public float FailChanceDelta;
     public float BreakdownChanceDelta;
@@ -49,7 +51,10 @@ public class NodeDefDto
     public bool DisableCrewFailReduction;
     public int ExtraParallelOrders;
     public int HoldLots;
+    [System.ComponentModel.DefaultValue(1f)]
     public float RepairCostMultiplier = 1f;
+    [System.ComponentModel.DefaultValue(1f)]
     public float ConditionLossMultiplier = 1f;
+    [System.ComponentModel.DefaultValue(1f)]
     public float RentIncomeMultiplier = 1f;
 }
