@@ -234,4 +234,14 @@ public class ShipTradingTests
         Assert.Contains("client gui:   label: Success 92%, breakdown 0%", route);
         Assert.Equal(route[route.IndexOf("client gui:   label: MARKET PRICES") + 1], route[route.IndexOf("client gui:   label: After tax: ") + 1]);
     }
+
+    [Fact]
+    public void ShipyardNoticesItemsPickedUpWhileOpen()
+    {
+        using var h = Harbor();
+        Configure(h, c => c["UpgradeNodeDefs"]!.First(n => (int)n["Id"]! == 1)["Cost"] = JArray.Parse("[{ \"Code\": \"game:gear-rusty\", \"Quantity\": 15 }]"));
+        RegisterShip(h, "Sea Hawk");
+        h.Run("use 0 1 0", "click SHIPYARD", "wait 1", "give game:gear-rusty 20", "wait 0.3");
+        Assert.Contains("client gui:   label: 1/28", h.Run("click [01_mainmast]", "wait 1", "gui"));
+    }
 }

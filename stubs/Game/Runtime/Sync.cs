@@ -68,6 +68,15 @@ namespace Vintagestory.Common
                 last[key] = bytes;
                 return true;
             }
+            // A grid or a watcher that shows an inventory hears of the slots the server changed.
+            void Load(IEnumerable<IInventory> invs, Action load)
+            {
+                var before = invs.Select(inv => (inv, stacks: inv.Select(s => s.Itemstack?.ToString()).ToArray())).ToList();
+                load();
+                foreach (var (inv, stacks) in before)
+                    for (int i = 0; i < stacks.Length; i++)
+                        if (stacks[i] != inv[i].Itemstack?.ToString()) inv.MarkSlotDirty(i);
+            }
 
             var blocks = root.GetTreeAttribute("blocks");
             var seen = new HashSet<BlockPos>();
@@ -93,12 +102,7 @@ namespace Vintagestory.Common
                 var bytes = (byte[])attr.GetValue();
                 if (!w.BlockEntities.TryGetValue(Vintagestory.Server.ServerSide.ParsePos(key), out var be) || !Changed("be" + key, bytes)) continue;
                 bool fresh = be.Api == null;
-                var container = be as Vintagestory.GameContent.BlockEntityContainer;
-                var before = container?.Inventory.Select(s => s.Itemstack?.ToString()).ToArray();
-                be.FromTreeAttributes(TreeAttribute.CreateFromBytes(bytes), api.World);
-                // A grid that shows the container hears of the slots the server changed.
-                for (int i = 0; before != null && i < before.Length; i++)
-                    if (before[i] != container.Inventory[i].Itemstack?.ToString()) container.Inventory.MarkSlotDirty(i);
+                Load(be is Vintagestory.GameContent.BlockEntityContainer c ? [c.Inventory] : [], () => be.FromTreeAttributes(TreeAttribute.CreateFromBytes(bytes), api.World));
                 if (fresh) be.Initialize(api);
             }
 
@@ -119,7 +123,7 @@ namespace Vintagestory.Common
                 var inv = (TreeAttribute)t.GetTreeAttribute("inv");
                 if (Changed("inv" + uid, inv.ToBytes()))
                 {
-                    p.Inventory.FromTree(inv);
+                    Load(p.Inventory.Inventories.Values, () => p.Inventory.FromTree(inv));
                     // What a player wears is part of the player's shape.
                     if (inv.GetTreeAttribute(GlobalConstants.characterInvClassName) is TreeAttribute gear && Changed("gear" + uid, gear.ToBytes())) p.Entity?.MarkShapeModified();
                 }
