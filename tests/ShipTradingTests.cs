@@ -212,4 +212,36 @@ public class ShipTradingTests
         if (fleet.Any(l => l.Contains("COLLECT EARNINGS")))
             Assert.Contains("client hud: Rusty gear", h.Run("click Collect earnings", "look"));
     }
+
+    [Fact]
+    public void PaymentReadsAsAmountsAndLoadingCargoShowsItsProgress()
+    {
+        using var h = Harbor();
+        Configure(h, c => Route(c, "grain-run")["Outputs"] = JArray.Parse("[{ \"Code\": \"game:ingot-iron\", \"Quantity\": 3 }]"));
+        h.Run("give game:grain-rice 10", "/shiptrading givedoc coastal", "use 0 1 0", "click Routes", "click Зерновой рейс");
+        var route = h.Run("wait 1", "gui");
+        Assert.Equal("client gui:   label: 3× ", route[route.IndexOf("client gui:   label: PAYMENT") + 1]);
+        var order = h.Run("click Book voyage", "click Orders", "click Load all", "wait 1", "gui");
+        Assert.Equal("client gui:   label: 10/64", order[order.IndexOf("client gui:   label: Rice: ") + 1]);
+    }
+
+    [Fact]
+    public void ZeroTaxAndBreakdownReachTheRoutePage()
+    {
+        using var h = Harbor();
+        Configure(h, c => { c["Market"]!["ImperialTax"] = 0; c["BreakdownBaseChance"] = 0; });
+        var route = h.Run("/shiptrading givedoc coastal", "use 0 1 0", "click Routes", "click Зерновой рейс", "wait 1", "gui");
+        Assert.Contains("client gui:   label: Success 92%, breakdown 0%", route);
+        Assert.Equal(route[route.IndexOf("client gui:   label: MARKET PRICES") + 1], route[route.IndexOf("client gui:   label: After tax: ") + 1]);
+    }
+
+    [Fact]
+    public void ShipyardNoticesItemsPickedUpWhileOpen()
+    {
+        using var h = Harbor();
+        Configure(h, c => c["UpgradeNodeDefs"]!.First(n => (int)n["Id"]! == 1)["Cost"] = JArray.Parse("[{ \"Code\": \"game:gear-rusty\", \"Quantity\": 15 }]"));
+        RegisterShip(h, "Sea Hawk");
+        h.Run("use 0 1 0", "click SHIPYARD", "wait 1", "give game:gear-rusty 20", "wait 0.3");
+        Assert.Contains("client gui:   label: 1/28", h.Run("click [01_mainmast]", "wait 1", "gui"));
+    }
 }
