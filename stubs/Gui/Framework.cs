@@ -139,6 +139,7 @@ namespace Gui.Widgets.Framework
         {
             if (Defunct) return;
             Dirty = false;
+            if (Widget is Basic.IAssetImage image) Gui.Rendering.SkiaAssetLoader.ReadImage(Owner?.Capi, image.Domain, image.File);
             var context = new BuildContext(Widget, this);
             IEnumerable<Widget> built = Widget switch
             {

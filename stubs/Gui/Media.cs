@@ -1,4 +1,4 @@
-// Gui framework stand-in: icons, images, nine-slice boxes and tooltips; they keep their sources and sizes, nothing is drawn.
+// Gui framework stand-in: icons, images, nine-slice boxes and tooltips; they keep their sources and sizes (an icon's or image's file is looked up when it is built), nothing is drawn.
 using Gui.Rendering;
 using Gui.Widgets.Framework;
 using Gui.Widgets.Layout;
@@ -7,7 +7,10 @@ using SkiaSharp;
 
 namespace Gui.Widgets.Basic
 {
-    public class Icon : Widget
+    /// <summary>A widget that shows an image file: the framework loads it from the client's assets when the widget is built.</summary>
+    internal interface IAssetImage { string Domain { get; } string File { get; } }
+
+    public class Icon : Widget, IAssetImage
     {
         public string Domain { get; }
         public string Path { get; }
@@ -15,9 +18,10 @@ namespace Gui.Widgets.Basic
         public Vector4 Color { get; }
         public Icon(string domain, string path, float size = 16, Vector4? color = null) : base(null)
         { Domain = domain; Path = path; Size = size; Color = color ?? Vector4.One; }
+        string IAssetImage.File => Path;
     }
 
-    public class Image : Widget
+    public class Image : Widget, IAssetImage
     {
         public string Domain { get; }
         public string Name { get; }
@@ -29,6 +33,7 @@ namespace Gui.Widgets.Basic
         public SKBlendMode BlendMode { get; }
         public Image(string domain, string name, BoxFit fit = BoxFit.Contain, Alignment? alignment = null, float? width = null, float? height = null, Vector4? color = null, SKBlendMode blendMode = SKBlendMode.SrcOver) : base(null)
         { Domain = domain; Name = name; Fit = fit; Alignment = alignment; Width = width; Height = height; Color = color; BlendMode = blendMode; }
+        string IAssetImage.File => Name;
     }
 }
 

@@ -60,12 +60,14 @@ namespace Gui.Rendering
         public static void RegisterCustomFont(string family, Gui.Rendering.Text.FontWeight weight, SkiaSharp.SKTypeface typeface) { lock (Fonts) Fonts[(family, weight)] = typeface; }
     }
 
-    /// <summary>Reads fonts and bitmaps from the client's assets.</summary>
+    /// <summary>Reads fonts and bitmaps from the client's assets; an image goes through the game's lookup of textures, images
+    /// and sounds, which logs one it cannot find.</summary>
     public class SkiaAssetLoader(ICoreClientAPI capi)
     {
-        private byte[] Read(string domain, string path) => capi?.Assets?.TryGet(new AssetLocation(domain, path))?.Data;
-        public SkiaSharp.SKTypeface LoadFont(string domain, string path) { var d = Read(domain, path); return d == null ? null : SkiaSharp.SKTypeface.FromData(SkiaSharp.SKData.CreateCopy(d)); }
-        public SkiaSharp.SKBitmap LoadBitmap(string domain, string path) { var d = Read(domain, path); return d == null ? null : SkiaSharp.SKBitmap.Decode(d); }
+        internal static byte[] ReadImage(ICoreClientAPI capi, string domain, string path) =>
+            (capi?.Assets as Vintagestory.Common.AssetManagerImpl)?.TryGetMedia(new AssetLocation(domain, path))?.Data;
+        public SkiaSharp.SKTypeface LoadFont(string domain, string path) { var d = capi?.Assets?.TryGet(new AssetLocation(domain, path))?.Data; return d == null ? null : SkiaSharp.SKTypeface.FromData(SkiaSharp.SKData.CreateCopy(d)); }
+        public SkiaSharp.SKBitmap LoadBitmap(string domain, string path) { var d = ReadImage(capi, domain, path); return d == null ? null : SkiaSharp.SKBitmap.Decode(d); }
     }
 
     public class ColorScheme

@@ -81,7 +81,7 @@ namespace Vintagestory.Client.NoObf
     {
         public List<GuiDialog> OpenedGuis { get; } = [];
         public List<GuiDialog> LoadedGuis { get; } = [];
-        public void PlaySound(AssetLocation soundname, bool randomizePitch = false, float volume = 1f) { }
+        public void PlaySound(AssetLocation soundname, bool randomizePitch = false, float volume = 1f) => side.Assets.TryGetMedia(soundname, ".ogg");
         public void PlaySound(string soundname, bool randomizePitch = false, float volume = 1f) { }
         public void OpenLink(string href) => side.Print($"client: open link {href}");
         public void RegisterDialog(params GuiDialog[] dialogs) => LoadedGuis.AddRange(dialogs);

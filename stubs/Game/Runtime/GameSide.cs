@@ -31,7 +31,7 @@ namespace Vintagestory.Common
             Setup = setup;
             Link = link;
             Logger = new LoggerBase((type, text) => Link.Print($"{Prefix} log [{type}] {text}"));
-            Clock.Logger = Logger;
+            Clock.Logger = Assets.Logger = Logger;
             GamePaths.DataPath = setup.DataPath;
             HarmonyScope.Confine();
             ItemStack.Resolver = World.GetCollectible;

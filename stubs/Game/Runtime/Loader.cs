@@ -85,6 +85,22 @@ namespace Vintagestory.Common
             return GetMany(baseLocation.Path, baseLocation.Domain).Count;
         }
         public List<IAsset> AllAssets => assets.Values.Cast<IAsset>().ToList();
+
+        /// <summary>Set by the side: where a missing texture, image or sound is reported.</summary>
+        public ILogger Logger;
+        private readonly HashSet<AssetLocation> reported = [];
+
+        /// <summary>A texture, image or sound a mod asks for (the extension appended when the path lacks it); one that no
+        /// asset folder holds is logged once, as the game logs a missing asset. The stand-ins hold only a few of the game's
+        /// and the Gui framework's own files, so those domains are not reported.</summary>
+        public IAsset TryGetMedia(AssetLocation location, string extension = "")
+        {
+            if (location == null) return null;
+            var file = location.WithPathAppendixOnce(extension);
+            var asset = TryGet(file);
+            if (asset == null && file.Domain is not ("game" or "gui") && reported.Add(file)) Logger?.Warning("Asset {0} not found", file);
+            return asset;
+        }
     }
 
     public class ClassRegistryImpl : IClassRegistryAPI

@@ -72,7 +72,7 @@ namespace Vintagestory.Client.NoObf
         {
             if (!textures.TryGetValue(name, out int id))
             {
-                if (side.Assets.TryGet(name.Clone().WithPathAppendixOnce(".png")) == null) { side.Logger.Warning("Texture {0} not found", name); return; }
+                if (side.Assets.TryGetMedia(name, ".png") == null) return;
                 textures[name] = id = textures.Count + 1;
             }
             intoTexture.TextureId = id;
@@ -148,7 +148,7 @@ namespace Vintagestory.Client.NoObf
             texPos = null;
             textureSubId = textures.IndexOf(path);
             if (textureSubId >= 0) { texPos = new TextureAtlasPosition(); return true; }
-            if (!side.Assets.Exists(path)) return false;
+            if (side.Assets.TryGetMedia(path) == null) return false;
             textures.Add(path);
             textureSubId = textures.Count - 1;
             texPos = new TextureAtlasPosition();
