@@ -529,7 +529,7 @@ namespace belvarex.GmPass
                             FocusBorderColor = AtlasPalette.BurnishedGold,
                             SelectionColor = AtlasPalette.BurnishedGold.WithAlpha(0.35f),
                             CursorColor = AtlasPalette.Vellum,
-                            TextStyle = Face with { Color = AtlasPalette.Vellum }
+                            TextStyle = Face with { Color = AtlasPalette.Vellum.WithAlpha(0f) }
                         },
                         Widget.OnSubmitted,
                         _ => Widget.OnChanged())));
@@ -544,6 +544,15 @@ namespace belvarex.GmPass
                                 child: new Align(Alignment.CenterLeft,
                                     new Text(Widget.Hint,
                                         Face with { Color = AtlasPalette.VellumMuted }))))));
+                }
+                else
+                {
+                    children.Add(new IgnorePointer(true,
+                        new Positioned(0, 0, 0, 0,
+                            child: new Padding(EdgeInsets.Only(TextInset, 0, TextInset, 0),
+                                child: new Align(Alignment.CenterLeft,
+                                    new Text(new string('*', Widget.Controller.Text.Length),
+                                        Face with { Color = AtlasPalette.Vellum }))))));
                 }
 
                 // The fixed 40 height gives the Stack its size, and both Positioned layers fill
