@@ -99,8 +99,8 @@ public sealed class GmPassStore
     {
         _log.Clear();
 
-        // TryRead returns null both for a missing file and for one that threw on read, so two such
-        // failures look like a first start below.
+        // TryRead returns null both for a missing file and for one that threw on read, so a first
+        // start below is decided by whether the files exist.
         string? main = TryRead(_path);
         if (main != null)
         {
@@ -133,7 +133,7 @@ public sealed class GmPassStore
             Say("Error", $"{_bakPath} is unreadable too.");
         }
 
-        if (main == null && backup == null)
+        if (!File.Exists(_path) && !File.Exists(_bakPath))
         {
             // First ever start: nothing to damage.
             Status = GmPassStoreStatus.Created;
@@ -141,7 +141,7 @@ public sealed class GmPassStore
             return;
         }
 
-        // Reached only when at least one file exists but neither parsed; Adopt isn't called, so no
+        // Reached only when at least one file exists but neither was read and parsed; Adopt isn't called, so no
         // new key is generated and Save stays blocked.
         Status = GmPassStoreStatus.Unavailable;
         _file = new GmPassFile();
