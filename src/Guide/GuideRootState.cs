@@ -333,8 +333,8 @@ public class GuideRootState : State<GuideRoot>
             // never tappable.
             case LinkInline { Url: not null } link when link.Url.Contains(".png"):
             {
-                var (domain, path) = SplitAsset("textures/" + link.Url);
-                return new WidgetSpan(GuideImage(domain, path, 420f), PlaceholderAlignment.Middle);
+                var (domain, path) = SplitAsset(link.Url);
+                return new WidgetSpan(GuideImage(domain, "textures/" + path, 420f), PlaceholderAlignment.Middle);
             }
             case LinkInline link:
             {
@@ -386,8 +386,8 @@ public class GuideRootState : State<GuideRoot>
         var img = inline.OfType<LinkInline>().FirstOrDefault(l => l.Url != null && l.Url.Contains(".png"));
         if (img == null) return null;
 
-        var (domain, path) = SplitAsset("textures/" + img.Url);
-        var children = new List<Widget> { GuideImage(domain, path, 440f) };
+        var (domain, path) = SplitAsset(img.Url);
+        var children = new List<Widget> { GuideImage(domain, "textures/" + path, 440f) };
         if (!string.IsNullOrWhiteSpace(img.Title))
         {
             var caption = AtlasUi.Caption;
