@@ -27,4 +27,17 @@ public class HwidTests
         Assert.Contains("chat to Player: No HWID ban found for 'Bob'.", h.Run("/unbanhwid Bob"));
         Assert.DoesNotContain("ABC123", File.ReadAllText(h.File("hwid/banned_hwids.json")));
     }
+
+    [Fact]
+    public void AnUnreadableBanListIsKeptBeforeItIsWrittenOver()
+    {
+        var data = Path.Combine(Path.GetTempPath(), "belvarex-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(data, "hwid"));
+        File.WriteAllText(Path.Combine(data, "hwid/hwid_history.json"), "{ \"uid-bob\": \"ABC123\" }");
+        File.WriteAllText(Path.Combine(data, "hwid/banned_hwids.json"), "{ \"DEF456\": \"Dan\", ");
+        using var h = new HostRun(data);
+        h.Run("join Bob", "role Player sumod", "/banhwid Bob");
+        var kept = Directory.GetFiles(h.File("hwid"), "banned_hwids.json.*.bak");
+        Assert.Equal("{ \"DEF456\": \"Dan\", ", File.ReadAllText(Assert.Single(kept)));
+    }
 }

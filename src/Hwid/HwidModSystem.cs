@@ -223,6 +223,16 @@ namespace belvarex.Hwid
                 catch
                 {
                     _sapi.Logger.Error("[HWID] Failed to load ban list.");
+                    try
+                    {
+                        string backupPath = $"{_banListPath}.{DateTime.Now:yyyyMMddHHmmss}.bak";
+                        File.Copy(_banListPath, backupPath, false);
+                        _sapi.Logger.Error($"[HWID] Unreadable ban list kept as {backupPath}.");
+                    }
+                    catch (Exception ex)
+                    {
+                        _sapi.Logger.Error($"[HWID] Failed to keep a copy of the ban list: {ex.Message}");
+                    }
                 }
             }
 
