@@ -132,7 +132,7 @@ namespace belvarex.SettlementNotifier {
             var mesh = new MeshData(
                 initialVerticesCount: n_segments_per_side * 4 * layers,
                 initialIndicesCount: n_segments_per_side * 6 * layers,
-                withUv: false, withFlags: true, withColor: true, withRenderPass: false
+                withUv: true, withFlags: true, withColor: true, withRenderPass: false
             );
             
             // Vertical bounds
