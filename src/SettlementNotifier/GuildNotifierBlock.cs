@@ -60,9 +60,9 @@ namespace belvarex.SettlementNotifier {
 
         public override void OnHeldAttackStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel,
             EntitySelection entitySel, ref EnumHandHandling handling) {
-            // Starts as PreventSubsequent. For a player who is not the owner, not in creative mode
+            // Starts as PreventDefault. For a player who is not the owner, not in creative mode
             // and lacks controlserver, it is changed to Handled before the base call.
-            handling = EnumHandHandling.PreventSubsequent;
+            handling = EnumHandHandling.PreventDefault;
             if (blockSel?.Block?.GetBlockEntity<GuildNotifierBlockEntity>(blockSel) is not GuildNotifierBlockEntity blockEntity ||
                 byEntity is not EntityPlayer entityPlayer) {
                 base.OnHeldAttackStart(slot, byEntity, blockSel!, entitySel, ref handling);

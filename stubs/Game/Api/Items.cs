@@ -8,7 +8,7 @@ using Vintagestory.API.MathTools;
 namespace Vintagestory.API.Common
 {
     public enum EnumItemClass { Block, Item }
-    public enum EnumHandHandling { NotHandled, Handled, PreventDefault, PreventDefaultAction, PreventDefaultAnimation, PreventSubsequent }
+    public enum EnumHandHandling { NotHandled, Handled, PreventDefault, PreventDefaultAction, PreventDefaultAnimation }
     public enum EnumMergePriority { AutoMerge, DirectMerge, ConfirmedMerge }
 
     public abstract class CollectibleObject
