@@ -255,6 +255,7 @@ public class SettlementHudTransformer : IWidgetTransformer
         public override void InitState()
         {
             base.InitState();
+            _visible = Widget.Model.HudVisible;
             Widget.Model.AddListener(OnModelChanged);
         }
 
