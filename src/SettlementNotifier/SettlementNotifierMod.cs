@@ -966,7 +966,7 @@ namespace belvarex.SettlementNotifier
                 .WithArgs(api.ChatCommands.Parsers.OptionalFloat("blocks"))
                 .HandleWith(args =>
                 {
-                    if (args.ArgCount > 0)
+                    if (!args.Parsers[0].IsMissing)
                     {
                         // A given distance is clamped to 8..512, so 1000 becomes 512 and 2 becomes
                         // 8. With no argument the command only reports the current value.

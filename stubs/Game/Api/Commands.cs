@@ -11,6 +11,8 @@ namespace Vintagestory.API.Common
         string TryParse(Queue<string> words, Caller caller, out object value);
         /// <summary>The value the last parse gave.</summary>
         object GetValue();
+        /// <summary>Whether the last parse found no word for this argument.</summary>
+        bool IsMissing { get; }
     }
 
     public partial class ArgParser(string name, bool mandatory, Func<Queue<string>, Caller, (object, string)> parse) : ICommandArgumentParser
@@ -19,9 +21,11 @@ namespace Vintagestory.API.Common
         public bool IsMandatoryArg => mandatory;
         private object last;
         public object GetValue() => last ?? Default;
+        public bool IsMissing { get; private set; }
         public string TryParse(Queue<string> words, Caller caller, out object value)
         {
             value = last = null;
+            IsMissing = words.Count == 0;
             if (words.Count == 0) return mandatory ? "Missing argument " + name : null;
             var (v, err) = parse(words, caller);
             value = last = v;
@@ -163,7 +167,6 @@ namespace Vintagestory.API.Common
                 var err = Args[i].TryParse(words, callargs.Caller, out results[i]);
                 if (err != null) { onCommandComplete(TextCommandResult.Error(err, "invalidargs")); return; }
                 if (results[i] == null && Args[i] is ArgParser ap) results[i] = ap.Default;
-                else callargs.ArgCount++;
             }
             callargs.Parsers = Args;
             callargs.ParserResults = results;

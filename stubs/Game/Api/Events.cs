@@ -105,8 +105,6 @@ namespace Vintagestory.API.Common
         public CmdArgs RawArgs;
         public ICommandArgumentParser[] Parsers = [];
         public object[] ParserResults = [];
-        /// <summary>How many of the arguments the caller actually typed.</summary>
-        public int ArgCount;
         public object this[int index] => index < ParserResults.Length ? ParserResults[index] : null;
         public object LastArg => ParserResults.Length > 0 ? ParserResults[^1] : null;
     }
