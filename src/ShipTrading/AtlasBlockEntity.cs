@@ -62,8 +62,11 @@ public class AtlasBlockEntity : BlockEntity
     public AtlasBlockEntity()
     {
         // Registered on both sides; the ticker skips server instances by checking Api.Side.
-        AmbientSources.Add(this);
-        LiveAtlases.Add(this);
+        lock (AmbientSources)
+        {
+            AmbientSources.Add(this);
+            LiveAtlases.Add(this);
+        }
     }
 
     public override void Initialize(ICoreAPI api)
@@ -143,7 +146,13 @@ public class AtlasBlockEntity : BlockEntity
     internal static int PurgeViewerEverywhere(string playerUid)
     {
         int released = 0;
-        foreach (AtlasBlockEntity atlas in LiveAtlases.ToArray())
+        AtlasBlockEntity[] atlases;
+        lock (AmbientSources)
+        {
+            atlases = LiveAtlases.ToArray();
+        }
+
+        foreach (AtlasBlockEntity atlas in atlases)
         {
             if (atlas.RemoveViewer(playerUid))
             {
@@ -237,6 +246,16 @@ public class AtlasBlockEntity : BlockEntity
             null,
             400,
             400);
+        System.Threading.Timer timer = _ambientTimer;
+        capi.Event.LeftWorld += () => timer.Dispose();
+    }
+
+    static AtlasBlockEntity[] SnapshotAmbient()
+    {
+        lock (AmbientSources)
+        {
+            return AmbientSources.ToArray();
+        }
     }
 
     static void AmbientTick()
@@ -251,7 +270,7 @@ public class AtlasBlockEntity : BlockEntity
         EntityPlayer player = _ambientApi?.World?.Player?.Entity;
         if (player == null)
         {
-            foreach (AtlasBlockEntity atlas in AmbientSources.ToArray())
+            foreach (AtlasBlockEntity atlas in SnapshotAmbient())
             {
                 atlas.StopAmbient();
             }
@@ -260,7 +279,7 @@ public class AtlasBlockEntity : BlockEntity
         }
 
         Vec3d playerPos = player.Pos.XYZ;
-        foreach (AtlasBlockEntity atlas in AmbientSources.ToArray())
+        foreach (AtlasBlockEntity atlas in SnapshotAmbient())
         {
             if (atlas.Api is not { Side: EnumAppSide.Client })
             {
@@ -334,7 +353,10 @@ public class AtlasBlockEntity : BlockEntity
     {
         // Unlike StopAmbient, this stops at once, disposes, and removes the entity from the ticker
         // list.
-        AmbientSources.Remove(this);
+        lock (AmbientSources)
+        {
+            AmbientSources.Remove(this);
+        }
         if (_ambient != null && !_ambient.IsDisposed)
         {
             _ambient.Stop();
@@ -367,7 +389,10 @@ public class AtlasBlockEntity : BlockEntity
     void DropState()
     {
         // All three teardown overrides route here before calling base.
-        LiveAtlases.Remove(this);
+        lock (AmbientSources)
+        {
+            LiveAtlases.Remove(this);
+        }
         _viewers.Clear();
         DropAmbient();
     }
