@@ -64,6 +64,9 @@ public class ShipTradingModSystem : ModSystem
     // Concurrent reloads are bounded; packet throttling alone lets many players
     // consume every DB connection and server thread at once.
     private int _reloadsInFlight;
+    // bumped whenever this file may have changed the manager's state; an atlas
+    // reload applies its rows only when nothing changed since it started.
+    private int _stateVersion;
 
     // Client catalog-admin state: staged edits, the open screen.
     private readonly CatalogAdminModel _catalogModel = new();
@@ -364,6 +367,7 @@ public class ShipTradingModSystem : ModSystem
         var departed = _manager.DepartDueVoyages();
         var resolved = _manager.ResolveDueOrders();
         if (departed.Count == 0 && resolved.Count == 0) return;
+        _stateVersion++;
         // the players to notify: the order's owner plus the ship's owner (the
         // cut's recipient).
         var touched = new HashSet<string>();
@@ -996,6 +1000,7 @@ public class ShipTradingModSystem : ModSystem
         _reloadsInFlight++;
 
         var sapi = _sapi;
+        var version = _stateVersion;
 
         // the reads run off the main thread; the result is applied on it, and
         // only if the manager was not rebuilt meanwhile.
@@ -1019,8 +1024,10 @@ public class ShipTradingModSystem : ModSystem
                     // reads were in flight.
                     if (_manager != manager) return;
                     // the rows read back go through the same Initialize used at load, so the
-                    // reload applies to the manager as a whole, not only to the requesting player.
-                    manager.Initialize(ships, orders, logs, market);
+                    // reload applies to the manager as a whole, not only to the requesting player;
+                    // it is skipped when the state changed in memory while the reads ran.
+                    if (_stateVersion == version)
+                        manager.Initialize(ships, orders, logs, market);
                     // the player may have left while the reads ran; then no packet is sent.
                     if (OnlinePlayer(uid) is IServerPlayer p) SendState(p, true);
                 }, "shiptrading-reload-state");
@@ -1093,6 +1100,8 @@ public class ShipTradingModSystem : ModSystem
     internal void SendState(IServerPlayer player, bool openScreen)
     {
         if (_manager == null || _sapi == null) return;
+        // every change made through the packet handlers ends with a refresh send.
+        if (!openScreen) _stateVersion++;
         var packet = AtlasSnapshotBuilder.Build(_manager, _config, player, openScreen);
         _sapi.Network.GetChannel(Channel).SendPacket(packet, player);
     }
