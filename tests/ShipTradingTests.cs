@@ -86,6 +86,17 @@ public class ShipTradingTests
     }
 
     [Fact]
+    public void RouteOfAPortWithoutAPinCanBeSelectedAndBooked()
+    {
+        using var h = Harbor();
+        Configure(h, c => Route(c, "grain-run")["PortId"] = "farisle");
+        h.Run("/shiptrading givedoc coastal grain-run");
+        h.Run("use 0 1 0", "click Routes");
+        var booked = h.Run("click Зерновой рейс", "click Book voyage");
+        Assert.Contains(booked, l => l.Contains("route=grain-run") && l.Contains("booked by uid-player"));
+    }
+
+    [Fact]
     public void CargoLoadsIntoTheLotAndCancelRefundsIt()
     {
         using var h = Harbor();

@@ -121,8 +121,8 @@ public class RoutesPage : StatefulWidget
             // Keeps the previous selection if it is still visible and unlocked, otherwise takes
             // the first unlocked visible route; locked routes are never selected. Because
             // VisibleRoutes sorts unlocked routes first and then by tier, the fallback is the
-            // lowest-tier unlocked route. Routes from the other section are not matched here.
-            var selected = visible.FirstOrDefault(r => r.Id == _selectedRouteId && r.Unlocked)
+            // lowest-tier unlocked route. Routes from the other section are matched as well.
+            var selected = visible.Concat(other).FirstOrDefault(r => r.Id == _selectedRouteId && r.Unlocked)
                 ?? visible.FirstOrDefault(r => r.Unlocked);
             // Written back so the card highlight in Cards matches the dossier shown in the chart
             // pane.
