@@ -185,9 +185,9 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
             {
                 var composited = new SKBitmap(width, height, bitmap.ColorType, SKAlphaType.Premul);
                 using var canvas = new SKCanvas(composited);
-                // Scaling y by -1 about (0, height) turns the rows upside down within the same
+                // Scaling y by -1 about (0, height / 2) turns the rows upside down within the same
                 // box.
-                if (mirrored) canvas.Scale(1, -1, 0, height);
+                if (mirrored) canvas.Scale(1, -1, 0, height / 2f);
                 // A white paint carrying only alpha multiplies each pixel's alpha by that value,
                 // so 0.5 draws the image at half opacity.
                 using var paint = new SKPaint { Color = new SKColor(255, 255, 255, (byte) Math.Clamp(alpha * 255, 0f, 255f)) };
