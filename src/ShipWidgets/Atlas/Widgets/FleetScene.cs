@@ -476,7 +476,7 @@ half4 main(float2 p) {
                 var desired = ScaleBucketFor(CoverScale);
                 // Starts a load when nothing is shown or loading, or when a resize moved the scale
                 // bucket of the live bundle.
-                if ((_live == null && _pending == null && !_loading) || (_live != null && Math.Abs(desired - _scaleBucket) > 0.001f))
+                if ((_live == null && _pending == null && !_loading) || (_live != null && _pending == null && !_loading && Math.Abs(desired - _scaleBucket) > 0.001f))
                     RestartLoad();
                 Bundle swap;
                 // Taken under the lock so the loader cannot replace it mid-swap; a bundle without
@@ -734,7 +734,7 @@ half4 main(float2 p) {
                         var frames = new List<SKImage>(kept);
                         for (var i = 0; i < mz.Frames; i += stride)
                         {
-                            token.ThrowIfCancellationRequested();
+                            if (token.IsCancellationRequested) { foreach (var x in frames) x.Dispose(); b.Dispose(); return; }
                             var f = MakeImage($"{root}/zone_{i:00}.webp", bucket);
                             // A missing or corrupt frame stops the loop; the count check below
                             // then drops all frames so none play partially.
