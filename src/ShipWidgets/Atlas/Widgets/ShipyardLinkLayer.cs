@@ -51,7 +51,12 @@ public class ShipyardLinkLayer(IReadOnlyList<ShipyardLinkData> links) : RenderOb
     /// </summary>
     public IReadOnlyList<ShipyardLinkData> Links { get; } = links;
 
-    public override RenderObject CreateRenderObject() => new RenderLinkLayer();
+    public override RenderObject CreateRenderObject()
+    {
+        var ro = new RenderLinkLayer();
+        ro.Update(Links);
+        return ro;
+    }
 
     /// <summary>
     /// The cast holds because the framework passes back the box that CreateRenderObject made.
