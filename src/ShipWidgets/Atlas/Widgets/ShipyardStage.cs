@@ -91,8 +91,8 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
         public ShipyardStage(Widget child, Vector2? fitSize = null) : base(null)
         {
             Child = child;
-            // Falls back to the same 1436 by 1180 that the viewport's content size and the
-            // centring maths use.
+            // Falls back to 1436 by 1180 when no size is given; the viewport's content size and
+            // the centring maths use this size.
             FitSize = fitSize ?? new Vector2(1436, 1180);
         }
 
@@ -188,7 +188,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                     {
                         new ShipyardViewport(
                             child: Widget.Child!,
-                            contentSize: new Vector2(1436, 1180),
+                            contentSize: Widget.FitSize,
                             scale: scale,
                             offset: pan,
                             onRenderObject: ro => _viewportRo = ro),
@@ -212,7 +212,6 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                     onTapDown: e =>
                     {
                         _dragging = true;
-                        _userAdjusted = true;
                         _dragStart = new Vector2(e.X, e.Y);
                         // Captures the pan of this build; the drag works from this start value
                         // rather than accumulating deltas.
@@ -231,7 +230,11 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                         // A pointer move of (40, -10) since tap-down puts the content 40 pixels
                         // right and 10 up from where it started.
                         Vector2 delta = new Vector2(e.X, e.Y) - _dragStart;
-                        SetState(() => _pan = _panStart + delta);
+                        SetState(() =>
+                        {
+                            _userAdjusted = true;
+                            _pan = _panStart + delta;
+                        });
                     },
                     onScroll: e =>
                     {
@@ -300,7 +303,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
 
             private float EffectiveScale(Vector2 size) => FitScale(size) * _zoom;
 
-            private static Gradient ParallaxBackdrop(Vector2 size, float scale, Vector2 pan)
+            private Gradient ParallaxBackdrop(Vector2 size, float scale, Vector2 pan)
             {
                 if (size.X <= 0 || size.Y <= 0)
                     return NightBackdrop;
@@ -319,17 +322,17 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
             /// Centres the scaled content, with 36 pixels taken off the height; a 1468 by 1248
             /// stage at scale 1 gives (16, 16).
             /// </summary>
-            private static Vector2 CenteredPan(Vector2 size, float scale) =>
+            private Vector2 CenteredPan(Vector2 size, float scale) =>
                 new Vector2(
-                    (size.X - (1436 * scale)) / 2f,
-                    (size.Y - 36 - (1180 * scale)) / 2f);
+                    (size.X - (base.Widget.FitSize.X * scale)) / 2f,
+                    (size.Y - 36 - (base.Widget.FitSize.Y * scale)) / 2f);
 
             private void ZoomTowardCursor(PointerEvent e, Vector2 size)
             {
                 // Maps the pointer through the viewport's inverse transform into unscaled content
                 // coordinates; before any viewport exists it pivots on the content centre.
                 Vector2 pivot = _viewportRo?.GlobalToLocal(new Vector2(e.X, e.Y))
-                    ?? new Vector2(1436 / 2f, 1180 / 2f);
+                    ?? base.Widget.FitSize / 2f;
                 // A positive wheel delta zooms in; any other value, including zero, zooms out.
                 ZoomAbout(pivot, e.Delta > 0 ? ZoomStep : 1 / ZoomStep, size);
             }
