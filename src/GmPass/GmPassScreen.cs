@@ -534,26 +534,16 @@ namespace belvarex.GmPass
                         Widget.OnSubmitted,
                         _ => Widget.OnChanged())));
 
-                // The hint is added only while the box is empty, on top of the TextField.
-                // IgnorePointer lets clicks on the hint reach the field below.
-                if (Widget.Controller.Text.Length == 0)
-                {
-                    children.Add(new IgnorePointer(true,
-                        new Positioned(0, 0, 0, 0,
-                            child: new Padding(EdgeInsets.Only(TextInset, 0, TextInset, 0),
-                                child: new Align(Alignment.CenterLeft,
-                                    new Text(Widget.Hint,
-                                        Face with { Color = AtlasPalette.VellumMuted }))))));
-                }
-                else
-                {
-                    children.Add(new IgnorePointer(true,
-                        new Positioned(0, 0, 0, 0,
-                            child: new Padding(EdgeInsets.Only(TextInset, 0, TextInset, 0),
-                                child: new Align(Alignment.CenterLeft,
-                                    new Text(new string('*', Widget.Controller.Text.Length),
-                                        Face with { Color = AtlasPalette.Vellum }))))));
-                }
+                // Over the TextField, whose own text is transparent, lies the hint while the box is
+                // empty and one star per character otherwise. IgnorePointer lets clicks on it reach
+                // the field below.
+                int typed = Widget.Controller.Text.Length;
+                children.Add(new IgnorePointer(true,
+                    new Positioned(0, 0, 0, 0,
+                        child: new Padding(EdgeInsets.Only(TextInset, 0, TextInset, 0),
+                            child: new Align(Alignment.CenterLeft,
+                                new Text(typed == 0 ? Widget.Hint : new string('*', typed),
+                                    Face with { Color = typed == 0 ? AtlasPalette.VellumMuted : AtlasPalette.Vellum }))))));
 
                 // The fixed 40 height gives the Stack its size, and both Positioned layers fill
                 // it.

@@ -146,13 +146,7 @@ public class AtlasBlockEntity : BlockEntity
     internal static int PurgeViewerEverywhere(string playerUid)
     {
         int released = 0;
-        AtlasBlockEntity[] atlases;
-        lock (AmbientSources)
-        {
-            atlases = LiveAtlases.ToArray();
-        }
-
-        foreach (AtlasBlockEntity atlas in atlases)
+        foreach (AtlasBlockEntity atlas in Snapshot(LiveAtlases))
         {
             if (atlas.RemoveViewer(playerUid))
             {
@@ -250,11 +244,12 @@ public class AtlasBlockEntity : BlockEntity
         capi.Event.LeftWorld += () => timer.Dispose();
     }
 
-    static AtlasBlockEntity[] SnapshotAmbient()
+    // Both lists are guarded by the AmbientSources lock, since server and client threads change them.
+    static AtlasBlockEntity[] Snapshot(List<AtlasBlockEntity> list)
     {
         lock (AmbientSources)
         {
-            return AmbientSources.ToArray();
+            return list.ToArray();
         }
     }
 
@@ -270,7 +265,7 @@ public class AtlasBlockEntity : BlockEntity
         EntityPlayer player = _ambientApi?.World?.Player?.Entity;
         if (player == null)
         {
-            foreach (AtlasBlockEntity atlas in SnapshotAmbient())
+            foreach (AtlasBlockEntity atlas in Snapshot(AmbientSources))
             {
                 atlas.StopAmbient();
             }
@@ -279,7 +274,7 @@ public class AtlasBlockEntity : BlockEntity
         }
 
         Vec3d playerPos = player.Pos.XYZ;
-        foreach (AtlasBlockEntity atlas in SnapshotAmbient())
+        foreach (AtlasBlockEntity atlas in Snapshot(AmbientSources))
         {
             if (atlas.Api is not { Side: EnumAppSide.Client })
             {
