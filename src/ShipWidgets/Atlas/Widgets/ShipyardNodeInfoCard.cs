@@ -101,8 +101,8 @@ public class ShipyardNodeInfoCard : StatefulWidget
             var bought = ship.IsNodeBought(node.Id);
             var preCheck = ShipyardNodeReason.Gate(ship, node, Widget.AllNodes, Widget.ReadOnly);
             // Status priority: bought nodes read "Acquired". Otherwise, any gate result other than
-            // Ready shows ShipyardNodeReason.Text for that gate. Only a Ready node reads
-            // "Available for purchase".
+            // None shows ShipyardNodeReason.Text for that gate. Only a node with no gate reads
+            // "Hold to buy".
             var status = bought
                 ? Vintagestory.API.Config.Lang.Get("belvarex:shiptrading-gui-sy-acquired")
                 : preCheck != ShipyardNodeGate.None
