@@ -288,7 +288,7 @@ namespace belvarex.SettlementNotifier {
             _runeTexture?.Dispose();
         }
 
-        private bool rv() {
+        private bool OnReloadShader() {
             LoadShader();
             return true;
         }

@@ -32,8 +32,8 @@ public class NotifierBlock : Block
         // that tier's block and falls back to this block's radius if that block or its attributes
         // are missing.
         if (variant == null || variant == VariantOf(this)) return Attributes["radius"].AsInt();
-        var own = world.GetBlock(CodeWithVariant("tier", variant))?.Attributes?["radius"].AsInt();
-        return own ?? Attributes["radius"].AsInt();
+        var variantRadius = world.GetBlock(CodeWithVariant("tier", variant))?.Attributes?["radius"].AsInt();
+        return variantRadius ?? Attributes["radius"].AsInt();
     }
 
     /// <summary>Решение о размещении для предмета игрока.</summary>
@@ -95,14 +95,14 @@ public class NotifierBlock : Block
             {
                 // The active hotbar stack is what the player is placing, and its decision's
                 // variant sets the radius used below.
-                var own = Decide(byPlayer, byPlayer.InventoryManager?.ActiveHotbarSlot?.Itemstack);
-                if (own.Kind == PlacementKind.Refuse)
+                var decision = Decide(byPlayer, byPlayer.InventoryManager?.ActiveHotbarSlot?.Itemstack);
+                if (decision.Kind == PlacementKind.Refuse)
                 {
                     failureCode = "notifier-refused";
-                    Mod.SendRefusal(byPlayer, own.Refusal);
+                    Mod.SendRefusal(byPlayer, decision.Refusal);
                     return false;
                 }
-                variant = own.Variant;
+                variant = decision.Variant;
             }
         }
         else if (NotifierTiers.IsAutomatedVariant(VariantOf(this)))
@@ -112,12 +112,12 @@ public class NotifierBlock : Block
             return base.CanPlaceBlock(world, byPlayer, blockSel, ref failureCode);
         }
 
-        int distance = RadiusOf(world, variant);
+        int radius = RadiusOf(world, variant);
 
         var position = blockSel.Position;
         // Each registered marker is tested with its own radius against the candidate's radius, and
         // entries without a position are skipped; Refusal yields null when nothing overlaps.
-        var blocked = NotifierSpacing.Refusal(Mod.Registry.GetAll().Exists(entity => entity?.Pos != null && NotifierSpacing.Overlaps(entity.Pos.X, entity.Pos.Z, position.X, position.Z, entity.Radius, distance)));
+        var blocked = NotifierSpacing.Refusal(Mod.Registry.GetAll().Exists(entity => entity?.Pos != null && NotifierSpacing.Overlaps(entity.Pos.X, entity.Pos.Z, position.X, position.Z, entity.Radius, radius)));
         if (blocked != null)
         {
             // Only the server sets the failure code and messages the player; the client just

@@ -76,11 +76,11 @@ public static class NotifierReconcile
 {
     public static ReconcilePlan Plan(string currentVariant, NameState name, NotifierSettlement settlement)
     {
-        string? text = NotifierTiers.VariantForSettlementType(settlement.Type);
+        string? variant = NotifierTiers.VariantForSettlementType(settlement.Type);
         // TargetVariant is null when the type has no variant or already matches the current one,
         // so null means no variant change.
-        string? target = text != null && !string.Equals(text, currentVariant, StringComparison.Ordinal)
-            ? text
+        string? target = variant != null && !string.Equals(variant, currentVariant, StringComparison.Ordinal)
+            ? variant
             : null;
         return new ReconcilePlan(target, NameSync.OnSiteName(name, settlement.Name));
     }

@@ -251,7 +251,7 @@ public class SettlementHudTransformer : IWidgetTransformer
         /// Set only after a fade-out finishes. Together with a false _visible, it lets Build drop
         /// the label entirely.
         /// </summary>
-        bool _animatioEnd;
+        bool _animationEnded;
         public override void InitState()
         {
             base.InitState();
@@ -263,7 +263,7 @@ public class SettlementHudTransformer : IWidgetTransformer
         {
             // Any model change clears the end flag first, so a label that was reduced to an empty
             // box is rebuilt and can fade back in.
-            _animatioEnd = false;
+            _animationEnded = false;
             SetState(() => _visible = Widget.Model.HudVisible);
         }
 
@@ -271,7 +271,7 @@ public class SettlementHudTransformer : IWidgetTransformer
         {
             // Both conditions are needed, because a label that is only hidden must still render so
             // its one-second fade-out can play.
-            if (!_visible && _animatioEnd)
+            if (!_visible && _animationEnded)
             {
                 return new SizedBox();
             }
@@ -284,7 +284,7 @@ public class SettlementHudTransformer : IWidgetTransformer
             Action onEnd = () =>
             {
                 if (!_visible)
-                    SetState(() => _animatioEnd = true);
+                    SetState(() => _animationEnded = true);
             };
             var style = new BoxStyle();
             var scheme = Theme.Of(ctx).ColorScheme;
