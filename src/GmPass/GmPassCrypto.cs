@@ -201,18 +201,18 @@ public static class GmPassCrypto
     {
         // The newline is the separator TryOpenEnvelope splits on; base64 text from Convert
         // contains no newline, so the first one always ends the nonce.
-        var sealed_ = Encoding.UTF8.GetBytes(nonce + "\n" + password);
+        var plaintext = Encoding.UTF8.GetBytes(nonce + "\n" + password);
         var sessionKey = RandomNumberGenerator.GetBytes(AesKeyBytes);
         // AesGcm.NonceByteSizes.MaxSize is 12 bytes, the only IV size AesGcm accepts, and a new IV
         // is drawn on every call.
         var iv = RandomNumberGenerator.GetBytes(AesGcm.NonceByteSizes.MaxSize);
-        var ciphertext = new byte[sealed_.Length];
+        var ciphertext = new byte[plaintext.Length];
         var tag = new byte[AesTagBytes];
         try
         {
             using (var aes = new AesGcm(sessionKey, AesTagBytes))
             {
-                aes.Encrypt(iv, sealed_, ciphertext, tag);
+                aes.Encrypt(iv, plaintext, ciphertext, tag);
             }
             using var rsa = LoadPublicKey(publicKeyBase64);
             var wrapped = rsa.Encrypt(sessionKey, RSAEncryptionPadding.OaepSHA256);
@@ -228,7 +228,7 @@ public static class GmPassCrypto
         {
             // Zeroise the per-packet session key and the plaintext it sealed.
             CryptographicOperations.ZeroMemory(sessionKey);
-            CryptographicOperations.ZeroMemory(sealed_);
+            CryptographicOperations.ZeroMemory(plaintext);
         }
     }
 }

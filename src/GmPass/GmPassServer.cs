@@ -600,7 +600,7 @@ namespace belvarex.GmPass
             // The proposed half carries the typed password for unlock and enrolment, and the new
             // password for rotation.
             var plain = ToEnvelope(packet, proposed: true);
-            if (!GmPassCrypto.TryOpenEnvelope(_store.PrivateKey, nonce, plain, out var current))
+            if (!GmPassCrypto.TryOpenEnvelope(_store.PrivateKey, nonce, plain, out var proposed))
             {
                 // Stale nonce or a tampered packet. No counter: a client cannot
                 // burn an attempt by sending envelopes it never saw.
@@ -612,7 +612,7 @@ namespace belvarex.GmPass
 
             if (currentMode == GmPassMode.Rotate)
             {
-                HandleRotation(player, account, packet, nonce, current, now);
+                HandleRotation(player, account, packet, nonce, proposed, now);
                 return;
             }
 
@@ -620,19 +620,19 @@ namespace belvarex.GmPass
             {
                 // Validates the new password against the policy, passing the player name and the
                 // server name to the rules.
-                var reason = GmPassRules.ValidatePassword(current, player.PlayerName, _api.Server.Config.ServerName, _policy);
+                var reason = GmPassRules.ValidatePassword(proposed, player.PlayerName, _api.Server.Config.ServerName, _policy);
                 if (reason != null)
                 {
                     Answer(player, GmPassOutcome.Policy, reason, nonce);
                     return;                      // freely retryable, client keeps its nonce
                 }
-                Enroll(player, account, current, now);
+                Enroll(player, account, proposed, now);
                 return;
             }
 
             // Compares against the stored salt and hash. A mismatch goes through RegisterFailure,
             // which may lock the account out.
-            if (!GmPassCrypto.Verify(current, account.Salt, account.Hash))
+            if (!GmPassCrypto.Verify(proposed, account.Salt, account.Hash))
             {
                 RegisterFailure(player, account, now);
                 return;
