@@ -599,8 +599,7 @@ namespace belvarex.GmPass
 
             // The proposed half carries the typed password for unlock and enrolment, and the new
             // password for rotation.
-            var plain = ToEnvelope(packet, proposed: true);
-            if (!GmPassCrypto.TryOpenEnvelope(_store.PrivateKey, nonce, plain, out var proposed))
+            if (!GmPassCrypto.TryOpenEnvelope(_store.PrivateKey, nonce, ToEnvelope(packet, proposed: true), out var proposed))
             {
                 // Stale nonce or a tampered packet. No counter: a client cannot
                 // burn an attempt by sending envelopes it never saw.

@@ -165,14 +165,13 @@ public class SettlementNameDialog : GuiDialogBlockEntityBase
                 ButtonVariant.Primary,
                 _ => OnSave()));
             var title = Widget.Guild ? "Название гильдии" : "Настройка поселения";
-            var OnClose = Widget.OnClose;
             var content = new Container(new BoxStyle
             {
                 Color = Theme.Of(ctx).ColorScheme.Background
             }, new Padding(EdgeInsets.All(16), new Column(12, children: children)));
             // The frame's close control calls the same OnClose as Save, so both paths end in
             // TryClose.
-            return new WindowFrame(title, content, OnClose);
+            return new WindowFrame(title, content, Widget.OnClose);
         }
 
         /// <summary>
