@@ -43,10 +43,10 @@ public static class MarketPricing
         }
 
         // a per-resource saturation volume overrides the market's own
-        double small = resource.SaturationVolume ?? market.SaturationVolume;
+        double saturation = resource.SaturationVolume ?? market.SaturationVolume;
         // A saturation volume that is zero, negative or not finite turns the halving off, so any
         // nonzero volume quotes the full base price.
-        double excess = small > 0 && double.IsFinite(small) ? volume / small : 0.0;
+        double excess = saturation > 0 && double.IsFinite(saturation) ? volume / saturation : 0.0;
         double raw;
         if (volume < 0.0001)
         {
@@ -75,14 +75,14 @@ public static class MarketPricing
         max = Math.Min(max, MaxPrice);
         // When MaxPrice has pushed the ceiling below the floor, the ceiling wins, so Clamp always
         // gets a lower bound no higher than its upper one.
-        double fin = Math.Min(floor, max);
+        double lowerBound = Math.Min(floor, max);
         if (double.IsNaN(raw))
         {
-            raw = fin;
+            raw = lowerBound;
         }
 
         // take the ceiling so the integer price covers the quote
-        double price = (int)Math.Ceiling(Math.Clamp(raw, fin, max));
+        double price = (int)Math.Ceiling(Math.Clamp(raw, lowerBound, max));
         return RoundToSignificantDigits((int)price);
     }
 
