@@ -60,14 +60,14 @@ public sealed class VoyageResolver
         bool privateShip = ship is { IsImperial: false };
         // Wear is the missing fraction of a track, so a hull at 0.7 gives 0.3. Hull wear feeds the
         // wreck, loss and breakdown chances, while crew wear feeds only the failure chance.
-        float wear  = privateShip ? 1f - ship!.Hull : 0f;
-        float wear2 = privateShip ? 1f - ship!.Crew : 0f;
+        float hullWear = privateShip ? 1f - ship!.Hull : 0f;
+        float crewWear = privateShip ? 1f - ship!.Crew : 0f;
 
         // ---------- Один бросок риска на всю группу партий ----------
         float failChance = (route?.BaseFailChance ?? 0.15f)
                          * policy.FailChanceMult
                          + mods.FailChanceDelta     // узлы/спецы (может быть + или −)
-                         + wear2 * _config.WearFailScale;
+                         + crewWear * _config.WearFailScale;
         // Example: base 0.15 with policy multiplier 1, no node delta, crew at 0.8 and
         // WearFailScale 0.5 gives 0.15 + 0.1 = 0.25. The node floor is applied after this clamp,
         // so it can still lift the chance.
@@ -79,12 +79,12 @@ public sealed class VoyageResolver
 
         bool failed  = _rng() < failChance;
         bool wrecked = failed
-                    && _rng() < (_config.WreckChanceOnFail + wear * _config.WearWreckScale)
+                    && _rng() < (_config.WreckChanceOnFail + hullWear * _config.WearWreckScale)
                     && privateShip;   // крушение — только у частного судна
 
         // Доля потери на группу при провале без крушения, если хоть одна партия без страховки.
         float groupLossRatio = failed && !wrecked && orders.Any(o => !o.Insured)
-            ? Math.Clamp(0.4f + (float)_rng() * 0.2f + wear * _config.WearLossScale, 0f, 0.9f)
+            ? Math.Clamp(0.4f + (float)_rng() * 0.2f + hullWear * _config.WearLossScale, 0f, 0.9f)
             : 0f;
 
         foreach (var order in orders)
@@ -132,7 +132,7 @@ public sealed class VoyageResolver
             // Как у failChance: износ до старта усиливает риск поломки в пути.
             float breakdownChance = _config.BreakdownBaseChance * policy.BreakdownChanceMult
                                   + mods.BreakdownChanceDelta
-                                  + wear * _config.WearBreakdownScale;
+                                  + hullWear * _config.WearBreakdownScale;
             // The chance uses wear from before this voyage, because the wear steps run after it.
             // DisableBreakdown overrides any positive sum.
             breakdownChance = Math.Clamp(breakdownChance, 0f, 0.9f);
