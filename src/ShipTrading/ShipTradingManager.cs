@@ -921,14 +921,14 @@ public partial class ShipTradingManager
         }
         // Loadout and policy scale the whole sale, contract bonus included, before tax.
         total = (long)Math.Floor(total * mods.PayoutMultiplier * policy.PayoutMult);
-        var imperial = (int)Math.Floor(total * (1d - _config.Market.ImperialTax));
+        var postTax = (int)Math.Floor(total * (1d - _config.Market.ImperialTax));
         // The owner's share is taken from the post-tax total, converted separately into coin
         // stacks and merged into the ship's earnings. The booker receives the rest as coins.
-        var share = OwnerShare(ship, succeeded, imperial);
+        var share = OwnerShare(ship, succeeded, postTax);
         if (share > 0) {
             foreach (var coin in ConvertToCurrency(share)) MergeStack(ship!.AccumulatedEarnings, coin);
         }
-        return ConvertToCurrency(imperial - share);
+        return ConvertToCurrency(postTax - share);
     }
 
     /// <summary>The owner's cut of a successful voyage's post-tax coin on a player ship.</summary>
