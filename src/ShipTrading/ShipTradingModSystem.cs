@@ -420,11 +420,11 @@ public class ShipTradingModSystem : ModSystem
         var (_, allowedRoutes) = ScanTradeDocs(player);
         // a "*" on any carried doc covers every route; the manager receives only this flag, not
         // the docs themselves.
-        bool book = allowedRoutes.Contains("*") || allowedRoutes.Contains(packet.RouteId ?? "");
+        bool routeUnlocked = allowedRoutes.Contains("*") || allowedRoutes.Contains(packet.RouteId ?? "");
         // the manager takes the cargo through the TryTakeAll callback and returns a lang key on
         // failure, null on success.
         var error = _manager.BookOrder(
-            player.PlayerUID, packet.RouteId ?? "", shipId, (VoyagePolicy)packet.Policy, book,
+            player.PlayerUID, packet.RouteId ?? "", shipId, (VoyagePolicy)packet.Policy, routeUnlocked,
             out _, packet.Insured,
             stacks => TryTakeAll(player, stacks),
             player.PlayerName);
