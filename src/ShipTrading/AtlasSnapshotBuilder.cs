@@ -31,7 +31,7 @@ public static class AtlasSnapshotBuilder
         // One "*" entry from any document unlocks every route, whatever other ids are listed.
         bool all = allowedRoutes.Contains("*");
 
-        AtlasStatePacket packet = new()
+        return new AtlasStatePacket
         {
             OpenScreen = openScreen,
             MaxActiveOrders = config.MaxActiveOrdersPerPlayer,
@@ -59,7 +59,6 @@ public static class AtlasSnapshotBuilder
             CurrencyCopper = config.Market.CurrencyCopper,
             TierUpShipIds = manager.TakeTierUps(player.PlayerUID).Select(id => id.ToString()).ToList()
         };
-        return packet;
     }
 
     /// <summary>
