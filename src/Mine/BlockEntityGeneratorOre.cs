@@ -186,11 +186,11 @@ public class BlockEntityGeneratorOre : BlockEntity
                     {
                         Vec3d playerPos = byPlayer.Entity.Pos.XYZ;
                         Vec3d blockPos = Pos.ToVec3d().Add(0.5, 0.5, 0.5);
-                        Vec3d awayFromPlayer = playerPos.Sub(blockPos);
-                        awayFromPlayer.Normalize();
+                        Vec3d towardPlayer = playerPos.Sub(blockPos);
+                        towardPlayer.Normalize();
                         // The vector points from the block centre toward the player, giving a
                         // small push that way with half the vertical strength.
-                        entity.ServerPos.Motion.Set(awayFromPlayer.X * 0.2, awayFromPlayer.Y * 0.1, awayFromPlayer.Z * 0.2);
+                        entity.ServerPos.Motion.Set(towardPlayer.X * 0.2, towardPlayer.Y * 0.1, towardPlayer.Z * 0.2);
                     }
                 }
             }

@@ -233,11 +233,11 @@ public sealed class MineRuntime
         var parts = code.Split('-');
         if (parts.Length < 3) return drop;
 
-        var grades = GradeRank(parts[1]);
+        var dropRank = GradeRank(parts[1]);
         // Only raises the grade: "domain:ore-poor-copper-granite" with "rich" becomes
         // "domain:ore-rich-copper-granite", while a bountiful ore stays. An unknown target grade
         // ranks −1, so every drop comes back unchanged.
-        if (grades < 0 || grades >= GradeRank(grade)) return drop;
+        if (dropRank < 0 || dropRank >= GradeRank(grade)) return drop;
 
         parts[1] = grade;
         // A new MineDrop is built so the config's drop is not mutated; Attributes is shared by
