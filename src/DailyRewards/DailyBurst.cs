@@ -77,17 +77,17 @@ internal class DailyBurst : StatefulWidget
                     float length = center * (0.55f + 0.85f * p) * (i % 2 == 0 ? 1f : 0.78f);
                     // The dot diameter shrinks from 3.5 to 1.75. Half of it is subtracted from the
                     // position so each dot is centred on its point.
-                    float barLength = 3.5f * (1f - p * 0.5f);
+                    float dotSize = 3.5f * (1f - p * 0.5f);
                     sparks.Add(new Positioned(
-                        center + MathF.Cos(angle) * length - barLength / 2,
-                        center + MathF.Sin(angle) * length - barLength / 2,
+                        center + MathF.Cos(angle) * length - dotSize / 2,
+                        center + MathF.Sin(angle) * length - dotSize / 2,
                         child: new Opacity(Math.Clamp(1f - p, 0f, 1f),
                             child: new Container(new BoxStyle
                             {
-                                Width = barLength,
-                                Height = barLength,
+                                Width = dotSize,
+                                Height = dotSize,
                                 Color = AtlasPalette.GoldBright,
-                                CornerRadius = new Vector4(barLength / 2),
+                                CornerRadius = new Vector4(dotSize / 2),
                             }))));
                 }
 
