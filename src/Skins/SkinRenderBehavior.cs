@@ -183,7 +183,7 @@ public class SkinRenderBehavior : EntityBehavior
                 // texture base. The current player shape's texture is used only when neither
                 // supplied one, and a code with no source at all is left out.
                 AssetLocation loc = null;
-                if (stack.Item?.Textures != null && stack.Item.Textures.TryGetValue(code, out CompositeTexture item) && item?.Base != null) loc = item.Base;
+                if (stack.Item?.Textures != null && stack.Item.Textures.TryGetValue(code, out CompositeTexture itemTexture) && itemTexture?.Base != null) loc = itemTexture.Base;
                 if (customTextures != null && customTextures.HasAttribute(code)) loc = new AssetLocation(customTextures.GetString(code));
                 if (loc == null && entityShape.Textures != null && entityShape.Textures.TryGetValue(code, out AssetLocation shapeLoc)) loc = shapeLoc;
                 if (loc != null) resolved[code] = loc;
