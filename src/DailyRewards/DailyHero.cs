@@ -124,7 +124,7 @@ internal class DailyHero : StatelessWidget
         new RepaintBoundary(new AnimatedBuilder(Lamp, _ => new AnimatedContainer(
             new BoxStyle
             {
-                Height = 152, Gradient = AtlasUi.PanelFace(Open != null),
+                Height = DailyRewardsPageState.HeroHeight, Gradient = AtlasUi.PanelFace(Open != null),
                 Border = Border.All(1, AtlasPalette.BurnishedGold.WithAlpha(Open != null ? 0.55f : 0.28f)),
                 CornerRadius = new(6), ClipBehavior = ClipBehavior.AntiAlias,
                 BoxShadows = Open != null ? LampShadow(Lamp!.Value) : AtlasUi.RestShadow
@@ -289,7 +289,7 @@ internal class DailyHero : StatelessWidget
                 },
                 new Center(AtlasUi.Figures(day.ToString(), AtlasUi.Label with
                 {
-                    FontFamily = "EB Garamond", FontSize = size >= 56 ? 30 : size >= 40 ? 18 : 15,
+                    FontFamily = "EB Garamond", FontSize = size >= 56 ? DailyType.Display : size >= 40 ? DailyType.Figure : DailyType.Row,
                     Weight = FontWeight.Bold, Color = AtlasPalette.IronGallInk
                 }))
             )
@@ -336,7 +336,7 @@ internal class DailyHero : StatelessWidget
                 blendMode: SkiaSharp.SKBlendMode.Modulate), !dimmed),
             AtlasUi.Figures(coins.ToString(), AtlasUi.Stamped(AtlasUi.Label with
             {
-                FontFamily = "EB Garamond", FontSize = 18, Weight = FontWeight.Bold,
+                FontFamily = "EB Garamond", FontSize = DailyType.Figure, Weight = FontWeight.Bold,
                 Color = dimmed ? AtlasPalette.VellumMuted : AtlasPalette.GoldBright
             }, AtlasPalette.BurnishedGold.WithAlpha(dimmed ? 0f : 0.5f)))
         ]);
@@ -361,7 +361,7 @@ internal class DailyHero : StatelessWidget
                 CornerRadius = new(3), Padding = EdgeInsets.Ltrb(4, 0, 4, 1)
             }, AtlasUi.Figures("×" + item.Quantity, AtlasUi.Label with
             {
-                FontFamily = "EB Garamond", FontSize = 13.5f, Weight = FontWeight.Bold,
+                FontFamily = "EB Garamond", FontSize = DailyType.Note, Weight = FontWeight.Bold,
                 Color = AtlasPalette.IronGallInk
             })))
         ]));

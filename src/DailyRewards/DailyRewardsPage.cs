@@ -220,7 +220,7 @@ public class DailyRewardsPageState : State<DailyRewardsPage>
             }),
             AtlasUi.Figures($"/{total}", AtlasUi.Display with
             {
-                FontSize = 18, Color = AtlasPalette.VellumMuted,
+                FontSize = DailyType.Figure, Color = AtlasPalette.VellumMuted,
             }),
             new Expanded(new Padding(EdgeInsets.Only(left: 8), new AtlasGauge(
                 total > 0 ? (float)attended / total : 0))),

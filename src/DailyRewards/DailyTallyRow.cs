@@ -238,7 +238,7 @@ internal class DailyTallyRow : StatefulWidget
             int number = Widget.Card.DayIndex;
             TextStyle figure = AtlasUi.Label;
             figure.FontFamily = "EB Garamond";
-            figure.FontSize = 15f;
+            figure.FontSize = DailyType.Row;
             figure.Weight = FontWeight.Medium;
             figure.Color = AtlasPalette.VellumMuted;
 
@@ -290,7 +290,7 @@ internal class DailyTallyRow : StatefulWidget
 
             TextStyle figure = AtlasUi.Label;
             figure.FontFamily = "EB Garamond";
-            figure.FontSize = 15f;
+            figure.FontSize = DailyType.Row;
             figure.Weight = FontWeight.Bold;
             // Bright gold marks the claimable amount; every other day uses the muted vellum tone.
             figure.Color = open ? AtlasPalette.GoldBright : AtlasPalette.VellumMuted;
