@@ -129,7 +129,7 @@ public class DailyRewardModel : ChangeNotifier
         /// <summary>
         /// Counts the cards whose State equals 1; zero when there is no snapshot.
         /// </summary>
-        public int Available => _snapshot?.Cards.Count(c => c.State == 1) ?? 0;
+        public int Available => _snapshot?.Cards.Count(c => c.State == (int)DailyCardState.Available) ?? 0;
         public int AttendedDays => _snapshot?.AttendedDays ?? 0;
         public bool EventActive => _snapshot?.EventActive ?? false;
 
