@@ -138,8 +138,8 @@ public class GuideRootState : State<GuideRoot>
         items.Add(Reveal(index++, new MenuNavItem(Lang.Get("belvarex:servermenu-section-wiki"), "textures/icons/help.svg",
             false, () => GuideScreen.OpenUrl(Widget.Capi, "https://guidebook.example/wiki"))));
 
-        return new SizedBox(248f, null, new Padding(
-            EdgeInsets.Ltrb(16f, 16f, 12f, 16f),
+        return new SizedBox(GuideRoot.SidebarWidth, null, new Padding(
+            EdgeInsets.Ltrb(GuideRoot.SidebarPadLeft, 16f, GuideRoot.SidebarPadRight, 16f),
             new Column(
                 crossAxisAlignment: CrossAxisAlignment.Stretch,
                 mainAxisSize: MainAxisSize.Max,
