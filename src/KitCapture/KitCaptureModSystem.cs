@@ -175,7 +175,7 @@ public class KitCaptureModSystem : ModSystem
     api.ChatCommands.Create("kiticon")
       .WithDescription("Render one item icon to a PNG in the mod data folder")
       .RequiresPrivilege(Privilege.controlserver)
-      .WithArgs(api.ChatCommands.Parsers.Word("code"), api.ChatCommands.Parsers.OptionalInt("size", 128))
+      .WithArgs(api.ChatCommands.Parsers.Word("code"), api.ChatCommands.Parsers.OptionalInt("size", KitIconCapture.IconSize))
       .HandleWith(args => OnKitIconCommand(api, args));
   }
 
@@ -186,7 +186,7 @@ public class KitCaptureModSystem : ModSystem
       return TextCommandResult.Error("Specify an item or block code, e.g. game:gear-rusty.");
 
     // Falls back to 128 if the optional argument yields no int.
-    int size = (args.Parsers[1].GetValue() as int?) ?? 128;
+    int size = (args.Parsers[1].GetValue() as int?) ?? KitIconCapture.IconSize;
 
     var assetLocation = new AssetLocation(code);
     // Items are looked up first, then blocks, so a code that names both resolves to the item.

@@ -39,7 +39,7 @@ internal static class KitIconCapture
     /// and the count of shared keys whose icon did not render. <paramref name="size"/> is square.
     /// </summary>
     internal static void Capture(ICoreClientAPI capi, IReadOnlyList<ItemSlot> slots,
-        Action<List<(int[] SlotIndices, byte[] Png)>, int> onDone, int size = 128)
+        Action<List<(int[] SlotIndices, byte[] Png)>, int> onDone, int size = IconSize)
     {
         // One Group per distinct (Key, Stack), in first seen order; each group renders once and its icon is
         // shared by every listed slot.
