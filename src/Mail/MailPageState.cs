@@ -60,7 +60,7 @@ public class MailPageState : State<MailPage> {
         // The ticker comes from the mounted element's owner, so this must run in InitState after
         // base.InitState, not in a field initializer.
         _reveal = new AnimationController(TimeSpan.FromMilliseconds(620),
-            ((Element)Element).Owner.GetTickerProvider());
+            Element.Owner.GetTickerProvider());
         _reveal.Forward();
 
         // Subscribing before RequestState means a model update caused by the request still reaches
