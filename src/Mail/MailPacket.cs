@@ -51,7 +51,7 @@ public class MailEntryPacket
     public string Sender { get; set; } = "";
     public long CreatedAtUnix { get; set; }
     public long ExpiresAtUnix { get; set; }
-    /// <summary>(int)<see cref="MailState"/>.</summary>
+    /// <summary>(int)<see cref="MailEntryState"/>.</summary>
     public int State { get; set; }
     public bool Broadcast { get; set; }
     /// <summary>
