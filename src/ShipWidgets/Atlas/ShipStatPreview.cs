@@ -22,7 +22,7 @@ namespace belvarex.ShipWidgets.Atlas;
 /// Kept free of GUI types on purpose: this is the one piece of the browser a test can pin (±puffs,
 /// codenames, pacts), so every number and every exclusion lives here and the widget only paints rows.
 ///
-/// * A codename held by a live pact partner contributes nothing; the most potent survivor wins (wave 5C.8).
+/// * A codename held by a live pact partner contributes nothing; the most potent survivor wins.
 /// </summary>
 public static class ShipStatPreview
 {
