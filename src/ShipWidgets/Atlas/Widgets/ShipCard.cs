@@ -386,9 +386,9 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
 
             // Owner rules only exist for the player's own vessel; for any other, the papers are
             // used alone without an extra column.
-            List<Widget> papersAndRepair = [.. OwnHullRules(ship)];
-            Widget papersBlock = papersAndRepair.Count > 0
-                ? new Column(4, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min, [papers, .. papersAndRepair])
+            List<Widget> ownerRules = [.. OwnHullRules(ship)];
+            Widget papersBlock = ownerRules.Count > 0
+                ? new Column(4, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min, [papers, .. ownerRules])
                 : papers;
 
             // The outer container swaps panel and border colours at once on hover, while the inner
@@ -739,10 +739,10 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                 // fills 186.
                 float ruleWidth = Math.Max(0, width);
                 float share = Math.Clamp(wear, 0f, 1f);
-                float worn = ruleWidth * share;
+                float filled = ruleWidth * share;
                 return new Container(new BoxStyle { Height = 5f, Color = ink.WithAlpha(0.18f) },
                     new Align(Alignment.CenterLeft,
-                        new SizedBox(worn, 5f, new Container(new BoxStyle { Color = low ? AtlasPalette.SignalRed : ink.WithAlpha(0.85f) }))));
+                        new SizedBox(filled, 5f, new Container(new BoxStyle { Color = low ? AtlasPalette.SignalRed : ink.WithAlpha(0.85f) }))));
             }
 
             // Translation key for her tier's class name.

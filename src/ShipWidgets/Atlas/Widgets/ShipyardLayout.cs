@@ -41,11 +41,11 @@ public static class ShipyardLayout
             CenterpieceH / 2f);
         foreach (var node in nodes)
         {
-            // italf is half the node diameter scaled by 1.508. For a diameter of 100 at offset
+            // halfReach is half the node diameter scaled by 1.508. For a diameter of 100 at offset
             // (300, -200) it is 75.4, which pushes the half-extents to at least 375.4 by 275.4.
-            var italf = (ShipyardNodeWidget.GetDiameter(node) * 1.508f) / 2f;
-            extent.X = float.Max(extent.X, float.Abs(node.Position?.X ?? 0) + italf);
-            extent.Y = float.Max(extent.Y, float.Abs(node.Position?.Y ?? 0) + italf);
+            var halfReach = (ShipyardNodeWidget.GetDiameter(node) * 1.508f) / 2f;
+            extent.X = float.Max(extent.X, float.Abs(node.Position?.X ?? 0) + halfReach);
+            extent.Y = float.Max(extent.Y, float.Abs(node.Position?.Y ?? 0) + halfReach);
         }
         foreach (var (_, pos) in BranchLabels)
         {

@@ -175,8 +175,8 @@ public class ShipyardNodeInfoCard : StatefulWidget
             {
                 // A material with no stack or collectible counts as 0 owned, so a required
                 // quantity of 1 or more shows red.
-                var stack = material.Stack?.Collectible;
-                var owned = player != null && stack != null ? AtlasShipVm.CountOwned(player, stack) : 0;
+                var collectible = material.Stack?.Collectible;
+                var owned = player != null && collectible != null ? AtlasShipVm.CountOwned(player, collectible) : 0;
                 // For example, owning 3 of a required 5 gives "3/5" in SignalRed. Owning 5 or more
                 // gives BurnishedGold.
                 var have = owned >= material.Quantity;

@@ -157,15 +157,15 @@ public class ShipyardNodeLayer : StatefulWidget
 
             // Centres the 400 by 320 box on the hub. For a 1000 by 800 area, cx 500 and cy 400
             // give left 300 and top 240.
-            var w = cx - 200f;
-            var h = cy - 160f;
+            var left = cx - 200f;
+            var top = cy - 160f;
 
             // ShipImage fills its slot, so it is bounded to a central slot,
             // faded and kept off the pointer; it is added first so every
             // node and link paints above it.
             return new Positioned(
-                left: w,
-                top: h,
+                left: left,
+                top: top,
                 width: 400f,
                 height: 320f,
                 child: new IgnorePointer(

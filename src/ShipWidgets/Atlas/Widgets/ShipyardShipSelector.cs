@@ -271,7 +271,7 @@ public class ShipyardShipSelector : StatelessWidget
     {
         // The Flexible label can shrink within the badge row, so a long patent name does not push
         // the badge out.
-        var code = new List<Widget>
+        var badgeCells = new List<Widget>
         {
             AtlasUi.TierBadge(ship.Tier, MedalSize),
             new Flexible(
@@ -282,7 +282,7 @@ public class ShipyardShipSelector : StatelessWidget
         // The badge row acts as the hover trigger, and the tooltip body lists the progress,
         // next-tier and lore lines.
         return new Tooltip(
-            child: new Row(spacing: 4f, crossAxisAlignment: CrossAxisAlignment.Center, children: code),
+            child: new Row(spacing: 4f, crossAxisAlignment: CrossAxisAlignment.Center, children: badgeCells),
             tooltip: new Column(
                 spacing: 4f,
                 crossAxisAlignment: CrossAxisAlignment.Stretch,
