@@ -137,14 +137,13 @@ public class AtlasRootState : State<AtlasRoot>
         };
         // The tap handler wraps the backdrop and the pill together, so a click on either dismisses
         // the banner.
-        Widget chit = new GestureDetector(
+        return new GestureDetector(
             new Container(backdrop, new Center(new Padding(
                 EdgeInsets.Symmetric(28, 16),
                 new Container(pill, new Padding(
                     EdgeInsets.Ltrb(24, 14, 24, 14),
                     new Text(celebration ?? "", AtlasUi.Title with { Color = AtlasPalette.GoldBright })))))),
             _ => SetState(() => celebration = null));
-        return chit;
     }
 
     /// <inheritdoc />

@@ -170,7 +170,7 @@ public class ShipRegistrationScreen : GuiBase
             {
                 // The empty SetState in onChanged only forces a rebuild. On every keystroke, Build
                 // then recomputes the trimmed name, the flavor line and whether launch is enabled.
-                var field = new TextField(
+                return new TextField(
                     _nameCtrl,
                     null,
                     new TextFieldStyle
@@ -186,7 +186,6 @@ public class ShipRegistrationScreen : GuiBase
                         TextStyle = AtlasUi.Display,
                     },
                     onChanged: _ => SetState(() => { }));
-                return field;
             }
 
             /// <summary>

@@ -107,7 +107,7 @@ public class ShipsPage : StatefulWidget
                 figures.Add(AtlasUi.Figures(Lang.Get("belvarex:shiptrading-gui-ships-section-mine", mine), AtlasUi.Caption));
             if (imperial > 0)
                 figures.Add(AtlasUi.Figures(Lang.Get("belvarex:shiptrading-gui-ships-section-imperial", imperial), AtlasUi.Caption));
-            var header = new List<Widget>(3)
+            return new List<Widget>(3)
             {
                 new AtlasEnter(new Text(Lang.Get("belvarex:shiptrading-gui-tab-ships").ToUpperInvariant(),
                     AtlasUi.Stamped(AtlasUi.Headline, AtlasPalette.BurnishedGold)), rise: 14),
@@ -122,7 +122,6 @@ public class ShipsPage : StatefulWidget
                     CornerRadius = new OpenTK.Mathematics.Vector4(1)
                 })
             };
-            return header;
         }
 
         private IEnumerable<Widget> Section((string Key, List<AtlasShipVm> Ships) section, float width)

@@ -394,7 +394,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
             // The outer container swaps panel and border colours at once on hover, while the inner
             // AnimatedContainer fades its hover tint over AtlasUi.Medium with an ease-out curve.
             // The padding lives on the inner box, so the tint fills the padded area.
-            Widget board = new Container(new BoxStyle
+            return new Container(new BoxStyle
             {
                 Color = _hovered ? AtlasPalette.PanelRaised : AtlasPalette.Panel,
                 BorderColor = AtlasPalette.BurnishedGold.WithAlpha(_hovered ? 0.45f : 0.24f),
@@ -407,7 +407,6 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                 },
                 AtlasUi.Medium, Curves.EaseOutCubic,
                 child: papersBlock));
-            return board;
         }
 
         /// <summary>Her nameplate: the tier medallion, her name (in full on hover), and
@@ -527,7 +526,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                 Vector4 inkMuted = ink.WithAlpha(0.72f);
                 Vector4 tone = FleetStatus.Tone(ship.Status);
 
-                Widget paper = new Container(new BoxStyle
+                return new Container(new BoxStyle
                     {
                         Width = width,
                         Color = AtlasPalette.FreshVellum.WithAlpha(0.96f),
@@ -569,7 +568,6 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                                 TrackRow(ShipPart.Crew, inner, ink, inkMuted),
                             ]),
                         ])));
-                return paper;
             }
 
             /// <summary>Her tier as a numeral in a thin ink square.</summary>
@@ -686,10 +684,9 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                         Padding = EdgeInsets.Symmetric(4, 12),
                         Color = ink.WithAlpha(0.05f),
                     };
-                    string disabledLabel = label;
                     face = face with { Color = ink.WithAlpha(0.45f) };
                     return AtlasUi.DisabledAction(new Container(disabled,
-                        new Text(disabledLabel, face)), row.DisabledReason);
+                        new Text(label, face)), row.DisabledReason);
                 }
 
                 // The repair is only sent once the hold completes. The builder redraws the chip at
@@ -707,12 +704,11 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                             ClipBehavior = ClipBehavior.AntiAlias,
                             Gradient = InkSweep(ink, progress),
                         };
-                        string currentLabel = label;
                         TextStyle currentFace = face with
                         {
                             Color = progress > 0.55f ? AtlasPalette.FreshVellum : ink,
                         };
-                        return (Widget)new Container(style, new Text(currentLabel, currentFace));
+                        return (Widget)new Container(style, new Text(label, currentFace));
                     });
             }
 

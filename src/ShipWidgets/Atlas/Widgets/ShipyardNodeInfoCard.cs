@@ -109,7 +109,7 @@ public class ShipyardNodeInfoCard : StatefulWidget
                     ? ShipyardNodeReason.Text(preCheck, ship, node)
                     : Vintagestory.API.Config.Lang.Get("belvarex:shiptrading-gui-sy-hold");
 
-            var stack = new List<Widget>
+            var lines = new List<Widget>
             {
                 new Gui.Widgets.Basic.Text(
                     ShipTrading.ShipTradingManager.NodeName(node.Codename),
@@ -121,7 +121,6 @@ public class ShipyardNodeInfoCard : StatefulWidget
                     Vintagestory.API.Config.Lang.Get($"belvarex:shiptrading-gui-sy-branch-{node.SpecializationGroup}") + " · " + status,
                     WrappedCaption),
             };
-            var lines = stack;
             // Cost rows follow the three header lines. BuildCost yields nothing once the node is
             // bought.
             lines.AddRange(BuildCost(node, bought, player));

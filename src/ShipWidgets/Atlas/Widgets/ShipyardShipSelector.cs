@@ -298,7 +298,7 @@ public class ShipyardShipSelector : StatelessWidget
 
         // The lore key clamps the tier to 1–3: tiers above 3 reuse the tier 3 lore, and tier 0 or
         // below uses tier 1.
-        var lines = new List<Widget>
+        return new List<Widget>
         {
             new Text(TierLine(ship), AtlasUi.Caption),
             new Text(
@@ -310,8 +310,6 @@ public class ShipyardShipSelector : StatelessWidget
                 Lang.Get($"belvarex:shiptrading-gui-sy-tier-lore-{Math.Clamp(ship.Tier, 1, 3)}"),
                 AtlasUi.Caption with { Color = AtlasPalette.VellumMuted, SoftWrap = true }),
         };
-
-        return lines;
     }
 
     /// <summary>
