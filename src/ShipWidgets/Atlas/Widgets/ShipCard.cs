@@ -201,7 +201,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
         {
             base.InitState();
             // The controller runs once per SwellPeriod on the owning element's ticker.
-            _swell = new AnimationController(SwellPeriod, ((Element)Element).Owner.GetTickerProvider());
+            _swell = new AnimationController(SwellPeriod, Element.Owner.GetTickerProvider());
             // The first run is given 0.15, and each later run is given 0.
             _swell.Forward(0.15);
             // Whenever a run completes, the controller is driven forward again, which turns the
@@ -708,7 +708,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                         {
                             Color = progress > 0.55f ? AtlasPalette.FreshVellum : ink,
                         };
-                        return (Widget)new Container(style, new Text(label, currentFace));
+                        return new Container(style, new Text(label, currentFace));
                     });
             }
 
