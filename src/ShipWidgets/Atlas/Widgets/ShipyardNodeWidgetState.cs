@@ -209,7 +209,7 @@ internal class ShipyardNodeWidgetState : State<ShipyardNodeWidget>
             size,
             color,
             SKBlendMode.Modulate)
-        : new ShipyardRing(shape, size, color, 1.6f, diameter * 0.09f);
+        : new ShipyardRing(shape, size, color, ShipyardNodeWidget.HaloThickness, diameter * ShipyardNodeWidget.HaloBlurFactor);
 
     public override Widget Build(BuildContext ctx)
     {
@@ -221,11 +221,11 @@ internal class ShipyardNodeWidgetState : State<ShipyardNodeWidget>
         MedallionShape shape = ShipyardNodeWidget.GetShape(Widget.Node);
         // Worked example: for a hovered buyable disk of diameter 60, the scale is 1.09, so the
         // disk grows to about 65.4. A hovered disk that cannot be bought grows only to 61.8.
-        float hoverScale = _hovered ? (Interactive ? 1.09f : 1.03f) : 1f;
+        float hoverScale = _hovered ? (Interactive ? ShipyardNodeWidget.HoverScaleInteractive : ShipyardNodeWidget.HoverScaleLocked) : 1f;
         List<Widget> rings = new List<Widget>();
         bool done = Widget.Bought;
         // A bought disk gets a thicker rim and a lighter inner shadow (alpha 0.35 instead of 0.8).
-        float rimStroke = done ? 3f : 2f;
+        float rimStroke = done ? ShipyardNodeWidget.RimThicknessBought : ShipyardNodeWidget.RimThickness;
         rings.Add(
             new Center(
                 shape != MedallionShape.Circle
@@ -245,31 +245,31 @@ internal class ShipyardNodeWidgetState : State<ShipyardNodeWidget>
                         CornerRadius = new Vector4(diameter * 0.5f),
                         BorderThickness = rimStroke,
                         BorderColor = ShipyardNodeWidget.ResolveRimColor(Widget),
-                        BoxShadows = new[] { new BoxShadow(AtlasPalette.NightDeep.WithAlpha(done ? 0.35f : 0.8f), Vector2.Zero, diameter * 0.18f, 0f, true) }
+                        BoxShadows = new[] { new BoxShadow(AtlasPalette.NightDeep.WithAlpha(done ? 0.35f : 0.8f), Vector2.Zero, diameter * ShipyardNodeWidget.PlateRecessFactor, 0f, true) }
                     })));
         if (Widget.MissingPrereq)
         {
             // The red ring is 24% wider than the disk, so it sits outside the rim instead of
             // covering it.
-            float ringDiameter = diameter * 1.24f;
+            float ringDiameter = diameter * ShipyardNodeWidget.MissingRingFactor;
             rings.Add(
                 new Center(
                     shape != MedallionShape.Circle
-                        ? new ShipyardRing(shape, ringDiameter, AtlasPalette.SignalRed.WithAlpha(0.9f), 2.2f, 0f)
+                        ? new ShipyardRing(shape, ringDiameter, AtlasPalette.SignalRed.WithAlpha(0.9f), ShipyardNodeWidget.MissingRingThickness, 0f)
                         : new Container(new BoxStyle
                         {
                             Width = ringDiameter,
                             Height = ringDiameter,
                             CornerRadius = new Vector4(ringDiameter * 0.5f),
-                            BorderThickness = 2.2f,
+                            BorderThickness = ShipyardNodeWidget.MissingRingThickness,
                             BorderColor = AtlasPalette.SignalRed.WithAlpha(0.9f),
                             BoxShadows = new[] { new BoxShadow(AtlasPalette.SignalRed.WithAlpha(0.45f), Vector2.Zero, diameter * 0.2f) }
                         })));
         }
 
         // The resonance ring: a hairline echo of the disk's shape.
-        rings.Add(new Center(new ShipyardRing(shape, diameter * 0.76f, ShipyardNodeWidget.ResolveInnerRimColor(Widget), 1f, 0f)));
-        float iconSize = diameter * 0.58f;
+        rings.Add(new Center(new ShipyardRing(shape, diameter * ShipyardNodeWidget.InnerRimDiameterFactor, ShipyardNodeWidget.ResolveInnerRimColor(Widget), ShipyardNodeWidget.InnerRimThickness, 0f)));
+        float iconSize = diameter * ShipyardNodeWidget.IconDiameterFactor;
         rings.Add(
             new Center(
                 new Image(
@@ -285,24 +285,24 @@ internal class ShipyardNodeWidgetState : State<ShipyardNodeWidget>
         {
             // Inserted at the front of the list, ahead of the medallion that was added first, so
             // the gold glow sits under the face instead of over it.
-            rings.Insert(0, new Center(new Container(new BoxStyle { Width = diameter * 0.9f, Height = diameter * 0.9f, CornerRadius = new Vector4(diameter * 0.45f), BoxShadows = new[] { new BoxShadow(AtlasPalette.BurnishedGold.WithAlpha(0.5f), Vector2.Zero, diameter * 0.3f) } })));
+            rings.Insert(0, new Center(new Container(new BoxStyle { Width = diameter * ShipyardNodeWidget.GlowDiameterFactor, Height = diameter * ShipyardNodeWidget.GlowDiameterFactor, CornerRadius = new Vector4(diameter * 0.45f), BoxShadows = new[] { new BoxShadow(AtlasPalette.BurnishedGold.WithAlpha(ShipyardNodeWidget.BoughtGlowAlpha), Vector2.Zero, diameter * ShipyardNodeWidget.BoughtGlowBlurFactor) } })));
         }
 
         if (_hovered)
         {
-            Vector4 hover = Interactive ? AtlasPalette.BurnishedGold.WithAlpha(0.75f) : AtlasPalette.VellumMuted.WithAlpha(0.3f);
+            Vector4 hover = Interactive ? AtlasPalette.BurnishedGold.WithAlpha(ShipyardNodeWidget.GlowAlphaInteractive) : AtlasPalette.VellumMuted.WithAlpha(ShipyardNodeWidget.GlowAlphaLocked);
             // Inserted after the bought glow, also at index 0, so the hover glow ends up first of
             // all.
-            rings.Insert(0, new Center(new Container(new BoxStyle { Width = diameter * 0.9f, Height = diameter * 0.9f, CornerRadius = new Vector4(diameter * 0.45f), BoxShadows = new[] { new BoxShadow(hover, Vector2.Zero, diameter * 0.22f) } })));
+            rings.Insert(0, new Center(new Container(new BoxStyle { Width = diameter * ShipyardNodeWidget.GlowDiameterFactor, Height = diameter * ShipyardNodeWidget.GlowDiameterFactor, CornerRadius = new Vector4(diameter * 0.45f), BoxShadows = new[] { new BoxShadow(hover, Vector2.Zero, diameter * ShipyardNodeWidget.GlowBlurFactor) } })));
         }
 
         if (Interactive)
         {
-            float haloSize = diameter * 1.45f;
+            float haloSize = diameter * ShipyardNodeWidget.HaloOversize;
             // With breath going from 0 to 1, the halo fades from alpha 0.35 up to 0.9 and grows up
             // to 4%. At breath 0.5, for example, alpha is 0.625 and scale is 1.02.
-            float haloAlpha = 0.35f + 0.55f * breath;
-            float haloScale = 1f + 0.04f * breath;
+            float haloAlpha = ShipyardNodeWidget.HaloAlphaMin + 0.55f * breath;
+            float haloScale = 1f + ShipyardNodeWidget.HaloBreathMagnitude * breath;
             rings.Add(new Center(
                 Transform.Scale(
                     Halo(shape, haloSize, AtlasPalette.GoldBright.WithAlpha(haloAlpha), diameter),
@@ -315,7 +315,7 @@ internal class ShipyardNodeWidgetState : State<ShipyardNodeWidget>
         if (Interactive && _wave is not null)
         {
             float t = (float)_wave.Value;
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < ShipyardNodeWidget.WaveCount; i++)
             {
                 // The second ring is offset by half a period. Example at t = 0.7: ring 0 has p =
                 // 0.7, fades to (0.3)² = 0.09 and spans 1.315 × diameter; ring 1 has p = 0.2,
@@ -331,7 +331,7 @@ internal class ShipyardNodeWidgetState : State<ShipyardNodeWidget>
 
         if (_glintCurved is not null)
         {
-            float stripW = diameter * 0.5f;
+            float stripW = diameter * ShipyardNodeWidget.GlintSizeFactor;
             // The strip travels from -0.7 to +0.7 of the diameter as the glint goes from 0 to 1,
             // while its alpha falls from 1 to 0. For diameter 100 it moves from x = -70 through 0
             // to 70.
