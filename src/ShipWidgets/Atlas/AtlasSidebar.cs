@@ -176,7 +176,7 @@ internal class AtlasSidebarItem : StatefulWidget
             // once the plate, animating over the same 220 ms, has mostly widened. The fixed 48
             // column keeps the icon still while the plate changes width.
             var row = new Row(0, MainAxisAlignment.Start, CrossAxisAlignment.Center, MainAxisSize.Max, [
-                new SizedBox(48, null, new Center(this.BuildIcon(lit, selected))),
+                new SizedBox(AtlasSidebar.IconWidth, null, new Center(this.BuildIcon(lit, selected))),
                 new Expanded(
                     new AnimatedOpacity(
                         lit ? 1f : 0f,

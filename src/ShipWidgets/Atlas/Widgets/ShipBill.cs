@@ -182,7 +182,7 @@ internal sealed class ShipBillEntry : StatelessWidget
     private readonly Vector4 _ink;
     private readonly IWorldAccessor _world;
 
-    internal ShipBillEntry(AtlasItemAmount entry, Vector4 ink, IWorldAccessor world, float iconSize = 26f)
+    internal ShipBillEntry(AtlasItemAmount entry, Vector4 ink, IWorldAccessor world, float iconSize = ShipBill.IconSize)
         : base()
     {
         _entry = entry;

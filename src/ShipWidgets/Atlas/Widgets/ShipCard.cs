@@ -630,7 +630,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                 float chipReserve = 8f + ChipWidth() + (billWidth <= 0 ? 0 : 8f + billWidth);
                 float availableRule = ruleWidth - chipReserve;
                 List<Widget> bill = cost is not null && cost.Count > 0
-                    ? cost.Select(entry => (Widget)new ShipBillEntry(entry, inkMuted, world, 26f)).ToList()
+                    ? cost.Select(entry => (Widget)new ShipBillEntry(entry, inkMuted, world, ShipBill.IconSize)).ToList()
                     : null;
                 if (availableRule >= MinRule)
                 {

@@ -43,7 +43,7 @@ public static class ShipyardLayout
         {
             // halfReach is half the node diameter scaled by 1.508. For a diameter of 100 at offset
             // (300, -200) it is 75.4, which pushes the half-extents to at least 375.4 by 275.4.
-            var halfReach = (ShipyardNodeWidget.GetDiameter(node) * 1.508f) / 2f;
+            var halfReach = (ShipyardNodeWidget.GetDiameter(node) * ShipyardNodeWidget.PaintedReach) / 2f;
             extent.X = float.Max(extent.X, float.Abs(node.Position?.X ?? 0) + halfReach);
             extent.Y = float.Max(extent.Y, float.Abs(node.Position?.Y ?? 0) + halfReach);
         }

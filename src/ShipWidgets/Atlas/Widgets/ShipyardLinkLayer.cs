@@ -106,7 +106,7 @@ public class ShipyardLinkLayer(IReadOnlyList<ShipyardLinkData> links) : RenderOb
         /// A fixed size that ignores the incoming constraints.
         /// </summary>
         protected override void PerformLayout() =>
-            Size = new Vector2(1436f, 1180f);
+            Size = new Vector2(ShipyardLayout.StageW, ShipyardLayout.StageH);
 
         private void PaintGates(SKCanvas canvas, SKPaint paint)
         {

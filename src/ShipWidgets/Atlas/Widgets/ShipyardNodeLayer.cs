@@ -166,8 +166,8 @@ public class ShipyardNodeLayer : StatefulWidget
             return new Positioned(
                 left: left,
                 top: top,
-                width: 400f,
-                height: 320f,
+                width: ShipyardLayout.CenterpieceW,
+                height: ShipyardLayout.CenterpieceH,
                 child: new IgnorePointer(
                     true,
                     new Gui.Widgets.Painting.Opacity(
@@ -175,8 +175,8 @@ public class ShipyardNodeLayer : StatefulWidget
                         new ShipImage(
                             ship.Tier,
                             ship.Status,
-                            400f,
-                            320f))));
+                            ShipyardLayout.CenterpieceW,
+                            ShipyardLayout.CenterpieceH))));
         }
 
         /// <summary>

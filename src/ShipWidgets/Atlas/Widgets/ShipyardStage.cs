@@ -93,7 +93,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
             Child = child;
             // Falls back to 1436 by 1180 when no size is given; the viewport's content size and
             // the centring maths use this size.
-            FitSize = fitSize ?? new Vector2(1436, 1180);
+            FitSize = fitSize ?? new Vector2(ShipyardLayout.StageW, ShipyardLayout.StageH);
         }
 
         public Widget Child { get; }
