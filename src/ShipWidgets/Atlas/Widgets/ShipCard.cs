@@ -201,7 +201,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
         {
             base.InitState();
             // The controller runs once per SwellPeriod on the owning element's ticker.
-            _swell = new AnimationController(SwellPeriod, ((Element)Element).Owner.GetTickerProvider());
+            _swell = new AnimationController(SwellPeriod, Element.Owner.GetTickerProvider());
             // The first run is given 0.15, and each later run is given 0.
             _swell.Forward(0.15);
             // Whenever a run completes, the controller is driven forward again, which turns the
@@ -386,15 +386,15 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
 
             // Owner rules only exist for the player's own vessel; for any other, the papers are
             // used alone without an extra column.
-            List<Widget> papersAndRepair = [.. OwnHullRules(ship)];
-            Widget papersBlock = papersAndRepair.Count > 0
-                ? new Column(4, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min, [papers, .. papersAndRepair])
+            List<Widget> ownerRules = [.. OwnHullRules(ship)];
+            Widget papersBlock = ownerRules.Count > 0
+                ? new Column(4, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min, [papers, .. ownerRules])
                 : papers;
 
             // The outer container swaps panel and border colours at once on hover, while the inner
             // AnimatedContainer fades its hover tint over AtlasUi.Medium with an ease-out curve.
             // The padding lives on the inner box, so the tint fills the padded area.
-            Widget board = new Container(new BoxStyle
+            return new Container(new BoxStyle
             {
                 Color = _hovered ? AtlasPalette.PanelRaised : AtlasPalette.Panel,
                 BorderColor = AtlasPalette.BurnishedGold.WithAlpha(_hovered ? 0.45f : 0.24f),
@@ -407,7 +407,6 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                 },
                 AtlasUi.Medium, Curves.EaseOutCubic,
                 child: papersBlock));
-            return board;
         }
 
         /// <summary>Her nameplate: the tier medallion, her name (in full on hover), and
@@ -527,7 +526,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                 Vector4 inkMuted = ink.WithAlpha(0.72f);
                 Vector4 tone = FleetStatus.Tone(ship.Status);
 
-                Widget paper = new Container(new BoxStyle
+                return new Container(new BoxStyle
                     {
                         Width = width,
                         Color = AtlasPalette.FreshVellum.WithAlpha(0.96f),
@@ -569,7 +568,6 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                                 TrackRow(ShipPart.Crew, inner, ink, inkMuted),
                             ]),
                         ])));
-                return paper;
             }
 
             /// <summary>Her tier as a numeral in a thin ink square.</summary>
@@ -632,7 +630,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                 float chipReserve = 8f + ChipWidth() + (billWidth <= 0 ? 0 : 8f + billWidth);
                 float availableRule = ruleWidth - chipReserve;
                 List<Widget> bill = cost is not null && cost.Count > 0
-                    ? cost.Select(entry => (Widget)new ShipBillEntry(entry, inkMuted, world, 26f)).ToList()
+                    ? cost.Select(entry => (Widget)new ShipBillEntry(entry, inkMuted, world, ShipBill.IconSize)).ToList()
                     : null;
                 if (availableRule >= MinRule)
                 {
@@ -686,10 +684,9 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                         Padding = EdgeInsets.Symmetric(4, 12),
                         Color = ink.WithAlpha(0.05f),
                     };
-                    string disabledLabel = label;
                     face = face with { Color = ink.WithAlpha(0.45f) };
                     return AtlasUi.DisabledAction(new Container(disabled,
-                        new Text(disabledLabel, face)), row.DisabledReason);
+                        new Text(label, face)), row.DisabledReason);
                 }
 
                 // The repair is only sent once the hold completes. The builder redraws the chip at
@@ -707,12 +704,11 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                             ClipBehavior = ClipBehavior.AntiAlias,
                             Gradient = InkSweep(ink, progress),
                         };
-                        string currentLabel = label;
                         TextStyle currentFace = face with
                         {
                             Color = progress > 0.55f ? AtlasPalette.FreshVellum : ink,
                         };
-                        return (Widget)new Container(style, new Text(currentLabel, currentFace));
+                        return new Container(style, new Text(label, currentFace));
                     });
             }
 
@@ -739,10 +735,10 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                 // fills 186.
                 float ruleWidth = Math.Max(0, width);
                 float share = Math.Clamp(wear, 0f, 1f);
-                float worn = ruleWidth * share;
+                float filled = ruleWidth * share;
                 return new Container(new BoxStyle { Height = 5f, Color = ink.WithAlpha(0.18f) },
                     new Align(Alignment.CenterLeft,
-                        new SizedBox(worn, 5f, new Container(new BoxStyle { Color = low ? AtlasPalette.SignalRed : ink.WithAlpha(0.85f) }))));
+                        new SizedBox(filled, 5f, new Container(new BoxStyle { Color = low ? AtlasPalette.SignalRed : ink.WithAlpha(0.85f) }))));
             }
 
             // Translation key for her tier's class name.

@@ -109,7 +109,7 @@ public class ShipyardNodeInfoCard : StatefulWidget
                     ? ShipyardNodeReason.Text(preCheck, ship, node)
                     : Vintagestory.API.Config.Lang.Get("belvarex:shiptrading-gui-sy-hold");
 
-            var stack = new List<Widget>
+            var lines = new List<Widget>
             {
                 new Gui.Widgets.Basic.Text(
                     ShipTrading.ShipTradingManager.NodeName(node.Codename),
@@ -121,7 +121,6 @@ public class ShipyardNodeInfoCard : StatefulWidget
                     Vintagestory.API.Config.Lang.Get($"belvarex:shiptrading-gui-sy-branch-{node.SpecializationGroup}") + " · " + status,
                     WrappedCaption),
             };
-            var lines = stack;
             // Cost rows follow the three header lines. BuildCost yields nothing once the node is
             // bought.
             lines.AddRange(BuildCost(node, bought, player));
@@ -175,8 +174,8 @@ public class ShipyardNodeInfoCard : StatefulWidget
             {
                 // A material with no stack or collectible counts as 0 owned, so a required
                 // quantity of 1 or more shows red.
-                var stack = material.Stack?.Collectible;
-                var owned = player != null && stack != null ? AtlasShipVm.CountOwned(player, stack) : 0;
+                var collectible = material.Stack?.Collectible;
+                var owned = player != null && collectible != null ? AtlasShipVm.CountOwned(player, collectible) : 0;
                 // For example, owning 3 of a required 5 gives "3/5" in SignalRed. Owning 5 or more
                 // gives BurnishedGold.
                 var have = owned >= material.Quantity;

@@ -157,17 +157,17 @@ public class ShipyardNodeLayer : StatefulWidget
 
             // Centres the 400 by 320 box on the hub. For a 1000 by 800 area, cx 500 and cy 400
             // give left 300 and top 240.
-            var w = cx - 200f;
-            var h = cy - 160f;
+            var left = cx - 200f;
+            var top = cy - 160f;
 
             // ShipImage fills its slot, so it is bounded to a central slot,
             // faded and kept off the pointer; it is added first so every
             // node and link paints above it.
             return new Positioned(
-                left: w,
-                top: h,
-                width: 400f,
-                height: 320f,
+                left: left,
+                top: top,
+                width: ShipyardLayout.CenterpieceW,
+                height: ShipyardLayout.CenterpieceH,
                 child: new IgnorePointer(
                     true,
                     new Gui.Widgets.Painting.Opacity(
@@ -175,8 +175,8 @@ public class ShipyardNodeLayer : StatefulWidget
                         new ShipImage(
                             ship.Tier,
                             ship.Status,
-                            400f,
-                            320f))));
+                            ShipyardLayout.CenterpieceW,
+                            ShipyardLayout.CenterpieceH))));
         }
 
         /// <summary>

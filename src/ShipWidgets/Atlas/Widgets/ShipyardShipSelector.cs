@@ -271,7 +271,7 @@ public class ShipyardShipSelector : StatelessWidget
     {
         // The Flexible label can shrink within the badge row, so a long patent name does not push
         // the badge out.
-        var code = new List<Widget>
+        var badgeCells = new List<Widget>
         {
             AtlasUi.TierBadge(ship.Tier, MedalSize),
             new Flexible(
@@ -282,7 +282,7 @@ public class ShipyardShipSelector : StatelessWidget
         // The badge row acts as the hover trigger, and the tooltip body lists the progress,
         // next-tier and lore lines.
         return new Tooltip(
-            child: new Row(spacing: 4f, crossAxisAlignment: CrossAxisAlignment.Center, children: code),
+            child: new Row(spacing: 4f, crossAxisAlignment: CrossAxisAlignment.Center, children: badgeCells),
             tooltip: new Column(
                 spacing: 4f,
                 crossAxisAlignment: CrossAxisAlignment.Stretch,
@@ -298,7 +298,7 @@ public class ShipyardShipSelector : StatelessWidget
 
         // The lore key clamps the tier to 1–3: tiers above 3 reuse the tier 3 lore, and tier 0 or
         // below uses tier 1.
-        var lines = new List<Widget>
+        return new List<Widget>
         {
             new Text(TierLine(ship), AtlasUi.Caption),
             new Text(
@@ -310,8 +310,6 @@ public class ShipyardShipSelector : StatelessWidget
                 Lang.Get($"belvarex:shiptrading-gui-sy-tier-lore-{Math.Clamp(ship.Tier, 1, 3)}"),
                 AtlasUi.Caption with { Color = AtlasPalette.VellumMuted, SoftWrap = true }),
         };
-
-        return lines;
     }
 
     /// <summary>
