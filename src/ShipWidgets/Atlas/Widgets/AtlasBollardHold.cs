@@ -24,7 +24,7 @@ using Align = Gui.Widgets.Layout.Alignment;
 
 namespace belvarex.ShipWidgets.Atlas.Widgets;
 
-/// <summary>Hold-to-confirm bollard for the one IRREVERSIBLE act (CONTRACT.md D §2.3): <c>[HOLD] LET GO LINES</c>.
+/// <summary>Hold-to-confirm bollard for the one IRREVERSIBLE act: <c>[HOLD] LET GO LINES</c>.
 /// Rope coils wind onto the bollard as the hold progresses; once the hold completes the action fires.</summary>
 public class AtlasBollardHold : StatelessWidget
 {

@@ -25,7 +25,7 @@ using Align = Gui.Widgets.Layout.Alignment;
 
 namespace belvarex.ShipWidgets.Atlas.Widgets;
 
-/// <summary>The generous primary action token (CONTRACT.md D §2.1). A brass-face plate with riveted ends,
+/// <summary>The generous primary action token. A brass-face plate with riveted ends,
 /// an engraved title, an optional icon and an optional right-aligned trailing note — the trailing note is
 /// what lets it stand in for list rows ("AULD ACRE · BULK GRAIN") without growing its own widget.</summary>
 public class AtlasBrassPlate : StatefulWidget
