@@ -74,7 +74,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                         });
                     // The inset is a fixed fraction of the padded height, applied top and bottom,
                     // so the fill sits inside the track rather than covering it.
-                    float inset = height * 0.07692308f;
+                    float inset = height * AtlasMaterials.GaugeChannelInset;
                     return new Stack([
                         new SizedBox(width, height, new NineSliceBox(track, EdgeInsets.All(0f), 1f, default, null, width, height)),
                         new SizedBox(width, height, new Align(Alignment.CenterLeft, new Padding(

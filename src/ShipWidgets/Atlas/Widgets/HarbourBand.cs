@@ -108,7 +108,7 @@ internal static class HarbourBand
         new GradientStop(AtlasPalette.GoldBright.WithAlpha(0), 1f));
 
     //How tall the zone stands, whatever the pen contributes of the rest.
-    internal static float Height(float width) => System.Math.Clamp(width * 0.35f, 190f, 320f);
+    internal static float Height(float width) => System.Math.Clamp(width * AtlasMaterials.HarbourAspect, 190f, 320f);
 
     //Night water behind, the lanterns' showing, the washes that settle the read; layers pass straight through.
     //The scene paints at its own aspect, the lamps keep theirs, so the two meet rather than stretch one another.
