@@ -132,7 +132,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                 if (route.Inputs.Count > 0)
                 {
                     children.Add(SectionLabel("belvarex:shiptrading-gui-route-cargo"));
-                    children.AddRange(route.Inputs.Select(i => (Widget)new AtlasItemRow(i, showDeposited: false)));
+                    children.AddRange(route.Inputs.Select(i => new AtlasItemRow(i, showDeposited: false)));
                 }
                 // If any output is the market coin, the payment rows are replaced by market price
                 // rows. Exactly one of the two payment blocks below can appear.
@@ -142,7 +142,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                     children.Add(SectionLabel("belvarex:shiptrading-gui-route-payment"));
                     // Payment rows show the needed amount, while the cargo rows above hide both
                     // need and stock.
-                    children.AddRange(route.Outputs.Select(o => (Widget)new AtlasItemRow(o, showDeposited: false)));
+                    children.AddRange(route.Outputs.Select(o => new AtlasItemRow(o, showDeposited: false)));
                 }
                 if (opaquePayment)
                 {
@@ -193,7 +193,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                     // On tier 0 any owned ship that can take a lot is offered next to the barge;
                     // no tier filter is applied here.
                     var ships = Widget.Data.Ships.Where(s => s.IsMine && s.CanTakeLot).ToList();
-                    children.AddRange(ships.Select(ship => (Widget)new ShipPickRow(ship,
+                    children.AddRange(ships.Select(ship => new ShipPickRow(ship,
                         selected: _selectedShipId == ship.Id,
                         odds: RouteFacts.HullOdds(route, Widget.Data, ship, _policy),
                         onSelect: () => SetState(() => _selectedShipId = ship.Id))));
@@ -219,7 +219,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                         var index = eligible.FindIndex(s => s.Id == _selectedShipId);
                         _selectedShipId = eligible[Math.Clamp(index, 0, eligible.Count - 1)].Id;
                         selectedShipId = _selectedShipId;
-                        children.AddRange(eligible.Select(ship => (Widget)new ShipPickRow(ship,
+                        children.AddRange(eligible.Select(ship => new ShipPickRow(ship,
                             selected: _selectedShipId == ship.Id,
                             odds: RouteFacts.HullOdds(route, Widget.Data, ship, _policy),
                             onSelect: () => SetState(() => _selectedShipId = ship.Id))));

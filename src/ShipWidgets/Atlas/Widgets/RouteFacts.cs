@@ -33,7 +33,7 @@ internal static class RouteFacts
     {
         // The tax is rounded to seven decimals, the same way MarketPriceRow rounds it, so both
         // show matching after-tax figures.
-        double tax = Math.Round((double)data.ImperialTax, 7);
+        double tax = Math.Round(data.ImperialTax, 7);
         // The price is floored per unit after tax and then multiplied by the quantity. Inputs with
         // no price at this port add nothing. For example, price 10 at tax 0.15 gives floor(8.5) =
         // 8, and 5 units give 40.
@@ -157,7 +157,7 @@ internal static class RouteFacts
         // Each rented item's quantity is scaled by InsuranceCostPercent and rounded up, so
         // quantity 3 at 0.5 shows ×2.
         return string.Join(", ", ship.Rent.Select(r =>
-            (string)$"{r.Name} ×{(int)Math.Ceiling(r.Quantity * pct)}"));
+            $"{r.Name} ×{(int)Math.Ceiling(r.Quantity * pct)}"));
     }
 
     // The vessels a contract can be fitted to, in the order the picker leads with: yours
