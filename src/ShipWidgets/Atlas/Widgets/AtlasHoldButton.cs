@@ -145,8 +145,7 @@ internal class AtlasHoldButton : StatefulWidget
         public override Widget Build(BuildContext ctx)
         {
             // Clamping keeps the progress handed to Builder within 0..1.
-            var eased = Math.Clamp(_fillCurved.Value, 0.0, 1.0);
-            var p = (float)eased;
+            var p = (float)Math.Clamp(_fillCurved.Value, 0.0, 1.0);
             var built = Widget.Builder(p);
 
             // A gentle swell while held, eased up to MaxScale over the hold, inside the gutter.
