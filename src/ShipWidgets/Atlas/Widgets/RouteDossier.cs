@@ -274,16 +274,16 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                     VoyagePolicy.Risky => "belvarex:shiptrading-gui-policy-line-risky",
                     _ => "belvarex:shiptrading-gui-policy-line-balanced",
                 };
-                var checkpoint = Widget.Data.Policies.FirstOrDefault(p => p.Policy == _policy);
-                // For Cautious or Risky with a matching checkpoint, each multiplier is shown as
+                var entry = Widget.Data.Policies.FirstOrDefault(p => p.Policy == _policy);
+                // For Cautious or Risky with a matching entry, each multiplier is shown as
                 // its distance from 1 in percent: a duration of 1.25 gives 25 and a breakdown
                 // chance of 0.6 gives 40. Taking Abs makes both increases and decreases print as
                 // positive numbers.
-                var description = _policy == VoyagePolicy.Balanced || checkpoint is null
+                var description = _policy == VoyagePolicy.Balanced || entry is null
                     ? Lang.Get(descriptionKey)
                     : Lang.Get(descriptionKey,
-                        (int)Math.Round(Math.Abs(1f - checkpoint.DurationMult) * 100),
-                        (int)Math.Round(Math.Abs(1f - checkpoint.BreakdownChanceMult) * 100));
+                        (int)Math.Round(Math.Abs(1f - entry.DurationMult) * 100),
+                        (int)Math.Round(Math.Abs(1f - entry.BreakdownChanceMult) * 100));
 
                 // Hovering the short description reveals the full policy odds text.
                 return new Tooltip(
@@ -354,7 +354,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                 /// Set true on tap down and false on tap up, so the hover colour shows only while
                 /// the row is pressed.
                 /// </summary>
-                private bool _hovered;
+                private bool _pressed;
                 public override Widget Build(BuildContext context)
                 {
                     var ship = Widget.Ship;
@@ -363,12 +363,12 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                     return new MouseRegion(
                         child: new GestureDetector(
                             onTap: _ => { sound.Play("click", Pitch.Varied(0.95f), 0.15f); Widget.OnSelect(); },
-                            onTapDown: _ => SetState(() => _hovered = true),
-                            onTapUp: _ => SetState(() => _hovered = false),
+                            onTapDown: _ => SetState(() => _pressed = true),
+                            onTapUp: _ => SetState(() => _pressed = false),
                             child: new AnimatedContainer(
                             new BoxStyle
                             {
-                                Color = Widget.Selected ? AtlasPalette.StateSelected : _hovered ? AtlasPalette.StateHover : Vector4.Zero,
+                                Color = Widget.Selected ? AtlasPalette.StateSelected : _pressed ? AtlasPalette.StateHover : Vector4.Zero,
                                 BorderColor = AtlasPalette.BurnishedGold.WithAlpha(0.8f),
                                 BorderThickness = Widget.Selected ? 1 : 0,
                                 CornerRadius = new Vector4(3),
@@ -382,7 +382,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                                 new Expanded(
                                     new Column(1, crossAxisAlignment: CrossAxisAlignment.Start, mainAxisSize: MainAxisSize.Min, children: new Widget[]
                                     {
-                                        new AnimatedText(ship.Name, AtlasUi.Label with { Color = Widget.Selected ? AtlasPalette.BurnishedGold : (_hovered ? AtlasPalette.Vellum : AtlasPalette.VellumMuted) }, AtlasUi.Fast, Curves.EaseOut),
+                                        new AnimatedText(ship.Name, AtlasUi.Label with { Color = Widget.Selected ? AtlasPalette.BurnishedGold : (_pressed ? AtlasPalette.Vellum : AtlasPalette.VellumMuted) }, AtlasUi.Fast, Curves.EaseOut),
                                         AtlasUi.Figures(Widget.Odds, AtlasUi.Caption with { FontSize = 14, Color = AtlasPalette.VellumMuted }),
                                     }), 1),
                                 rent.Length > 0 ? AtlasUi.Figures(rent, AtlasUi.Caption) : new SizedBox(),
