@@ -350,7 +350,7 @@ public class OrderCard : StatefulWidget
                 // never more than the lot has room for
                 int load = Math.Min(owned, room);
                 // the bonus is named for goods the order's own cargo lists
-                bool memorized = order.Cargo.Any(c => c.Code == code);
+                bool inOrderCargo = order.Cargo.Any(c => c.Code == code);
                 // Each row shows an icon, a name, the port price (with "+N%" for the order's own
                 // cargo), the owned count and a load button. The button captures the code and the
                 // load computed for this build.
@@ -366,7 +366,7 @@ public class OrderCard : StatefulWidget
                             renderCount: 48),
                         new Expanded(new Text($"{new ItemStack(collectible).GetName() ?? code}", AtlasUi.Body with { FontSize = 18 }), flex: 1),
                         new Text(
-                            bonus > 0 && memorized
+                            bonus > 0 && inOrderCargo
                                 ? $"{RouteFacts.Money(Widget.Data, m.Price)} +{bonus}%"
                                 : RouteFacts.Money(Widget.Data, m.Price),
                             AtlasUi.Caption with { Color = AtlasPalette.VellumMuted }),
@@ -521,18 +521,18 @@ public class OrderCard : StatefulWidget
             var eta = DateTimeOffset.FromUnixTimeSeconds(order.EndUnixTs).LocalDateTime
                 .ToString("HH:mm");
             // the destination falls back to the route's name when the route is unknown
-            var on = Lang.Get("belvarex:shiptrading-gui-order-intransit-line",
+            var line = Lang.Get("belvarex:shiptrading-gui-order-intransit-line",
                 route?.Destination ?? order.RouteName, RemainingText(remaining), eta,
                 PayoutText(order, route));
             var style = AtlasUi.Label with { Color = AtlasPalette.Vellum, SoftWrap = true };
-            yield return AtlasUi.Figures(on, style);
+            yield return AtlasUi.Figures(line, style);
             // The payout note appears only for an order whose ship name is empty, the same test
             // PayoutText uses before quoting.
             if (OrderCard.Priceable(order))
             {
-                var leg = Lang.Get("belvarex:shiptrading-gui-order-payout-note");
+                var note = Lang.Get("belvarex:shiptrading-gui-order-payout-note");
                 var small = AtlasUi.Caption; small.Color = AtlasPalette.VellumMuted;
-                yield return new Text(leg, small);
+                yield return new Text(note, small);
             }
         }
 
