@@ -344,7 +344,7 @@ half4 main(float2 p) {
             private double _tick;
             /// <summary>
             /// _live is painted and owned by paint; the loader fills _pending, and PaintInternal
-            /// takes it under _gate.
+            /// takes it under _lock.
             /// </summary>
             private Bundle _live;
             private Bundle _pending;
@@ -353,7 +353,7 @@ half4 main(float2 p) {
             /// Guards _pending, _load, _loadGen and the load flags between the UI thread and the
             /// load task; separate from the widget's load gate.
             /// </summary>
-            private readonly object _gate = new object();
+            private readonly object _lock = new object();
             private volatile bool _loading;
             private bool _laidOut, _needLoad;
             /// <summary>
@@ -400,7 +400,7 @@ half4 main(float2 p) {
             {
                 get
                 {
-                    lock (_gate)
+                    lock (_lock)
                         return _loadDone && _pending == null &&
                                (_live == null || _fadeStart < 0 ||
                                 _clock.Elapsed.TotalSeconds - _fadeStart >= FadeSeconds);
@@ -481,7 +481,7 @@ half4 main(float2 p) {
                 Bundle swap;
                 // Taken under the lock so the loader cannot replace it mid-swap; a bundle without
                 // base art is discarded.
-                lock (_gate) { swap = _pending; _pending = null; }
+                lock (_lock) { swap = _pending; _pending = null; }
                 if (swap?.Base != null)
                 {
                     _live?.Dispose();
@@ -509,8 +509,8 @@ half4 main(float2 p) {
                 if (!_gpu) TryUpload(b);
 
                 // Fade alpha rises from 0 at the swap to 1 after FadeSeconds.
-                var A = _fadeStart < 0 ? 1f : Math.Min(1f, (now - _fadeStart) / FadeSeconds);
-                paint.Color = SKColors.White.WithAlpha((byte)(255 * A));
+                var fadeAlpha = _fadeStart < 0 ? 1f : Math.Min(1f, (now - _fadeStart) / FadeSeconds);
+                paint.Color = SKColors.White.WithAlpha((byte)(255 * fadeAlpha));
 
                 var pageW = b.PageW > 0 ? b.PageW : BaseW;
                 var pageH = b.PageH > 0 ? b.PageH : BaseH;
@@ -547,9 +547,9 @@ half4 main(float2 p) {
                         using var u0 = b.Base.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp, Sampling, ZoneMatrix(b, true));
                         using var u1 = f0.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp, Sampling, ZoneMatrix(b, f0 == b.Base));
                         using var u2 = f1.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp, Sampling, ZoneMatrix(b, f1 == b.Base));
-                        using var sh = b.Water.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp, Sampling, SKMatrix.CreateScale(2f, 2f));
+                        using var waterShader = b.Water.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp, Sampling, SKMatrix.CreateScale(2f, 2f));
                         // No ship mask: wear rides the water mask.
-                        using var shod = (b.Ship ?? b.Water).ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp, Sampling, SKMatrix.CreateScale(2f, 2f));
+                        using var shipShader = (b.Ship ?? b.Water).ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp, Sampling, SKMatrix.CreateScale(2f, 2f));
                         var uniforms = new SKRuntimeEffectUniforms(_effect);
                         uniforms["t"] = now;
                         uniforms["f"] = frac;
@@ -558,7 +558,7 @@ half4 main(float2 p) {
                         uniforms["zoneRect"] = new[] { b.Zx, b.Zy, b.Zw, b.Zh };
                         var ch = new SKRuntimeEffectChildren(_effect)
                         {
-                            ["base"] = u0, ["zoneA"] = u1, ["zoneB"] = u2, ["water"] = sh, ["ship"] = shod
+                            ["base"] = u0, ["zoneA"] = u1, ["zoneB"] = u2, ["water"] = waterShader, ["ship"] = shipShader
                         };
                         using var sd = _effect.ToShader(uniforms, ch);
                         // Cleared again before sd is disposed, so the shared paint never holds a
@@ -585,8 +585,8 @@ half4 main(float2 p) {
                         var zr = m.MapRect(new SKRect(b.Zx, b.Zy, b.Zx + b.Zw, b.Zy + b.Zh));
                         // f0 is drawn at the fade alpha, then f1 over it at alpha times frac,
                         // which approximates the shader's mix.
-                        paint.Color = SKColors.White.WithAlpha((byte)(255 * A)); canvas.DrawImage(f0, zr, Sampling, paint);
-                        paint.Color = SKColors.White.WithAlpha((byte)(255 * A * frac)); canvas.DrawImage(f1, zr, Sampling, paint);
+                        paint.Color = SKColors.White.WithAlpha((byte)(255 * fadeAlpha)); canvas.DrawImage(f0, zr, Sampling, paint);
+                        paint.Color = SKColors.White.WithAlpha((byte)(255 * fadeAlpha * frac)); canvas.DrawImage(f1, zr, Sampling, paint);
                     }
                 }
 
@@ -617,8 +617,8 @@ half4 main(float2 p) {
                 // The product counts all frames together. Example: 24 frames at 2440x1620 is
                 // 379,468,800 bytes; divided by 115,343,360 that is 3.29, so the stride is 4.
                 if (frames <= 0 || w <= 0 || h <= 0) return 1;
-                var perFrameBytes = (double)frames * w * h * 4;
-                return Math.Max(1, (int)Math.Ceiling(perFrameBytes / FrameBudgetBytes));
+                var totalBytes = (double)frames * w * h * 4;
+                return Math.Max(1, (int)Math.Ceiling(totalBytes / FrameBudgetBytes));
             }
 
             /// <summary>
@@ -666,7 +666,7 @@ half4 main(float2 p) {
             private void RestartLoad()
             {
                 if (CoverScale <= 0f) { _needLoad = true; return; }   // re-run in PerformLayout
-                lock (_gate)
+                lock (_lock)
                 {
                     _load?.Cancel(); _load?.Dispose();
                     _pending?.Dispose(); _pending = null;
@@ -768,11 +768,11 @@ half4 main(float2 p) {
                 if (scene != requested) FleetSceneManifest.Publish(scene, pageW, pageH, zone);
                 // Only the current, uncancelled load hands over its bundle; a stale one disposes
                 // its own.
-                lock (_gate) { if (token.IsCancellationRequested || gen != _loadGen) { b.Dispose(); return; } _pending = b; }
+                lock (_lock) { if (token.IsCancellationRequested || gen != _loadGen) { b.Dispose(); return; } _pending = b; }
                 }
                 catch (OperationCanceledException) { }
                 catch (Exception e) { FleetScene.LogOnce("[fleetscene] load error: " + e.Message); }
-                finally { lock (_gate) if (gen == _loadGen) { _loading = false; _loadDone = true; } }
+                finally { lock (_lock) if (gen == _loadGen) { _loading = false; _loadDone = true; } }
 
                 byte[] BytesOf(string path) { files.TryGetValue(path, out var d); return d; }
 
@@ -809,7 +809,7 @@ half4 main(float2 p) {
             {
                 // Cancels under the lock so a running load sees cancellation and disposes its
                 // bundle instead of publishing it.
-                lock (_gate) { _load?.Cancel(); _load?.Dispose(); _load = null; _pending?.Dispose(); _pending = null; _loading = false; }
+                lock (_lock) { _load?.Cancel(); _load?.Dispose(); _load = null; _pending?.Dispose(); _pending = null; _loading = false; }
                 _live?.Dispose(); _live = null;
                 base.Dispose();
             }
