@@ -76,19 +76,19 @@ public class AtlasBollardHold : StatelessWidget
             // With progress 0.5 and three coils, coil 0 gets clamp(1.5)=1, coil 1 gets 0.5 and
             // coil 2 gets -0.5→0, so the first is full, the second is half-wound and the third is
             // not drawn.
-            float rec = Math.Clamp(progress * Coils - c, 0f, 1f);   // each coil takes its share of the hold, in order
-            if (rec <= 0f) continue;
-            // Coils step 8 apart, tilt alternately by ±0.09, fade in with rec, and scale from 0.75
-            // at rec 0 to 1.0 at rec 1.
+            float share = Math.Clamp(progress * Coils - c, 0f, 1f);   // each coil takes its share of the hold, in order
+            if (share <= 0f) continue;
+            // Coils step 8 apart, tilt alternately by ±0.09, fade in with share, and scale from 0.75
+            // at share 0 to 1.0 at share 1.
             layers.Add(new Positioned(4f, null, 4f, 9f + c * 8f, null, 7f,
-                new Opacity(rec, Transform.Scale(
+                new Opacity(share, Transform.Scale(
                     Transform.Rotate(new Container(new BoxStyle
                     {
                         Gradient = AtlasMaterialsPalette.RopeFace,
                         Border = Border.All(1f, AtlasMaterialsPalette.RopeDark),
                         CornerRadius = new Vector4(3.5f),
                     }), c % 2 == 0 ? 0.09f : -0.09f),
-                    0.75f + 0.25f * rec))));                         // tightening under load
+                    0.75f + 0.25f * share))));                         // tightening under load
         }
         // The line end appears only at progress of 1 or more, the same threshold Legend uses; its
         // negative offset lets it stick out past the 46-wide box.
