@@ -98,13 +98,13 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
             {
                 // Rounds to whole percent, so 0.456 and 0.461 both become 46 and share one
                 // gradient; only the X, Y and Z components of the accent enter the key.
-                int key = (int)Math.Round(Math.Clamp(value, 0f, 1f) * 100);
-                string cacheKey = $"{accent.X:0.000},{accent.Y:0.000},{accent.Z:0.000},{key}";
+                int percent = (int)Math.Round(Math.Clamp(value, 0f, 1f) * 100);
+                string cacheKey = $"{accent.X:0.000},{accent.Y:0.000},{accent.Z:0.000},{percent}";
                 if (FillCache.TryGetValue(cacheKey, out var cached))
                     return cached;
                 // The 0.001 floor keeps the three stops in rising order even at zero fill (0,
                 // 0.001, 0.002), and Math.Min keeps the last stop within 1 when the bar is full.
-                float travel = Math.Clamp(key / 100f, 0.001f, 1f);
+                float travel = Math.Clamp(percent / 100f, 0.001f, 1f);
                 var gradient = new LinearGradient(0f, [
                     new GradientStop(accent.Lighten(0.12f), 0f),
                     new GradientStop(accent, travel),
