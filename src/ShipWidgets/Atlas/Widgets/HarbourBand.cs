@@ -112,20 +112,20 @@ internal static class HarbourBand
 
     //Night water behind, the lanterns' showing, the washes that settle the read; layers pass straight through.
     //The scene paints at its own aspect, the lamps keep theirs, so the two meet rather than stretch one another.
-    internal static Widget Frame(AtlasShipStatus? scene, float width, float height, IReadOnlyList<Widget> layers)
+    internal static Widget Frame(AtlasShipStatus? status, float width, float height, IReadOnlyList<Widget> layers)
     {
         // Order matters: backdrop first, then lamps, and the caller's layers always last.
         var stack = new List<Widget>();
 
         //The pen carries the whole backdrop, lamps at every quay; the gradient behind stands only where the asset is missing.
-        if (AtlasMaterials.PaintedScene(AtlasMaterials.HarbourScene(scene), width, height,
+        if (AtlasMaterials.PaintedScene(AtlasMaterials.HarbourScene(status), width, height,
             "harbour", Washes) is { } painted)
         {
             stack.Add(painted);
 
             // The pattern fails on a null list as well as on a single frame, so lamps animate only
             // when there are two or more frames.
-            if (AtlasMaterials.HarbourFlicker(scene) is { Count: > 1 } flicker)
+            if (AtlasMaterials.HarbourFlicker(status) is { Count: > 1 } flicker)
             {
                 //Contained in the art's ratio: every lantern paints where the pen drew it, and the lamps keep their own aspect.
                 stack.Add(new Flipbook(flicker, FlickerBeat, width, height, BoxFit.Contain));
