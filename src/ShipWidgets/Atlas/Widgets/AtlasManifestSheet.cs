@@ -179,7 +179,7 @@ public class AtlasManifestSheet : StatefulWidget
             // The body is drawn first. Then a NightBase square rotated 0.7854 rad is centred on
             // the top-right corner, and the card's clip cuts it to a triangular notch. The
             // smaller, darker square drawn last sits in that notch as the folded flap.
-            var tilt = new Stack(new Widget[]
+            var sheet = new Stack(new Widget[]
             {
                 body,
                 new Positioned(right: -10, top: -10, width: 20, height: 20,
@@ -195,7 +195,7 @@ public class AtlasManifestSheet : StatefulWidget
 
             // The card starts 6 px down, while the 9 px rivet sits at top 0, so the rivet overlaps
             // the card's top edge by 3 px.
-            var tilted = new Padding(EdgeInsets.Only(0, 6, 0, 0), new Container(card, tilt));
+            var tilted = new Padding(EdgeInsets.Only(0, 6, 0, 0), new Container(card, sheet));
 
             // Rotation pivots on TopCenter, where the rivet sits, so the rivet stays fixed while
             // the card below it levels. The target is 0 rad while hovered and RestTilt otherwise,
