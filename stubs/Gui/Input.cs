@@ -120,7 +120,7 @@ namespace Gui.Widgets.Input
         public override Widget Build(BuildContext context)
         {
             var chosen = Items.FirstOrDefault(i => EqualityComparer<T>.Default.Equals(i.Value, Value));
-            var options = Items.Where(i => i != chosen).Select(i => (Widget)new GestureDetector(new Gui.Widgets.Basic.Text(i.Label), onTap: _ => OnChanged?.Invoke(i.Value)));
+            var options = Items.Where(i => i != chosen).Select(i => new GestureDetector(new Gui.Widgets.Basic.Text(i.Label), onTap: _ => OnChanged?.Invoke(i.Value)));
             return new Gui.Widgets.Layout.Column(children: [new Gui.Widgets.Basic.Text(chosen?.Label ?? ""), .. options]);
         }
     }
