@@ -116,7 +116,6 @@ namespace Vintagestory.Client.NoObf
         public static ClientSettings Inst;
         private readonly string path;
         public readonly Dictionary<string, object> Values;
-        private Dictionary<string, object> values => Values;
         public static int Minbrightness { get => Inst.Int["minbrightness"]; set => Inst.Int["minbrightness"] = value; }
         public ClientSettings(string path)
         {
@@ -124,7 +123,7 @@ namespace Vintagestory.Client.NoObf
             this.path = path;
             Values = File.Exists(path) ? JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(path)) ?? new() : new();
         }
-        public void Save() { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllText(path, JsonConvert.SerializeObject(values, Formatting.Indented)); }
+        public void Save() { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllText(path, JsonConvert.SerializeObject(Values, Formatting.Indented)); }
         public ISettingsClass<string> String => new Of<string>(this);
         public ISettingsClass<int> Int => new Of<int>(this);
         public ISettingsClass<float> Float => new Of<float>(this);
@@ -133,9 +132,9 @@ namespace Vintagestory.Client.NoObf
 
         private class Of<T>(ClientSettings s) : ISettingsClass<T>
         {
-            public T this[string key] { get => Get(key); set { s.values[key] = value; s.Save(); } }
-            public T Get(string key, T defaultValue = default) => s.values.TryGetValue(key, out var v) && v != null ? (T)Convert.ChangeType(v, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
-            public bool Exists(string key) => s.values.ContainsKey(key);
+            public T this[string key] { get => Get(key); set { s.Values[key] = value; s.Save(); } }
+            public T Get(string key, T defaultValue = default) => s.Values.TryGetValue(key, out var v) && v != null ? (T)Convert.ChangeType(v, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
+            public bool Exists(string key) => s.Values.ContainsKey(key);
         }
     }
 
