@@ -128,7 +128,7 @@ namespace Vintagestory.Server
         public bool OnPlayerChat(IServerPlayer p, ref string message)
         {
             string data = null; var consumed = new BoolRef();
-            PlayerChat?.Invoke(p, 0, ref message, ref data, consumed);
+            PlayerChat?.Invoke(p, GlobalConstants.GeneralChatGroup, ref message, ref data, consumed);
             return consumed.value;
         }
         public bool OnCanUse(IServerPlayer p, BlockSelection sel) => CanUseBlock?.GetInvocationList().Cast<CanUseDelegate>().All(d => d(p, sel)) ?? true;
