@@ -178,7 +178,7 @@ namespace Vintagestory.Server
             Events.EnterPhase(EnumServerRunPhase.RunGame);
             Clock.Register(TickEntities, 100, 0, false);
             Clock.RunQueued();
-            LocalPlayer = (ServerPlayer)Main.Connect(Setup.PlayerName, true).Player;
+            LocalPlayer = Main.Connect(Setup.PlayerName, true).Player;
         }
 
         // ---- the save game ----
