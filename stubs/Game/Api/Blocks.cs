@@ -155,12 +155,6 @@ namespace Vintagestory.API.Common
             parts[offset + keys.IndexOf(type)] = value;
             return new AssetLocation(Code.Domain, string.Join("-", parts));
         }
-        public AssetLocation CodeWithVariants(Dictionary<string, string> valuesByType)
-        {
-            var a = Code.Clone();
-            foreach (var kv in valuesByType) a = new AssetLocation(a.Domain, ((Block)MemberwiseClone()).CodeWithVariant(kv.Key, kv.Value).Path);
-            return a;
-        }
         public AssetLocation CodeWithParts(params string[] components) => new(Code.Domain, string.Join("-", new[] { FirstCodePart() }.Concat(components)));
     }
 

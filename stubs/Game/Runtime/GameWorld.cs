@@ -110,7 +110,7 @@ namespace Vintagestory.Common
         public readonly Random Rand = new(1);
 
         public Block GetBlock(int id) => id >= 0 && id < BlocksById.Count ? BlocksById[id] : null;
-        public Block GetBlock(AssetLocation code) => code == null ? null : BlocksById.FirstOrDefault(b => b.Code == code) ?? (code.Domain == "game" ? null : null);
+        public Block GetBlock(AssetLocation code) => code == null ? null : BlocksById.FirstOrDefault(b => b.Code == code);
         public Item GetItem(AssetLocation code) => code == null ? null : ItemsById.FirstOrDefault(i => i.Code == code);
         public Item GetItem(int id) => ItemsById.FirstOrDefault(i => i.Id == id);
         public CollectibleObject GetCollectible(EnumItemClass cls, string code) => cls == EnumItemClass.Block ? GetBlock(new AssetLocation(code)) : GetItem(new AssetLocation(code));

@@ -224,7 +224,7 @@ namespace Vintagestory.Common
             c.Code = new AssetLocation(code);
             c.Class = cls;
             c.Attributes = new JsonObject(json["attributes"]);
-            c.MaxStackSize = json["maxstacksize"]?.Value<int>() ?? (isBlock ? 64 : 64);
+            c.MaxStackSize = json["maxstacksize"]?.Value<int>() ?? 64;
             c.Durability = json["durability"]?.Value<int>() ?? 0;
             c.MiningSpeed = (json["miningspeed"] as JObject)?.Properties().ToDictionary(p => Enum.Parse<EnumBlockMaterial>(p.Name, true), p => p.Value.Value<float>());
             c.NutritionProps = json["nutritionProps"]?.ToObject<FoodNutritionProperties>();
