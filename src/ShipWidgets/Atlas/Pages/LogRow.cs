@@ -74,7 +74,7 @@ internal class LogRow : StatefulWidget
             {
                 column.Add(new Text(entry.Body, AtlasUi.Body with { SoftWrap = true }));
             }
-            // Only ShipLost entries add the route name after the ship name, joined by a middle
+            // Only Voyage entries add the route name after the ship name, joined by a middle
             // dot.
             column.Add(new Text(entry.Category == ShipTrading.ShipLogCategory.Voyage
                     ? $"{entry.ShipName} · {entry.RouteName}"

@@ -230,7 +230,7 @@ public class RoutesPage : StatefulWidget
 
         private Widget BuildOffersPane(List<AtlasRouteVm> visible, List<AtlasRouteVm> other)
         {
-            // Reached when a filtered port has no routes, for example a pin of kind Soon.
+            // Reached when a filtered port has no routes, for example a pin of kind Empty.
             if (visible.Count == 0 && other.Count == 0)
             {
                 return AtlasUi.EmptyState(Lang.Get("belvarex:shiptrading-gui-routes-empty-port"), Lang.Get("belvarex:shiptrading-gui-routes-empty-hint"));

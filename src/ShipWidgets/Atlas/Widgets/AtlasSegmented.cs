@@ -22,7 +22,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets;
 
 /// <summary>
 /// A segmented control: a row of labels on a recessed tray; the selected segment fills
-/// with a gold dij. The dij glides between segments over 220 ms on Curves.EaseOutBack,
+/// with a gold highlight. The highlight glides between segments over 220 ms on Curves.EaseOutBack,
 /// and clicking a segment plays "click" and reports its value through OnChanged.
 /// </summary>
 public class AtlasSegmented<T> : StatelessWidget
@@ -73,7 +73,7 @@ public class AtlasSegmented<T> : StatelessWidget
                 CornerRadius = new Vector4(4),
                 Width = width, Height = Height
             }),
-            // The moving selection dij
+            // The moving selection highlight
             new AnimatedPadding(
                 EdgeInsets.Only(SegmentWidth * index, 0f, 0f, 0f),
                 TimeSpan.FromMilliseconds(220), Curves.EaseOutBack,

@@ -196,7 +196,7 @@ public class MapPin(string portId, string portName, MapPinKind kind, bool select
                 BorderColor = _hovered ? AtlasPalette.Vellum.WithAlpha(0.8f)
                                        : AtlasPalette.VellumMuted.WithAlpha(0.7f),
             },
-            _ => new BoxStyle    // NonTradePort
+            _ => new BoxStyle    // Empty
             {
                 Width = CircleDiameter,
                 Height = CircleDiameter,
