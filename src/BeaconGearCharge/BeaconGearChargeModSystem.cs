@@ -29,29 +29,29 @@ public class BeaconGearChargeModSystem : ModSystem
 		// The type is looked up by full name; if it is missing, this side logs an error and
 		// patches nothing here, while StartServerSide still runs on its own.
 		Type? gear = AccessTools.TypeByName("Vintagestory.GameContent.ItemTemporalGear");
-		MethodInfo? before = gear != null ? AccessTools.Method(gear, "OnHeldInteractStart") : null;
-		if (before == null)
+		MethodInfo? onHeldInteractStart = gear != null ? AccessTools.Method(gear, "OnHeldInteractStart") : null;
+		if (onHeldInteractStart == null)
 		{
 			api.Logger.Error("[BeaconGearCharge] ItemTemporalGear.OnHeldInteractStart not found; the vanilla gear ritual still fires on beacon blocks.");
 			return;
 		}
 		Harmony.Patch(
-			before,
+			onHeldInteractStart,
 			prefix: new HarmonyMethod(typeof(Patch), nameof(Patch.Prefix_OnHeldInteractStart))
 		);
 	}
 
 	public override void StartServerSide(ICoreServerAPI api)
 	{
-		Type? nullcompass = AccessTools.TypeByName("NullCompass.Server.BeaconServer");
-		if (nullcompass == null)
+		Type? beaconServer = AccessTools.TypeByName("NullCompass.Server.BeaconServer");
+		if (beaconServer == null)
 		{
 			// NullCompass is not installed; nothing to patch.
 			return;
 		}
 
 		MethodInfo? tryTakeSlot = AccessTools.Method(
-			nullcompass,
+			beaconServer,
 			"TryTakeSlot"
 		);
 		// The patch goes in only when the method takes exactly two parameters and the second
@@ -77,7 +77,7 @@ public class BeaconGearChargeModSystem : ModSystem
 		);
 
 		MethodInfo? replace = AccessTools.Method(
-			nullcompass,
+			beaconServer,
 			"Replace"
 		);
 		// A missing Replace leaves the TryTakeSlot patch in place.
