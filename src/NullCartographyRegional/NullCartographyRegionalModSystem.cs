@@ -274,12 +274,12 @@ namespace belvarex.NullCartographyRegional
             Add(targets, missing, grid, nameof(SheetGrid.PixelToRel), new Type[] { intType, intType, intType, intType, chartScale, intByRef, intByRef }, nameof(PixelToRelPrefix));
             Add(targets, missing, grid, nameof(SheetGrid.Overlaps), new Type[] { intType, intType, intType, intType, intType, intType, chartScale }, nameof(OverlapsPrefix));
 
-            Type computing = typeof(Assembling);
-            Add(targets, missing, computing, nameof(Assembling.RegionalIndexOf), new Type[] { intType }, nameof(RegionalIndexOfPrefix));
-            Add(targets, missing, computing, nameof(Assembling.QuadrantOf), new Type[] { intType }, nameof(QuadrantOfPrefix));
-            Add(targets, missing, computing, nameof(Assembling.Covers), new Type[] { typeof(ChartRecord), typeof(ChartRecord) }, nameof(CoversPrefix));
-            Add(targets, missing, computing, nameof(Assembling.Assemble), new Type[] { typeof(ChartRecord), typeof(ChartRecord) }, nameof(AssemblePrefix));
-            Add(targets, missing, computing, nameof(Assembling.CarryMarks), new Type[] { typeof(ChartRecord), typeof(ChartRecord) }, nameof(CarryMarksPrefix));
+            Type assembling = typeof(Assembling);
+            Add(targets, missing, assembling, nameof(Assembling.RegionalIndexOf), new Type[] { intType }, nameof(RegionalIndexOfPrefix));
+            Add(targets, missing, assembling, nameof(Assembling.QuadrantOf), new Type[] { intType }, nameof(QuadrantOfPrefix));
+            Add(targets, missing, assembling, nameof(Assembling.Covers), new Type[] { typeof(ChartRecord), typeof(ChartRecord) }, nameof(CoversPrefix));
+            Add(targets, missing, assembling, nameof(Assembling.Assemble), new Type[] { typeof(ChartRecord), typeof(ChartRecord) }, nameof(AssemblePrefix));
+            Add(targets, missing, assembling, nameof(Assembling.CarryMarks), new Type[] { typeof(ChartRecord), typeof(ChartRecord) }, nameof(CarryMarksPrefix));
 
             // BindRegional is looked up by name rather than through a typed reference. It gets a
             // postfix instead of a prefix because it only corrects the sheet indices of the result
