@@ -46,12 +46,12 @@ namespace belvarex.ThreadPoolUncap
 
             // The old limits are read before any change so that the log lines can report old and
             // new values, and the I/O completion thread counts are discarded.
-            ThreadPool.GetMaxThreads(out int previousWorkers, out _);
+            ThreadPool.GetMaxThreads(out int previousMaxWorkers, out _);
             ThreadPool.GetMinThreads(out int previousMinWorkers, out _);
 
             api.Logger.Notification(
                 "[belvarex-threadpooluncap] .NET ThreadPool as booted: worker min {0}, max {1}, processors {2}.",
-                previousMinWorkers, previousWorkers, Environment.ProcessorCount);
+                previousMinWorkers, previousMaxWorkers, Environment.ProcessorCount);
 
             if (!config.Enabled)
             {
@@ -76,21 +76,21 @@ namespace belvarex.ThreadPoolUncap
 
             // The limits are read back so that success means the pool actually reports the
             // requested values, not just that both calls returned true.
-            ThreadPool.GetMaxThreads(out int workers, out _);
+            ThreadPool.GetMaxThreads(out int maxWorkersNow, out _);
             ThreadPool.GetMinThreads(out int minWorkersNow, out _);
 
-            if (maxApplied && minApplied && workers == maxWorkers && minWorkersNow == minWorkers)
+            if (maxApplied && minApplied && maxWorkersNow == maxWorkers && minWorkersNow == minWorkers)
             {
                 api.Logger.Notification(
                     "[belvarex-threadpooluncap] worker threads raised: min {0} -> {1}, max {2} -> {3}.",
-                    previousMinWorkers, minWorkersNow, previousWorkers, workers);
+                    previousMinWorkers, minWorkersNow, previousMaxWorkers, maxWorkersNow);
             }
             else
             {
                 api.Logger.Error(
                     "[belvarex-threadpooluncap] could not raise the pool (SetMaxThreads({0}) ok={1}, SetMinThreads({2}) ok={3}); " +
                     "effective worker min {4}, max {5}.",
-                    maxWorkers, maxApplied, minWorkers, minApplied, minWorkersNow, workers);
+                    maxWorkers, maxApplied, minWorkers, minApplied, minWorkersNow, maxWorkersNow);
             }
         }
 
