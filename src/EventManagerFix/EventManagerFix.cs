@@ -35,7 +35,7 @@ public static class EventManagerFix
         var code = new List<CodeInstruction>(instructions);
 
         // Ищем паттерн вызова GetType() через Origin
-        string sourceField = "Origin";
+        string sourceMethod = "Origin";
         var getTypeMethod = AccessTools.Method(typeof(object), nameof(object.GetType));
         var safeGetTypeMethod = AccessTools.Method(typeof(EventManagerFix), nameof(SafeGetType));
 
@@ -47,7 +47,7 @@ public static class EventManagerFix
         // Stops one short of the end because each match also inspects the next instruction.
         for (int i = 0; i < code.Count - 1; i++)
         {
-            if (code[i].opcode == OpCodes.Callvirt && code[i].operand is System.Reflection.MethodInfo mi && mi.Name == sourceField)
+            if (code[i].opcode == OpCodes.Callvirt && code[i].operand is System.Reflection.MethodInfo mi && mi.Name == sourceMethod)
             {
                 if (code[i + 1].Calls(getTypeMethod))
                 {
