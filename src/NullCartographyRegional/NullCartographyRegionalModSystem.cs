@@ -527,7 +527,7 @@ namespace belvarex.NullCartographyRegional
             // pixel summarises a span x span block of local pixels. Example with 4 a side: cell is
             // 64 and span is 4, so a local in cell 1, 2 writes columns 64 to 127 and rows 128 to
             // 191.
-            int cell = 256 / _perAxis;
+            int cell = PixelsPerSide / _perAxis;
             int span = _perAxis;
             int col0 = CellOf(local.SheetX) * cell;
             int row0 = CellOf(local.SheetZ) * cell;
@@ -677,7 +677,7 @@ namespace belvarex.NullCartographyRegional
 
             // Uses the same cell size as AssemblePrefix, so markers land in the square that this
             // local's ink was written to.
-            int cell = 256 / _perAxis;
+            int cell = PixelsPerSide / _perAxis;
             int offsetX = CellOf(local.SheetX) * cell;
             int offsetZ = CellOf(local.SheetZ) * cell;
 
