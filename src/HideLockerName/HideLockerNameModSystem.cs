@@ -67,10 +67,10 @@ public class HideLockerNameModSystem : ModSystem
                 PlayerGroupMembership group = forPlayer.GetGroup(rnf.GroupUid);
                 if (group != null || creative)
                 {
-                    sb.AppendLine(Lang.Get(rnf.Locked ? "Has been locked and reinforced by group {0}." : "Has been reinforced by group {0}.", (object)rnf.LastGroupname));
+                    sb.AppendLine(Lang.Get(rnf.Locked ? "Has been locked and reinforced by group {0}." : "Has been reinforced by group {0}.", rnf.LastGroupname));
                 } else
                 {
-                    sb.AppendLine(Lang.Get(rnf.Locked ? "Has been locked and reinforced." : "Has been reinforced.", (object)rnf.LastGroupname));
+                    sb.AppendLine(Lang.Get(rnf.Locked ? "Has been locked and reinforced." : "Has been reinforced.", rnf.LastGroupname));
                 }
                 
             }
@@ -80,15 +80,15 @@ public class HideLockerNameModSystem : ModSystem
                 // stored player name.
                 if (rnf.PlayerUID == forPlayer.PlayerUID || creative)
                 {
-                    sb.AppendLine(Lang.Get(rnf.Locked ? "Has been locked and reinforced by {0}." : "Has been reinforced by {0}.", (object)rnf.LastPlayername));
+                    sb.AppendLine(Lang.Get(rnf.Locked ? "Has been locked and reinforced by {0}." : "Has been reinforced by {0}.", rnf.LastPlayername));
                 } else
                 {
-                    sb.AppendLine(Lang.Get(rnf.Locked ? "Has been locked and reinforced." : "Has been reinforced.", (object)rnf.LastGroupname));
+                    sb.AppendLine(Lang.Get(rnf.Locked ? "Has been locked and reinforced." : "Has been reinforced.", rnf.LastGroupname));
                 }   
             }
 
             // Strength is shown to everyone, whoever reinforced the block.
-            sb.AppendLine(Lang.Get("Strength: {0}", (object)rnf.Strength));
+            sb.AppendLine(Lang.Get("Strength: {0}", rnf.Strength));
 
             __result = sb.ToString();
             return false;
