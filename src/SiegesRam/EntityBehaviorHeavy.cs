@@ -10,11 +10,9 @@ using Vintagestory.API.Datastructures;
 using Vintagestory.API.Server;
 using Vintagestory.GameContent;
 using HarmonyLib;
-using Vintagestory.API.Common.Entities;
 using System.Collections.Generic;
 using System.IO;
 using Vintagestory.API.Client;
-using Vintagestory.API.Server;
 
 namespace belvarex.SiegesRam;
 

@@ -6,13 +6,9 @@
  */
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
-using Vintagestory.API.Common;
-using Vintagestory.API.Server;
 using System;
 using HarmonyLib;
-using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Server;
 
 namespace belvarex.SiegesRam;
 
