@@ -274,12 +274,12 @@ namespace belvarex.NullCartographyRegional
             Add(targets, missing, grid, nameof(SheetGrid.PixelToRel), new Type[] { intType, intType, intType, intType, chartScale, intByRef, intByRef }, nameof(PixelToRelPrefix));
             Add(targets, missing, grid, nameof(SheetGrid.Overlaps), new Type[] { intType, intType, intType, intType, intType, intType, chartScale }, nameof(OverlapsPrefix));
 
-            Type computing = typeof(Assembling);
-            Add(targets, missing, computing, nameof(Assembling.RegionalIndexOf), new Type[] { intType }, nameof(RegionalIndexOfPrefix));
-            Add(targets, missing, computing, nameof(Assembling.QuadrantOf), new Type[] { intType }, nameof(QuadrantOfPrefix));
-            Add(targets, missing, computing, nameof(Assembling.Covers), new Type[] { typeof(ChartRecord), typeof(ChartRecord) }, nameof(CoversPrefix));
-            Add(targets, missing, computing, nameof(Assembling.Assemble), new Type[] { typeof(ChartRecord), typeof(ChartRecord) }, nameof(AssemblePrefix));
-            Add(targets, missing, computing, nameof(Assembling.CarryMarks), new Type[] { typeof(ChartRecord), typeof(ChartRecord) }, nameof(CarryMarksPrefix));
+            Type assembling = typeof(Assembling);
+            Add(targets, missing, assembling, nameof(Assembling.RegionalIndexOf), new Type[] { intType }, nameof(RegionalIndexOfPrefix));
+            Add(targets, missing, assembling, nameof(Assembling.QuadrantOf), new Type[] { intType }, nameof(QuadrantOfPrefix));
+            Add(targets, missing, assembling, nameof(Assembling.Covers), new Type[] { typeof(ChartRecord), typeof(ChartRecord) }, nameof(CoversPrefix));
+            Add(targets, missing, assembling, nameof(Assembling.Assemble), new Type[] { typeof(ChartRecord), typeof(ChartRecord) }, nameof(AssemblePrefix));
+            Add(targets, missing, assembling, nameof(Assembling.CarryMarks), new Type[] { typeof(ChartRecord), typeof(ChartRecord) }, nameof(CarryMarksPrefix));
 
             // BindRegional is looked up by name rather than through a typed reference. It gets a
             // postfix instead of a prefix because it only corrects the sheet indices of the result
@@ -527,7 +527,7 @@ namespace belvarex.NullCartographyRegional
             // pixel summarises a span x span block of local pixels. Example with 4 a side: cell is
             // 64 and span is 4, so a local in cell 1, 2 writes columns 64 to 127 and rows 128 to
             // 191.
-            int cell = 256 / _perAxis;
+            int cell = PixelsPerSide / _perAxis;
             int span = _perAxis;
             int col0 = CellOf(local.SheetX) * cell;
             int row0 = CellOf(local.SheetZ) * cell;
@@ -677,7 +677,7 @@ namespace belvarex.NullCartographyRegional
 
             // Uses the same cell size as AssemblePrefix, so markers land in the square that this
             // local's ink was written to.
-            int cell = 256 / _perAxis;
+            int cell = PixelsPerSide / _perAxis;
             int offsetX = CellOf(local.SheetX) * cell;
             int offsetZ = CellOf(local.SheetZ) * cell;
 
