@@ -2,7 +2,7 @@ using System.Collections.Frozen;
 
 namespace belvarex.ChunkSaveLoopFix
 {
-    /// <summary>A snapshot of <see cref="ChunkDirtyTracker"/>'s counters.</summary>
+    /// <summary>A snapshot of <see cref="ChunkDirtyDiagnostics"/>'s counters.</summary>
     public readonly record struct ChunkDirtyCounters(
         long MarkModified,
         long MarkChunksDirty,
