@@ -246,7 +246,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
             // Every berth measure is derived from the band height and from rest, the distance of
             // the waterline above the band's bottom edge.
             float band = HarbourBand.Height(width);
-            const float rest = 64f;
+            const float rest = HarbourBand.WaterZone;
             // The portrait takes the smaller of 34% of the width and the room above the water.
             // E.g. width 600 and a band of 300 give min(204, 236 × 0.94 × 1.5 ≈ 333) = 204.
             float portrait = Math.Min(width * 0.34f, (band - rest) * 0.94f * ShipAspect);
@@ -256,7 +256,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
             float offset = hull * Sink;
             // The reflection is 40% of the hull but limited to rest - 36 (28 here), and never less
             // than 12. So 136 × 0.4 = 54.4 is capped to 28.
-            float reflect = Math.Max(Math.Min(hull * Reflection, rest - 26f - 10f), MinReflection);
+            float reflect = Math.Max(Math.Min(hull * Reflection, rest - HarbourBand.FootZone - 10f), MinReflection);
             // Each layer is bottom-centred and lifted by padding measured from rest. The glow sits
             // 8 under the waterline, the portrait sinks by offset, and the reflection box ends
             // exactly at the waterline so its top meets the hull. The waterline and contact shadow
