@@ -277,7 +277,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                 new Align(Alignment.BottomCenter, new Padding(EdgeInsets.Only(bottom: rest - 6f),
                     HarbourBand.Contact(portrait))),
                 new Align(Alignment.BottomCenter, HarbourBand.Foot(width)),
-                new Align(Alignment.BottomLeft, new Padding(EdgeInsets.Only(left: MinReflection, bottom: 8f), HarbourBand.Stamp())),
+                new Align(Alignment.BottomLeft, new Padding(EdgeInsets.Only(left: AtlasUi.Sp3, bottom: 8f), HarbourBand.Stamp())),
             ]);
         }
 
@@ -339,8 +339,8 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
             // whether the gauge turns red.
             bool repair = ship.Condition < Worn;
             // Wide boards get 16 of padding; every other width uses 12, the same value as
-            // MinReflection.
-            float pad = width >= PapersRow ? 16f : MinReflection;
+            // AtlasUi.Sp3.
+            float pad = width >= PapersRow ? 16f : AtlasUi.Sp3;
             List<Widget> buttons = BuildActions(ship, damaged);
 
             Widget gauge = BuildGauge(ship, repair);
@@ -376,11 +376,11 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                 else
                 {
                     // The narrow column stretches the gauge to the full board width.
-                    controls = new Column(MinReflection, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min,
+                    controls = new Column(AtlasUi.Sp3, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min,
                         [gauge, new Wrap(FlexDirection.Horizontal, 8, 8, MainAxisAlignment.Start,
                             CrossAxisAlignment.Start, MainAxisAlignment.Start, buttons)]);
                 }
-                papers = new Column(MinReflection, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min,
+                papers = new Column(AtlasUi.Sp3, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min,
                     [Identity(ship, null), controls]);
             }
 
@@ -413,7 +413,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
         /// tier, voyages and status beneath it.</summary>
         internal static Widget Identity(AtlasShipVm ship, float? nameWidth) => new Row(0, MainAxisAlignment.Start, CrossAxisAlignment.Center, MainAxisSize.Max, [
             Medallion(AtlasUi.Roman(ship.Tier)),
-            new SizedBox(width: MinReflection),
+            new SizedBox(width: AtlasUi.Sp3),
             new Expanded(new Column(2, MainAxisAlignment.Start, CrossAxisAlignment.Start, MainAxisSize.Min, [
                 new Tooltip(new SizedBox(width: nameWidth, child: new Text(ship.Name, AtlasUi.Stamped(AtlasUi.Title with
                 {
@@ -520,7 +520,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                 float width = Widget.Width;
                 // Padding follows the same rule as the card's board, and inner is the width left
                 // for each track; e.g. a width of 420 gives pad 12 and inner 396.
-                float pad = width >= PapersRow ? 16f : MinReflection;
+                float pad = width >= PapersRow ? 16f : AtlasUi.Sp3;
                 float inner = width - pad * 2;
                 Vector4 ink = AtlasPalette.IronGallInk;
                 Vector4 inkMuted = ink.WithAlpha(0.72f);
@@ -535,11 +535,11 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                         BoxShadows = AtlasUi.RestShadow,
                     },
                     new Padding(EdgeInsets.All(pad),
-                        new Column(MinReflection, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min, [
+                        new Column(AtlasUi.Sp3, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min, [
                             // Class mark, name and class line, then the status seal.
                             new Row(0, MainAxisAlignment.Start, CrossAxisAlignment.Center, MainAxisSize.Max, [
                                 ClassMark(ship.Tier, ink),
-                                new SizedBox(width: MinReflection),
+                                new SizedBox(width: AtlasUi.Sp3),
                                 new Expanded(new Column(2, MainAxisAlignment.Start, CrossAxisAlignment.Start, MainAxisSize.Min, [
                                     new Text(ship.Name, AtlasUi.Title with
                                     {
@@ -552,7 +552,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                                     new Text(
                                         Lang.Get(ClassKey(ship.Tier)) + " · " + Lang.Get("belvarex:shiptrading-gui-ship-voyages-n", ship.CompletedVoyages),
                                         AtlasUi.Caption with { FontSize = 14f, Color = inkMuted })])),
-                                new SizedBox(width: MinReflection),
+                                new SizedBox(width: AtlasUi.Sp3),
                                 AtlasMaterials.Seal(tone, 34f),
                             ]),
                             // Status as a word, in red when she is damaged.
@@ -562,7 +562,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                                 Weight = FontWeight.Medium,
                                 Color = ship.Status == AtlasShipStatus.Damaged ? AtlasPalette.SignalRed : ink,
                             }),
-                            new Column(MinReflection, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min, [
+                            new Column(AtlasUi.Sp3, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min, [
                                 TrackRow(ShipPart.Hull, inner, ink, inkMuted),
                                 TrackRow(ShipPart.Sails, inner, ink, inkMuted),
                                 TrackRow(ShipPart.Crew, inner, ink, inkMuted),
