@@ -337,13 +337,13 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
             bool damaged = ship.Status == AtlasShipStatus.Damaged;
             // Worn is judged on the overall Condition here, not on any single part; it decides
             // whether the gauge turns red.
-            bool repair = ship.Condition < Worn;
+            bool low = ship.Condition < Worn;
             // Wide boards get 16 of padding; every other width uses 12, the same value as
             // AtlasUi.Sp3.
             float pad = width >= PapersRow ? 16f : AtlasUi.Sp3;
             List<Widget> buttons = BuildActions(ship, damaged);
 
-            Widget gauge = BuildGauge(ship, repair);
+            Widget gauge = BuildGauge(ship, low);
 
             Widget controls, papers;
             // Three layouts by width: from 1500 everything sits on one row; from 560 the gauge is
