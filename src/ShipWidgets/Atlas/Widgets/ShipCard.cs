@@ -246,7 +246,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
             // Every berth measure is derived from the band height and from rest, the distance of
             // the waterline above the band's bottom edge.
             float band = HarbourBand.Height(width);
-            const float rest = 64f;
+            const float rest = HarbourBand.WaterZone;
             // The portrait takes the smaller of 34% of the width and the room above the water.
             // E.g. width 600 and a band of 300 give min(204, 236 × 0.94 × 1.5 ≈ 333) = 204.
             float portrait = Math.Min(width * 0.34f, (band - rest) * 0.94f * ShipAspect);
@@ -256,7 +256,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
             float offset = hull * Sink;
             // The reflection is 40% of the hull but limited to rest - 36 (28 here), and never less
             // than 12. So 136 × 0.4 = 54.4 is capped to 28.
-            float reflect = Math.Max(Math.Min(hull * Reflection, rest - 26f - 10f), MinReflection);
+            float reflect = Math.Max(Math.Min(hull * Reflection, rest - HarbourBand.FootZone - 10f), MinReflection);
             // Each layer is bottom-centred and lifted by padding measured from rest. The glow sits
             // 8 under the waterline, the portrait sinks by offset, and the reflection box ends
             // exactly at the waterline so its top meets the hull. The waterline and contact shadow
@@ -277,7 +277,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                 new Align(Alignment.BottomCenter, new Padding(EdgeInsets.Only(bottom: rest - 6f),
                     HarbourBand.Contact(portrait))),
                 new Align(Alignment.BottomCenter, HarbourBand.Foot(width)),
-                new Align(Alignment.BottomLeft, new Padding(EdgeInsets.Only(left: MinReflection, bottom: 8f), HarbourBand.Stamp())),
+                new Align(Alignment.BottomLeft, new Padding(EdgeInsets.Only(left: AtlasUi.Sp3, bottom: 8f), HarbourBand.Stamp())),
             ]);
         }
 
@@ -337,13 +337,13 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
             bool damaged = ship.Status == AtlasShipStatus.Damaged;
             // Worn is judged on the overall Condition here, not on any single part; it decides
             // whether the gauge turns red.
-            bool repair = ship.Condition < Worn;
+            bool low = ship.Condition < Worn;
             // Wide boards get 16 of padding; every other width uses 12, the same value as
-            // MinReflection.
-            float pad = width >= PapersRow ? 16f : MinReflection;
+            // AtlasUi.Sp3.
+            float pad = width >= PapersRow ? 16f : AtlasUi.Sp3;
             List<Widget> buttons = BuildActions(ship, damaged);
 
-            Widget gauge = BuildGauge(ship, repair);
+            Widget gauge = BuildGauge(ship, low);
 
             Widget controls, papers;
             // Three layouts by width: from 1500 everything sits on one row; from 560 the gauge is
@@ -376,11 +376,11 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                 else
                 {
                     // The narrow column stretches the gauge to the full board width.
-                    controls = new Column(MinReflection, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min,
+                    controls = new Column(AtlasUi.Sp3, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min,
                         [gauge, new Wrap(FlexDirection.Horizontal, 8, 8, MainAxisAlignment.Start,
                             CrossAxisAlignment.Start, MainAxisAlignment.Start, buttons)]);
                 }
-                papers = new Column(MinReflection, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min,
+                papers = new Column(AtlasUi.Sp3, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min,
                     [Identity(ship, null), controls]);
             }
 
@@ -413,7 +413,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
         /// tier, voyages and status beneath it.</summary>
         internal static Widget Identity(AtlasShipVm ship, float? nameWidth) => new Row(0, MainAxisAlignment.Start, CrossAxisAlignment.Center, MainAxisSize.Max, [
             Medallion(AtlasUi.Roman(ship.Tier)),
-            new SizedBox(width: MinReflection),
+            new SizedBox(width: AtlasUi.Sp3),
             new Expanded(new Column(2, MainAxisAlignment.Start, CrossAxisAlignment.Start, MainAxisSize.Min, [
                 new Tooltip(new SizedBox(width: nameWidth, child: new Text(ship.Name, AtlasUi.Stamped(AtlasUi.Title with
                 {
@@ -520,7 +520,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                 float width = Widget.Width;
                 // Padding follows the same rule as the card's board, and inner is the width left
                 // for each track; e.g. a width of 420 gives pad 12 and inner 396.
-                float pad = width >= PapersRow ? 16f : MinReflection;
+                float pad = width >= PapersRow ? 16f : AtlasUi.Sp3;
                 float inner = width - pad * 2;
                 Vector4 ink = AtlasPalette.IronGallInk;
                 Vector4 inkMuted = ink.WithAlpha(0.72f);
@@ -535,11 +535,11 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                         BoxShadows = AtlasUi.RestShadow,
                     },
                     new Padding(EdgeInsets.All(pad),
-                        new Column(MinReflection, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min, [
+                        new Column(AtlasUi.Sp3, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min, [
                             // Class mark, name and class line, then the status seal.
                             new Row(0, MainAxisAlignment.Start, CrossAxisAlignment.Center, MainAxisSize.Max, [
                                 ClassMark(ship.Tier, ink),
-                                new SizedBox(width: MinReflection),
+                                new SizedBox(width: AtlasUi.Sp3),
                                 new Expanded(new Column(2, MainAxisAlignment.Start, CrossAxisAlignment.Start, MainAxisSize.Min, [
                                     new Text(ship.Name, AtlasUi.Title with
                                     {
@@ -552,7 +552,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                                     new Text(
                                         Lang.Get(ClassKey(ship.Tier)) + " · " + Lang.Get("belvarex:shiptrading-gui-ship-voyages-n", ship.CompletedVoyages),
                                         AtlasUi.Caption with { FontSize = 14f, Color = inkMuted })])),
-                                new SizedBox(width: MinReflection),
+                                new SizedBox(width: AtlasUi.Sp3),
                                 AtlasMaterials.Seal(tone, 34f),
                             ]),
                             // Status as a word, in red when she is damaged.
@@ -562,7 +562,7 @@ public class ShipCard(AtlasShipVm ship, IAtlasActions actions) : StatefulWidget(
                                 Weight = FontWeight.Medium,
                                 Color = ship.Status == AtlasShipStatus.Damaged ? AtlasPalette.SignalRed : ink,
                             }),
-                            new Column(MinReflection, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min, [
+                            new Column(AtlasUi.Sp3, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Min, [
                                 TrackRow(ShipPart.Hull, inner, ink, inkMuted),
                                 TrackRow(ShipPart.Sails, inner, ink, inkMuted),
                                 TrackRow(ShipPart.Crew, inner, ink, inkMuted),
