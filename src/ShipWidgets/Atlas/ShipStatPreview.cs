@@ -19,7 +19,7 @@ namespace belvarex.ShipWidgets.Atlas;
 /// nodes and codenames and resolves the pact once, so the candidate is folded into the SAME union as
 /// the held nodes — folding the pick alone would get pact overlaps* (and gated +3 hold lots) wrong.
 ///
-/// Kept free of GUI types on purpose: this is the one piece of the browser a test can pin (±puffs,
+/// Kept free of GUI types on purpose: this is the one piece of the browser a test can pin (±points,
 /// codenames, pacts), so every number and every exclusion lives here and the widget only paints rows.
 ///
 /// * A codename held by a live pact partner contributes nothing; the most potent survivor wins.

@@ -86,7 +86,7 @@ public class ShipyardLegend : StatelessWidget
 
     /// <summary>
     /// Circle is drawn as a plain container whose corner radius is half its side, which rounds the
-    /// square into a circle. The other shapes go through ShipyardMedallion, with the teal flag set
+    /// square into a circle. The other shapes go through ShipyardMedallion, with the doubleRim flag set
     /// only for Hexagon.
     /// </summary>
     private static Widget Sample(MedallionShape shape) => new SizedBox(
