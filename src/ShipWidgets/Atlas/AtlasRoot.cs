@@ -152,7 +152,7 @@ public class AtlasRootState : State<AtlasRoot>
         Widget page = new Container(
             new BoxStyle { Color = AtlasPalette.NightBase },
             new Padding(PagePadding(selected), new AtlasEnter(BuildPage(selected), selected)));
-        Widget enter = new Container(
+        Widget shell = new Container(
             new BoxStyle { Color = AtlasPalette.NightDeep },
             new Row(0, MainAxisAlignment.Start, CrossAxisAlignment.Stretch, MainAxisSize.Max, [
                 new AtlasSidebar(
@@ -162,7 +162,7 @@ public class AtlasRootState : State<AtlasRoot>
                 new Expanded(page)]));
 
         // The banner is the later Stack child, so it paints above the whole window.
-        return celebration is not null ? new Stack([enter, Celebration()]) : enter;
+        return celebration is not null ? new Stack([shell, Celebration()]) : shell;
     }
 
     void OnSelect(int index)
