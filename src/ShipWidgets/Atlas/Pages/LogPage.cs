@@ -163,15 +163,15 @@ public class LogPage : StatefulWidget
             });
         }
 
-        private static Widget Reveal(Widget entry, float v, int index)
+        private static Widget Reveal(Widget row, float v, int index)
         {
-            if (index >= StaggerCount) return entry;
+            if (index >= StaggerCount) return row;
             // Row i fades over its own eighth of the eased value: at v = 0.3, row 2 gets t =
             // clamp(2.4 - 2) = 0.4, so opacity 0.4 and top padding (1 - 0.4) * 8 = 4.8, while row
             // 3 still has t = 0.
             float t = Math.Clamp(v * StaggerCount - index, 0, 1);
             return new Padding(EdgeInsets.Only(top: (1 - t) * 8),
-                new Opacity(t, entry));
+                new Opacity(t, row));
         }
 
     }
