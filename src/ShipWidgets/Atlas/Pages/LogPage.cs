@@ -139,7 +139,7 @@ public class LogPage : StatefulWidget
                     _filter, value => SetState(() => _filter = value), 76, 28),
                 new Expanded(AtlasUi.SectionHeader(Lang.Get("belvarex:shiptrading-gui-tab-log"), null)),
                 _shipFilter != null
-                    ? (Widget)new GestureDetector(new Text("■ " + _shipFilter, AtlasUi.Label.With(l => l.Color = AtlasPalette.BurnishedGold)),
+                    ? new GestureDetector(new Text("■ " + _shipFilter, AtlasUi.Label.With(l => l.Color = AtlasPalette.BurnishedGold)),
                         _ => SetState(() => _shipFilter = null))
                     : new SizedBox(0, 0),
                 new GestureDetector(new Text((_showService ? "■ " : "□ ")
