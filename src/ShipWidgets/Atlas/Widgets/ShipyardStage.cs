@@ -455,12 +455,11 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                 // Takes all the space offered and gives the child exactly the content size,
                 // whatever the stage size is.
                 Size = Constraints.Biggest;
-                Vector2 subSize = _contentSize;
                 foreach (var child in Children)
                 {
                     child.X = 0;
                     child.Y = 0;
-                    child.Layout(LayoutConstraints.Tight(subSize));
+                    child.Layout(LayoutConstraints.Tight(_contentSize));
                 }
             }
 
