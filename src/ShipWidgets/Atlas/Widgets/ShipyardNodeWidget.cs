@@ -256,7 +256,7 @@ public class ShipyardNodeWidget(
             return AtlasPalette.GoldBright.WithAlpha(0.4f);
         return w.Available
             ? AtlasPalette.Branch(w.Node.SpecializationGroup).WithAlpha(0.3f)
-            : AtlasPalette.VellumMuted.WithAlpha(PlateRecessFactor);
+            : AtlasPalette.VellumMuted.WithAlpha(0.18f);
     }
 
     /// <summary>
