@@ -262,7 +262,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
             float? width = null, float? height = null)
         {
             // One thin rule on all four sides, in burnished gold at partial alpha.
-            var rule = new BorderSide(1, AtlasPalette.BurnishedGold.WithAlpha(HarbourAspect));
+            var rule = new BorderSide(1, AtlasPalette.BurnishedGold.WithAlpha(0.35f));
             return new Container(
                 new BoxStyle
                 {
