@@ -270,7 +270,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                     Height = height,
                     Gradient = AtlasUi.PanelFace(false),
                     Border = Border.Only(rule, rule, rule, rule),
-                    CornerRadius = new Vector4(6),
+                    CornerRadius = new Vector4(AtlasUi.PanelRadius),
                     BoxShadows = AtlasUi.RestShadow
                 },
                 new Padding(padding ?? EdgeInsets.All(16), child));

@@ -163,7 +163,7 @@ public class AtlasTelegraph<T> : StatefulWidget
                 var order = Widget.Orders[i];
                 var current = i == index;
                 // Each label row is 44 px tall, so the rows step in the same pitch as the detents.
-                labels.Add(new SizedBox(height: 44, child:
+                labels.Add(new SizedBox(height: DetentPitch, child:
                     new MouseRegion(
                         new GestureDetector(
                             new Align(Alignment.CenterLeft, new Text(order.Label,
