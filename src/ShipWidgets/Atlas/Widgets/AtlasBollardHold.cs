@@ -63,7 +63,7 @@ public class AtlasBollardHold : StatelessWidget
         string madeFast = Lang.Get("belvarex:shiptrading-gui-hold-made-fast");
         return new AtlasHoldButton(OnCommit, progress => new Row(
             12f, MainAxisAlignment.Start, CrossAxisAlignment.Center, MainAxisSize.Min,
-            new[] { (Widget)Bollard(progress), Legend(progress, hint, madeFast) }));
+            new[] { Bollard(progress), Legend(progress, hint, madeFast) }));
     }
 
     /// <summary>A bollard seen from above: a ground shadow, barrel and cap, with three coils that wind on

@@ -102,7 +102,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                             ? AtlasPalette.Vellum.WithAlpha(0.045f)
                             : Vector4.Zero,
                         Border = Widget.Manifest
-                            ? (Border?)Border.Only(default, default, default,
+                            ? Border.Only(default, default, default,
                                 new BorderSide(1, accent.WithAlpha(0.22f)))
                             : Border.Only(
                                 new BorderSide(lit ? 4 : 3, accent.WithAlpha(Widget.Dimmed ? 0.35f : lit ? 1f : 0.7f)),
