@@ -137,18 +137,18 @@ public class AtlasActionButton : StatefulWidget
 
             // Disabled buttons always take the muted lettering, while enabled non-Primary buttons
             // switch to bright gold when lit and otherwise keep their tone.
-            Vector4 label;
+            Vector4 labelColor;
             if (primary && active)
             {
-                label = AtlasPalette.IronGallInk;
+                labelColor = AtlasPalette.IronGallInk;
             }
             else if (!active)
             {
-                label = AtlasPalette.VellumMuted;
+                labelColor = AtlasPalette.VellumMuted;
             }
             else
             {
-                label = lit ? AtlasPalette.GoldBright : tone;
+                labelColor = lit ? AtlasPalette.GoldBright : tone;
             }
 
             Widget content;
@@ -230,7 +230,7 @@ public class AtlasActionButton : StatefulWidget
                         AtlasUi.Label with
                         {
                             FontSize = Widget.Compact ? 13f : 15f,
-                            Color = label,
+                            Color = labelColor,
                             // The font only ships 400/700, so every variant takes bold.
                             Weight = FontWeight.Bold,
                         },

@@ -83,7 +83,7 @@ public class AtlasHoldAction : StatelessWidget
                     },
                 };
                 // The lettering flips from the accent to dark ink once progress passes 0.55.
-                var label = AtlasUi.Label with
+                var labelStyle = AtlasUi.Label with
                 {
                     FontSize = 19f,
                     Weight = FontWeight.Bold,
@@ -93,7 +93,7 @@ public class AtlasHoldAction : StatelessWidget
                     style,
                     child: new Padding(
                         EdgeInsets.Symmetric(vertical: 8f, horizontal: 16f),
-                        new Text(Label, label)));
+                        new Text(Label, labelStyle)));
             });
     }
 

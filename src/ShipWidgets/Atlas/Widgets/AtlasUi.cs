@@ -351,10 +351,10 @@ internal static class AtlasUi
     {
         // The label always comes first, with a 12 left inset from Sp3 and an 8 right inset before
         // the Row's own 8 gap.
-        var actions = new List<Widget>();
+        var children = new List<Widget>();
         // Title is reused at size 18 rather than its usual 21, keeping its single-line ellipsis so
         // a long label truncates instead of wrapping.
-        actions.Add(new Padding(
+        children.Add(new Padding(
             EdgeInsets.Only(top: 0f, right: 8f, bottom: 0f, left: AtlasUi.Sp3),
             new Text(label, Title with { FontSize = 18f, Color = AtlasPalette.Vellum })));
         // The spacer is added only when there is a trailing widget; without one the Row holds just
@@ -363,11 +363,11 @@ internal static class AtlasUi
         {
             // The Expanded empty box takes all leftover width, which is what pushes the trailing
             // widget to the far end of the plank.
-            actions.Add(new Expanded(new SizedBox()));
-            actions.Add(trailing);
+            children.Add(new Expanded(new SizedBox()));
+            children.Add(trailing);
         }
         return AtlasMaterials.Plank(
-            new Row(8f, crossAxisAlignment: CrossAxisAlignment.Center, children: actions));
+            new Row(8f, crossAxisAlignment: CrossAxisAlignment.Center, children: children));
     }
 
     /// <summary>
