@@ -78,17 +78,17 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
             CoverOffsetXFor(w, h, zone, BaseW, BaseH);
 
         /// <summary>
-        /// Here scale is the scaled page width. With slack ≥ 0 the page is centred. Otherwise the
+        /// Here scaledW is the scaled page width. With slack ≥ 0 the page is centred. Otherwise the
         /// zone, in fractions of page width, is centred and clamped to [slack, 0] so no gap shows.
         /// Example: w=1000, scaled width 1500, zone centre 0.2 gives cx=300 and 500-300=200, which
         /// clamps to 0.
         /// </summary>
         internal static float CoverOffsetXFor(float w, float h, SKRect? zone, float pageW, float pageH)
         {
-            float scale = pageW * Math.Max(w / pageW, h / pageH);
-            var slack = w - scale;
+            float scaledW = pageW * Math.Max(w / pageW, h / pageH);
+            var slack = w - scaledW;
             if (slack >= 0 || zone is null) return slack / 2;
-            var cx = (zone.Value.Left + zone.Value.Right) / 2 * scale;
+            var cx = (zone.Value.Left + zone.Value.Right) / 2 * scaledW;
             return Math.Clamp(w / 2 - cx, slack, 0);
         }
 
@@ -536,7 +536,7 @@ half4 main(float2 p) {
                 var f0 = playing ? b.Frames[i] : b.Base;
                 var f1 = playing ? b.Frames[(i + 1) % b.FrameCount] : b.Base;
 
-                var gpu = false;
+                var shaded = false;
                 // The shader path also needs a water mask; without one it draws plainly.
                 if (AnimateFleetScene && EnsureEffect() && b.Water != null)
                 {
@@ -571,12 +571,12 @@ half4 main(float2 p) {
                         canvas.DrawRect(new SKRect(0, 0, pageW, pageH), paint);
                         canvas.Restore();
                         paint.Shader = null;
-                        gpu = true;
+                        shaded = true;
                     }
                     catch (Exception e) { paint.Shader = null; FleetScene.LogOnce("[fleetscene] shader error: " + e.Message); }
                 }
 
-                if (!gpu)
+                if (!shaded)
                 {
                     // Software fallback: static art, the zone just cross-fades in place.
                     canvas.DrawImage(b.Base, m.MapRect(new SKRect(0, 0, pageW, pageH)), Sampling, paint);
