@@ -262,7 +262,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
             float? width = null, float? height = null)
         {
             // One thin rule on all four sides, in burnished gold at partial alpha.
-            var rule = new BorderSide(1, AtlasPalette.BurnishedGold.WithAlpha(HarbourAspect));
+            var rule = new BorderSide(1, AtlasPalette.BurnishedGold.WithAlpha(0.35f));
             return new Container(
                 new BoxStyle
                 {
@@ -270,7 +270,7 @@ namespace belvarex.ShipWidgets.Atlas.Widgets
                     Height = height,
                     Gradient = AtlasUi.PanelFace(false),
                     Border = Border.Only(rule, rule, rule, rule),
-                    CornerRadius = new Vector4(6),
+                    CornerRadius = new Vector4(AtlasUi.PanelRadius),
                     BoxShadows = AtlasUi.RestShadow
                 },
                 new Padding(padding ?? EdgeInsets.All(16), child));
