@@ -115,8 +115,7 @@ namespace belvarex.SettlementNotifier {
                     if (meshRefs.TryGetValue(notifier.Pos, out var old) && old != null) {
                         old.Dispose();
                     }
-                    var meshData = GenerateVolumetricBorderMesh(notifier.Pos, notifier.Radius);
-                    meshRefs[notifier.Pos] = capi.Render.UploadMesh(meshData);
+                    meshRefs[notifier.Pos] = capi.Render.UploadMesh(GenerateVolumetricBorderMesh(notifier.Pos, notifier.Radius));
                     notifierRadii[notifier.Pos] = notifier.Radius;
                 }
             }

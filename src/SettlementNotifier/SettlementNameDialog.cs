@@ -126,8 +126,7 @@ public class SettlementNameDialog : GuiDialogBlockEntityBase
         void OnToggleIsSuz(bool value)
         {
             SetState(() => { _isSuz = value; });
-            var packet = new SetSettlementIsSuz { Pos = Widget.Pos, IsSuz = value };
-            Widget.Capi.Network.GetChannel("settlementnotifier").SendPacket(packet);
+            Widget.Capi.Network.GetChannel("settlementnotifier").SendPacket(new SetSettlementIsSuz { Pos = Widget.Pos, IsSuz = value });
         }
 
         void OnSave()

@@ -481,8 +481,7 @@ namespace belvarex.SettlementNotifier
             // before any zone test runs.
             var all = Guilds?.GetAll();
             if (all == null || all.Count == 0) return false;
-            var player = _sapi?.World.PlayerByUid(uid);
-            var p = player?.Entity?.Pos;
+            var p = _sapi?.World.PlayerByUid(uid)?.Entity?.Pos;
             if (p == null) return false;
             foreach (var gb in all)
             {
