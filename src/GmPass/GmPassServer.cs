@@ -384,8 +384,7 @@ namespace belvarex.GmPass
             // Acts only when the marker exists. Speed is reset only when it is 0 or below, so a
             // positive speed survives. The value 1 is used because saved speeds are not persisted
             // across sessions.
-            var freeze = player.GetModdata(FreezeMarker);
-            if (freeze == null) return;
+            if (player.GetModdata(FreezeMarker) == null) return;
 
             player.RemoveModdata(FreezeMarker);
             if (player.WorldData.MoveSpeedMultiplier <= 0f) player.WorldData.MoveSpeedMultiplier = 1f;
