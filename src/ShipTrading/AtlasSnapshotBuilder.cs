@@ -267,10 +267,10 @@ public static class AtlasSnapshotBuilder
         List<MarketPriceDto> prices = new();
         foreach (string portId in ports)
         {
-            foreach ((string code, MarketResourceDef market) in config.Market.Resources)
+            foreach ((string code, MarketResourceDef resource) in config.Market.Resources)
             {
                 // Skips a resource only when Available is false.
-                if (market.Available == false) continue;
+                if (resource.Available == false) continue;
 
                 // Sell price and trend are both computed from this same port-and-code entry.
                 MarketEntry entry = manager.GetOrCreateMarketEntry(portId, code);
@@ -280,8 +280,8 @@ public static class AtlasSnapshotBuilder
                 {
                     PortId = portId,
                     ResourceCode = code,
-                    Price = MarketPricing.SellPrice(entry, config.Market, market, now),
-                    Trend = MarketPricing.Trend(entry, config.Market, market, now)
+                    Price = MarketPricing.SellPrice(entry, config.Market, resource, now),
+                    Trend = MarketPricing.Trend(entry, config.Market, resource, now)
                 });
             }
         }
