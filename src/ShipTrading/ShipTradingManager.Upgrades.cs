@@ -102,13 +102,13 @@ public partial class ShipTradingManager
     {
         var ship = GetShip(shipId);
         if (ship == null || ship.IsImperial || ship.OwnerUID != playerUid) return "belvarex:shiptrading-err-ship-not-found";
-        // Uses the stored status; a wrecked ship can still be repaired.
+        // Uses the stored status; a damaged ship can still be repaired.
         if (ship.Status == TradeShipStatus.InTransit) return "belvarex:shiptrading-err-repair-at-sea";
         var cost = RepairCostOf(ship, part);
         if (cost.Count > 0 && !tryCharge(StackDef.CloneList(cost))) return "belvarex:shiptrading-err-cant-pay";
         // The repaired part is set to 1 whatever its current wear.
         ship.SetWear(part, 1f);
-        RefreshDamageStatus(ship); // repairing a wrecked hull brings it back to life
+        RefreshDamageStatus(ship); // repairing a damaged hull brings it back to life
         Persist(() => _backend.SaveShipAsync(ship));
         // A healthy ship with lots waiting aboard gets a departure window now.
         if (ship.Status == TradeShipStatus.Available && ship.DepartUnixTs == 0) {

@@ -236,7 +236,7 @@ public partial class ShipTradingManager
         return true;
     }
 
-    /// <summary>Derives the damage status: in transit while a voyage is at sea, wrecked when the hull
+    /// <summary>Derives the damage status: in transit while a voyage is at sea, damaged when the hull
     /// is below the sailable floor, healthy otherwise. Returns true when the stored status changed
     /// (the caller persists).</summary>
     private bool RefreshDamageStatus(TradeShip ship)
