@@ -325,7 +325,7 @@ public static class AtlasSnapshotBuilder
         return defs.Select(d => new StackDto { Code = d.Code, Quantity = d.Quantity }).ToList();
     }
 
-    /// <summary>Union of allowed routes across all TradeDocuments in the player's inventory.</summary>
+    /// <summary>Union of allowed routes across all ItemTradeDocs in the player's inventory.</summary>
     private static (bool HasTradeDoc, HashSet<string> AllowedRoutes) ScanTradeDocs(IServerPlayer player)
     {
         // Union of routes across all documents found, so two documents allowing {A} and {B} yield
