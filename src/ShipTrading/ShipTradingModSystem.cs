@@ -1183,8 +1183,7 @@ public class ShipTradingModSystem : ModSystem
         // refreshes the view already shown.
         if (packet.OpenScreen)
         {
-            var actions = new NetworkAtlasActions(_capi);
-            ShipWidgets.Atlas.AtlasGuiModSystem.Instance.Open(vm, actions);
+            ShipWidgets.Atlas.AtlasGuiModSystem.Instance.Open(vm, new NetworkAtlasActions(_capi));
         }
         else
         {
