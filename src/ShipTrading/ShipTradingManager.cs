@@ -899,7 +899,7 @@ public partial class ShipTradingManager
         ShipModifiers mods, float deliveredRatio, TradeShip? ship, bool succeeded)
     {
         // One snapshot instant for the whole sale.
-        var now = _now() * 1000L;
+        var nowMs = _now() * 1000L;
         long total = 0;
         foreach (var stack in order.DepositedInputs) {
             // Deposits of codes the market no longer trades earn nothing and move no price.
@@ -907,7 +907,7 @@ public partial class ShipTradingManager
             // Example: 40 deposited at ratio 0.75 sells floor(30) = 30.
             var sold = (int)Math.Floor(stack.Quantity * deliveredRatio);
             if (sold <= 0) continue;
-            var price = SellPrice(route.PortId, stack.Code, now);
+            var price = SellPrice(route.PortId, stack.Code, nowMs);
             total += (long)sold * price; // BEFORE the price moves
             var demand = order.RequiredInputs.Where(r => r.Code == stack.Code).Sum(r => r.Quantity);
             // The bonus covers only the sold units within the lot's required quantity. With demand
@@ -917,7 +917,7 @@ public partial class ShipTradingManager
             if (baseSlice > 0) total += (long)Math.Floor(baseSlice * price * _config.ContractBonusPercent / 100.0);
             // Each sale is recorded only after its income is added, so this stack is paid the
             // price from before its own sale.
-            RecordSale(route.PortId, stack.Code, sold, now);
+            RecordSale(route.PortId, stack.Code, sold, nowMs);
         }
         // Loadout and policy scale the whole sale, contract bonus included, before tax.
         total = (long)Math.Floor(total * mods.PayoutMultiplier * policy.PayoutMult);
