@@ -61,14 +61,14 @@ public class CollectibleBehaviorAnimationAuthoritativeCustom : CollectibleBehavi
         // Set before any early return, so other handlers are skipped even while the animation has
         // not started.
         handled = EnumHandling.PreventSubsequent;
-        RunningAnimation anyAnimationState = entityplayer.AnimManager.GetAnimationState(anim);
-        if (anyAnimationState == null)
+        RunningAnimation animationState = entityplayer.AnimManager.GetAnimationState(anim);
+        if (animationState == null)
         {
             // No running animation yet: resistance is unchanged, while time keeps accumulating.
             return remainingResistance;
         }
 
-        float currentFrame = anyAnimationState.CurrentFrame;
+        float currentFrame = animationState.CurrentFrame;
 
         // Animation has looped
         float lastFrame = entityplayer.Attributes.GetFloat("ramLastFrame", -1f);
